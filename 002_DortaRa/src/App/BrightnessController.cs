@@ -1,0 +1,72 @@
+using System;
+using System.Management;
+using DortaRa.WGApp.LuaApi;
+
+namespace App;
+
+/// <summary>
+/// Brightness of built-in panels, read and written through the WMI monitor classes, with instances
+/// matched by InstanceName.
+/// </summary>
+internal static class BrightnessController
+{
+	public static int ReadBrightness(string wmiInstanceName)
+	{
+		ManagementClass managementClass = new ManagementClass("WmiMonitorBrightness");
+		managementClass.Scope = new ManagementScope("\\\\.\\Root\\WMI");
+		using (managementClass)
+		{
+			using ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
+			foreach (ManagementObject item in managementObjectCollection)
+			{
+				string text = (string)item.GetPropertyValue("InstanceName");
+				WG.Log("WMI InstanceName: " + text, Array.Empty<object>());
+				// Only the first instance whose InstanceName matches is used. No match gives -1.
+				if (!(wmiInstanceName != text))
+				{
+					uint num = (uint)item.GetPropertyValue("Level");
+					byte[] array = (byte[])item.GetPropertyValue("Levels");
+					int num2 = (byte)item.GetPropertyValue("CurrentBrightness");
+					if (num > 1)
+					{
+						// Level is the number of entries in Levels. Example: Levels 0..100 (101
+						// entries) and current 50 give 50 * 100 / 100 = 50.
+						return num2 * 100 / (array[(int)num - 1] - array[0]);
+					}
+					if (num == 1)
+					{
+						// With a single level the panel reads as either full or off.
+						return (num2 >= array[0]) ? 100 : 0;
+					}
+					return -1;
+				}
+			}
+			return -1;
+		}
+	}
+
+	public static bool WriteBrightness(string wmiInstanceName, int brightness)
+	{
+		ManagementClass managementClass = new ManagementClass("WmiMonitorBrightnessMethods");
+		managementClass.Scope = new ManagementScope("\\\\.\\Root\\WMI");
+		using (managementClass)
+		{
+			using ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
+			// The method arguments are a timeout of 1 and the target brightness.
+			object[] array = new object[2] { 1, brightness };
+			{
+				foreach (ManagementObject item in managementObjectCollection)
+				{
+					if ((string)item.GetPropertyValue("InstanceName") == wmiInstanceName)
+					{
+						object obj = item.InvokeMethod("WmiSetBrightness", array);
+						WG.Log("WMI SetBrightness: " + obj, Array.Empty<object>());
+						// A null return from the method is taken as success.
+						return obj == null;
+					}
+				}
+				return false;
+			}
+		}
+	}
+}

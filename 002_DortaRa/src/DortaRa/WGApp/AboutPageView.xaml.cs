@@ -1,0 +1,32 @@
+using System.Windows;
+using DortaRa.WGApp.Views;
+
+namespace DortaRa.WGApp;
+
+/// <summary>
+///     AboutPageView.xaml 的交互逻辑
+/// </summary>
+internal partial class AboutPageView : VmUserControl<AboutPageViewModel>
+{
+	public AboutPageView()
+	{
+		InitializeComponent();
+	}
+
+	protected override void OnRefresh( Action<IDisposable> d )
+	{
+		base.OnRefresh( d );
+
+		// Copies every view model value into the password box, which cannot be data-bound.
+		d( Vm.Serial.Subscribe( s => { txtKey.Password = s; } ) );
+	}
+
+	private void TxtKey_OnChanged( object sender, RoutedEventArgs e )
+	{
+		var password = txtKey.Password;
+		Vm.Serial.Value = password;
+		// The placeholder sits under the transparent password box and shows only while the box is
+		// empty.
+		txtKeyPh.Visibility = string.IsNullOrEmpty( password ) ? Visibility.Visible : Visibility.Collapsed;
+	}
+}

@@ -1,0 +1,366 @@
+using NLog;
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Media;
+using DortaRa.WGCore;
+using DortaRa.WGApp.Views;
+using PInvoke;
+using static PInvoke.User32;
+using static PInvoke.Gdi32;
+using static DortaRa.WGCore.TraceKeys;
+using System.Threading;
+using System.Windows;
+using DortaRa.CGMath;
+using DortaRa.StdEx;
+using Rect = System.Windows.Rect;
+using Brush = System.Windows.Media.Brush;
+using Brushes = System.Windows.Media.Brushes;
+using DragEventArgs = DortaRa.WGCore.DragEventArgs;
+
+namespace DortaRa.WGApp
+{
+	class HudSystem
+	{
+		/// <summary>
+		/// Each constructor overwrites the shared instance, so Instance always refers to the most
+		/// recently built HudSystem.
+		/// </summary>
+		private static HudSystem _inst; public static HudSystem Instance => _inst;
+
+		static Logger log = LogManager.GetCurrentClassLogger();
+
+		static BrushConverter _brushConverter = new BrushConverter();
+
+		
+		#region 画的路
+
+		PathWindow _path;
+		public Rgba PathColorNormal { get; set; } = (0.5f, 0.5f, 0.5f, 0.5f);
+		public Rgba PathColorRecognized { get; set; } = (0.4f, 0.8f, 0.9f, 0.5f);
+		public bool ShowPath { get; set; } = false;
+
+		#endregion
+		
+		public GestureLabelWindow _label;
+
+		SolidColorBrush _labelNormalColor = new SolidColorBrush(new System.Windows.Media.Color() { R = 50, G = 50, B = 50, A = 128 });
+		public Rgba LabelColorNormal { set => _labelNormalColor.Color = new System.Windows.Media.Color() { A = value.A, R = value.R, G = value.G, B = value.B }; }
+		SolidColorBrush _labelExeColor = new SolidColorBrush(new System.Windows.Media.Color() { R = 0, G = 180, B = 200, A = 255 });
+		public Rgba LabelColorExecuted { set => _labelExeColor.Color = new System.Windows.Media.Color() { A = value.A, R = value.R, G = value.G, B = value.B }; }
+		public float PathLineWidth { get => _path.LineWidth; set => _path.LineWidth = value; }
+		bool _showGestureName = true; public bool ShowGestureName { get => _showGestureName; set { _showGestureName = value; _label.Visibility = value ? Visibility.Visible : Visibility.Hidden; } }
+		
+		
+		Tweener _animLabelFade = new Tweener(); //gradually clears _label.
+
+		bool _showStartDragTimeoutIndicator = true; public bool ShowStartDragTimeoutIndicator { get => _showStartDragTimeoutIndicator; set => _showStartDragTimeoutIndicator = value; }
+
+
+		/// <summary>
+		/// Setting this moves the label right away on the screen under the cursor instead of
+		/// waiting for the next gesture.
+		/// </summary>
+		float _gestureNamePos = 0.75f; public float GestureNamePos { set { _gestureNamePos = value; updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos())); } }
+
+		Timer _timerTimeoutIndicator = new Timer();
+		TimeoutIndicatorWindow _timeoutIndicator = new TimeoutIndicatorWindow(new Rectangle(0, 0, 24, 24));
+		void clearTimeoutIndicator()
+		{
+			_timeoutIndicator.Visible = false;
+			_timerTimeoutIndicator.Enabled = false;
+		}
+		public bool FadeOutExecuted { get; set; } = false; 
+		public bool Debug { set => _path.Debug = value; }
+		public HudSystem(GestureSystem gestureSystem) //手势
+		{
+			_inst = this;
+			var screen = ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos());
+			// FillScreen also shrinks the width by one, so for the same screen the Frame setter
+			// sees an equal rectangle and skips repositioning.
+			screen.Width -= 1;
+			_path = new PathWindow(screen) { NoActivate = true, Visible = true, Debug = false};
+
+			_label = new GestureLabelWindow();
+			// The label window is shown at opacity 0, so it exists on screen but stays invisible
+			// until a toast raises its opacity.
+			_label.SetValue(UIElement.OpacityProperty, BoxPool.Double_0);
+			_label.Show();
+			_animLabelFade.Update += (o, value) => { _label.OpacitySetter.Set(value); };
+
+			_timerTimeoutIndicator.Tick += (sender, args) => //try show indicator
+			{
+				log.Debug("Show Timeout Indicator !");
+				_timeoutIndicator.TopMost = true;
+				_timeoutIndicator.Visible = true;
+				// Disabling here makes the indicator appear at most once per armed start; hiding
+				// the label keeps it from overlapping the indicator.
+				_timerTimeoutIndicator.Enabled = false;
+
+				clearLabelFadeOut(0);
+			};
+
+            #region 监听驱动
+            gestureSystem._driver.DragDetector.DragStart += (object sender, DragStartEventArgs args) => { //准备执行手势的拖动
+				if (!args.ShouldStart)
+					return;
+
+				log.Trace("HudSystem.DragStart: screen={}", screen);
+				FillScreen(ScreenUtil.NearestBounds(args.Pos.ToPOINT()));
+			};
+			gestureSystem.GestureStarted += ((Gesture gesture, Vec2 pos, bool isClick) args) => //手势开始
+			{
+				clearTimeoutIndicator();
+
+				clearLabelFadeOut(0);
+
+				updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos()));
+
+
+				// The countdown is only armed for non-click starts with a positive timeout, and
+				// only for a single non-scroll key-down or a corner step followed by a non-scroll
+				// key-down.
+				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.StartTimeOut > 0)
+				{
+					var g = args.gesture;
+					
+					bool oneStepKeyDown = g.Steps.Count == 1 && g.FirstStep() is KeyDownStep k1 && !k1.Key.IsScroll();
+					bool blockKeyDown2ndGesture = g.Steps.Count == 2 && g.FirstStep() is MoveToEdgeCornerStep && g.LastStep() is KeyDownStep k2 && !k2.Key.IsScroll();
+					if(oneStepKeyDown || blockKeyDown2ndGesture)
+					{
+						// In the first shape the key-down is the first step, in the second it is
+						// the last, so one of the two casts always succeeds.
+						var key = (((g.FirstStep() as KeyDownStep) ?? (g.LastStep() as KeyDownStep))!).Key;
+
+						int interval = gestureSystem.StartTimeOut;
+						// Mouse buttons 3 and 4 wait at least 500ms, so a 200ms timeout becomes
+						// 500ms while 800ms stays 800ms.
+						if(key.IsMouse(3) || key.IsMouse(4)) interval = Math.Max(500, interval);
+						log.Debug("Start Timeout Indicator Timer: {}ms", interval);
+
+						_timerTimeoutIndicator.Interval = interval;
+						_timerTimeoutIndicator.Enabled = true;
+
+						var size = _timeoutIndicator.Frame.Size;
+						// Centres the indicator on the start point: a 24x24 frame at (100,100)
+						// gets origin (88,88).
+						_timeoutIndicator.Frame = new Rectangle((int)args.pos.X - size.Width / 2, (int)args.pos.Y - size.Height / 2, size.Width, size.Height);
+					}
+					
+				}
+			};
+			gestureSystem._driver.DragDetector.DragMove += (object? o, DragEventArgs e)=> {  //手势运行中鼠标移动
+				var recognizer = gestureSystem._driver.Recognizer;
+				var maxPCount = recognizer.MaxStrokePointCount;
+				if (recognizer.LastStep is KeyDownStep k && k.EatsLaterKeys) return; //block until key up ... kind of a previsionary fix.
+				if (ShowPath && _path.PointCount < maxPCount) {
+					// Points are stored relative to the overlay: a cursor at (1930,50) on a frame
+					// at (1920,0) is appended as (10,50).
+					Vec2 ppp = e.Pos - _path.Frame.Location.ToVec2();
+
+					_path.Append(ppp);
+				}else{
+					FadeOutLabel("💀", Brushes.Red, delay:100, dur: 250);
+				}
+				clearTimeoutIndicator();
+			};
+			gestureSystem._driver.DragDetector.DragEnd += (object o, DragEndEventArgs e) => { //手势运行完了
+				_path.Clear();
+				clearTimeoutIndicator();
+			};
+
+			gestureSystem.Recognized += (((GestureIntent? intent, bool showoverlay, bool isClick) tuple) => {
+
+				var (intent, show, isClick) = tuple;
+
+				log.Debug("Recognized: {}", intent?.Name.Value);
+				bool isClickRecog = intent?.Gesture.IsClick() ?? false;
+
+				if(!isClickRecog) clearTimeoutIndicator();
+
+				_path.PathColor = intent != null ? PathColorRecognized : PathColorNormal;
+
+				_label.SetTopmost();
+				if (isClick)
+					return;
+
+				// A recognised non-click gesture keeps the label fully visible; no match or a
+				// click gesture hides it at once.
+				clearLabelFadeOut(intent == null || isClickRecog ? 0 : 1);
+
+
+				_label.Bg.Background = _labelNormalColor;
+				_label.LabelText = intent?.Name.Value;
+				if (show){
+					if (!intent?.DontShowName.Value ?? false){
+						if(this.FadeOutExecuted || (intent!.Gesture.LastStep() is KeyDownStep)){
+							
+							ShowGestureToast(intent?.Name.Value!, delay:100, dur: 250, executed: true);
+							
+						}else{
+							clearLabelFadeOut(0);
+						}
+
+					}else{
+
+						clearLabelFadeOut(0);
+					}
+				}
+			});
+
+			gestureSystem.GestureWillExecute += ((GestureIntent, Gesture) args) =>
+			{
+				return;
+			};
+
+			gestureSystem.GestureEnd += (((GestureIntent? intent, Gesture, bool isClick, bool wasExecuted) args) => {
+
+				// Gestures executed on recognition leave the label as the Recognized handler left
+				// it.
+				if (intent?.ExecuteOnRecognize.Value == true){
+
+				} else if (args.isClick) {
+
+					if(!(intent?.DontShowName.Value ?? false)){
+						if(this.FadeOutExecuted || (intent!.Gesture.LastStep() is KeyDownStep)){
+
+							ShowGestureToast(intent?.Name.Value, delay: 100, dur: 250, executed: true);
+						}else{
+							clearLabelFadeOut(0);
+						}
+					}else{
+						clearLabelFadeOut(0);
+					}
+				}else{
+						// A running fade is left to finish instead of being cut off.
+						if (!_animLabelFade.Running)
+						{
+							clearLabelFadeOut(0);
+						}
+				}
+				
+			});
+			#endregion
+
+           
+        }
+
+        public void clearLabelFadeOut(double opacity)
+		{
+			// The fade is stopped after setting opacity, so no later tween update overrides the
+			// value set here.
+			_label.OpacitySetter.Set(opacity);
+			_animLabelFade.Stop();
+		}
+
+		#region UI
+		void updateLabelPos(Rectangle screen)
+		{
+			var u = _label.NativeFrame;
+			var x = screen.Left + screen.Width / 2 - u.Width / 2;
+			// A position of 0 puts the label at the screen bottom and 1 at the top: height 1080,
+			// label 80 and 0.75 give y = 0 + 1000 * 0.25 = 250.
+			var y = (float)(screen.Top + (screen.Height - u.Height) * (1 - _gestureNamePos));
+
+			_label.NativeFrame = new Rectangle((int)x, (int)y, u.Width, u.Height);
+		}
+		
+		public void FillScreen(Rectangle screen)
+		{
+			_path.PathColor = PathColorNormal;
+			screen.Width -= 1;
+			_path.Frame = screen;
+			_path.TopMost = true;
+			
+		}
+		public void FillCursorScreen() => FillScreen(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos()));
+		#endregion
+
+		public void ShowToast(string text, int delay = 100, int dur = 250, string color = null)
+		{
+			var bg = this._labelNormalColor;
+			if(!String.IsNullOrEmpty(color)){
+				try{
+					// A colour string the converter rejects leaves the normal background in place.
+					bg = _brushConverter.ConvertFrom(color) as SolidColorBrush;
+				} catch(Exception){}
+			}
+			FadeOutLabel(text, bg, delay, dur);
+		}
+		public void ShowGestureToast(string text, int delay = 100, int dur = 250, bool executed = true)
+		{
+			FadeOutLabel(text, executed ? _labelExeColor : _labelNormalColor, delay, dur);
+		}
+
+		private void FadeOutLabel(string text, Brush bg, int delay = 100, int dur = 250){
+			_label.LabelText = text;
+			_label.Bg.Background = bg;
+			_label.OpacitySetter.Set(1);
+			// Milliseconds become seconds for the tween: delay 100 and dur 250 fade opacity from 1
+			// to 0 over 0.25s after 0.1s.
+			_animLabelFade.Animate(delay*0.001f, 1, 0, dur*0.001f, TinyTween.ScaleFuncs.CubicEaseIn);
+		}
+	}
+
+	/// <summary>
+	/// Drives a float tween from a timer, first waiting out an optional delay, then raising Update
+	/// on every tick until the tween stops.
+	/// </summary>
+	public class Tweener{
+		TinyTween.FloatTween _tw = new TinyTween.FloatTween();
+		
+		public event EventHandler<float> Update;
+		ExTimer _timer = new ExTimer();
+
+		
+		EventHandler<long> _start, _tick;
+
+		/// <summary>
+		/// This is also true during the delay, before any value has been produced.
+		/// </summary>
+		public bool Running => _timer.Enabled;
+
+		public void Animate(float delay, float start, float end, float duration, TinyTween.ScaleFunc scaleFunc){
+			Stop();
+
+			_tw.Start(start, end, duration, scaleFunc);
+			
+			var delayms = (int)(delay * 1000);
+			// Delays of 10ms or less start at once instead of waiting on the timer.
+			if(delayms > 10){
+				_timer.Interval = delayms;
+				_timer.Tick2 += _start ?? (_start = this.start);
+				_timer.Start();
+			}else{
+				this.start(null, 0);
+			}
+			
+		}
+
+		public void Stop(){
+			_timer.Tick2 -= _start;
+			_timer.Tick2 -= _tick;
+			_timer.Stop();
+		}
+
+		private void start(object sender, long elapsed){
+			// The one-shot delay handler is swapped for the per-tick handler, and the start value
+			// is raised immediately.
+			_timer.Interval = 1;
+			_timer.Tick2 -= _start;
+			_timer.Tick2 += _tick ?? (_tick = tick);
+			_timer.Start();
+			Update?.Invoke(this, _tw.CurrentValue);
+		}
+
+		private void tick(object sender, long elapsed){
+			// Elapsed milliseconds are turned into seconds, the unit Animate takes for duration.
+			_tw.Update(elapsed/1000.0f);
+			Update?.Invoke(this, _tw.CurrentValue);
+			if(_tw.State == TinyTween.TweenState.Stopped){
+				Stop();
+			}
+		}
+	}
+
+}

@@ -1,0 +1,665 @@
+using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows;
+using System.Windows.Threading;
+using App;
+using NLua;
+using PInvoke;
+using Recognition;
+using Resources;
+using DortaRa.StdEx;
+using DortaRa.WGApp.Command;
+using DortaRa.WGCore;
+using static PInvoke.User32;
+
+namespace DortaRa.WGApp.LuaApi
+{
+	/// <summary>
+	/// Entry points that user scripts call. Members that touch WPF state or the clipboard run
+	/// through the application dispatcher, so scripts can call them from any thread.
+	/// </summary>
+	public static class WG
+	{
+		public static event Action<string>? LogHandler;
+
+		public static void Log(object msg, params object[] args)
+		{
+			// The handler is copied to a local so an unsubscribe between the null check and the
+			// call cannot cause a null call.
+			Action<string>? logHandler = WG.LogHandler;
+			if (logHandler == null)
+			{
+				return;
+			}
+			// Formatting is applied only when msg is a string and arguments are given. Otherwise
+			// msg is logged through ToString, and a null msg is logged as "null".
+			if (!(msg is string format) || args.Length == 0)
+			{
+				Action<string> val = logHandler;
+				object obj = msg;
+				val(((obj != null) ? obj.ToString() : null) ?? "null");
+			}
+			else
+			{
+				logHandler(string.Format(format, args));
+			}
+		}
+
+		public static void ShowToast(string msg, int dur = 500, string? color = null)
+		{
+			// Queued without waiting, so a script is not blocked while the toast shows.
+			Application.Current.Dispatcher.InvokeAsync(delegate
+			{
+				T.A().A(msg, dur, 250, color);
+			});
+		}
+
+		public static bool IsPaused()
+		{
+			// The stored flag means "active", so paused is its negation.
+			return Application.Current.Dispatcher.Invoke<bool>(() => !AppHost.E().B().Value);
+		}
+
+		public static void SetPaused(bool paused)
+		{
+			Application.Current.Dispatcher.Invoke<bool>(() => AppHost.E().B().Value = !paused);
+		}
+
+		public static void ShowSettings()
+		{
+			Process.Start(new ProcessStartInfo(AppEnvironment.GetProcessIdentity())
+			{
+				UseShellExecute = true
+			});
+		}
+
+		/// <summary>
+		/// Returns null when the preset or trigger cannot be found. Returns "delete" when the
+		/// preset holds no entry of its own for a trigger that is defined in the general preset.
+		/// </summary>
+		public static string? GetTriggerState(string? targetName, string triggerId)
+		{
+			return Application.Current.Dispatcher.Invoke<string?>(delegate
+			{
+				GestureSet value = AppHost.E().rv.A.Value;
+				TriggerDef? triggerDef;
+				TriggerDef? val;
+				if (!FindTrigger(targetName, triggerId, value, out var _, out triggerDef, out val))
+				{
+					return null;
+				}
+				return (val == null) ? "delete" : (val.Enabled.Value ? "enable" : "disable");
+			}, DispatcherPriority.Normal);
+		}
+
+		public static void SetTriggerState(string? targetName, string triggerId, string state)
+		{
+			// The state is checked before the dispatcher is entered, so a bad value throws on the
+			// script's thread.
+			if (state != "enable" && state != "disable" && state != "delete")
+			{
+				throw new ArgumentException("\"state\" must be one of these values: \"enable\", \"disable\", or \"delete\".");
+			}
+			Application.Current.Dispatcher.Invoke(delegate
+			{
+				GestureSet value = AppHost.E().rv.A.Value;
+				GestureGroup? obj;
+				TriggerDef? target;
+				TriggerDef? exist;
+				if (!FindTrigger(targetName, triggerId, value, out obj, out target, out exist))
+				{
+					return;
+				}
+				// The general preset is where every trigger is defined, so deleting from it is
+				// refused.
+				if (obj == value.General && state == "delete")
+				{
+					WG.Log("cannot delete from general preset", Array.Empty<object>());
+				}
+				else if (state == "delete" && exist != null)
+				{
+					obj!.Triggers.Remove(exist);
+				}
+				else
+				{
+					if (exist == null)
+					{
+						// A preset without its own entry gets a clone of the general definition,
+						// which is then enabled or disabled.
+						TriggerDef item = target!.Clone();
+						exist = obj!.Triggers.Added(item);
+					}
+					exist.Enabled.Value = state == "enable";
+				}
+				// The empty callback only makes the trigger list raise its reset, so listeners see
+				// the change.
+				obj!.Triggers.Reset(delegate(List<TriggerDef> _)
+				{
+				});
+			});
+		}
+
+		/// <summary>
+		/// A null presetName selects the general preset, and otherwise the first preset with that
+		/// exact name is used. The trigger is always looked up in the general preset by
+		/// Def.ToString(). exist is the matching entry in the chosen preset, or null when it has
+		/// none.
+		/// </summary>
+		private static bool FindTrigger(string? presetName, string triggerId, GestureSet context, out GestureGroup? preset, out TriggerDef? target, out TriggerDef? exist)
+		{
+			preset = null;
+			target = null;
+			exist = null;
+			if (presetName == null)
+			{
+				preset = context.General;
+			}
+			else
+			{
+				foreach (GestureGroup item in context.A())
+				{
+					if (!(item.Name.Value != presetName))
+					{
+						preset = item;
+						break;
+					}
+				}
+			}
+			if (preset == null)
+			{
+				WG.Log("No such preset: " + presetName + ".", Array.Empty<object>());
+				return false;
+			}
+			target = context.General.Triggers.Find((TriggerDef _) => _.Def.ToString() == triggerId);
+			if (target == null)
+			{
+				WG.Log("No such trigger: " + triggerId + ".", Array.Empty<object>());
+				return false;
+			}
+			exist = ((IReadOnlyList<TriggerDef>)preset.Triggers).FindBy(target, TriggerDef.FIND);
+			return true;
+		}
+
+		public static POINT GetMousePos()
+		{
+			return User32.GetCursorPos();
+		}
+
+		public static void SetMousePos(int x, int y)
+		{
+			User32.SetCursorPos(x, y);
+		}
+
+		public static void Keys(string keys, bool useTextByDefault = false)
+		{
+			SendKeys(keys, useTextByDefault);
+		}
+
+		public static void SendKeys(string keys, bool useTextByDefault = false)
+		{
+			InputSender.A(keys, HostContext.A().aen, useTextByDefault, 5);
+		}
+
+		public static void Sleep(int ms)
+		{
+			Thread.Sleep(ms);
+		}
+
+		public static void KeysDown(string keys)
+		{
+			InputSender.A(keys, HostContext.A().aen, 5);
+		}
+
+		public static void KeysUp(string keys)
+		{
+			InputSender.a(keys, HostContext.A().aen, 5);
+		}
+
+		/// <summary>
+		/// A key counts as down when the high byte of GetKeyState (mask 0xFF00) is set. Every key
+		/// must be down. A string that yields no keys returns true.
+		/// </summary>
+		public static bool IsKeysPressed(string keys)
+		{
+			InputSender val = new InputSender(keys, false, false);
+			var primitives = val.zx;
+			foreach (InputSender.hf val2 in primitives)
+			{
+				if ((User32.GetKeyState((int)val2.zz) & 65280) == 0)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		public static void ToggleKeys(string keys)
+		{
+			InputSender.B(keys, HostContext.A().aen, 5);
+		}
+
+		public static Process? FindProc(string name)
+		{
+			return Enumerable.FirstOrDefault(Process.GetProcessesByName(name));
+		}
+
+		public static List<FindWinItem> FindWinByTitle(string regex)
+		{
+			return FindWindows(regex, StringTable.Text436());
+		}
+
+		public static List<FindWinItem> FindWinByClass(string regex)
+		{
+			return FindWindows(regex, StringTable.Text437());
+		}
+
+		private static List<FindWinItem> FindWindows(string regex, string prop)
+		{
+			// The search object is passed to the native callback through lParam using a GCHandle.
+			// EnumWindows finishes all callbacks before it returns, so the handle can be freed
+			// right after.
+			WindowSearch val = new WindowSearch(new Regex(regex), prop);
+			GCHandle keep_alive = GCHandle.Alloc(val);
+			EnumWindows(EnumWinCbk, GCHandle.ToIntPtr(keep_alive));
+			keep_alive.Free();
+			return val.Results;
+		}
+
+		public static void FocusWin(nint wid)
+		{
+			// Focus is given to the top-level root window, so a child handle works too.
+			nint ancestor = GetAncestor(wid, GetAncestorFlags.GA_ROOT);
+			if (GetForegroundWindow() != ancestor)
+			{
+				SetForegroundWindow(ancestor);
+			}
+		}
+
+		public static void SetWinState(nint wid, string state)
+		{
+			if (!(state == "maximize"))
+			{
+				if (!(state == "minimize"))
+				{
+					if (state == "restore")
+					{
+						WindowControlCommand.DoOperation(wid, WindowControlCommand.WinCmd.WINDOW_RESTORE, false);
+					}
+					else if (state == "toggle_maximize")
+					{
+						WindowControlCommand.DoOperation(wid, WindowControlCommand.WinCmd.WINDOW_TOGGLE_MAXIMIZE, false);
+					}
+				}
+				else
+				{
+					WindowControlCommand.DoOperation(wid, WindowControlCommand.WinCmd.WINDOW_MINIMIZE, false);
+				}
+			}
+			else
+			{
+				WindowControlCommand.DoOperation(wid, WindowControlCommand.WinCmd.WINDOW_MAXIMIZE, false);
+			}
+		}
+
+		public static void SetWinTop(nint wid, bool top)
+		{
+			// -1 and -2 are the Win32 HWND_TOPMOST and HWND_NOTOPMOST handles. The flags keep the
+			// window's size and position.
+			SetWindowPos(wid, new nint(top ? (-1) : (-2)), 0, 0, 0, 0, SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE);
+		}
+
+		public static bool IsWinTop(nint wid)
+		{
+			int windowLong = GetWindowLong(wid, WindowLongIndexFlags.GWL_EXSTYLE);
+			// 8 is WS_EX_TOPMOST.
+			return (windowLong & 8) != 0;
+		}
+
+		public static string? GetWinState(nint wid)
+		{
+			WINDOWPLACEMENT windowPlacement = GetWindowPlacement(wid);
+			if (windowPlacement.showCmd == WindowShowStyle.SW_SHOWMINIMIZED)
+			{
+				return "minimize";
+			}
+			if (windowPlacement.showCmd == WindowShowStyle.SW_SHOWMAXIMIZED)
+			{
+				return "maximize";
+			}
+			if (windowPlacement.showCmd == WindowShowStyle.SW_SHOWNORMAL)
+			{
+				return "restore";
+			}
+			// Any other show command, such as hidden, gives null.
+			return null;
+		}
+
+		public static RECT GetScreen(int x, int y)
+		{
+			return F.A(new POINT
+			{
+				x = x,
+				y = y
+			});
+		}
+
+		public static string? GetClipboardText()
+		{
+			return Application.Current.Dispatcher.Invoke<string?>(() => ClipboardEx.GetText());
+		}
+
+		public static void SetClipboardText(string text)
+		{
+			Application.Current.Dispatcher.Invoke(delegate
+			{
+				ClipboardEx.SetText(text);
+			});
+		}
+
+		public static object? GetClipboardData(string format)
+		{
+			return Application.Current.Dispatcher.Invoke<object?>(() => ClipboardEx.GetData(format));
+		}
+
+		public static void SetClipboardData(string format, object? data)
+		{
+			Application.Current.Dispatcher.Invoke(delegate
+			{
+				ClipboardEx.SetData(format, data);
+			});
+		}
+
+		public static void ClearClipboard()
+		{
+			Application.Current.Dispatcher.Invoke(delegate
+			{
+				ClipboardEx.Clear();
+			});
+		}
+
+		public static string? ReadText(string filePath)
+		{
+			return File.ReadAllText(filePath);
+		}
+
+		public static void Open(string url)
+		{
+			WindowUtilities.OpenWithShell(url);
+		}
+
+		public static CmdOutput Run(string file, bool wait = false, string? args = "", string? stdIn = null, LuaTable? vars = null, string? workDir = null, bool asAdmin = false)
+		{
+			Process process;
+			PooledArray<(string, string)>? val = SetVars(vars);
+			// The pooled variables array is returned to the pool as soon as the process has
+			// started, even if the start throws.
+			try
+			{
+				process = WindowUtilities.StartCommandProcess(file, args, stdIn, (val != null) ? (Span<(string, string)>)val : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
+			}
+			finally
+			{
+				val?.Dispose();
+			}
+			CmdOutput result = new CmdOutput { Proc = process };
+			// Output is read only when waiting. A runas start goes through the shell, so no output
+			// is read for it. Both streams are read to the end before WaitForExit.
+			result.StdOut = ((asAdmin || !wait) ? null : process.StandardOutput.ReadToEnd());
+			result.StdError = ((asAdmin || !wait) ? null : process.StandardError.ReadToEnd());
+			if (wait)
+			{
+				process.WaitForExit();
+			}
+			return result;
+		}
+
+		public static CmdOutput Cmd(string cmd, bool wait = false, LuaTable? vars = null, string? workDir = null, bool asAdmin = false)
+		{
+			Process process;
+			PooledArray<(string, string)>? val = SetVars(vars);
+			try
+			{
+				process = WindowUtilities.StartShellCommand(cmd, (val != null) ? (Span<(string, string)>)val : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
+			}
+			finally
+			{
+				val?.Dispose();
+			}
+			CmdOutput result = new CmdOutput { Proc = process };
+			result.StdOut = ((asAdmin || !wait) ? null : process.StandardOutput.ReadToEnd());
+			result.StdError = ((asAdmin || !wait) ? null : process.StandardError.ReadToEnd());
+			if (wait)
+			{
+				process.WaitForExit();
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Returns null for a null table. A nil value in the table becomes a null string.
+		/// </summary>
+		private static PooledArray<(string Key, string Val)>? SetVars(LuaTable? varsTbl)
+		{
+			if (varsTbl == null)
+			{
+				return null;
+			}
+			PooledArray<(string, string)> val = ArrayPool<(string, string)>.Shared.UsingRent(varsTbl.Keys.Count);
+			int num = 0;
+			foreach (KeyValuePair<object, object> item in varsTbl)
+			{
+				KeyValuePair<object, object> val2 = item;
+				val[num++] = (val2.Key.ToString(), val2.Value?.ToString());
+			}
+			return val;
+		}
+
+		public static int GetBrightness(POINT pt)
+		{
+			uint monitorCount = 0u;
+			Dxva2Ex.PHYSICAL_MONITOR[] array = null;
+			try
+			{
+				// The nearest monitor is used when the point lies on no monitor. The built-in
+				// panel is handled through WMI, and any other monitor through DDC/CI from the
+				// dxva2 library.
+				nint num = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
+				if (F.A(num, out var internalMonitor))
+				{
+					return BrightnessController.ReadBrightness(internalMonitor.Item2);
+				}
+				if (!Dxva2Ex.GetNumberOfPhysicalMonitorsFromHMONITOR(num, ref monitorCount))
+				{
+					throw new Exception("failed to get number of monitors");
+				}
+				array = new Dxva2Ex.PHYSICAL_MONITOR[monitorCount];
+				if (!Dxva2Ex.GetPhysicalMonitorsFromHMONITOR(num, monitorCount, array))
+				{
+					throw new Exception("failed to get number of monitors from handle");
+				}
+				// Only the first physical monitor behind the handle is used.
+				nint hPhysicalMonitor = array[0].hPhysicalMonitor;
+				uint minimumBrightness = 0u;
+				uint maximumBrightness = 0u;
+				uint currentBrightness = 0u;
+				if (!Dxva2Ex.GetMonitorBrightness(hPhysicalMonitor, ref minimumBrightness, ref currentBrightness, ref maximumBrightness))
+				{
+					throw new Exception("failed to get monitor brightness");
+				}
+				// Example: min 0, max 100, current 50 gives 50. A zero range gives -1.
+				uint num2 = maximumBrightness - minimumBrightness;
+				if (num2 > 0)
+				{
+					return (int)(100 * currentBrightness / num2);
+				}
+				return -1;
+			}
+			catch (Exception ex)
+			{
+				// Every failure is logged and reported as -1 rather than thrown to the script.
+				WG.Log(ex, Array.Empty<object>());
+				return -1;
+			}
+			finally
+			{
+				// Physical monitor handles are released only when some were counted. This also
+				// runs on the error paths.
+				if (monitorCount > 0)
+				{
+					Dxva2Ex.DestroyPhysicalMonitors(monitorCount, ref array);
+				}
+			}
+		}
+
+		public static int SetBrightness(POINT pt, int percent_abs_or_delta, bool isDelta = true)
+		{
+			uint monitorCount = 0u;
+			Dxva2Ex.PHYSICAL_MONITOR[] array = null;
+			try
+			{
+				uint minimumBrightness;
+				uint maximumBrightness;
+				uint currentBrightness;
+				int num2;
+				nint num3;
+				nint monitor = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
+				if (F.A(monitor, out var internalMonitor))
+				{
+					int num4 = BrightnessController.ReadBrightness(internalMonitor.Item2);
+					if (num4 < 0)
+					{
+						return -1;
+					}
+					// The result is clamped to 0..100. The new level is returned on success and
+					// the old level when the write fails.
+					num2 = Math.Clamp(((!isDelta) ? 0 : num4) + percent_abs_or_delta, 0, 100);
+					if (BrightnessController.WriteBrightness(internalMonitor.Item2, num2))
+					{
+						return num2;
+					}
+					return num4;
+				}
+				if (!Dxva2Ex.GetNumberOfPhysicalMonitorsFromHMONITOR(monitor, ref monitorCount))
+				{
+					throw new Exception("failed to get number of monitors");
+				}
+				array = new Dxva2Ex.PHYSICAL_MONITOR[monitorCount];
+				if (!Dxva2Ex.GetPhysicalMonitorsFromHMONITOR(monitor, monitorCount, array))
+				{
+					throw new Exception("failed to get number of monitors from handle");
+				}
+				num3 = array[0].hPhysicalMonitor;
+				minimumBrightness = 0u;
+				maximumBrightness = 0u;
+				currentBrightness = 0u;
+				if (!Dxva2Ex.GetMonitorBrightness(num3, ref minimumBrightness, ref currentBrightness, ref maximumBrightness))
+				{
+					throw new Exception("failed to get monitor brightness: " + Kernel32.GetLastError());
+				}
+				// A zero range would divide by zero in the scaling below.
+				if (maximumBrightness - minimumBrightness == 0)
+				{
+					return -1;
+				}
+				if (isDelta)
+				{
+					// The delta is scaled by the range. Example: min 0, max 200, current 100,
+					// delta +10 gives 100 + 20 = 120, clamped to min..max.
+					currentBrightness = (uint)Math.Clamp(currentBrightness + (long)(maximumBrightness - minimumBrightness) * percent_abs_or_delta / 100L + minimumBrightness, minimumBrightness, maximumBrightness);
+				}
+				else
+				{
+					percent_abs_or_delta = Math.Min(100, Math.Max(0, percent_abs_or_delta));
+					// The percent is clamped to 0..100 first. Example: 50% of a 0..200 range gives
+					// 100.
+					currentBrightness = ((uint)((int)(maximumBrightness - minimumBrightness) * percent_abs_or_delta) / 100u + minimumBrightness);
+				}
+				if (!Dxva2Ex.SetMonitorBrightness(num3, currentBrightness))
+				{
+					return -1;
+				}
+				// Converts the raw level back to a percent of the range for the caller.
+				return (int)(currentBrightness * 100 / (maximumBrightness - minimumBrightness));
+			}
+			catch (Exception ex)
+			{
+				WG.Log(ex, Array.Empty<object>());
+				return -1;
+			}
+			finally
+			{
+				if (monitorCount > 0)
+				{
+					Dxva2Ex.DestroyPhysicalMonitors(monitorCount, ref array);
+				}
+			}
+		}
+
+		public static string? GetExplorerPath(nint wid)
+		{
+			return WindowUtilities.GetExplorerFolderPath(wid);
+		}
+
+		/// <summary>
+		/// Held in a static field so the delegate stays alive while native code calls it. Returning
+		/// true keeps the enumeration going.
+		/// </summary>
+		private static WNDENUMPROC EnumWinCbk = (hwnd, lParam) =>
+		{
+			WindowSearch search = (WindowSearch)GCHandle.FromIntPtr(lParam).Target!;
+			// Class names are read with a 256-character buffer.
+			string text = (search.MatchKind == StringTable.Text437()) ? GetClassName(hwnd, 256) : GetWindowText(hwnd);
+			if (text != null && search.Pattern.Match(text).Success)
+			{
+				search.Results.Add(new FindWinItem
+				{
+					Text = text,
+					Hwnd = hwnd
+				});
+			}
+			return true;
+		};
+
+		public class FindWinResult
+		{
+			public nint Id;
+
+			public string Title;
+
+			public FindWinResult(nint id, string title)
+			{
+				Id = id;
+				Title = title;
+			}
+		}
+
+		private class WindowSearch
+		{
+			public Regex Pattern;
+
+			public string MatchKind;
+
+			public List<FindWinItem> Results = new List<FindWinItem>();
+
+			public WindowSearch(Regex pattern, string matchKind)
+			{
+				Pattern = pattern;
+				MatchKind = matchKind;
+			}
+		}
+
+		public struct FindWinItem
+		{
+			public string Text;
+
+			public nint Hwnd;
+		}
+	}
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Reactive.Linq;
+using App;
+using Recognition;
+using DortaRa.I18N;
+using DortaRa.RxEx;
+using DortaRa.StdEx;
+
+namespace DortaRa.WGApp.Views
+{
+    /// <summary>
+    /// Licence and version data for the about page; licence values come from SelectionTracker.A().
+    /// </summary>
+    class AboutPageViewModel
+    {
+        public RxProp<string> User => SelectionTracker.A().User;
+        public RxProp<string> Serial => SelectionTracker.A().Serial;
+        public RxProp<object> Data => SelectionTracker.A().Data;
+        public IObservable<bool> IsValid => SelectionTracker.A().IsValid;
+
+        public IObservable<string> ResultMsg => IsValid.Select(v=>LangDict.Shared.Get(v ? "VALID_LICENSE" : "INVALID_LICENSE"));
+        public string Version => $"{AppEnvironment.GetAppVersion()}";
+        public string Copyright => LangDict.Shared.Get("COPYRIGHT{0}{1}",2014, DateTime.Now.Year);
+        public override string ToString()
+        {
+            return LangDict.Shared.Get("About");
+        }
+    }
+}

@@ -1,0 +1,475 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Resources;
+using NLog;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using System.Reactive.Linq;
+using System.Reactive;
+using System.Reactive.Subjects;
+using System.Windows;
+using Recognition;
+using DortaRa.CGMath;
+using DortaRa.Mvvm;
+using DortaRa.RxEx;
+using DortaRa.StdEx;
+using DortaRa.WGCore;
+
+namespace Recognition
+{
+    /// <summary>
+    /// Tracks the gesture from its start to its end, keeps the best matching intent for the target
+    /// under the cursor as pending, and runs its command either on recognition or at gesture end.
+    /// While CurrentIntent has a value, incoming paths update that intent instead of being matched.
+    /// </summary>
+    class AppHost
+    {
+        private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        public event Action<(GesturePath, Vec2, bool)> gesture;
+        public event Action<(GestureIntent intent, bool fin, bool tested)> intentRecognize;
+        public event Action<(GestureIntent intent, GesturePath j, bool fin, bool tested)> intentUpdate;
+        public event Action<(GestureIntent intent, GesturePath j)> intentExecute;
+        readonly RxProp<GestureIntent> currentIntent = new RxProp<GestureIntent>();
+        TargetMode fallbackMode;
+        readonly RxProp<bool> isEnabled = new RxProp<bool>(true);
+        
+        /// <summary>
+        /// Candidates whose distance to the drawn path is greater than this are never considered.
+        /// </summary>
+        double matchThreshold = 0.05;
+        /// <summary>
+        /// Two ranked matches within this of each other count as a tie, and the later one (higher
+        /// Level) wins.
+        /// </summary>
+        double proximityTolerance = 0.01;
+        
+        bool skipFullScreenTargets;
+        public readonly ItemViewModel host;
+
+        /// <summary>
+        /// Filled by Resolve when a gesture starts and cleared when an update arrives with an empty
+        /// path.
+        /// </summary>
+        List<(GestureIntent, GestureGroup)> candidates = new List<(GestureIntent, GestureGroup)>(128);
+        List<(GestureIntent, GestureGroup, double)> ranked = new(32);
+        TargetQuery targetQuery;
+        TargetMode targetMode;
+
+        /// <summary>
+        /// Valid only when it has a value; <c>ExecutionCalled</c> tells whether the command of <c>intent</c> has already been executed.
+        /// </summary>
+        (GestureIntent intent, GesturePath j, bool ExecutionCalled)? pending;
+
+        public GestureRecognizer context;
+
+        int overlayPriority = 250;
+
+        public RxProp<GestureIntent> CurrentIntent => currentIntent;
+
+        public TargetMode FallbackMode
+        {
+            get => fallbackMode;
+            set => fallbackMode = value;
+        }
+
+        public RxProp<bool> IsEnabled => isEnabled;
+
+        public double MatchThreshold
+        {
+            get => matchThreshold;
+            set => matchThreshold = value;
+        }
+
+        public double ProximityTolerance
+        {
+            get => proximityTolerance;
+            set => proximityTolerance = value;
+        }
+
+        public bool SkipFullScreenTargets
+        {
+            get => skipFullScreenTargets;
+            set => skipFullScreenTargets = value;
+        }
+
+        public int ZOrder
+        {
+            get => context.GetBuilderCount();
+            set => context.SetBuilderCount(value);
+        }
+
+        public int OverlayPriority
+        {
+            get => overlayPriority;
+            set => context.Settings().A((overlayPriority = value));
+        }
+
+        RxProp<GestureSet> CurrentSet => host.CurrentItem;
+
+        /// <summary>
+        /// Holds at most one match per Level. It is cleared on every update and reused.
+        /// </summary>
+        Dictionary<int, (GestureIntent, GestureGroup, double)> bestPerLevel = new(10);
+        /// <summary>
+        /// Orders by Level ascending. It never returns 0, so entries with equal levels keep no
+        /// defined order.
+        /// </summary>
+        private static readonly Comparison<(GestureIntent intent, GestureGroup procedure, double distance)> levelComparison = (a, b) => a.procedure.Level() <= b.procedure.Level() ? -1 : 1;
+        private static readonly Stopwatch stopwatch = new Stopwatch();
+        
+        public static AppHost Instance { get; private set; }
+
+        public AppHost(ItemViewModel kit)
+        {
+            // Always points to the most recently constructed host.
+            Instance = this;
+            host = kit;
+            context = kit.Profile;
+            CurrentIntent.Subscribe(OnCurrentIntentChanged);
+            context.AcceptFilter = OnGestureStarting;
+            context.builder.A(OnGestureUpdated);
+            context.AddGestureCompletedHandler(OnGestureEnded);
+            context.AddGestureCompletedHandler(OnKeyDown);
+            context.AddGestureCompletedHandler(IsExecutionCalled);
+        }
+
+        /// <summary>
+        /// While an intent is executing the overlay gets int.MaxValue. Otherwise it falls back to
+        /// OverlayPriority.
+        /// </summary>
+        void OnCurrentIntentChanged(GestureIntent value) => context.Settings().A(value != null ? int.MaxValue : OverlayPriority);
+
+        bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
+        {
+            logger.Debug(StringTable.Text153(), j);
+
+            // An executing intent only gets a final update. A lone ModifierTrigger with key
+            // FirstZero is reported as not consumed.
+            if (CurrentIntent.Value != null)
+            {
+                intentUpdate?.Invoke((null, j, false, true));
+                if (j.Count == 1 && j.Last() is global::App.ModifierTrigger pt && pt.Key == TypedId.FirstZero)
+                    return false;
+                
+                return true;
+            }
+            
+            logger.Debug(StringTable.Text154(), pending?.intent);
+            // data is a copy of the tuple, so changes to it below do not touch pending, which is
+            // cleared anyway.
+            if (pending.Let(out var data))
+            {
+                var consumed = true;
+                pending = null;
+                
+                if (!data.ExecutionCalled)
+                {
+                    // A press-and-hold whose execution was already called elsewhere is handed back
+                    // unconsumed. Its intent is dropped, so the final update carries null.
+                    if (GestureExtensions.IsPressAndHold(j) && ExecutionCalled)
+                    {
+                        data.ExecutionCalled = true;
+                        data.intent = null;
+                        consumed = false;
+                    }
+                    else
+                    {
+                        logger.Debug(StringTable.Text155(), data.intent);
+                        intentExecute?.Invoke((data.intent, data.j));
+                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, host.Preferences, targetMode);
+                        data.intent.Command.Value?.OnEnd();
+                    }
+                }
+                else
+                {
+                    // Already executed on recognition, so only OnEnd runs here. The result is
+                    // consumed only when the caller's flag is false.
+                    consumed = !ExecutionCalled;
+                    data.intent?.Command.Value!.OnEnd();
+                }
+
+
+                // fin is true only when the command was executed in this call.
+                intentUpdate?.Invoke((data.intent, data.j, !data.ExecutionCalled, false));
+                return consumed;
+            }
+
+            intentUpdate?.Invoke((null, j, false, false));
+            return false;
+        }
+
+        bool UpdateExecuting(GesturePath path, GestureIntent intent)
+        {
+            // A lone ModifierTrigger with key FirstZero or FirstOne does not overwrite the
+            // executing intent's gesture.
+            if (path.Count == 1 && path.First() is global::App.ModifierTrigger pt && (pt.Key == TypedId.FirstZero || pt.Key == TypedId.FirstOne))
+                return false;
+            
+            // Replaces the intent's gesture with the current path rather than appending to it.
+            intent.Gesture.Clear();
+            path.CopyTo(intent.Gesture);
+
+            intentRecognize?.Invoke((intent, false, true));
+            return true;
+        }
+        
+        bool OnGestureUpdated(GesturePath j)
+        {
+            logger.Trace(StringTable.Text156(), j);
+            
+            // no updates while executing
+            if (CurrentIntent.Let(out var executing) != null)
+                return UpdateExecuting(j, executing);
+            
+            if (logger.IsDebugEnabled)
+                stopwatch.Restart();
+            // An empty path drops all candidates, so nothing can match until the next start
+            // resolves them again.
+            if (j.Count == 0)
+                candidates.Clear();
+
+            bestPerLevel.Clear();
+            foreach (var intent in candidates)
+            {
+                var (gestInstance, pos) = intent;
+
+                var distance = gestInstance.Gesture.DistanceTo(j);
+
+                // just do not compare and store
+                if(distance > matchThreshold)
+                    continue;
+                
+                //filter successors
+                bestPerLevel.TryGetValue(pos.Level(), out var it2);
+                // A default entry (null intent) means this level has no match yet. Using <= lets a
+                // later candidate at equal distance replace it.
+                if (it2.Item1 == null || distance <= it2.Item3)
+                {
+                    //storing it in the filtering dict
+                    bestPerLevel[pos.Level()] = (gestInstance, pos, distance);
+                }
+            }
+
+            //cast back to item list
+            ranked.Clear();
+            foreach (var kvp in bestPerLevel)
+            {
+                ranked.Add(kvp.Value);
+            }
+
+            //sorting ascending
+            ranked.Sort(levelComparison);
+
+            var best = default((GestureIntent intent, GestureGroup procedure, double distance));
+            foreach (var pair in ranked)
+            {
+                var (intentCurrent, procedureCurrent, distanceCurrent) = pair;
+                if (best.intent == null)
+                {
+                    best = (intentCurrent, procedureCurrent, distanceCurrent);
+                }
+                else
+                {
+                    // shapeDist is the smaller of the shape gap and the distance gap. For example,
+                    // with best at 0.03, current at 0.035 and tolerance 0.01, the gap is 0.005, so
+                    // the higher level wins despite being farther.
+                    var shapeDist = intentCurrent.Gesture.DistanceTo(best.intent.Gesture);
+                    shapeDist = Math.Min(shapeDist, Math.Abs(distanceCurrent - best.distance));
+                    // the priority is already sorted in candidates, 
+                    // which means one intent comes later is not guaranteed with a smaller or even equal priority
+                    if (distanceCurrent < best.distance || 
+                        // or less distance while their priority are close
+                        shapeDist < proximityTolerance)
+                        best = (intentCurrent, procedureCurrent, distanceCurrent);
+                }
+            }
+            
+            
+
+            if (logger.IsDebugEnabled && stopwatch.ElapsedMilliseconds >= 1)
+                logger.Debug(StringTable.Text157(), stopwatch.ElapsedMilliseconds);
+
+
+            var toBeExecuted = best.intent;
+            
+            // The same winner while points are still being drawn keeps pending as is, so the
+            // command is not executed again. This also returns true when nothing is pending and
+            // nothing matched.
+            if (pending?.intent == toBeExecuted && j.Last() is global::App.PointsSegment) return true;
+            
+            // if last execuatble has not yet been invoked onEnd()
+            var previousExecBundle = pending;
+            pending = null;
+            // A command that already ran gets OnEnd before a different intent takes over.
+            if (previousExecBundle is { Item3: true } exec && exec.Item1 != toBeExecuted)
+            {
+                exec.Item1.Command.Value.OnEnd();
+            }
+
+            if (toBeExecuted == null)
+            {
+                // Listeners hear about the loss of recognition only if something had been pending.
+                if (previousExecBundle.HasValue)
+                    intentRecognize?.Invoke((null, false, false));
+                return false;
+            }
+            else
+            {
+                var execWhenRecognized = toBeExecuted.ExecuteOnRecognize.Value;
+                // The third item records whether Execute already ran, so OnGestureEnded only calls
+                // OnEnd for it.
+                pending = (toBeExecuted, j, execWhenRecognized);
+
+                if (execWhenRecognized)
+                {
+                    logger.Debug(StringTable.Text158(), toBeExecuted);
+                    intentExecute?.Invoke((toBeExecuted, j));
+                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, host.Preferences, targetMode);
+
+                    if(j.Last() is global::App.ModifierTrigger pt1)
+                        pt1.tw = true;
+
+                    context.builder.A(true);
+                }
+
+                intentRecognize?.Invoke((toBeExecuted, execWhenRecognized, false));
+                return true;
+            }
+        }
+
+        bool OnGestureStarting((GesturePath, Vec2, bool) e)
+        {
+            if (CurrentIntent.Neq(null))
+            {//don't care about triggers, simply send the gesture
+                // During execution, only a path that matches a STARTS_WITH trigger of the general
+                // set is accepted.
+                var hasTrigger = CurrentSet.Value.General.Triggers.FindBy(e.Item1, TriggerDef.STARTS_WITH, out var _);
+                if (hasTrigger && !e.Item3)
+                    gesture?.Invoke((e.Item1, e.Item2, true));
+                
+                logger.Debug(StringTable.Text159(), hasTrigger, e.Item1);
+                
+                return hasTrigger;
+            }
+
+            if (!isEnabled.Value)
+            {
+                logger.Trace(StringTable.Text160(), e.Item1);
+                return false;
+            }
+
+            if (skipFullScreenTargets && host.Preferences.IsFullScreen(e.Item2))
+            {
+                logger.Debug(StringTable.Text161()); 
+                return false;
+            }
+
+            // A true result from IsAllowed rejects the gesture.
+            if (CurrentSet.Value.IsAllowed(e.Item1))
+            {
+                logger.Trace(StringTable.Text162(), e.Item1);
+                return false;
+            }
+
+            // A pending intent left from an earlier gesture is discarded without OnEnd.
+            pending = null;
+            
+            // Gestures that begin on an edge or corner always target the focused window.
+            targetMode = e.Item1.First() is global::App.EdgeCornerTarget 
+                ? TargetMode.Focused 
+                : fallbackMode;
+
+            targetQuery = host.Preferences.Locate(e.Item2, targetMode);
+
+            logger.Debug(StringTable.Text163(), targetQuery);
+
+            //get the match candidates
+            candidates.Clear();
+            
+            if (CurrentSet.Value.Resolve(host.Session, e.Item1, in targetQuery, candidates, out var info))
+            {
+                var count = candidates.Count;
+                if (count == 0)
+                {
+                    logger.Debug(StringTable.Text164(), e.Item1);
+                    return false;
+                }
+                else
+                {
+                    // The gesture event fires only for enabled groups, and never when the third
+                    // item of e is true.
+                    var enabled = info.Enabled.Value;
+                    if (enabled && !e.Item3)
+                        gesture?.Invoke((e.Item1, e.Item2, false));
+                    
+                    logger.Debug(StringTable.Text165(), enabled, e.Item1);
+                    
+                    return enabled;
+                }
+            }
+            else
+            {
+                logger.Debug(StringTable.Text166());
+                return false;
+            }
+        }
+
+        public void AppendNearbyGestures(GesturePath j, GesturePath k)
+        {
+            var procedures = host.CurrentItem.Value.AllTargets();
+            // Copies k into the gesture of every other intent lying within ProximityTolerance of
+            // j.
+            foreach (var result in FindNearbyIntents(procedures, j, ProximityTolerance))
+            {
+                var intent = result.intent;
+                logger.Debug(StringTable.Text167(), intent);
+                k.CopyTo(intent.Gesture);
+            }
+        }
+
+        public IEnumerable<(GestureGroup process, GestureIntent intent, double distance)> FindNearbyIntents(
+            IEnumerable<GestureGroup> procedures, GesturePath gesture, double threshold)
+        {
+            foreach (var proc in procedures)
+            {
+                var intents = proc.Intents;
+                foreach (var intent in intents)
+                {
+                    // Skips the intent that owns this exact path instance. Equal shapes held in
+                    // other instances are still returned.
+                    if (ReferenceEquals(gesture, intent.Gesture))
+                        continue;
+                    var dist = intent.Gesture.DistanceTo(gesture);
+                    // Only distances strictly below threshold are yielded. Results are produced
+                    // lazily per enumeration.
+                    if (dist >= threshold)
+                        continue;
+                    yield return (proc, intent, dist);
+                }
+            }
+        }
+
+        bool OnKeyDown(TypedId msg)
+        {
+            var command = pending?.intent?.Command.Value;
+            // Keys reach the command only after it has executed. Primary means not consumed,
+            // Secondary and Tertiary mean consumed, and any other value falls through to false.
+            if (command != null && pending.Value.ExecutionCalled)
+            {
+                switch (command.OnKeyDown(msg))
+                {
+                    case ShellRegion.Primary: return false;
+                    case ShellRegion.Tertiary: return true;
+                    case ShellRegion.Secondary: return true;
+                }
+            }
+
+            return false;
+        }
+
+        bool IsExecutionCalled() => pending?.ExecutionCalled == true;
+    }
+}

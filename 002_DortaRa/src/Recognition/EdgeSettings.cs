@@ -1,0 +1,48 @@
+using System;
+using DortaRa.CGMath;
+using DortaRa.WGCore;
+
+namespace Recognition
+{
+    /// <summary>
+    /// Edge and corner settings; the thresholds and current corner live in the CornerTracker, so
+    /// the getters and setters here only forward to it.
+    /// </summary>
+    internal abstract class EdgeSettings
+    {
+        public Func<RectEdgeCorner, Vec2, bool> CornerFilter;
+        public Action<RectEdgeCorner, Vec2, double> CornerPressed;
+        public Action<RectEdge, Vec2> EdgeSwiped;
+        public double Tolerance;
+
+        public bool GetIsEnabled() => isEnabled;
+        public void SetIsEnabled(bool value) => isEnabled = value;
+
+        public double GetEdgeThreshold() => Tracker.GetEdgeThreshold();
+        public void SetEdgeThreshold(double value) => Tracker.SetEdgeThreshold(value);
+
+        public double GetCornerThreshold() => Tracker.GetCornerThreshold();
+        public void SetCornerThreshold(double value) => Tracker.SetCornerThreshold(value);
+
+        public RectEdgeCorner GetCurrentCorner() => Tracker.GetCurrentCorner();
+
+        /// <summary>
+        /// Clears the tracked corner back to its default value.
+        /// </summary>
+        public void ResetCorner() => Tracker.SetCurrentCorner(default);
+
+        bool isLocked;
+        public bool GetIsLocked() => isLocked;
+        public void SetIsLocked(bool value)
+        {
+            // A repeated value returns early; the guard keeps any later side effect to real
+            // changes.
+            if (value == isLocked)
+                return;
+            isLocked = value;
+        }
+
+        protected readonly CornerTracker Tracker = new CornerTracker();
+        private bool isEnabled = true;
+    }
+}

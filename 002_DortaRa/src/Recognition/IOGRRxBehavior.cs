@@ -1,0 +1,338 @@
+using System;
+using App;
+using NLog;
+using DortaRa.CGMath;
+using DortaRa.WGCore;
+
+namespace Recognition
+{
+    /// <summary>
+    /// Ties the three callback sources to one StrokeRecognizer and a small state machine: null
+    /// means idle, Stroke is a button or move gesture, Edge is a corner that was accepted,
+    /// EdgeRejected is a corner that was refused.
+    /// </summary>
+    internal class GestureRecognizer
+    {
+        private readonly RecognizerBase settings;
+        private readonly EdgeSettings edges;
+        private readonly StrokeCallbacks strokes;
+
+        public TimeSpan DebounceInterval = TimeSpan.FromMilliseconds(100);
+        private DateTime lastDebounce;
+        public StrokeRecognizer builder;
+        private TrackState? state;
+        private DateTime lastEdgeSwipe = DateTime.UtcNow;
+        private (DateTime time, RectEdgeCorner corner) lastCornerHover;
+        /// <summary>
+        /// The handler's return value tells the caller whether the finished gesture was consumed.
+        /// </summary>
+        private event Func<GesturePath, bool, bool> gestureCompleted;
+
+        public RecognizerBase Settings() => settings;
+
+        public EdgeSettings Edges() => edges;
+
+        public StrokeCallbacks Strokes() => strokes;
+
+        public Func<(GesturePath, Vec2, bool), bool> AcceptFilter { private get; set; }
+        public Func<KeyData, bool> IgnoreKey { private get; set; }
+        public Func<bool> SuppressPointMove { private get; set; }
+
+        public void AddGestureCompletedHandler(Func<GesturePath, bool, bool> handler) => gestureCompleted += handler;
+
+        public void RemoveGestureCompletedHandler(Func<GesturePath, bool, bool> handler) => gestureCompleted -= handler;
+
+        /// <summary>
+        /// Despite the name, this reads and writes the builder's tolerance.
+        /// </summary>
+        public int GetBuilderCount() => builder.GetTolerance();
+
+        public void SetBuilderCount(int value) => builder.SetTolerance(value);
+
+        public GestureRecognizer(RecognizerBase settings, StrokeCallbacks strokes, EdgeSettings edges)
+        {
+            this.edges = edges;
+            this.settings = settings;
+            this.strokes = strokes;
+            builder = new StrokeRecognizer();
+
+            Settings().Pressed += OnPressed;
+            Edges().CornerFilter += OnCornerFilter;
+            Strokes().PointFilter += OnPointFilter;
+            Strokes().PointHeld += OnPointHeld;
+            Settings().Moved += OnMoved;
+            Settings().Released += OnReleased;
+            Edges().CornerPressed += OnCornerPressed;
+            Edges().EdgeSwiped += OnEdgeSwiped;
+            Strokes().PointMoved += OnPointMoved;
+        }
+
+        void OnPressed(object sender, GestureEventArgs e)
+        {
+            logger.Debug(Resources.StringTable.Text140());
+            // From idle, a press within 100 ms of a corner hover is recorded as starting at that
+            // corner.
+            if (!state.HasValue)
+            {
+                state = TrackState.Stroke;
+                builder.Reset(false);
+                if (DateTime.UtcNow - lastCornerHover.time < TimeSpan.FromMilliseconds(100))
+                    builder.AddCorner(lastCornerHover.corner, e.GetPosition(), false);
+            }
+            else if (state == TrackState.Edge || state == TrackState.EdgeRejected)
+            {
+                // During an edge track the path restarts from the current corner, then gets the
+                // key below.
+                builder.Reset(true);
+                builder.AddCorner(Edges().GetCurrentCorner(), e.GetPosition(), false);
+            }
+
+            builder.AddKey(e.GetKey().Value, e.GetPosition(), false);
+            // With no AcceptFilter set, every step counts as rejected.
+            if (AcceptFilter?.Invoke((builder.GetItems(), e.GetPosition(), false)) ?? false)
+            {
+                e.SetHandled(true);
+                builder.Validate();
+                // An exclusive modifier as head stops the event from reaching other handlers.
+                if (builder.Head is ModifierTrigger trigger && trigger.IsExclusive)
+                {
+                    e.SetSwallowed(true);
+                    return;
+                }
+            }
+            else
+            {
+                if (state == TrackState.Stroke)
+                {
+                    // A rejected plain stroke drops back to idle and discards the path.
+                    state = null;
+                    builder.Reset(false);
+                    return;
+                }
+                if (state == TrackState.Edge || state == TrackState.EdgeRejected)
+                {
+                    // Retry the key alone without the corner; if that fails too, the path goes
+                    // back to just the corner.
+                    builder.Reset(false);
+                    builder.AddKey(e.GetKey().Value, e.GetPosition(), false);
+                    if (AcceptFilter?.Invoke((builder.GetItems(), e.GetPosition(), false)) ?? false)
+                    {
+                        e.SetHandled(true);
+                        builder.Validate();
+                        if (builder.Head is ModifierTrigger trigger2 && trigger2.IsExclusive)
+                        {
+                            e.SetSwallowed(true);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        builder.Reset(false);
+                        builder.AddCorner(Edges().GetCurrentCorner(), e.GetPosition(), false);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns true only when the corner alone is accepted; a refusal leaves EdgeRejected so a
+        /// later corner event resets to idle.
+        /// </summary>
+        bool OnCornerFilter(RectEdgeCorner corner, Vec2 pos)
+        {
+            logger.Debug(Resources.StringTable.Text141(), corner);
+            if (state.HasValue) return false;
+
+            state = TrackState.Edge;
+            builder.Reset(false);
+            builder.AddCorner(corner, pos, false);
+            if (AcceptFilter?.Invoke((builder.GetItems(), pos, false)) ?? false)
+            {
+                builder.Validate();
+                return true;
+            }
+            state = TrackState.EdgeRejected;
+            builder.Reset(false);
+            return false;
+        }
+
+        bool OnPointFilter(KeyData key, Vec2 pos)
+        {
+            logger.Debug(Resources.StringTable.Text142(), key, state);
+            // Steps are claimed only during a gesture and when IgnoreKey does not exclude them.
+            if (!state.HasValue) return false;
+            if (IgnoreKey?.Invoke(key) ?? false) return false;
+
+            if (Settings().GetIsActive() && Settings().GetAnchor() != key)
+            {
+                // Wheel ticks inside DebounceInterval are claimed but not recorded; with 100 ms,
+                // ticks at 0, 40 and 120 ms record the first and the last.
+                if (key.IsWheel())
+                {
+                    var now = DateTime.UtcNow;
+                    if (now - lastDebounce < DebounceInterval)
+                        return true;
+                    lastDebounce = now;
+                }
+                logger.Trace(Resources.StringTable.Text143());
+                builder.AddKey(key, pos, false);
+                builder.Validate();
+                return true;
+            }
+
+            // An edge plus key fires right away; the key is then removed and state restored so
+            // further keys can fire with the same corner.
+            if (state == TrackState.Edge)
+            {
+                logger.Trace(Resources.StringTable.Text144());
+                builder.AddCorner(Edges().GetCurrentCorner(), pos, false);
+                builder.AddKey(key, pos, false);
+                if (key.IsWheel())
+                {
+                    var now = DateTime.UtcNow;
+                    if (now - lastDebounce < DebounceInterval)
+                        return AcceptFilter?.Invoke((builder.GetItems(), pos, true)) ?? false;
+                    lastDebounce = now;
+                }
+                if (AcceptFilter?.Invoke((builder.GetItems(), pos, false)) ?? false)
+                {
+                    builder.Validate();
+                    builder.RemoveLast(false);
+                    Complete(false);
+                    state = TrackState.Edge;
+                    return true;
+                }
+                builder.RemoveLast(false);
+                Complete(false);
+                state = TrackState.Edge;
+                return false;
+            }
+            return false;
+        }
+
+        bool OnPointHeld(KeyData key)
+        {
+            logger.Debug(Resources.StringTable.Text145(), key, state);
+            if (state.HasValue)
+                return true;
+            return false;
+        }
+
+        void OnMoved(object sender, MouseMove e)
+        {
+            // Any move not suppressed turns the track into a stroke, even from an edge state.
+            if (SuppressPointMove?.Invoke() ?? false) return;
+
+            state = TrackState.Stroke;
+            builder.AddPoint(e.GetPosition(), true);
+        }
+
+        void OnReleased(object sender, StrokeEndEventArgs e)
+        {
+            logger.Debug(Resources.StringTable.Text146(), e.GetKey());
+            // Complete clears state, so it is saved first to decide between keeping the corner and
+            // a full reset.
+            var previous = state;
+            if (Complete(e.GetCancelled()))
+                e.SetHandled(true);
+
+            if (previous == TrackState.Edge || previous == TrackState.EdgeRejected)
+            {
+                logger.Trace(Resources.StringTable.Text147());
+                // After an edge gesture, the corner stays recorded and only the released step is
+                // removed.
+                state = previous;
+                builder.RemoveLast(false);
+                return;
+            }
+            logger.Trace(Resources.StringTable.Text148());
+            builder.Reset(false);
+        }
+
+        void OnCornerPressed(RectEdgeCorner corner, Vec2 pos, double progress)
+        {
+            logger.Debug(Resources.StringTable.Text149(), corner, state);
+            lastCornerHover = (DateTime.UtcNow, corner);
+            // A corner event after a refused corner only returns to idle.
+            if (state == TrackState.EdgeRejected)
+            {
+                state = null;
+                return;
+            }
+            if (state != TrackState.Edge) return;
+
+            // Edges are compared with the corner threshold and corners with the edge threshold.
+            if (progress < (corner.IsEdge() ? Edges().GetCornerThreshold() : Edges().GetEdgeThreshold()))
+            {
+                logger.Debug(Resources.StringTable.Text150());
+                builder.Reset(true);
+            }
+
+            // With no held anchor, the corner gesture finishes at once.
+            if (!Settings().GetIsActive() || Settings().GetAnchor() == KeyData.None)
+            {
+                Complete(false);
+                builder.Reset(false);
+            }
+        }
+
+        void OnEdgeSwiped(RectEdge edge, Vec2 pos)
+        {
+            if (logger.IsTraceEnabled)
+                logger.Trace(Resources.StringTable.Text151(), edge.ToString().Substring(0, 1));
+            if (state != TrackState.Edge) return;
+
+            if (builder.Head is EdgeCornerTarget target)
+            {
+                var now = DateTime.UtcNow;
+                // Swipes more than 250 ms apart add a new corner step, and only when the path
+                // already has more than one item; quicker ones extend the edge path.
+                if (now - lastEdgeSwipe > TimeSpan.FromMilliseconds(250))
+                {
+                    if (builder.ItemCount() > 1)
+                        builder.AddCorner(target.EdgeCorner, pos, true);
+                }
+                else builder.AddPointOnEdge(pos, edge, true);
+                lastEdgeSwipe = now;
+            }
+        }
+
+        void OnPointMoved(Vec2 pos)
+        {
+        }
+
+        /// <summary>
+        /// Returns false and does nothing when idle; otherwise state is cleared before the handlers
+        /// run.
+        /// </summary>
+        bool Complete(bool cancelled = false)
+        {
+            if (state.HasValue)
+            {
+                state = null;
+                return gestureCompleted?.Invoke(builder.GetItems(), cancelled) ?? false;
+            }
+            return false;
+        }
+
+        private static Logger logger = LogManager.GetCurrentClassLogger();
+    }
+
+    internal static class GestureExtensions
+    {
+        /// <summary>
+        /// A single non-wheel key, or a corner followed by a non-wheel key.
+        /// </summary>
+        public static bool IsPressAndHold(this GesturePath gesture)
+        {
+            bool single = gesture.Count == 1
+                && gesture.First() is ModifierTrigger first
+                && !first.Key.IsWheel();
+            bool afterEdge = gesture.Count == 2
+                && gesture.First() is EdgeCornerTarget
+                && gesture.Last() is ModifierTrigger last
+                && !last.Key.IsWheel();
+            return single | afterEdge;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Recognition
+{
+	/// <summary>
+	/// Fields are never set here; callers must assign them before use.
+	/// </summary>
+	class ItemViewModel
+	{
+		public DortaRa.RxEx.RxProp<GestureSet> CurrentItem;
+		public GestureRecognizer Profile;
+		public TargetLocator Preferences;
+		public IHitTester Session;
+	}
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using App;
+
+namespace Recognition
+{
+    /// <summary>
+    /// Holds the shared tuning and event hooks a platform hook fills in; subclasses decide how the
+    /// anchor, reset and active changes take effect.
+    /// </summary>
+    internal abstract class RecognizerBase
+    {
+        public System.EventHandler<GestureEventArgs> Pressed;
+        public System.EventHandler<MouseMove> Moved;
+        public System.EventHandler<StrokeEndEventArgs> Released;
+
+        private bool isActive;
+        private KeyData? anchor;
+
+        public abstract void ApplyAnchor(KeyData? e);
+        public abstract void Reset();
+
+        public abstract void OnActiveChanged();
+
+        public int GetMinIntervalMs() => minIntervalMs;
+        public void SetMinIntervalMs(int value) => minIntervalMs = value;
+
+        /// <summary>
+        /// Returns the live list, so callers that change it change this object's state.
+        /// </summary>
+        public List<KeyData> GetRecentPoints() => recentPoints;
+
+        public bool GetIsActive() => isActive;
+        protected void SetIsActive(bool value) => isActive = value;
+
+        public KeyData? GetAnchor() => anchor;
+        protected void SetAnchor(KeyData? value) => anchor = value;
+
+        public int GetPointSpacing() => pointSpacing;
+        public void SetPointSpacing(int value) => pointSpacing = value;
+
+        private bool isEnabled = true;
+        public bool GetIsEnabled() => isEnabled;
+        public void SetIsEnabled(bool value)
+        {
+            // Setting the same value again does nothing, so OnActiveChanged fires only on a real
+            // change.
+            if (value == isEnabled) return;
+            isEnabled = value;
+            OnActiveChanged();
+        }
+        /// <summary>
+        /// One args instance per event is reused for every raise, so a handler must not keep it
+        /// past the call.
+        /// </summary>
+        protected GestureEventArgs PressedArgs = new GestureEventArgs();
+        protected StrokeEndEventArgs ReleasedArgs = new StrokeEndEventArgs();
+        protected MouseMove MovedArgs = new MouseMove();
+        /// <summary>
+        /// Defaults: 250 ms minimum interval and 20 units between recorded points.
+        /// </summary>
+        private int minIntervalMs = 250;
+        private readonly List<KeyData> recentPoints = new List<KeyData>(5);
+        private int pointSpacing = 20;
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using DortaRa.CGMath;
+
+namespace Recognition
+{
+    /// <summary>
+    /// Hooks for single steps: a filter that may claim a step, a held-key query and a plain point
+    /// move.
+    /// </summary>
+    internal abstract class StrokeCallbacks
+    {
+        public Func<KeyData, Vec2, bool> PointFilter;
+        public Func<KeyData, bool> PointHeld;
+        public Action<Vec2> PointMoved;
+    }
+}
