@@ -247,7 +247,7 @@ class MainApplication : System.Windows.Application
             var w = new Warn360Window{Left = 0, Top = 10}; //not actually 0, positioned by Loaded
             w.Loaded += delegate //reposition 
             {
-                var cursorScreen = DisplayInfo.GetBounds(DisplayLocator.FromPoint(User32.GetCursorPos()));
+                var cursorScreen = ScreenUtil.NearestBounds(User32.GetCursorPos());
                 var middle = cursorScreen.Left + cursorScreen.Width / 2;
                 var point = w.PointFromScreen(new System.Windows.Point(middle, 0));
                 w.Left = point.X - w.Width / 2;
@@ -405,8 +405,8 @@ class MainApplication : System.Windows.Application
         AppTarget.factory = PathTarget.Create2;
 
         var gestures = ReadSettingsOrDefault(SettingsStorage.GesturesPath);
-        _inputHook = HostContext.Create();
-        _inputHook.AddFailureHandler(onInputHookFailed);
+        _inputHook = HostContext.GetCurrent();
+        _inputHook.EnableStateChanged += onInputHookFailed;
 
         var recognizer = new GestureRecognizer(new ClickGesture(_inputHook), new WheelGesture(_inputHook), new ScreenEdgeWatcher(_inputHook));
         recognizer.Settings().TriggerKeys().AddRange(new[] { KeyData.CreateFirst(0L), KeyData.CreateFirst(1L), KeyData.CreateFirst(2L), KeyData.CreateFirst(3L), KeyData.CreateFirst(4L) });
@@ -498,11 +498,11 @@ class MainApplication : System.Windows.Application
         {
             if (newValue)
             {
-                AutoStartUtil.AddStartup(keyName, AppEnvironment.GetProcessIdentity());
+                AutoStarter.Register(keyName, AppEnvironment.GetProcessIdentity());
             }
             else
             {
-                AutoStartUtil.RemoveStartup(keyName); 
+                AutoStarter.Unregister(keyName); 
             }
         }
         catch (UnauthorizedAccessException e)
@@ -961,7 +961,7 @@ class MainApplication : System.Windows.Application
 
     void onGestureEnabled(bool enabled)
     {
-        _inputHook.SetEnabled(enabled);
+        _inputHook.Enabled = enabled;
         var settings = AppSettings.Instance();
         // The executed label color is shown when gestures are enabled and the normal color when
         // they are disabled.

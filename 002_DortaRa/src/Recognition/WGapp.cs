@@ -60,11 +60,11 @@ namespace Automation {
                         var appx = WindowUtilities.AppPackage.FromFullName(d);
 						if (appx == null)
 							continue;
-						foreach (var app1 in appx.Applications())
+						foreach (var app1 in appx.Applications)
 						{
-                            if (name1.SequenceEqual(app1.StartPage()))
+                            if (name1.SequenceEqual(app1.StartPage))
                             {
-                                path += (StringTable.Text577()) + app1.AppDisplayName();
+                                path += (StringTable.Text577()) + app1.AppDisplayName;
 								found = true;
 								break;
                             }
@@ -193,28 +193,28 @@ namespace Automation {
 		public ClickGesture(InputHook inputHook)
 		{
 			hook = inputHook;
-			inputHook.AddHandler(this.OnInput);
+			inputHook.Events += this.OnInput;
 		}
 
 		private void OnInput( object sender, ref HookContext ctx)
 		{
 			// Each event is handled as exactly one kind, tested in this order.
-			if (ctx.Input.TryGetMove(out POINT result))
+			if (ctx.EventData.TryGetMove(out POINT result))
 			{
 				OnMove(ref ctx, result);
 				return;
 			}
-			if (ctx.Input.TryGetWheel(out (long, long) _))
+			if (ctx.EventData.TryGetWheel(out (long, long) _))
 			{
 				OnWheel(ref ctx);
 				return;
 			}
-			if (ctx.Input.TryGetPress(out (long, bool) ab))
+			if (ctx.EventData.TryGetPress(out (long, bool) ab))
 			{
 				OnPress(ref ctx, (TypedId)ab);
 				return;
 			}
-			if (ctx.Input.TryGetRelease(out ab))
+			if (ctx.EventData.TryGetRelease(out ab))
 			{
 				OnRelease(ref ctx, (TypedId)ab);
 				return;
@@ -306,12 +306,12 @@ namespace Automation {
                     Log.Debug(StringTable.Text496(), point.x, point.y);
                     SetCursorPos( point.x, point.y );
                 }
-                hook.SendInput(input, 0);
+                hook.PostInput(input, 0);
 				if (locOrigin != null)
 				{
 					var origin = locOrigin.Value;
 					origin.SetTag(HostContext.GetCurrent().InputTag);
-					hook.SendInput( origin.ToInput(), 8 );
+					hook.PostInput( origin.ToInput(), 8 );
 				}
 			}
 			else
@@ -339,7 +339,7 @@ namespace Automation {
 				// changing state.
 				if(key == GetAnchor() || ctx.IsInjected)
 				{
-					ctx.MarkHandled();
+					ctx.Block();
 					return;
 				}
 
@@ -352,7 +352,7 @@ namespace Automation {
 				// Only real presses of keys listed in GetRecentPoints can start a gesture.
 				if(!ctx.IsInjected && GetRecentPoints().Contains(key))
 				{
-					pressEvent = ctx.Input;
+					pressEvent = ctx.EventData;
 
 					ApplyAnchor(key);
 
@@ -360,7 +360,7 @@ namespace Automation {
 					{
 						if (key != TypedId.FirstZero)
 						{
-							ctx.Consumed = true;
+							ctx.Blocked = true;
 						}
 
 						return;
@@ -385,10 +385,10 @@ namespace Automation {
 			{
 				if(GetAnchor() == key)
 				{
-					releaseEvent = ctx.Input;
+					releaseEvent = ctx.EventData;
                     if (key != TypedId.FirstZero)
                     {
-                        ctx.Consumed = true;
+                        ctx.Blocked = true;
                     }
 
                     Reset( );
@@ -406,7 +406,7 @@ namespace Automation {
 			}
 			if (DateTime.UtcNow - lastTriggerTime < TimeSpan.FromMilliseconds( 150))
 			{
-				ctx.Consumed = true; //if a scroll event comes in, shortly after a gesture, do not forward it to Window.
+				ctx.Blocked = true; //if a scroll event comes in, shortly after a gesture, do not forward it to Window.
 			}
 		}
 
@@ -491,7 +491,7 @@ namespace Automation
 
 		public ScreenEdgeWatcher(InputHook inputHook)
 		{
-			inputHook.AddHandler(this.OnInput);
+			inputHook.Events += this.OnInput;
 			Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
 		}
 		
@@ -501,7 +501,7 @@ namespace Automation
 			if (!GetIsEnabled())
 				return;
 			
-			var p = h.Input;
+			var p = h.EventData;
 			double dist = 0;
 			if (!p.TryGetMove(out POINT _))
 				return;
@@ -516,8 +516,8 @@ namespace Automation
 			// Display changes clear the cache.
 			if (!screenRect.Let(out var tempRect) || !tempRect.Contains((System.Drawing.Point)cursor))
 			{
-				screenRect = ScreenGeometry.Normalize(ScreenInfo.GetBoundsAt(cursor));
-				cursor = (POINT) ScreenGeometry.Clamp( tempRect, (System.Drawing.Point)cursor );
+				screenRect = tempRect = ScreenUtil.NearestBounds(cursor);
+				cursor = (POINT) RectangleExt.Clamp( tempRect, (System.Drawing.Point)cursor );
 			}
 			if (tempRect.IsEmpty)
 				return;
@@ -541,7 +541,7 @@ namespace Automation
 
                 if( edgeActive)
 				{
-					h.MarkHandled();
+					h.Block();
 					lastSwipePoint = cursor.XY();
 				}
 			}
@@ -590,19 +590,19 @@ namespace Automation {
 		private DateTime lastWheelTime = DateTime.UtcNow;
 		public WheelGesture(InputHook inputHook)
 		{
-			inputHook.AddHandler(this.OnInput);
+			inputHook.Events += this.OnInput;
 		}
 		
 		private void OnInput( object sender, ref HookContext c)
 		{
 			// Events consumed by earlier handlers and injected input, including replayed clicks,
 			// never form wheel gestures.
-			if(c.Consumed)
+			if(c.Blocked)
 				return;
 			if (c.IsInjected)
 				return;
 
-			ref var gest = ref c.Input;
+			ref var gest = ref c.EventData;
 
 			if (gest.TryGetMove(out POINT aa))
 			{
@@ -654,7 +654,7 @@ namespace Automation {
 				{
 					if(base.PointFilter?.Invoke(realRet, gest.Location.XY())??false)
 					{
-						c.MarkHandled();
+						c.Block();
 						PointHeld?.Invoke(realRet);
                     }
 				}
@@ -666,7 +666,7 @@ namespace Automation {
 				{
 					Log.Trace(StringTable.Text500(), pressed);
 
-					c.MarkHandled();
+					c.Block();
 					pressedKeys.Add((TypedId)pressed);
 				}
 			}
@@ -678,7 +678,7 @@ namespace Automation {
 				var handling = PointHeld?.Invoke((TypedId)released) ?? false;
 				if (pressedKeys.Remove((TypedId)released) && handling)
 				{
-					c.MarkHandled();
+					c.Block();
 				}
 			}
 		}

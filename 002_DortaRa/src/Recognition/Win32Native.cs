@@ -69,6 +69,12 @@ namespace Recognition
             public string TypeName;
         }
     }
+
+    [Flags]
+    enum ShellIconSize : uint
+    {
+        SmallIcon = ShellIcon.IconFlag | ShellIcon.SmallIconFlag,
+    }
 }
 
 #pragma warning restore CS8632 // The annotation for nullable reference types should only be used in code within a '#nullable'

@@ -7,6 +7,7 @@ using NLog;
 using System.IO;
 using System.Threading.Tasks;
 using static System.Environment;
+using App;
 
 namespace DortaRa.WGApp
 {
@@ -37,7 +38,7 @@ namespace DortaRa.WGApp
 				{
 					var sh = ShellLink.New();
 					// The version tuple prints as "(1, 2, 3)".
-					sh.SetDescription(AppUtil.GetName() + ' ' + AppUtil.GetVersion());
+					sh.SetDescription(AppEnvironment.GetAppName() + ' ' + AppEnvironment.GetAppVersion());
 					sh.SetPath(targetFileLocation);
 					ShellLink.Save(sh, shortcutPath, false);
 				}

@@ -27,16 +27,16 @@ namespace DortaRa.WGApp
 				if(s_hook == null && !value) return;
 				s_keys.Clear();
 				// The hook is created once and reused across recordings.
-				s_hook ??= new DeviceHook(enabled: false, onHookEvents);
+				s_hook ??= new InputHook(enabled: false, onHookEvents);
 				s_hook.Enabled = value;
 				RecordingChanged?.Invoke(value);
 			}
 		}
 
 		static List<(Keys key, bool down)> s_keys = new List<(Keys key, bool down)>(16);
-		static DeviceHook s_hook;
+		static InputHook s_hook;
 
-		static void onHookEvents(object sender, ref HookEventArgs args)
+		static void onHookEvents(object sender, ref HookContext args)
 		{
 			// Auto-repeats are swallowed and not recorded, so a held key counts once.
 			if(args.IsAutoRepeated)
@@ -47,7 +47,7 @@ namespace DortaRa.WGApp
 			var e = args.EventData;
 			if(e.GetKeyUpDown(out var key, out var down))
 			{
-				if(!key.modified)
+				if(!key.isMouse)
 				{
 					if(s_keys.Count == 0 && down) return; //ignore first modifier key down, no need to show
 

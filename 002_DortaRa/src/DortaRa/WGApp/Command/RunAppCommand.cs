@@ -228,7 +228,7 @@ namespace DortaRa.WGApp.Command
                     if (!string.IsNullOrEmpty(sendKeys))
                     {
                         msgOut?.Invoke(StringTable.Text534() + sendKeys);
-                        InputSender.A(sendKeys, HostContext.A().aen, false, 5);
+                        InputSender.A(sendKeys, HostContext.GetCurrent().InputTag, false, 5);
                     }
                     return;
                 }
@@ -258,7 +258,7 @@ namespace DortaRa.WGApp.Command
                     //no dups
                     if (!matched.Contains(parent) //not repeated
                         && WindowUtilities.IsUserVisibleWindow(parent)
-                        && WindowUtilities.HasWindowClass(parent, SYS_UNACTIVATABLE_WINS) == null
+                        && WindowUtilities.MatchWindowClass(parent, SYS_UNACTIVATABLE_WINS) == null
                         ) matched.Add(parent);
                 }
                 if (matched.Count > 0)

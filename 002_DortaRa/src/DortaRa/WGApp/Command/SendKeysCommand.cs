@@ -91,16 +91,16 @@ namespace DortaRa.WGApp.Command
                 var later = ls[1];
                 // The handler is always removed first, so switching straight from one command to
                 // another never leaves it subscribed twice.
-                Hook.RemoveRecordingKeyChanged(OnRordingKeysChanged);
+                HotkeyRecorder.KeysChanged -= OnRordingKeysChanged;
                 if (later != null)
                 {
-                    Hook.AddRecordingKeyChanged(OnRordingKeysChanged);
-                    Hook.SetRecordingKey(true);
+                    HotkeyRecorder.KeysChanged += OnRordingKeysChanged;
+                    HotkeyRecorder.Recording = true;
                     later.RecordingKeys.Value = LangDict.Shared.Get("Send.NoKeyRecorded");
                 }
                 else
                 {
-                    Hook.SetRecordingKey(false);
+                    HotkeyRecorder.Recording = false;
                     // Only a stop (new target null) turns hook recording off and restores the
                     // former command's display text from its stored keys.
                     former?.SyncRecordingKeysFromKeys();
@@ -228,7 +228,7 @@ namespace DortaRa.WGApp.Command
                             : sendMode == SendMode.Down ? InputSender.KeyAct.Down :
                             sendMode == SendMode.Up ? InputSender.KeyAct.Up :
                             sendMode == SendMode.Toggle ? InputSender.KeyAct.Toggle : sendMode == SendMode.Mapping ? InputSender.KeyAct.Down : throw new ArgumentOutOfRangeException(),
-                            5, HostContext.Current().InputDriver);
+                            5, HostContext.GetCurrent().InputTag);
                     }
                     catch (Exception e)
                     {
@@ -269,7 +269,7 @@ namespace DortaRa.WGApp.Command
                         if(task.Status != TaskStatus.Canceled && task.Status != TaskStatus.Faulted && task.Status != TaskStatus.RanToCompletion)
                             task.Wait();
 
-                        send.Send(InputSender.KeyAct.Up, 5, HostContext.Current().InputDriver);
+                        send.Send(InputSender.KeyAct.Up, 5, HostContext.GetCurrent().InputTag);
                     }
                     catch(Exception e)
                     {

@@ -89,7 +89,7 @@ namespace DortaRa.WGApp.Command
                 {
                     // The copy keystroke may not update the clipboard at once. The loop polls five
                     // times, 10 ms apart, and keeps the old text if nothing changed.
-                    InputSender.SendKeys(StringTable.Text634(), HostContext.Current().InputDriver, false, 5);
+                    InputSender.SendKeys(StringTable.Text634(), HostContext.GetCurrent().InputTag, false, 5);
                     var retry = 5;
                     while (retry-- > 0)
                     {

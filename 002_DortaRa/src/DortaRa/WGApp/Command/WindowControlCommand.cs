@@ -203,7 +203,7 @@ namespace DortaRa.WGApp.Command
             var taskbarRect = (PInvoke.RECT*)param.ToPointer();
             var r = *taskbarRect;
             RECT winRect;
-            if (WindowUtilities.HasWindowClass(win, TASKBAR_CLS) != null && User32.GetWindowRect(win, out winRect))
+            if (WindowUtilities.MatchWindowClass(win, TASKBAR_CLS) != null && User32.GetWindowRect(win, out winRect))
             {
                 var sameLeft = winRect.left == r.left;
                 var sameRight = winRect.right == r.right;

@@ -204,7 +204,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void SendKeys(string keys, bool useTextByDefault = false)
 		{
-			InputSender.A(keys, HostContext.A().aen, useTextByDefault, 5);
+			InputSender.A(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
 		}
 
 		public static void Sleep(int ms)
@@ -214,12 +214,12 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void KeysDown(string keys)
 		{
-			InputSender.A(keys, HostContext.A().aen, 5);
+			InputSender.A(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static void KeysUp(string keys)
 		{
-			InputSender.a(keys, HostContext.A().aen, 5);
+			InputSender.a(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		/// <summary>
@@ -242,7 +242,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void ToggleKeys(string keys)
 		{
-			InputSender.B(keys, HostContext.A().aen, 5);
+			InputSender.B(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static Process? FindProc(string name)
@@ -343,11 +343,11 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static RECT GetScreen(int x, int y)
 		{
-			return F.A(new POINT
+			return ScreenUtil.NearestBounds(new POINT
 			{
 				x = x,
 				y = y
-			});
+			}).ToRECT();
 		}
 
 		public static string? GetClipboardText()
@@ -471,7 +471,7 @@ namespace DortaRa.WGApp.LuaApi
 				// panel is handled through WMI, and any other monitor through DDC/CI from the
 				// dxva2 library.
 				nint num = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
-				if (F.A(num, out var internalMonitor))
+				if (ScreenUtil.IsBuiltinMonitor(num, out var internalMonitor))
 				{
 					return BrightnessController.ReadBrightness(internalMonitor.Item2);
 				}
@@ -530,7 +530,7 @@ namespace DortaRa.WGApp.LuaApi
 				int num2;
 				nint num3;
 				nint monitor = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
-				if (F.A(monitor, out var internalMonitor))
+				if (ScreenUtil.IsBuiltinMonitor(monitor, out var internalMonitor))
 				{
 					int num4 = BrightnessController.ReadBrightness(internalMonitor.Item2);
 					if (num4 < 0)

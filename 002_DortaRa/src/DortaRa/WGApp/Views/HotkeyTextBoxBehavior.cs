@@ -30,8 +30,8 @@ public class HotkeyTextBoxBehavior : Behavior<TextBox>
 
     private void TbOnGotFocus(object sender, RoutedEventArgs e)
     {
-        HotkeyRecorder.AddKeysChangedListener(HotkeyRecorderOnKeysChanged);
-        HotkeyRecorder.SetRecording(true);
+        HotkeyRecorder.KeysChanged += HotkeyRecorderOnKeysChanged;
+        HotkeyRecorder.Recording = true;
         tb.Text = LangDict.Shared.Get("PressHotkeys");
 
         //手动setValue会解除原本的绑定 => 需要ClearValue
@@ -68,8 +68,8 @@ public class HotkeyTextBoxBehavior : Behavior<TextBox>
 
     private void TbOnLostFocus(object sender, RoutedEventArgs e)
     {
-        HotkeyRecorder.RemoveKeysChangedListener(HotkeyRecorderOnKeysChanged);
-        HotkeyRecorder.SetRecording(false);
+        HotkeyRecorder.KeysChanged -= HotkeyRecorderOnKeysChanged;
+        HotkeyRecorder.Recording = false;
         tb.ClearValue(TextBox.BackgroundProperty);
         Stop();
     }

@@ -10,42 +10,32 @@ using System.Diagnostics;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using DortaRa.StdEx;
+using App;
 
 namespace DortaRa.WGApp
 {
 	/// <summary>
 	/// Handlers get this by ref, so Block marks the caller's copy.
 	/// </summary>
-	public struct HookEventArgs
+	public struct HookContext
 	{
-		public HookEventData EventData;
+		public InputEvent EventData;
 		public bool Blocked;
 		public bool IsAutoRepeated;
+		public bool IsInjected;
 		public void Block() => Blocked = true;
-		public HookEventArgs(HookEventData data)
+		public HookContext(InputEvent data)
 		{
 			EventData = data;
 			Blocked = false;
 			IsAutoRepeated = false;
 		}
 	}
-	/// <summary>
-	/// A null Input only applies the delay. Delay is in milliseconds.
-	/// </summary>
-	public struct PostInputArgs
-	{
-		public INPUT? Input;
-		public int Delay;
-		public PostInputArgs(INPUT? input, int delay)
-		{
-			Input = input;
-			Delay = delay;
-		}
-	}
+	public delegate void HookEventHandler(object sender, ref HookContext args);
 
 	//Windows Device hook wrapper
 	//WARNING: do not do things that will call yield sync/await while handling Events
-	public class DeviceHook : IDisposable
+	public class InputHook : IDisposable
 	{
 		private static int _instId = 0;
 		private bool _disposed = false;
@@ -65,14 +55,15 @@ namespace DortaRa.WGApp
 		/// cbSize must hold the struct size before the struct is passed to GetLastInputInfo.
 		/// </summary>
 		private PInvoke.LASTINPUTINFO _lastinputinfo = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
-		private ConcurrentQueue<HookEventArgs> _eventsQueue = new ConcurrentQueue<HookEventArgs>();
-		private ConcurrentQueue<PostInputArgs> _postQueue = new ConcurrentQueue<PostInputArgs>();
+		private ConcurrentQueue<HookContext> _eventsQueue = new ConcurrentQueue<HookContext>();
+		private ConcurrentQueue<InputRecord> _postQueue = new ConcurrentQueue<InputRecord>();
 		static readonly public nuint ExtraInfo_DontIntercept = new nuint(19900620u);
 		/// <summary>
 		/// Private messages sit above WM_APP so they cannot clash with system messages.
 		/// </summary>
 		private const WindowMessage INSTALL_HOOK = (WindowMessage)(WindowMessage.WM_APP + 1);
 		private const WindowMessage UNINSTALL_HOOK = (WindowMessage)(WindowMessage.WM_APP + 2);
+		private const WindowMessage HOOK_FAILED = (WindowMessage)(WindowMessage.WM_APP + 3);
 		private const WindowMessage EMIT_MOVE_EVENTS = (WindowMessage)(WindowMessage.WM_APP + 4);
 		private const WindowMessage EMIT_KEY_EVENTS = (WindowMessage)(WindowMessage.WM_APP + 5);
 		private const WindowMessage REPLAY_EVENTS = (WindowMessage)(WindowMessage.WM_APP + 6);
@@ -89,8 +80,19 @@ namespace DortaRa.WGApp
 		public event HookEventHandler Events;
 		public event EventHandler EnableStateChanged;
 
+		/// <summary>
+		/// Set while a gesture holds a swallowed button press, cleared when it ends.
+		/// </summary>
+		public bool IsCapturing { get; set; }
+		public bool IsHoldingButtons { get; set; }
+
+		/// <summary>
+		/// The extra info carried by input this program injects; the hook lets such input through.
+		/// </summary>
+		public nuint InputTag => ExtraInfo_DontIntercept;
+
 		Stopwatch swMain = new Stopwatch();
-		public DeviceHook(bool enabled = false, HookEventHandler handler = null)
+		public InputHook(bool enabled = false, HookEventHandler handler = null)
 		{
 			Interlocked.Increment(ref _instId);
 			_mainMsgWin = new Win32MsgWindow(mainMsgProc);
@@ -119,7 +121,7 @@ namespace DortaRa.WGApp
 		public void PostInput(INPUT input, int delay = 0)
 		{
 			if(_disposed) return;
-			_postQueue.Enqueue(new PostInputArgs(input, delay));
+			_postQueue.Enqueue(new InputRecord(input, delay));
 			// Each enqueue posts one wake-up. The replay loop drains the whole queue, so extra
 			// wake-ups find it empty.
 			_replayThread.PostThreadMessage(REPLAY_EVENTS, IntPtr.Zero, IntPtr.Zero);
@@ -146,7 +148,7 @@ namespace DortaRa.WGApp
 									{
 										// Sleeping blocks the replay thread, so each delay also
 										// holds back every input queued after it.
-										if(p.Delay > 0) Thread.Sleep(p.Delay);
+										if(p.Sequence > 0) Thread.Sleep(p.Sequence);
 										if(p.Input.Let(out var input))
 										{
 											// SendInput returns how many inputs it inserted.
@@ -196,6 +198,8 @@ namespace DortaRa.WGApp
 										// both are active or neither is.
 										Reset();
 										log.Error("Fail to install mouse hook");
+										_enabled = false;
+										_mainMsgWin?.PostMessage(HOOK_FAILED, IntPtr.Zero, IntPtr.Zero);
 										return IntPtr.Zero;
 									}
 
@@ -204,6 +208,8 @@ namespace DortaRa.WGApp
 									{
 										Reset();
 										log.Error("Fail to install keyboard hook");
+										_enabled = false;
+										_mainMsgWin?.PostMessage(HOOK_FAILED, IntPtr.Zero, IntPtr.Zero);
 										return IntPtr.Zero;
 									}
 									break;
@@ -248,6 +254,69 @@ namespace DortaRa.WGApp
 						mouseHook = null;
 						keybdHook = null;
 					};
+
+					// Runs only on the hook thread, inside the low-level hook callback. Moves are
+					// queued for the pusher thread and pass on at once; any other input is handed to
+					// the UI thread synchronously and is swallowed when a handler blocks it.
+					int HandleMsg(SafeHookHandle hook, int code, IntPtr wParam, IntPtr lParam)
+					{
+						if(code < 0 || _disposed)
+							return CallNext();
+
+						InputEvent? data;
+						bool injected;
+						nuint extraInfo;
+						if(hook != null && hook == keybdHook)
+						{
+							var kb = *(User32Ex.KBDLLHOOKSTRUCT*)lParam;
+							data = InputEvent.FromKeyboard((int)wParam, kb, GetCursorPos());
+							injected = (kb.flags & User32Ex.LLKHF_INJECTED) != 0;
+							extraInfo = kb.dwExtraInfo;
+							lastHookTime = kb.time;
+						}
+						else
+						{
+							var ms = *(User32Ex.MSLLHOOKSTRUCT*)lParam;
+							data = InputEvent.FromMouse((int)wParam, ms);
+							injected = (ms.flags & User32Ex.LLMHF_INJECTED) != 0;
+							extraInfo = ms.dwExtraInfo;
+							lastHookTime = ms.time;
+						}
+
+						if(!data.Let(out var ev) || extraInfo == ExtraInfo_DontIntercept)
+							return CallNext();
+
+						var args = new HookContext(ev) { IsInjected = injected };
+						if(ev.TryGetMove(out _))
+						{
+							_eventsQueue.Enqueue(args);
+							_pusherThread?.PostThreadMessage(EMIT_MOVE_EVENTS, IntPtr.Zero, IntPtr.Zero);
+							return CallNext();
+						}
+
+						// A press of a key that is still down is the keyboard's auto-repeat.
+						if(ev.TryGetPress(out var key))
+							args.IsAutoRepeated = !pressed.Add(key);
+						else if(ev.TryGetRelease(out key))
+							pressed.Remove(key);
+
+						// While the UI thread handles one event, another one can arrive on this
+						// thread; it passes on untouched.
+						if(reenteringHook)
+							return CallNext();
+						reenteringHook = true;
+						try
+						{
+							_mainMsgWin?.SendMessage(EMIT_KEY_EVENTS, new IntPtr(&args), IntPtr.Zero);
+						}
+						finally
+						{
+							reenteringHook = false;
+						}
+						return args.Blocked ? 1 : CallNext();
+
+						int CallNext() => (int)User32Ex.CallNextHookEx(hook?.DangerousGetHandle() ?? IntPtr.Zero, code, wParam, lParam);
+					}
 				});
 			}
 
@@ -286,12 +355,18 @@ namespace DortaRa.WGApp
 						}
 						break;
 					}
+				case HOOK_FAILED:
+					{
+						// Raised on the UI thread after an install failed; the hook is disabled.
+						EnableStateChanged?.Invoke(this, EventArgs.Empty);
+						break;
+					}
 				case EMIT_KEY_EVENTS:
 					{
 						// wParam is read as a pointer to the sender's HookEventArgs, so changes
 						// such as Block are written back to it. The pointer must stay valid until
 						// this returns.
-						Events?.Invoke(this, ref Unsafe.AsRef<HookEventArgs>((wParam).ToPointer()));
+						Events?.Invoke(this, ref Unsafe.AsRef<HookContext>((wParam).ToPointer()));
 						break;
 					}
 				default:
