@@ -328,6 +328,68 @@ namespace DortaRa.CGMath {
 		}
 
 		/// <summary>
+		/// Elastic distance of two polar strokes: X is the position along the stroke (0 to 1), Y
+		/// the direction of the segment leaving that corner in half turns; the last entry only
+		/// ends the stroke. Spans of corners of one stroke are matched to spans of the other
+		/// (each at most twice as long as its partner), and the cheapest chain of matches from
+		/// the first corners to the last ones is summed with ek. Equal strokes give 0; a right
+		/// stroke against a down one gives 0.5. Infinity when no chain fits.
+		/// </summary>
+		public static unsafe double StrokeDistance(Vec2[] a, Vec2[] b, int na, int nb) {
+			if (na < 2 || nb < 2) {
+				return double.PositiveInfinity;
+			}
+			int m = na - 1, n = nb - 1;
+			// dist[i*nb + j] is the cheapest chain ending with corner i of a matched to corner j of b.
+			using var buf = SimpleArrayPool<double>.Shared.UsingRent(na * nb);
+			var dist = buf.Array;
+			Array.Fill(dist, double.PositiveInfinity, 0, na * nb);
+			dist[0] = 0;
+			fixed (Vec2* pa = a, pb = b) {
+				for (int i = 0; i < m; i++) {
+					for (int j = 0; j < n; j++) {
+						if (double.IsPositiveInfinity(dist[i * nb + j])) {
+							continue;
+						}
+						// Looks at a growing square of later corners, ring by ring, until at
+						// least 4 matches were compared or both strokes run out.
+						int k = 0;
+						for (int r = 1; k < 4 && (i + r <= m || j + r <= n); r++) {
+							if (i + r <= m) {
+								for (int j2 = j + 1; j2 <= Min(j + r, n); j2++) {
+									matchSpans(pa, pb, dist, nb, i, j, i + r, j2, ref k);
+								}
+							}
+							if (j + r <= n) {
+								for (int i2 = i + 1; i2 <= Min(i + r - 1, m); i2++) {
+									matchSpans(pa, pb, dist, nb, i, j, i2, j + r, ref k);
+								}
+							}
+						}
+					}
+				}
+			}
+			return dist[m * nb + n];
+		}
+
+		/// <summary>
+		/// Extends the chain at (i, j) by matching a[i..i2] to b[j..j2]. Spans of no length (or
+		/// no number, as a stroke of zero length has), or one more than twice as long as the
+		/// other, are not matched.
+		/// </summary>
+		static unsafe void matchSpans(Vec2* a, Vec2* b, double[] dist, int nb, int i, int j, int i2, int j2, ref int k) {
+			var dx1 = a[i2].X - a[i].X;
+			var dx2 = b[j2].X - b[j].X;
+			if (!(dx1 >= 0.000001 && dx2 >= 0.000001 && dx1 <= 2 * dx2 && dx2 <= 2 * dx1)) {
+				return;
+			}
+			var d = dist[i * nb + j] + ek(a, b, i, j, ref k, i2, j2);
+			if (d < dist[i2 * nb + j2]) {
+				dist[i2 * nb + j2] = d;
+			}
+		}
+
+		/// <summary>
 		/// Reads X as position along a stroke and Y as an angle. Integrates the squared angle
 		/// difference over the normalised overlap of both spans and scales the result by their
 		/// total length. Increments k once per call.

@@ -1,0 +1,2 @@
+namespace DortaRa.CGMath.WPF {
+}

@@ -1,0 +1,6 @@
+namespace DortaRa
+{
+    public static class IUtil
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace DortaRa.StdEx.JObjects
+{
+}
+
+namespace DortaRa.StdEx.Disposables
+{
+}
