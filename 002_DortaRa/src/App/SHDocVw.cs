@@ -2,7 +2,6 @@
 // WindowUtilities uses, declared by hand in place of the generated interop assembly.
 using System.Collections;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.CustomMarshalers;
 
 namespace SHDocVw
 {
@@ -15,12 +14,12 @@ namespace SHDocVw
     public interface ShellWindows : IEnumerable
     {
         /// <summary>
-        /// Placeholder keeps GetEnumerator at its vtable slot, after Count and Item.
+        /// Placeholder keeps GetEnumerator at its vtable slot, after Count and Item. The IEnumVARIANT
+        /// it returns reaches .NET as an IEnumerator by the default marshaling.
         /// </summary>
         void _VtblGap1_2();
 
         [DispId(-4)]
-        [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(EnumeratorToEnumVariantMarshaler))]
         new IEnumerator GetEnumerator();
     }
 

@@ -4,7 +4,7 @@ using static PInvoke.User32;
 
 namespace DortaRa.WGApp;
 
-public partial class Win32MsgWindow : IDisposable
+public unsafe partial class Win32MsgWindow : IDisposable
 {
 	public delegate IntPtr MsgProc( Win32MsgWindow sender, WindowMessage msg, IntPtr wParam, IntPtr lParam );
 
