@@ -12,7 +12,7 @@ namespace App
         /// earlier throws a NullReferenceException.
         /// </summary>
         public static Func<string, string?, AppTarget> factory = null!;
-        public static AppTarget Create(string name, string? filePath = null) => factory(name, filePath);
+        public static AppTarget Create(string filePath, string? name = null) => factory(filePath, name);
 
         public abstract void Attach(AppTarget other);
         /// <summary>

@@ -69,6 +69,12 @@ namespace PInvoke
 
 		[DllImport("user32.dll", SetLastError = true)]
 		public static extern bool LockWorkStation();
+
+		/// <summary>
+		/// The innermost visible window at the point.
+		/// </summary>
+		[DllImport("user32.dll")]
+		public static extern IntPtr WindowFromPoint(POINT point);
 	}
 
 	[StructLayout(LayoutKind.Sequential)]

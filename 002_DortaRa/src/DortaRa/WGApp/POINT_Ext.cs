@@ -1,4 +1,3 @@
-using DortaRa.CGMath;
 using PInvoke;
 
 namespace DortaRa.WGApp
@@ -12,6 +11,9 @@ namespace DortaRa.WGApp
 			return dx * dx + dy * dy;
 		}
 
-		public static Vec2 XY(this POINT p) => new Vec2(p.x, p.y);
+		/// <summary>
+		/// The coordinates as a tuple, which converts to a Vec2.
+		/// </summary>
+		public static (int x, int y) XY(this POINT p) => (p.x, p.y);
 	}
 }
