@@ -8,6 +8,10 @@ using DortaRa.StdEx;
 
 namespace DortaRa.Mvvm
 {
+    /// <summary>
+    /// Enumerates and raises collection events through Children; a node built without children
+    /// behaves as an empty, silent collection.
+    /// </summary>
     public class TreeNodeViewModel : RcViewModel, IEnumerable<object>, INotifyCollectionChanged
     {
         public virtual object GetVm(string col) => null;
@@ -103,6 +107,9 @@ namespace DortaRa.Mvvm
 
     public class HeaderTreeNodeViewModel : TreeNodeViewModel
     {
+        /// <summary>
+        /// A header row supplies itself as the view model for every column.
+        /// </summary>
         public override object GetVm(string col) => this;
     }
 
@@ -209,9 +216,9 @@ namespace DortaRa.Mvvm
                         else if (el.StartsWith(path.Pop()))
                         {
                             //after siblings removed
-                            var new_Path = el.Slice(0, path.Count - 1).Push(Math.Max(0, el[^1] - 1));
+                            var new_Path = el.Slice(0, path.Count - 1).Push(Math.Max(0, el[path.Count - 1] - 1));
                             if (el.Count > path.Count)
-                                new_Path = new_Path.Push(el.Slice(path.Count, el.Count - path.Count + 1));
+                                new_Path = new_Path.Push(el.Slice(path.Count, el.Count - path.Count));
                             new_.Add(new_Path);
                         }
                         else
