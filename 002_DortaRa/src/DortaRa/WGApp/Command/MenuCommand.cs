@@ -88,7 +88,7 @@ class MenuCommand : ICommand
 	};
 	
 	static GestureIntent _fakeIntent = new(l(""), true, _fakeGesture, null, false);
-	static TargetLocator _locator = new ScreenTargetLocator();
+	static TargetLocator _locator = new Automation.ActionRunner();
 	
 	public async Task Execute( MenuCommandItem item )
 	{
