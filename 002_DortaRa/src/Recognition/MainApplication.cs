@@ -424,7 +424,7 @@ class MainApplication : System.Windows.Application
         _host.FallbackMode = TargetMode.UnderCursor;
 
         var overlay = new OverlayWindow(_host);
-        overlay.SetDebugMode(GetDebugLogging());
+        overlay.Debug = GetDebugLogging();
         _overlay = overlay;
 
         viewModel.CurrentItem.Subscribe(handleSettingsSaved);
@@ -829,7 +829,7 @@ class MainApplication : System.Windows.Application
     {
         var settings = AppSettings.Instance();
         var host = AppHost.Instance;
-        var overlay = OverlayWindow.Instance();
+        var overlay = OverlayWindow.Instance;
         settings.AutoStart.Subscribe(v => setAutoStart(v));
         settings.StartDragTimeout.Subscribe(v => host.OverlayPriority = v);
         settings.TargetMode.Subscribe(v => host.FallbackMode = v);
@@ -838,19 +838,19 @@ class MainApplication : System.Windows.Application
         settings.StrokeMinMove.Subscribe(v => host.ZOrder = v);
         if (overlay != null)
         {
-            settings.ShowPath.Subscribe(v => overlay.SetShowPath(v));
-            settings.ShowGestureName.Subscribe(v => overlay.SetShowGestureName(v));
-            settings.ShowStartDragTimeoutIndicator.Subscribe(v => overlay.SetShowStartDragIndicator(v));
-            settings.PathColorNormal.Subscribe(v => overlay.SetPathColorNormal(v));
-            settings.PathColorRecognized.Subscribe(v => overlay.SetPathColorRecognized(v));
-            settings.LabelColorNormal.Subscribe(v => overlay.SetLabelColorNormal(v));
-            settings.LabelColorExecuted.Subscribe(v => overlay.SetLabelColorExecuted(v));
-            settings.PathLineWidth.Subscribe(v => overlay.SetPathLineWidth(v));
-            settings.GestureNamePos.Subscribe(v => overlay.SetGestureNamePosition(v));
-            settings.FadeOutExecuted.Subscribe(v => overlay.SetFadeOutExecuted(v));
+            settings.ShowPath.Subscribe(v => overlay.ShowPath = v);
+            settings.ShowGestureName.Subscribe(v => overlay.ShowGestureName = v);
+            settings.ShowStartDragTimeoutIndicator.Subscribe(v => overlay.ShowStartDragTimeoutIndicator = v);
+            settings.PathColorNormal.Subscribe(v => overlay.PathColorNormal = v);
+            settings.PathColorRecognized.Subscribe(v => overlay.PathColorRecognized = v);
+            settings.LabelColorNormal.Subscribe(v => overlay.LabelColorNormal = v);
+            settings.LabelColorExecuted.Subscribe(v => overlay.LabelColorExecuted = v);
+            settings.PathLineWidth.Subscribe(v => overlay.PathLineWidth = v);
+            settings.GestureNamePos.Subscribe(v => overlay.GestureNamePos = v);
+            settings.FadeOutExecuted.Subscribe(v => overlay.FadeOutExecuted = v);
             // The setting is doubled, so a value of 1.5 gives an overlay width of 3.
-            settings.LabelBorderWidth.Subscribe(v => overlay.SetLabelBorderWidth(v * 2f));
-            settings.PathBorderWidth.Subscribe(v => overlay.SetPathBorderWidth(v));
+            settings.LabelBorderWidth.Subscribe(v => overlay.LabelBorderWidth = v * 2f);
+            settings.PathBorderWidth.Subscribe(v => overlay.PathBorderWidth = v);
         }
     }
 
@@ -965,7 +965,7 @@ class MainApplication : System.Windows.Application
         var settings = AppSettings.Instance();
         // The executed label color is shown when gestures are enabled and the normal color when
         // they are disabled.
-        OverlayWindow.Instance().ShowMessage(LangDict.Shared.Get(enabled ? StringTable.Text256() : StringTable.Text255()), 750, 500, (enabled ? settings.LabelColorExecuted.Value : settings.LabelColorNormal.Value).ToArgbString());
+        OverlayWindow.Instance.ShowToast(LangDict.Shared.Get(enabled ? StringTable.Text256() : StringTable.Text255()), 750, 500, (enabled ? settings.LabelColorExecuted.Value : settings.LabelColorNormal.Value).ToArgbString());
     }
 
     void handleException()

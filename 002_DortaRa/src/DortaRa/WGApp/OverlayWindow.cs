@@ -8,7 +8,7 @@ using DortaRa.WGApp.Views;
 using PInvoke;
 using static PInvoke.User32;
 using static PInvoke.Gdi32;
-using static DortaRa.WGCore.TraceKeys;
+using Recognition;
 using System.Threading;
 using System.Windows;
 using DortaRa.CGMath;
@@ -16,17 +16,17 @@ using DortaRa.StdEx;
 using Rect = System.Windows.Rect;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using DragEventArgs = DortaRa.WGCore.DragEventArgs;
+using App;
 
 namespace DortaRa.WGApp
 {
-	class HudSystem
+	class OverlayWindow
 	{
 		/// <summary>
 		/// Each constructor overwrites the shared instance, so Instance always refers to the most
-		/// recently built HudSystem.
+		/// recently built OverlayWindow.
 		/// </summary>
-		private static HudSystem _inst; public static HudSystem Instance => _inst;
+		private static OverlayWindow _inst; public static OverlayWindow Instance => _inst;
 
 		static Logger log = LogManager.GetCurrentClassLogger();
 
@@ -49,6 +49,8 @@ namespace DortaRa.WGApp
 		SolidColorBrush _labelExeColor = new SolidColorBrush(new System.Windows.Media.Color() { R = 0, G = 180, B = 200, A = 255 });
 		public Rgba LabelColorExecuted { set => _labelExeColor.Color = new System.Windows.Media.Color() { A = value.A, R = value.R, G = value.G, B = value.B }; }
 		public float PathLineWidth { get => _path.LineWidth; set => _path.LineWidth = value; }
+		public float PathBorderWidth { get => _path.BorderWidth; set => _path.BorderWidth = value; }
+		public float LabelBorderWidth { set => _label.Bg.BorderThickness = new Thickness(value); }
 		bool _showGestureName = true; public bool ShowGestureName { get => _showGestureName; set { _showGestureName = value; _label.Visibility = value ? Visibility.Visible : Visibility.Hidden; } }
 		
 		
@@ -72,7 +74,7 @@ namespace DortaRa.WGApp
 		}
 		public bool FadeOutExecuted { get; set; } = false; 
 		public bool Debug { set => _path.Debug = value; }
-		public HudSystem(GestureSystem gestureSystem) //手势
+		public OverlayWindow(AppHost gestureSystem) //手势
 		{
 			_inst = this;
 			var screen = ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos());
@@ -101,14 +103,14 @@ namespace DortaRa.WGApp
 			};
 
             #region 监听驱动
-            gestureSystem._driver.DragDetector.DragStart += (object sender, DragStartEventArgs args) => { //准备执行手势的拖动
+            gestureSystem.context.Settings().Pressed += (object sender, GestureEventArgs args) => { //准备执行手势的拖动
 				if (!args.ShouldStart)
 					return;
 
 				log.Trace("HudSystem.DragStart: screen={}", screen);
 				FillScreen(ScreenUtil.NearestBounds(args.Pos.ToPOINT()));
 			};
-			gestureSystem.GestureStarted += ((Gesture gesture, Vec2 pos, bool isClick) args) => //手势开始
+			gestureSystem.gesture += ((GesturePath gesture, Vec2 pos, bool isClick) args) => //手势开始
 			{
 				clearTimeoutIndicator();
 
@@ -120,22 +122,22 @@ namespace DortaRa.WGApp
 				// The countdown is only armed for non-click starts with a positive timeout, and
 				// only for a single non-scroll key-down or a corner step followed by a non-scroll
 				// key-down.
-				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.StartTimeOut > 0)
+				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.OverlayPriority > 0)
 				{
 					var g = args.gesture;
 					
-					bool oneStepKeyDown = g.Steps.Count == 1 && g.FirstStep() is KeyDownStep k1 && !k1.Key.IsScroll();
-					bool blockKeyDown2ndGesture = g.Steps.Count == 2 && g.FirstStep() is MoveToEdgeCornerStep && g.LastStep() is KeyDownStep k2 && !k2.Key.IsScroll();
+					bool oneStepKeyDown = g.Count == 1 && g.First() is ModifierTrigger k1 && !k1.Key.IsThirdOrFourth();
+					bool blockKeyDown2ndGesture = g.Count == 2 && g.First() is EdgeCornerTarget && g.Last() is ModifierTrigger k2 && !k2.Key.IsThirdOrFourth();
 					if(oneStepKeyDown || blockKeyDown2ndGesture)
 					{
 						// In the first shape the key-down is the first step, in the second it is
 						// the last, so one of the two casts always succeeds.
-						var key = (((g.FirstStep() as KeyDownStep) ?? (g.LastStep() as KeyDownStep))!).Key;
+						var key = (((g.First() as ModifierTrigger) ?? (g.Last() as ModifierTrigger))!).Key;
 
-						int interval = gestureSystem.StartTimeOut;
+						int interval = gestureSystem.OverlayPriority;
 						// Mouse buttons 3 and 4 wait at least 500ms, so a 200ms timeout becomes
 						// 500ms while 800ms stays 800ms.
-						if(key.IsMouse(3) || key.IsMouse(4)) interval = Math.Max(500, interval);
+						if(key.IsFirst(3) || key.IsFirst(4)) interval = Math.Max(500, interval);
 						log.Debug("Start Timeout Indicator Timer: {}ms", interval);
 
 						_timerTimeoutIndicator.Interval = interval;
@@ -149,10 +151,10 @@ namespace DortaRa.WGApp
 					
 				}
 			};
-			gestureSystem._driver.DragDetector.DragMove += (object? o, DragEventArgs e)=> {  //手势运行中鼠标移动
-				var recognizer = gestureSystem._driver.Recognizer;
-				var maxPCount = recognizer.MaxStrokePointCount;
-				if (recognizer.LastStep is KeyDownStep k && k.EatsLaterKeys) return; //block until key up ... kind of a previsionary fix.
+			gestureSystem.context.Settings().Moved += (object? o, MouseMove e)=> {  //手势运行中鼠标移动
+				var recognizer = gestureSystem.context.builder;
+				var maxPCount = recognizer.MaxSpan;
+				if (recognizer.Tail is ModifierTrigger k && k.EatsLaterKeys) return; //block until key up ... kind of a previsionary fix.
 				if (ShowPath && _path.PointCount < maxPCount) {
 					// Points are stored relative to the overlay: a cursor at (1930,50) on a frame
 					// at (1920,0) is appended as (10,50).
@@ -164,17 +166,17 @@ namespace DortaRa.WGApp
 				}
 				clearTimeoutIndicator();
 			};
-			gestureSystem._driver.DragDetector.DragEnd += (object o, DragEndEventArgs e) => { //手势运行完了
+			gestureSystem.context.Settings().Released += (object o, StrokeEndEventArgs e) => { //手势运行完了
 				_path.Clear();
 				clearTimeoutIndicator();
 			};
 
-			gestureSystem.Recognized += (((GestureIntent? intent, bool showoverlay, bool isClick) tuple) => {
+			gestureSystem.intentRecognize += (((GestureIntent? intent, bool showoverlay, bool isClick) tuple) => {
 
 				var (intent, show, isClick) = tuple;
 
 				log.Debug("Recognized: {}", intent?.Name.Value);
-				bool isClickRecog = intent?.Gesture.IsClick() ?? false;
+				bool isClickRecog = intent?.Gesture.IsPressAndHold() ?? false;
 
 				if(!isClickRecog) clearTimeoutIndicator();
 
@@ -193,7 +195,7 @@ namespace DortaRa.WGApp
 				_label.LabelText = intent?.Name.Value;
 				if (show){
 					if (!intent?.DontShowName.Value ?? false){
-						if(this.FadeOutExecuted || (intent!.Gesture.LastStep() is KeyDownStep)){
+						if(this.FadeOutExecuted || (intent!.Gesture.Last() is ModifierTrigger)){
 							
 							ShowGestureToast(intent?.Name.Value!, delay:100, dur: 250, executed: true);
 							
@@ -208,12 +210,12 @@ namespace DortaRa.WGApp
 				}
 			});
 
-			gestureSystem.GestureWillExecute += ((GestureIntent, Gesture) args) =>
+			gestureSystem.intentExecute += ((GestureIntent, GesturePath) args) =>
 			{
 				return;
 			};
 
-			gestureSystem.GestureEnd += (((GestureIntent? intent, Gesture, bool isClick, bool wasExecuted) args) => {
+			gestureSystem.intentUpdate += (((GestureIntent? intent, GesturePath, bool isClick, bool wasExecuted) args) => {
 
 				// Gestures executed on recognition leave the label as the Recognized handler left
 				// it.
@@ -222,7 +224,7 @@ namespace DortaRa.WGApp
 				} else if (args.isClick) {
 
 					if(!(intent?.DontShowName.Value ?? false)){
-						if(this.FadeOutExecuted || (intent!.Gesture.LastStep() is KeyDownStep)){
+						if(this.FadeOutExecuted || (intent!.Gesture.Last() is ModifierTrigger)){
 
 							ShowGestureToast(intent?.Name.Value, delay: 100, dur: 250, executed: true);
 						}else{

@@ -12,6 +12,9 @@ namespace DortaRa.WGApp
 	{
 		float _dpiScale = 1.0f;
 		float _lineWidth = 1.0f;
+		float _borderWidth = 1.0f;
+
+		const int WM_DPICHANGED = 0x02E0;
 
 		public bool Debug { get; set; }
 		PathRenderer Path { get; }
@@ -22,7 +25,13 @@ namespace DortaRa.WGApp
 		{
 			get => _lineWidth;
 			// _lineWidth keeps the unscaled width so a DPI change can rescale it.
-			set => Path.SetLineWidth(_lineWidth = value, 1.0f, 1.0f, _dpiScale);
+			set => Path.SetLineWidth(_lineWidth = value, _borderWidth, 1.0f, _dpiScale);
+		}
+
+		public float BorderWidth
+		{
+			get => _borderWidth;
+			set => Path.SetLineWidth(_lineWidth, _borderWidth = value, 1.0f, _dpiScale);
 		}
 
 		public void Clear() => Path.Clear();
