@@ -63,7 +63,7 @@ namespace DortaRa.WGApp
 		/// Setting this moves the label right away on the screen under the cursor instead of
 		/// waiting for the next gesture.
 		/// </summary>
-		float _gestureNamePos = 0.75f; public float GestureNamePos { set { _gestureNamePos = value; updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos())); } }
+		float _gestureNamePos = 0.75f; public float GestureNamePos { set { _gestureNamePos = value; updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos().GetValueOrDefault())); } }
 
 		Timer _timerTimeoutIndicator = new Timer();
 		TimeoutIndicatorWindow _timeoutIndicator = new TimeoutIndicatorWindow(new Rectangle(0, 0, 24, 24));
@@ -77,7 +77,7 @@ namespace DortaRa.WGApp
 		public OverlayWindow(AppHost gestureSystem) //手势
 		{
 			_inst = this;
-			var screen = ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos());
+			var screen = ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos().GetValueOrDefault());
 			// FillScreen also shrinks the width by one, so for the same screen the Frame setter
 			// sees an equal rectangle and skips repositioning.
 			screen.Width -= 1;
@@ -116,7 +116,7 @@ namespace DortaRa.WGApp
 
 				clearLabelFadeOut(0);
 
-				updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos()));
+				updateLabelPos(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos().GetValueOrDefault()));
 
 
 				// The countdown is only armed for non-click starts with a positive timeout, and
@@ -275,7 +275,7 @@ namespace DortaRa.WGApp
 			_path.TopMost = true;
 			
 		}
-		public void FillCursorScreen() => FillScreen(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos()));
+		public void FillCursorScreen() => FillScreen(ScreenUtil.NearestBounds(User32Ex.TryGetCursorPos().GetValueOrDefault()));
 		#endregion
 
 		public void ShowToast(string text, int delay = 100, int dur = 250, string color = null)
