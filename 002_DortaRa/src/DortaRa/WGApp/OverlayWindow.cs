@@ -216,6 +216,7 @@ namespace DortaRa.WGApp
 			};
 
 			gestureSystem.intentUpdate += (((GestureIntent? intent, GesturePath, bool isClick, bool wasExecuted) args) => {
+				var intent = args.intent;
 
 				// Gestures executed on recognition leave the label as the Recognized handler left
 				// it.
