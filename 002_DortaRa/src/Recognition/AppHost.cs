@@ -104,7 +104,7 @@ namespace Recognition
         public int OverlayPriority
         {
             get => overlayPriority;
-            set => context.Settings().A((overlayPriority = value));
+            set => context.Settings().SetMinIntervalMs((overlayPriority = value));
         }
 
         RxProp<GestureSet> CurrentSet => host.CurrentItem;
@@ -130,17 +130,17 @@ namespace Recognition
             context = kit.Profile;
             CurrentIntent.Subscribe(OnCurrentIntentChanged);
             context.AcceptFilter = OnGestureStarting;
-            context.builder.A(OnGestureUpdated);
+            context.builder.AddCompletionCheck(OnGestureUpdated);
             context.AddGestureCompletedHandler(OnGestureEnded);
-            context.AddGestureCompletedHandler(OnKeyDown);
-            context.AddGestureCompletedHandler(IsExecutionCalled);
+            context.IgnoreKey = OnKeyDown;
+            context.SuppressPointMove = IsExecutionCalled;
         }
 
         /// <summary>
         /// While an intent is executing the overlay gets int.MaxValue. Otherwise it falls back to
         /// OverlayPriority.
         /// </summary>
-        void OnCurrentIntentChanged(GestureIntent value) => context.Settings().A(value != null ? int.MaxValue : OverlayPriority);
+        void OnCurrentIntentChanged(GestureIntent value) => context.Settings().SetMinIntervalMs(value != null ? int.MaxValue : OverlayPriority);
 
         bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
         {
@@ -330,9 +330,9 @@ namespace Recognition
                     toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, host.Preferences, targetMode);
 
                     if(j.Last() is global::App.ModifierTrigger pt1)
-                        pt1.tw = true;
+                        pt1.EatsLaterKeys = true;
 
-                    context.builder.A(true);
+                    context.builder.SetLocked(true);
                 }
 
                 intentRecognize?.Invoke((toBeExecuted, execWhenRecognized, false));

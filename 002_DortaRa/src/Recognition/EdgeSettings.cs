@@ -18,18 +18,18 @@ namespace Recognition
         public bool GetIsEnabled() => isEnabled;
         public void SetIsEnabled(bool value) => isEnabled = value;
 
-        public double GetEdgeThreshold() => Tracker.GetEdgeThreshold();
-        public void SetEdgeThreshold(double value) => Tracker.SetEdgeThreshold(value);
+        public double GetEdgeThreshold() => Tracker.HitDistance;
+        public void SetEdgeThreshold(double value) => Tracker.HitDistance = value;
 
-        public double GetCornerThreshold() => Tracker.GetCornerThreshold();
-        public void SetCornerThreshold(double value) => Tracker.SetCornerThreshold(value);
+        public double GetCornerThreshold() => Tracker.EdgeLeaveDistance;
+        public void SetCornerThreshold(double value) => Tracker.EdgeLeaveDistance = value;
 
-        public RectEdgeCorner GetCurrentCorner() => Tracker.GetCurrentCorner();
+        public RectEdgeCorner GetCurrentCorner() => Tracker.Current;
 
         /// <summary>
         /// Clears the tracked corner back to its default value.
         /// </summary>
-        public void ResetCorner() => Tracker.SetCurrentCorner(default);
+        public void ResetCorner() => Tracker.Current = default;
 
         bool isLocked;
         public bool GetIsLocked() => isLocked;

@@ -35,7 +35,7 @@ namespace Recognition
                 {
                     // After the loop this counts only pairs where both sides are point segments.
                     pointPairs--;
-                    double distance = mine.DistanceTo(theirs);
+                    double distance = mine.Distance(theirs);
                     if (double.IsPositiveInfinity(distance))
                         return double.PositiveInfinity;
                     total += distance;
@@ -49,7 +49,7 @@ namespace Recognition
                 {
                     if (this[i] is PointsSegment mine && other[i] is PointsSegment theirs)
                     {
-                        double distance = mine.DistanceTo(theirs);
+                        double distance = mine.Distance(theirs);
                         if (double.IsPositiveInfinity(distance))
                             return double.PositiveInfinity;
                         total += distance;
@@ -71,7 +71,7 @@ namespace Recognition
 
             for (int i = 0; i < count; i++)
             {
-                if (double.IsPositiveInfinity(this[i].DistanceTo(prefix[i])))
+                if (double.IsPositiveInfinity(this[i].Distance(prefix[i])))
                     return false;
             }
             return true;
@@ -95,7 +95,7 @@ namespace Recognition
         {
             target.Clear();
             foreach (GestureStroke stroke in this)
-                target.Add(stroke.Clone());
+                target.Add(stroke.Next());
         }
 
         public GesturePath Clone()

@@ -35,7 +35,7 @@ namespace Recognition
         public StrokeCallbacks Strokes() => strokes;
 
         public Func<(GesturePath, Vec2, bool), bool> AcceptFilter { private get; set; }
-        public Func<KeyData, bool> IgnoreKey { private get; set; }
+        public Func<TypedId, bool> IgnoreKey { private get; set; }
         public Func<bool> SuppressPointMove { private get; set; }
 
         public void AddGestureCompletedHandler(Func<GesturePath, bool, bool> handler) => gestureCompleted += handler;
@@ -77,26 +77,26 @@ namespace Recognition
                 state = TrackState.Stroke;
                 builder.Reset(false);
                 if (DateTime.UtcNow - lastCornerHover.time < TimeSpan.FromMilliseconds(100))
-                    builder.AddCorner(lastCornerHover.corner, e.GetPosition(), false);
+                    builder.AddCorner(lastCornerHover.corner, e.Pos, false);
             }
             else if (state == TrackState.Edge || state == TrackState.EdgeRejected)
             {
                 // During an edge track the path restarts from the current corner, then gets the
                 // key below.
                 builder.Reset(true);
-                builder.AddCorner(Edges().GetCurrentCorner(), e.GetPosition(), false);
+                builder.AddCorner(Edges().GetCurrentCorner(), e.Pos, false);
             }
 
-            builder.AddKey(e.GetKey().Value, e.GetPosition(), false);
+            builder.AddKey(e.Key.Value, e.Pos, false);
             // With no AcceptFilter set, every step counts as rejected.
-            if (AcceptFilter?.Invoke((builder.GetItems(), e.GetPosition(), false)) ?? false)
+            if (AcceptFilter?.Invoke((builder.GetItems(), e.Pos, false)) ?? false)
             {
-                e.SetHandled(true);
+                e.SetShouldStart(true);
                 builder.Validate();
                 // An exclusive modifier as head stops the event from reaching other handlers.
                 if (builder.Head is ModifierTrigger trigger && trigger.IsExclusive)
                 {
-                    e.SetSwallowed(true);
+                    e.Swallowed = true;
                     return;
                 }
             }
@@ -114,21 +114,21 @@ namespace Recognition
                     // Retry the key alone without the corner; if that fails too, the path goes
                     // back to just the corner.
                     builder.Reset(false);
-                    builder.AddKey(e.GetKey().Value, e.GetPosition(), false);
-                    if (AcceptFilter?.Invoke((builder.GetItems(), e.GetPosition(), false)) ?? false)
+                    builder.AddKey(e.Key.Value, e.Pos, false);
+                    if (AcceptFilter?.Invoke((builder.GetItems(), e.Pos, false)) ?? false)
                     {
-                        e.SetHandled(true);
+                        e.SetShouldStart(true);
                         builder.Validate();
                         if (builder.Head is ModifierTrigger trigger2 && trigger2.IsExclusive)
                         {
-                            e.SetSwallowed(true);
+                            e.Swallowed = true;
                             return;
                         }
                     }
                     else
                     {
                         builder.Reset(false);
-                        builder.AddCorner(Edges().GetCurrentCorner(), e.GetPosition(), false);
+                        builder.AddCorner(Edges().GetCurrentCorner(), e.Pos, false);
                     }
                 }
             }
@@ -156,7 +156,7 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointFilter(KeyData key, Vec2 pos)
+        bool OnPointFilter(TypedId key, Vec2 pos)
         {
             logger.Debug(Resources.StringTable.Text142(), key, state);
             // Steps are claimed only during a gesture and when IgnoreKey does not exclude them.
@@ -167,7 +167,7 @@ namespace Recognition
             {
                 // Wheel ticks inside DebounceInterval are claimed but not recorded; with 100 ms,
                 // ticks at 0, 40 and 120 ms record the first and the last.
-                if (key.IsWheel())
+                if (key.IsThirdOrFourth())
                 {
                     var now = DateTime.UtcNow;
                     if (now - lastDebounce < DebounceInterval)
@@ -187,7 +187,7 @@ namespace Recognition
                 logger.Trace(Resources.StringTable.Text144());
                 builder.AddCorner(Edges().GetCurrentCorner(), pos, false);
                 builder.AddKey(key, pos, false);
-                if (key.IsWheel())
+                if (key.IsThirdOrFourth())
                 {
                     var now = DateTime.UtcNow;
                     if (now - lastDebounce < DebounceInterval)
@@ -210,7 +210,7 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointHeld(KeyData key)
+        bool OnPointHeld(TypedId key)
         {
             logger.Debug(Resources.StringTable.Text145(), key, state);
             if (state.HasValue)
@@ -224,17 +224,17 @@ namespace Recognition
             if (SuppressPointMove?.Invoke() ?? false) return;
 
             state = TrackState.Stroke;
-            builder.AddPoint(e.GetPosition(), true);
+            builder.AddPoint(e.Pos, true);
         }
 
         void OnReleased(object sender, StrokeEndEventArgs e)
         {
-            logger.Debug(Resources.StringTable.Text146(), e.GetKey());
+            logger.Debug(Resources.StringTable.Text146(), e.Key);
             // Complete clears state, so it is saved first to decide between keeping the corner and
             // a full reset.
             var previous = state;
-            if (Complete(e.GetCancelled()))
-                e.SetHandled(true);
+            if (Complete(e.IsTimeout))
+                e.SetValid(true);
 
             if (previous == TrackState.Edge || previous == TrackState.EdgeRejected)
             {
@@ -269,7 +269,7 @@ namespace Recognition
             }
 
             // With no held anchor, the corner gesture finishes at once.
-            if (!Settings().GetIsActive() || Settings().GetAnchor() == KeyData.None)
+            if (!Settings().GetIsActive() || Settings().GetAnchor() == default(TypedId))
             {
                 Complete(false);
                 builder.Reset(false);
@@ -327,11 +327,11 @@ namespace Recognition
         {
             bool single = gesture.Count == 1
                 && gesture.First() is ModifierTrigger first
-                && !first.Key.IsWheel();
+                && !first.Key.IsThirdOrFourth();
             bool afterEdge = gesture.Count == 2
                 && gesture.First() is EdgeCornerTarget
                 && gesture.Last() is ModifierTrigger last
-                && !last.Key.IsWheel();
+                && !last.Key.IsThirdOrFourth();
             return single | afterEdge;
         }
     }

@@ -409,7 +409,7 @@ class MainApplication : System.Windows.Application
         _inputHook.AddFailureHandler(onInputHookFailed);
 
         var recognizer = new GestureRecognizer(new ClickGesture(_inputHook), new WheelGesture(_inputHook), new ScreenEdgeWatcher(_inputHook));
-        recognizer.Settings().TriggerKeys().AddRange(new[] { KeyData.CreateFirst(0L), KeyData.CreateFirst(1L), KeyData.CreateFirst(2L), KeyData.CreateFirst(3L), KeyData.CreateFirst(4L) });
+        recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
 
         var viewModel = new ItemViewModel
         {
@@ -676,7 +676,7 @@ class MainApplication : System.Windows.Application
                                         if (last == null)
                                         {
                                             last = g;
-                                            g.MergeTo(new Vec2(0, 0));
+                                            g.Append(new Vec2(0, 0));
                                         }
                                         else
                                         {
@@ -686,8 +686,8 @@ class MainApplication : System.Windows.Application
                                         // This is applied once for every segment in the run,
                                         // including the kept one. A run of three subtracts 50
                                         // times each of the three direction vectors from the kept
-                                        // segment's start.
-                                        last.MergeTo(last.GetFrom() - g.Direction.ToVec2() * 50);
+                                        // segment's last point.
+                                        last.Append(last.Last() - g._direction.ToVec2() * 50);
                                     }
                                     else
                                     {
@@ -695,9 +695,9 @@ class MainApplication : System.Windows.Application
                                     }
                                 }
                                 
-                                foreach (TrackItem trajectory in gesture.Gesture)
+                                foreach (GestureStroke trajectory in gesture.Gesture)
                                 {
-                                    if (trajectory is PointsSegment m) m.ValidateDirBasedOnRange();
+                                    if (trajectory is PointsSegment m) m.Reverse();
                                 }
                             }
                         }
@@ -777,15 +777,15 @@ class MainApplication : System.Windows.Application
         triggers.Clear();
         // The modifier triggers use key ids 1, 2, 0, 3 and 4, the same ids registered as
         // TriggerKeys in InitWg, and the one with id 0 starts disabled.
-        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(KeyData.CreateFirst(1L)) }, true));
-        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(KeyData.CreateFirst(2L)) }, true));
+        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.CreateFirst(1L)) }, true));
+        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.CreateFirst(2L)) }, true));
         {
-            var trigger = new TriggerDef(new GesturePath { new ModifierTrigger(KeyData.CreateFirst(0L)) }, true);
+            var trigger = new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.CreateFirst(0L)) }, true);
             trigger.Enabled.Value = false;
             triggers.Add(trigger);
         }
-        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(KeyData.CreateFirst(3L)) }, true));
-        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(KeyData.CreateFirst(4L)) }, true));
+        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.CreateFirst(3L)) }, true));
+        triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.CreateFirst(4L)) }, true));
         
         foreach (RectEdge edge in EnumInfo<RectEdge>.Values)
         {
@@ -793,22 +793,22 @@ class MainApplication : System.Windows.Application
             // and RectCorner values being valid RectEdgeCorner values.
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge) }, true));
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new NoModifiers(false) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(KeyData.CreateFirst(1L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(KeyData.CreateFirst(2L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(KeyData.CreateFirst(0L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(KeyData.CreateFirst(3L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(KeyData.CreateFirst(4L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(TypedId.CreateFirst(1L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(TypedId.CreateFirst(2L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(TypedId.CreateFirst(0L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(TypedId.CreateFirst(3L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)edge), new ModifierTrigger(TypedId.CreateFirst(4L)) }, true));
         }
 
         foreach (RectCorner corner in EnumInfo<RectCorner>.Values)
         {
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner) }, true));
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new NoModifiers(false) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(KeyData.CreateFirst(1L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(KeyData.CreateFirst(2L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(KeyData.CreateFirst(0L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(KeyData.CreateFirst(3L)) }, true));
-            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(KeyData.CreateFirst(4L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(TypedId.CreateFirst(1L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(TypedId.CreateFirst(2L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(TypedId.CreateFirst(0L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(TypedId.CreateFirst(3L)) }, true));
+            triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget((RectEdgeCorner)corner), new ModifierTrigger(TypedId.CreateFirst(4L)) }, true));
         }
     }
     

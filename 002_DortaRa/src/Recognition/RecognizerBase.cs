@@ -15,9 +15,9 @@ namespace Recognition
         public System.EventHandler<StrokeEndEventArgs> Released;
 
         private bool isActive;
-        private KeyData? anchor;
+        private TypedId? anchor;
 
-        public abstract void ApplyAnchor(KeyData? e);
+        public abstract void ApplyAnchor(TypedId? e);
         public abstract void Reset();
 
         public abstract void OnActiveChanged();
@@ -28,13 +28,13 @@ namespace Recognition
         /// <summary>
         /// Returns the live list, so callers that change it change this object's state.
         /// </summary>
-        public List<KeyData> GetRecentPoints() => recentPoints;
+        public List<TypedId> GetRecentPoints() => recentPoints;
 
         public bool GetIsActive() => isActive;
         protected void SetIsActive(bool value) => isActive = value;
 
-        public KeyData? GetAnchor() => anchor;
-        protected void SetAnchor(KeyData? value) => anchor = value;
+        public TypedId? GetAnchor() => anchor;
+        protected void SetAnchor(TypedId? value) => anchor = value;
 
         public int GetPointSpacing() => pointSpacing;
         public void SetPointSpacing(int value) => pointSpacing = value;
@@ -60,7 +60,7 @@ namespace Recognition
         /// Defaults: 250 ms minimum interval and 20 units between recorded points.
         /// </summary>
         private int minIntervalMs = 250;
-        private readonly List<KeyData> recentPoints = new List<KeyData>(5);
+        private readonly List<TypedId> recentPoints = new List<TypedId>(5);
         private int pointSpacing = 20;
     }
 }

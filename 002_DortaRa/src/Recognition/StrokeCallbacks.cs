@@ -9,8 +9,8 @@ namespace Recognition
     /// </summary>
     internal abstract class StrokeCallbacks
     {
-        public Func<KeyData, Vec2, bool> PointFilter;
-        public Func<KeyData, bool> PointHeld;
+        public Func<TypedId, Vec2, bool> PointFilter;
+        public Func<TypedId, bool> PointHeld;
         public Action<Vec2> PointMoved;
     }
 }

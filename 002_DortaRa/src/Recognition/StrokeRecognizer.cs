@@ -34,7 +34,7 @@ namespace Recognition
    		private int tolerance = 30;
    		private ObjectPool<EdgeCornerTarget> cornerPool = new ObjectPool<EdgeCornerTarget>(()=>new EdgeCornerTarget(default(RectEdgeCorner)));
 		private ObjectPool<PointsSegment> segmentPool = new ObjectPool<PointsSegment>(()=>new PointsSegment(512));
-		private ObjectPool<ModifierTrigger> keyPool = new ObjectPool<ModifierTrigger>(()=>new ModifierTrigger(default(KeyData)));
+		private ObjectPool<ModifierTrigger> keyPool = new ObjectPool<ModifierTrigger>(()=>new ModifierTrigger(default(TypedId)));
 
 		public int GetTolerance() { return tolerance; }
 		public void SetTolerance(int value) { tolerance = value; }
@@ -46,8 +46,8 @@ namespace Recognition
 
 		public GesturePath GetItems() { return items; }
 		public int ItemCount() => items.Count;
-		public TrackItem Head => GetItems().First();
-		public TrackItem Tail => GetItems().Last();
+		public GestureStroke Head => GetItems().First();
+		public GestureStroke Tail => GetItems().Last();
 		public bool GetLocked() { return locked; }
 		public void SetLocked(bool value) { locked = value; }
 
@@ -88,19 +88,19 @@ namespace Recognition
 			if(TriggerHitTest) Validate();
 		}
 
-		public void AddKey(KeyData keyData, Vec2 position, bool notify=false)
+		public void AddKey(TypedId keyData, Vec2 position, bool notify=false)
 		{
         	var seq = items;
 			if (seq.Count >= MaxItems) return;
 			lastPoint = position;
 			ModifierTrigger key;
-			if(seq.Count > 1 && seq[seq.Count - 1] is ModifierTrigger lastKey && lastKey.tw)
+			if(seq.Count > 1 && seq[seq.Count - 1] is ModifierTrigger lastKey && lastKey.EatsLaterKeys)
 				lastKey.Key = keyData;
 			else
 			{
 				key = keyPool.Get();
 				key.Key = keyData;
-				key.tw = false;
+				key.EatsLaterKeys = false;
 				seq.Add(key);
 			}
 			if (notify) Validate();
@@ -114,10 +114,10 @@ namespace Recognition
     		if (GetLocked()) return;
     		if (items.Count >= MaxItems) return;
     		var last = items.Last() as PointsSegment;
-    		if(last != null && last.c() > MaxSpan) return; // too long
+    		if(last != null && last.Count() > MaxSpan) return; // too long
 
     		var lastKey = items.Last() as ModifierTrigger;
-    		if(lastKey != null && lastKey.tw) return;
+    		if(lastKey != null && lastKey.EatsLaterKeys) return;
 
     		// The first point only sets the anchor and adds no item.
     		if(lastPoint == null)
@@ -157,20 +157,20 @@ namespace Recognition
     		if (lastSeg == null)
     		{
     			var seg = segmentPool.Get();
-    			seg.b();
-    			seg.A(start);
-    			seg.A(point);
+    			seg.Clear();
+    			seg.Append(start);
+    			seg.Append(point);
     			items.Add(seg);
     		}
     		else
     		{
-    			lastSeg.A(point);
+    			lastSeg.Append(point);
     		}
 
     		if (notify) Validate();
     	}
 
-		void Recycle(TrackItem item)
+		void Recycle(GestureStroke item)
 		{
 			EdgeCornerTarget corner;
 			if((corner = item as EdgeCornerTarget) != null)

@@ -1,4 +1,3 @@
-using CSharpVitamins;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Recognition;

@@ -83,7 +83,7 @@ class MenuCommand : ICommand
 
 	static GesturePath _fakeGesture = new()
 	{
-		new ModifierTrigger(GestureKey.RButton), 
+		new ModifierTrigger(TypedId.FirstOne), 
 		new PointsSegment(64)
 	};
 	

@@ -243,7 +243,7 @@ namespace DortaRa.WGApp.Command
             }
         }
 
-        public KeyDownResult OnKeyDown(KeyCode key)
+        public KeyDownResult OnKeyDown(TypedId key)
         {
             // In Mapping mode, keys pressed during the gesture are swallowed and redispatched when
             // it ends, so they do not land between the down and the up.

@@ -4,15 +4,14 @@ using System.Linq;
 using DortaRa.CGMath;
 using DortaRa.StdEx;
 using DortaRa.RxEx;
-using static DortaRa.WGCore.Win32.WinUserAPI;
 
-namespace DortaRa.WGCore {
+namespace App {
     /// <summary>
     /// A mouse stroke kept as corner points plus a polar form: for each corner, its position along
     /// the stroke (0 to 1 once normalized) and the direction of the segment leaving it.
     /// </summary>
     [SerializationTypeId("Stroke")]
-    public class StrokeStep : IStep {
+    class PointsSegment : GestureStroke {
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         [NonSerialized] private List<Vec2> _points;
         private double _curAngle = 0;
@@ -44,16 +43,16 @@ namespace DortaRa.WGCore {
         [Obsolete("only for migrating; since 2.2.0")]
         public AxisDir Direction { set { _direction = value; } }
 
-        public IStep Clone() => new StrokeStep(new List<Vec2>(_points)) {
+        public override GestureStroke Next() => new PointsSegment(new List<Vec2>(_points)) {
             _curAngle = this._curAngle,
             _polarDirty = this._polarDirty,
             _polar = new List<Vec2>(_polar),
             _polarLens = new List<double>(_polarLens),
         };
 
-        public StrokeStep(int capacity = 64) { _points = new List<Vec2>(capacity); }
+        public PointsSegment(int capacity = 64) { _points = new List<Vec2>(capacity); }
 
-        private StrokeStep(List<Vec2> points) { _points = points; }
+        private PointsSegment(List<Vec2> points) { _points = points; }
         
         public IReadOnlyList<Vec2> GetPoints() => _points;
 
@@ -168,8 +167,8 @@ namespace DortaRa.WGCore {
 
         // Match logic
         
-        public double HitTest(IStep step) {
-            if (!(step is StrokeStep stk)) return Double.PositiveInfinity;
+        public override double Distance(GestureStroke step) {
+            if (!(step is PointsSegment stk)) return Double.PositiveInfinity;
             
             // Both sides need a direction, and candidates with more than 128 corners are rejected.
             if (_points.Count < 2 || stk._points.Count < 2 || stk._points.Count > 128) return Double.PositiveInfinity;
@@ -194,63 +193,7 @@ namespace DortaRa.WGCore {
         /// <summary>
         /// Equal only on an exact match, at distance 0.
         /// </summary>
-        public override bool Equals(object obj) => this == obj || HitTest(obj as StrokeStep) == 0;
+        public override bool Equals(object obj) => this == obj || Distance(obj as PointsSegment) == 0;
         public override string ToString() => "(...)";
-    }
-
-    [SerializationTypeId("KeyDown")]
-    public class KeyDownStep : IStep {
-        public const string SCROLL_UP_CHAR    = "▲";
-        public const string SCROLL_DOWN_CHAR  = "▼";
-        public const string SCROLL_LEFT_CHAR  = "◀\uFE0E";
-        public const string SCROLL_RIGHT_CHAR = "►";
-
-        [System.NonSerialized] public bool EatsLaterKeys = false;
-
-        public Key Key { get; set; }
-
-        public IStep Clone() => new KeyDownStep(Key);
-        
-        public KeyDownStep(Key key) { Key = key; }
-
-        public double HitTest(IStep step) {
-            var kds = step as KeyDownStep;
-            if (kds == null || kds.Key != this.Key) return double.PositiveInfinity;
-            return 0;
-        }
-
-        public override bool Equals(object obj) => HitTest(obj as KeyDownStep) == 0;
-        /// <summary>
-        /// For horizontal scroll, a positive code shows left. For vertical scroll, zero or positive
-        /// shows up.
-        /// </summary>
-        public override string ToString() => Key.IsHScroll() ? (Key.Code>0? SCROLL_LEFT_CHAR: SCROLL_RIGHT_CHAR) : Key.IsVScroll() ? (Key.Code>=0? SCROLL_UP_CHAR: SCROLL_DOWN_CHAR) : Key.IsKeyboard() ? ((Keys)Key.Code).PrettyName() : Key.ToString();
-    }
-
-    [SerializationTypeId("Scroll")]
-    public class ScrollStep : IStep {
-        public const string HSCROLL_CHAR = "⬌";
-        public const string VSCROLL_CHAR = "⬍";
-
-        public bool IsHorizontal { get; set; }
-
-        public IStep Clone() => new ScrollStep(IsHorizontal);
-        
-        public ScrollStep(bool isHorizontal) {
-            IsHorizontal = isHorizontal;
-        }
-
-        /// <summary>
-        /// Matches a scroll key on the same axis in either direction. Another ScrollStep is not
-        /// matched here, only through Equals.
-        /// </summary>
-        public double HitTest(IStep step) {
-            var kds = step as KeyDownStep;
-            if (kds == null || !(kds.Key.IsHScroll() && this.IsHorizontal || kds.Key.IsVScroll() && !this.IsHorizontal)) return double.PositiveInfinity;
-            return 0;
-        }
-
-        public override bool Equals(object obj) => this == obj || obj is ScrollStep stp && stp.IsHorizontal == this.IsHorizontal;
-        public override string ToString() => IsHorizontal ? HSCROLL_CHAR : VSCROLL_CHAR;
     }
 }
