@@ -161,7 +161,7 @@ namespace DortaRa.WGApp
 					Vec2 ppp = e.Pos - _path.Frame.Location.ToVec2();
 
 					_path.Append(ppp);
-				}else{
+				}else if (ShowPath){
 					FadeOutLabel("💀", Brushes.Red, delay:100, dur: 250);
 				}
 				clearTimeoutIndicator();
