@@ -232,9 +232,9 @@ namespace Automation {
 			SetAnchor(anchor);
             // Requires pressEvent to be set; OnPress stores it before calling this.
             var loc = pressEvent.Value.Location;
-			var invoked = Pressed?.Invoked(this, PressedArgs.Set(anchor, loc.XY())).GetHandled() ?? false;
+			var invoked = Pressed?.Invoked(this, PressedArgs.Reset(anchor, loc.XY())).ShouldStart ?? false;
 			SetIsActive(invoked);
-			var lastInvoked = PressedArgs.GetHold();
+			var lastInvoked = PressedArgs.Swallowed;
 			if(!GetIsActive())
 				OnActiveChanged();
 
@@ -287,7 +287,7 @@ namespace Automation {
 					locOrigin = origin;
 				}
 				
-				var invoked = Released?.Invoked(this, ReleasedArgs.Set(gesture, locOrigin_.Location.XY(), wavingLast, waving)).GetHandled() ?? wavingLast;
+				var invoked = Released?.Invoked(this, ReleasedArgs.Reset(gesture, locOrigin_.Location.XY(), wavingLast, waving)).IsValidDrag ?? wavingLast;
 				// No replay once a handler took the gesture or another button was pressed during
 				// the hold.
 				if (invoked || wavingPopped)
@@ -473,7 +473,7 @@ namespace Automation {
 				if(POINT_Ext.DistanceSquared(lastMovePoint, point) >= sensitivity)
 				{
 					lastMovePoint = point;
-					Moved?.Invoke(this, MovedArgs.Set(gesture1, point.XY()));
+					Moved?.Invoke(this, MovedArgs.Reset(gesture1, point.XY()));
 				}
 			}
         }
@@ -507,7 +507,7 @@ namespace Automation
 				return;
 
 			// Read before Tracker.Update so the comparison below sees edge transitions.
-			lastEdge = Tracker.GetEdgeCorner();
+			lastEdge = GetCurrentCorner();
 
 			if (!User32Ex.TryGetCursorPos().Let(out var cursor))
 				return;
@@ -525,7 +525,7 @@ namespace Automation
 			Tolerance = dist;
 
 			if(GetIsLocked()) return;
-			var edge = Tracker.GetEdgeCorner();
+			var edge = GetCurrentCorner();
 			if(edge != lastEdge)
 			{
 				// Leaving an edge or corner reports the old one and deactivates swiping.
