@@ -29,8 +29,9 @@ static class AppEnvironment
 
     public static string[] GetResourceNames(string resourcesSubDir = "Resources")
     {
-        // Lists folders starting with "strings__"; a missing Resources folder makes this throw.
-        var ret = Directory.GetDirectories(Path.Combine(_myDir, resourcesSubDir), "strings__*");
+        // Lists the language folders, each named by its culture; a missing Resources folder makes
+        // this throw.
+        var ret = Directory.GetDirectories(Path.Combine(_myDir, resourcesSubDir));
         for (var i = 0; i < ret.Length; i++)
             ret[i] = Path.GetFileNameWithoutExtension(ret[i]);
 
@@ -50,9 +51,9 @@ static class AppEnvironment
 
         var fileName = $"{baseName}.{name}";
         
-        // The culture folder gets "~" appended, e.g. lang "x" and name "a.json" give
-        // Resources/x~/a.json.
-        var path = Path.Combine(_myDir, resourcesSubDir, lang + "~", fileName);
+        // The culture folder is named by the culture, e.g. lang "x" and name "a.json" give
+        // Resources/x/a.json.
+        var path = Path.Combine(_myDir, resourcesSubDir, lang, fileName);
         if(File.Exists(path))
             return path;
 

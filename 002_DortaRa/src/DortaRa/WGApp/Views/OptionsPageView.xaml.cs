@@ -40,7 +40,7 @@ namespace DortaRa.WGApp.Views
         /// "Auto" is always the first entry, ahead of every resource name; each item's description
         /// is looked up under the key "Lang_" plus its code.
         /// </summary>
-        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames("Resources").Prepend("Auto")
+        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames(Resources.StringTable.Text208()).Prepend("Auto")
             .Select(l => new LangItem(l, LangDict.Shared.Get($"Lang_{l}")))
             .ToArray();
 

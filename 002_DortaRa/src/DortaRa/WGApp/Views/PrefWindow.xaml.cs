@@ -179,16 +179,16 @@ namespace DortaRa.WGApp.Views
             {
                 try
                 {
-                    var dir = SettingsStorage.UserCfgDir;
+                    var dir = SettingsStorage.DataDir;
                     string p = f.FileName;
                     // Deleting first is needed because ZipFile.CreateFromDirectory throws if the
                     // destination file already exists.
                     if (File.Exists(p)) File.Delete(p);
                     // Flushes the current gestures, settings and version file to disk so the zip
                     // captures the live state.
-                    SettingsStorage.Save((GestureSet)null, null);
-                    SettingsStorage.Save((AppSettings)null, null);
-                    SettingsStorage.WriteVersion(Path.Combine(SettingsStorage.UserCfgDir, "Version"));
+                    SettingsStorage.SaveGestures(null, null);
+                    SettingsStorage.SaveSettings(null, null);
+                    SettingsStorage.WriteVersionFile(Path.Combine(SettingsStorage.DataDir, "Version"));
                     // The zip is taken from the whole user config directory without a base folder,
                     // so files sit at the archive root where import expects them.
                     ZipFile.CreateFromDirectory(dir, p, CompressionLevel.Fastest, false);
@@ -218,8 +218,8 @@ namespace DortaRa.WGApp.Views
                     // Runs before anything is applied, so an incompatible backup that throws
                     // leaves the current settings unchanged.
                     SettingsStorage.CheckCompatibility(Path.Combine(unzipTo, "Version"));
-                    SettingsStorage.CopySettings(AppSettings.Instance(), Path.Combine(unzipTo, SettingsStorage.SETTING_FILE));
-                    AppHost.Instance().RxData.GestureTreeData.Value = SettingsStorage.LoadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
+                    SettingsStorage.LoadSettings(AppSettings.Instance(), Path.Combine(unzipTo, SettingsStorage.SETTING_FILE));
+                    AppHost.Instance().RxData.GestureTreeData.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
                 }
                 catch (Exception ex)
                 {
@@ -235,15 +235,15 @@ namespace DortaRa.WGApp.Views
                     PInvoke.User32.MessageBoxOptions.MB_ICONQUESTION | PInvoke.User32.MessageBoxOptions.MB_OKCANCEL)
                 == PInvoke.User32.MessageBoxResult.IDCANCEL)
                 return;
-            string gstFile = AppEnvironment.GetResourcePath("gestures", "json", "Resources");
-            string settingFile = AppEnvironment.GetResourcePath("prefs", "json", "Resources");
-            using (var stm = File.OpenText(AppEnvironment.GetResourcePath("tr_bootstrap", "json", "Resources")))
+            string gstFile = AppEnvironment.GetResourcePath(Resources.StringTable.Text234(), Resources.StringTable.Text228(), Resources.StringTable.Text208());
+            string settingFile = AppEnvironment.GetResourcePath(Resources.StringTable.Text232(), Resources.StringTable.Text228(), Resources.StringTable.Text208());
+            using (var stm = File.OpenText(AppEnvironment.GetResourcePath(Resources.StringTable.Text236(), Resources.StringTable.Text228(), Resources.StringTable.Text208())))
             using (var reader = new JsonTextReader(stm))
             {
                 // Settings are copied from the bundled defaults; gestures are loaded from the
                 // bundled file and published only after their names are translated.
-                SettingsStorage.CopySettings(AppSettings.Instance(), settingFile);
-                var gt = SettingsStorage.LoadGestures(gstFile);
+                SettingsStorage.LoadSettings(AppSettings.Instance(), settingFile);
+                var gt = SettingsStorage.ReadGestures(gstFile);
                 var dict = new LangDict("bootstrap",
                     JsonSerializer.Create(new JsonSerializerSettings()
                     {
