@@ -9,14 +9,14 @@ using DortaRa.StdEx;
 namespace DortaRa.WGApp.Views
 {
     /// <summary>
-    /// Licence and version data for the about page; licence values come from SelectionTracker.A().
+    /// Licence and version data for the about page; licence values come from SelectionTracker.Instance().
     /// </summary>
     class AboutPageViewModel
     {
-        public RxProp<string> User => SelectionTracker.A().User;
-        public RxProp<string> Serial => SelectionTracker.A().Serial;
-        public RxProp<object> Data => SelectionTracker.A().Data;
-        public IObservable<bool> IsValid => SelectionTracker.A().IsValid;
+        public RxProp<string> User => SelectionTracker.Instance().User;
+        public RxProp<string> Serial => SelectionTracker.Instance().Serial;
+        public RxProp<object> Data => SelectionTracker.Instance().Data;
+        public IObservable<bool> IsValid => SelectionTracker.Instance().IsValid;
 
         public IObservable<string> ResultMsg => IsValid.Select(v=>LangDict.Shared.Get(v ? "VALID_LICENSE" : "INVALID_LICENSE"));
         public string Version => $"{AppEnvironment.GetAppVersion()}";

@@ -38,7 +38,7 @@ internal class IntentListViewModel : TreeViewModel
     {
         get
         {
-            return SelectionTracker.Current().IsValid;
+            return SelectionTracker.Instance().IsValid;
         }
     }
 

@@ -64,7 +64,7 @@ class OptionsPageViewModel : RcViewModel
 
 	public RxProp<string> PauseResumeHotkey => Instance().PauseResumeHotkey;
 	public RxProp<int> StrokeMinMove => Instance().StrokeMinMove;
-	public RxProp<bool> Selected => SelectionTracker.A().IsValid;
+	public RxProp<bool> Selected => SelectionTracker.Instance().IsValid;
 	public RxProp<string> Language => Instance().Language;
 	public RxProp<bool> DisableInFullScreen => Instance().DisableInFullscreen;
 

@@ -27,7 +27,7 @@ class GestureListPageViewModel : RcViewModel
 	public RxProp<IntentDetailViewModel?> IntentDetail => Get<IntentDetailViewModel?>(true, nameof(IntentDetail));
 	public RxProp<IntentListViewModel?>? Intents => Get<IntentListViewModel?>(true, nameof(Intents));
 
-	public RxProp<bool> Selected => SelectionTracker.Current().IsValid;
+	public RxProp<bool> Selected => SelectionTracker.Instance().IsValid;
 
 
 
