@@ -61,12 +61,12 @@ readonly struct TypedId : IEquatable<TypedId>
     }
 
 
-    public TypedId(string key, long value)
+    public TypedId(string category, long number)
     {
-        // string.Intern throws on null, so a null key fails here; default(TypedId) still has a
-        // null Category.
-        Category = string.Intern(key);
-        Number = value;
+        // string.Intern throws on null, so a null category fails here; default(TypedId) still has
+        // a null Category.
+        Category = string.Intern(category);
+        Number = number;
     }
 
     /// <summary>
