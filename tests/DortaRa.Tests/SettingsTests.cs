@@ -105,14 +105,20 @@ public class SettingsTests
         Assert.Equal(3.5f, settings.PathLineWidth.Value);
     }
 
+    static string Resource(string name) => AppEnvironment.GetResourcePath(name, Resources.StringTable.Text228(), Resources.StringTable.Text208());
+
     [Fact]
-    public void TheShippedDefaultSettingsLoad()
+    public void TheShippedFilesAreFoundAndLoad()
     {
-        var resources = Path.Combine(AppContext.BaseDirectory, Resources.StringTable.Text208());
+        Assert.Equal(new[] { Resources.StringTable.Text210() }, AppEnvironment.GetResourceNames(Resources.StringTable.Text208()));
+        var dictionary = Resource(Resources.StringTable.Text227());
+        Assert.Equal(Resources.StringTable.Text210(), Path.GetFileName(Path.GetDirectoryName(dictionary)));
+        Assert.NotEmpty(Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(dictionary)));
+
         var settings = AppSettings.Instance();
         settings.ShowStatusIcon.Value = false;
         settings.StartDragTimeout.Value = 0;
-        SettingsStorage.LoadSettings(settings, Path.Combine(resources, Resources.StringTable.Text232() + "." + Resources.StringTable.Text228()));
+        SettingsStorage.LoadSettings(settings, Resource(Resources.StringTable.Text232()));
 
         Assert.True(settings.ShowStatusIcon.Value);
         Assert.Equal(250, settings.StartDragTimeout.Value);
