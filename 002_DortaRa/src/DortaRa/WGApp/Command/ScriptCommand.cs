@@ -63,27 +63,40 @@ end";
 						WG.Log(e);
 					}
 
-					// Each run gets a new Lua state, which is disposed at the end, so no globals
-					// carry over from one gesture to the next.
-					using var lua = new Lua(openLibs: true) { State = { Encoding = Encoding.UTF8 } };
-
-					lua.LoadCLRPackage();
-					lua.DoString(@"require 'luanet'
-import 'System.Windows'", "scriptCommand");
-					// Errors in the script, or a missing function, are logged and never passed
-					// back to the caller.
-					try
-					{
-						lua.DoString(code, "scriptCommand");
-						var func = (WgActionFunction)lua.GetFunction(typeof(WgActionFunction), StringTable.Text620());
-						func(PositionConverter.A(query.Pos), new IntPtr(query.WinId), new IntPtr(query.Pid), exe!, title, mode.ToString());
-					}
-					catch (Exception e)
-					{
-						log.Error(StringTable.Text621(), e);
-						WG.Log(e);
-					}
+					Run(code, PositionConverter.ToPoint(query.Pos), new IntPtr(query.WinId), new IntPtr(query.Pid), exe!, title, mode.ToString());
 				});
+			}
+		}
+
+		/// <summary>
+		/// Runs code and calls its action function with the target's values; WG is a global of
+		/// the script.
+		/// </summary>
+		internal static void Run(string code, POINT pos, IntPtr wid, IntPtr pid, string exe, string title, string mode)
+		{
+			// Each run gets a new Lua state, which is disposed at the end, so no globals
+			// carry over from one gesture to the next.
+			using var lua = new Lua(openLibs: true) { State = { Encoding = Encoding.UTF8 } };
+
+			lua.LoadCLRPackage();
+			// LoadCLRPackage makes luanet a global only, so it is also entered as a loaded
+			// module for the require.
+			lua.DoString(@"package.loaded.luanet = luanet
+require 'luanet'
+import 'System.Windows'
+import('DortaRa', 'DortaRa.WGApp.LuaApi')", "scriptCommand");
+			// Errors in the script, or a missing function, are logged and never passed
+			// back to the caller.
+			try
+			{
+				lua.DoString(code, "scriptCommand");
+				var func = (WgActionFunction)lua.GetFunction(typeof(WgActionFunction), StringTable.Text620());
+				func(pos, wid, pid, exe, title, mode);
+			}
+			catch (Exception e)
+			{
+				log.Error(StringTable.Text621(), e);
+				WG.Log(e);
 			}
 		}
 
@@ -97,4 +110,10 @@ import 'System.Windows'", "scriptCommand");
 			return Observable.Return(tr(StringTable.Text552()));
 		}
 	}
+
+	/// <summary>
+	/// The script's action function: the gesture's position, the target window and process, the
+	/// process's executable, the window title and the target mode.
+	/// </summary>
+	public delegate void WgActionFunction(POINT pos, IntPtr wid, IntPtr pid, string exe, string title, string mode);
 }

@@ -243,14 +243,14 @@ namespace DortaRa.WGApp.Command
             }
         }
 
-        public KeyDownResult OnKeyDown(KeyCode key)
+        public ShellRegion OnKeyDown(TypedId key)
         {
             // In Mapping mode, keys pressed during the gesture are swallowed and redispatched when
             // it ends, so they do not land between the down and the up.
             if (Mode.Value == SendMode.Mapping)
-                return KeyDownResult.SwallowAndRedispatchOnEnd;
+                return ShellRegion.Secondary;
 
-            return KeyDownResult.Pass;
+            return ShellRegion.Primary;
         }
         public ValueTask OnEnd()
         {

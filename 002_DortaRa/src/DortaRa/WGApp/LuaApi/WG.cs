@@ -57,19 +57,19 @@ namespace DortaRa.WGApp.LuaApi
 			// Queued without waiting, so a script is not blocked while the toast shows.
 			Application.Current.Dispatcher.InvokeAsync(delegate
 			{
-				T.A().A(msg, dur, 250, color);
+				OverlayWindow.Instance.ShowToast(msg, dur, 250, color);
 			});
 		}
 
 		public static bool IsPaused()
 		{
 			// The stored flag means "active", so paused is its negation.
-			return Application.Current.Dispatcher.Invoke<bool>(() => !AppHost.E().B().Value);
+			return Application.Current.Dispatcher.Invoke<bool>(() => !AppHost.Instance.IsEnabled.Value);
 		}
 
 		public static void SetPaused(bool paused)
 		{
-			Application.Current.Dispatcher.Invoke<bool>(() => AppHost.E().B().Value = !paused);
+			Application.Current.Dispatcher.Invoke<bool>(() => AppHost.Instance.IsEnabled.Value = !paused);
 		}
 
 		public static void ShowSettings()
@@ -88,7 +88,7 @@ namespace DortaRa.WGApp.LuaApi
 		{
 			return Application.Current.Dispatcher.Invoke<string?>(delegate
 			{
-				GestureSet value = AppHost.E().rv.A.Value;
+				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
 				TriggerDef? triggerDef;
 				TriggerDef? val;
 				if (!FindTrigger(targetName, triggerId, value, out var _, out triggerDef, out val))
@@ -109,7 +109,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			Application.Current.Dispatcher.Invoke(delegate
 			{
-				GestureSet value = AppHost.E().rv.A.Value;
+				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
 				GestureGroup? obj;
 				TriggerDef? target;
 				TriggerDef? exist;
@@ -163,7 +163,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			else
 			{
-				foreach (GestureGroup item in context.A())
+				foreach (GestureGroup item in context.AllTargets())
 				{
 					if (!(item.Name.Value != presetName))
 					{

@@ -1,0 +1,40 @@
+using System.Runtime.InteropServices;
+
+namespace DortaRa.WGApp.Command
+{
+    /// <summary>
+    /// The shell's activation manager for packaged (Store) applications, addressed by their
+    /// application user model id.
+    /// </summary>
+    static class ApplicationActivationManager
+    {
+        static readonly Guid CLSID_ApplicationActivationManager = new Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C");
+
+        [Flags]
+        public enum ActivateOptions
+        {
+            None = 0x0,
+            DesignMode = 0x1,
+            NoErrorUI = 0x2,
+            NoSplashScreen = 0x4,
+        }
+
+        [ComImport, Guid("2e941141-7f97-4756-ba1d-9decde894a3d"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+        public interface IApplicationActivationManager
+        {
+            [PreserveSig]
+            int ActivateApplication([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In, MarshalAs(UnmanagedType.LPWStr)] string? arguments, [In] ActivateOptions options, [Out] out uint processId);
+
+            [PreserveSig]
+            int ActivateForFile([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In] IntPtr itemArray, [In, MarshalAs(UnmanagedType.LPWStr)] string verb, [Out] out uint processId);
+
+            [PreserveSig]
+            int ActivateForProtocol([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In] IntPtr itemArray, [Out] out uint processId);
+        }
+
+        public static IApplicationActivationManager New()
+        {
+            return (IApplicationActivationManager)Activator.CreateInstance(Type.GetTypeFromCLSID(CLSID_ApplicationActivationManager)!)!;
+        }
+    }
+}
