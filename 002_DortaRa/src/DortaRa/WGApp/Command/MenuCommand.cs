@@ -1,6 +1,6 @@
 using App;
 using Recognition;
-using Targeting;
+using DortaRa.StdEx;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -93,14 +93,14 @@ class MenuCommand : ICommand
 	public async Task Execute( MenuCommandItem item )
 	{
 		var cmd = item.Command.Value;
-		var mode = AppHost.Instance().GetTargetMode();
+		var mode = AppHost.Instance.FallbackMode;
 
 		// The window's screen position at (-2, -2) is used as the menu origin; the target is
 		// located there, not at the cursor.
 		var menuCenter = _curWin.PointToScreen(new(-2, -2)).ToVec2();
 		// Falls back to the menu origin when the cursor position can't be read.
 		var mouse = PInvoke.User32Ex.TryGetCursorPos()?.XY() is { } cursor
-				? (Vec2) ((double) cursor.Item1, (double) cursor.Item2)
+				? cursor
 				: menuCenter;
 		var winDown = _locator.Locate(menuCenter, mode);
 
@@ -108,8 +108,8 @@ class MenuCommand : ICommand
 		// cursor, before each run.
 		var fakeGesture = (PointsSegment) _fakeGesture[1];
 		fakeGesture.Clear();
-		fakeGesture.AddPoint(menuCenter);
-		fakeGesture.AddPoint(mouse);
+		fakeGesture.Append(menuCenter);
+		fakeGesture.Append(mouse);
 
 		// The item runs against the window under the menu, with a fixed right-button intent in
 		// place of a real gesture.

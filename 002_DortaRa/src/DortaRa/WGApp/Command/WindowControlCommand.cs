@@ -237,7 +237,7 @@ namespace DortaRa.WGApp.Command
 
             // Returning true keeps enumerating only while nothing was trimmed; the caller reads
             // the updated rect after a false return.
-            if (r.IsSameAs(*taskbarRect))
+            if (r.EqualsRECT(*taskbarRect))
             {
                 return true;
             }
