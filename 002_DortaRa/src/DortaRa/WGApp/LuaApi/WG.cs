@@ -229,10 +229,10 @@ namespace DortaRa.WGApp.LuaApi
 		public static bool IsKeysPressed(string keys)
 		{
 			InputSender val = new InputSender(keys, false, false);
-			var primitives = val.zx;
-			foreach (InputSender.hf val2 in primitives)
+			var primitives = val.Concated;
+			foreach (InputSender.KeyBD val2 in primitives)
 			{
-				if ((User32.GetKeyState((int)val2.zz) & 65280) == 0)
+				if ((User32.GetKeyState((int)val2.Key) & 65280) == 0)
 				{
 					return false;
 				}
