@@ -21,6 +21,8 @@ public class CommandTests
         Assert.Equal("^>+t", sided);
         Assert.Equal(recorded.ToArray(), Downs(sided, false, true));
         Assert.Equal("Ctrl+Shift+T", TextByKeys(sided, false, true));
+        // The SendKeys editor records with sides; a command that does not tell them apart sends the plain modifiers.
+        Assert.Equal(Downs(plain, false, false), Downs(sided, false, false));
 
         // A modifier pressed and released alone is stored by its name; a key left down, as down only.
         var lone = KeysByKeyList(new() { (Keys.LMenu, true), (Keys.LMenu, false), (Keys.F5, true) }, false, false);

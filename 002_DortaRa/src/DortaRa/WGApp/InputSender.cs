@@ -8,8 +8,9 @@ namespace DortaRa.WGApp
 	/// <summary>
 	/// Key strings as the program stores them, and the input they send.
 	/// <para>^ Ctrl, + Shift, % Alt and # Win before a key or a (group) hold that modifier around it.
-	/// When left and right modifiers are told apart, &lt; or &gt; before a modifier picks the side
-	/// (&gt;^ is the right Ctrl); a modifier without a side is the left one.</para>
+	/// &lt; or &gt; before a modifier picks its side (&gt;^ is the right Ctrl), which counts only
+	/// when left and right modifiers are told apart; then a modifier without a side is the left
+	/// one.</para>
 	/// <para>{Name} is a key by name ({Enter}, {F5}, {LButton}); {Name down} and {Name up} send only
 	/// that half, {Name 3} three taps, and {^} the character itself.</para>
 	/// <para>Any other character is its key (a, 1, ., space), or typed as text when text is the
@@ -191,12 +192,14 @@ namespace DortaRa.WGApp
 			if (i >= s.Length)
 				return false;
 			int side = 0, at = i;
-			if (diffLR && (s[i] == '<' || s[i] == '>') && i + 1 < s.Length && "^+%#".IndexOf(s[i + 1]) >= 0)
+			if ((s[i] == '<' || s[i] == '>') && i + 1 < s.Length && "^+%#".IndexOf(s[i + 1]) >= 0)
 			{
 				side = s[i] == '<' ? 1 : 2;
 				at++;
 			}
-			if (side == 0 && diffLR)
+			if (!diffLR)
+				side = 0;
+			else if (side == 0)
 				side = 1;
 			switch (s[at])
 			{
