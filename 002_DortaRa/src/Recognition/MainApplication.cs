@@ -247,7 +247,7 @@ class MainApplication : System.Windows.Application
             var w = new Warn360Window{Left = 0, Top = 10}; //not actually 0, positioned by Loaded
             w.Loaded += delegate //reposition 
             {
-                var cursorScreen = DisplayInfo.GetBounds(DisplayLocator.FromPoint(User32.GetCursorPos()));
+                var cursorScreen = ScreenUtil.NearestBounds(User32.GetCursorPos());
                 var middle = cursorScreen.Left + cursorScreen.Width / 2;
                 var point = w.PointFromScreen(new System.Windows.Point(middle, 0));
                 w.Left = point.X - w.Width / 2;
@@ -405,8 +405,8 @@ class MainApplication : System.Windows.Application
         AppTarget.factory = PathTarget.Create2;
 
         var gestures = ReadSettingsOrDefault(SettingsStorage.GesturesPath);
-        _inputHook = HostContext.Create();
-        _inputHook.AddFailureHandler(onInputHookFailed);
+        _inputHook = HostContext.GetCurrent();
+        _inputHook.EnableStateChanged += onInputHookFailed;
 
         var recognizer = new GestureRecognizer(new ClickGesture(_inputHook), new WheelGesture(_inputHook), new ScreenEdgeWatcher(_inputHook));
         recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
@@ -424,7 +424,7 @@ class MainApplication : System.Windows.Application
         _host.FallbackMode = TargetMode.UnderCursor;
 
         var overlay = new OverlayWindow(_host);
-        overlay.SetDebugMode(GetDebugLogging());
+        overlay.Debug = GetDebugLogging();
         _overlay = overlay;
 
         viewModel.CurrentItem.Subscribe(handleSettingsSaved);
@@ -498,11 +498,11 @@ class MainApplication : System.Windows.Application
         {
             if (newValue)
             {
-                AutoStartUtil.AddStartup(keyName, AppEnvironment.GetProcessIdentity());
+                AutoStarter.Register(keyName, AppEnvironment.GetProcessIdentity());
             }
             else
             {
-                AutoStartUtil.RemoveStartup(keyName); 
+                AutoStarter.Unregister(keyName); 
             }
         }
         catch (UnauthorizedAccessException e)
@@ -829,7 +829,7 @@ class MainApplication : System.Windows.Application
     {
         var settings = AppSettings.Instance();
         var host = AppHost.Instance;
-        var overlay = OverlayWindow.Instance();
+        var overlay = OverlayWindow.Instance;
         settings.AutoStart.Subscribe(v => setAutoStart(v));
         settings.StartDragTimeout.Subscribe(v => host.OverlayPriority = v);
         settings.TargetMode.Subscribe(v => host.FallbackMode = v);
@@ -838,19 +838,19 @@ class MainApplication : System.Windows.Application
         settings.StrokeMinMove.Subscribe(v => host.ZOrder = v);
         if (overlay != null)
         {
-            settings.ShowPath.Subscribe(v => overlay.SetShowPath(v));
-            settings.ShowGestureName.Subscribe(v => overlay.SetShowGestureName(v));
-            settings.ShowStartDragTimeoutIndicator.Subscribe(v => overlay.SetShowStartDragIndicator(v));
-            settings.PathColorNormal.Subscribe(v => overlay.SetPathColorNormal(v));
-            settings.PathColorRecognized.Subscribe(v => overlay.SetPathColorRecognized(v));
-            settings.LabelColorNormal.Subscribe(v => overlay.SetLabelColorNormal(v));
-            settings.LabelColorExecuted.Subscribe(v => overlay.SetLabelColorExecuted(v));
-            settings.PathLineWidth.Subscribe(v => overlay.SetPathLineWidth(v));
-            settings.GestureNamePos.Subscribe(v => overlay.SetGestureNamePosition(v));
-            settings.FadeOutExecuted.Subscribe(v => overlay.SetFadeOutExecuted(v));
+            settings.ShowPath.Subscribe(v => overlay.ShowPath = v);
+            settings.ShowGestureName.Subscribe(v => overlay.ShowGestureName = v);
+            settings.ShowStartDragTimeoutIndicator.Subscribe(v => overlay.ShowStartDragTimeoutIndicator = v);
+            settings.PathColorNormal.Subscribe(v => overlay.PathColorNormal = v);
+            settings.PathColorRecognized.Subscribe(v => overlay.PathColorRecognized = v);
+            settings.LabelColorNormal.Subscribe(v => overlay.LabelColorNormal = v);
+            settings.LabelColorExecuted.Subscribe(v => overlay.LabelColorExecuted = v);
+            settings.PathLineWidth.Subscribe(v => overlay.PathLineWidth = v);
+            settings.GestureNamePos.Subscribe(v => overlay.GestureNamePos = v);
+            settings.FadeOutExecuted.Subscribe(v => overlay.FadeOutExecuted = v);
             // The setting is doubled, so a value of 1.5 gives an overlay width of 3.
-            settings.LabelBorderWidth.Subscribe(v => overlay.SetLabelBorderWidth(v * 2f));
-            settings.PathBorderWidth.Subscribe(v => overlay.SetPathBorderWidth(v));
+            settings.LabelBorderWidth.Subscribe(v => overlay.LabelBorderWidth = v * 2f);
+            settings.PathBorderWidth.Subscribe(v => overlay.PathBorderWidth = v);
         }
     }
 
@@ -961,11 +961,11 @@ class MainApplication : System.Windows.Application
 
     void onGestureEnabled(bool enabled)
     {
-        _inputHook.SetEnabled(enabled);
+        _inputHook.Enabled = enabled;
         var settings = AppSettings.Instance();
         // The executed label color is shown when gestures are enabled and the normal color when
         // they are disabled.
-        OverlayWindow.Instance().ShowMessage(LangDict.Shared.Get(enabled ? StringTable.Text256() : StringTable.Text255()), 750, 500, (enabled ? settings.LabelColorExecuted.Value : settings.LabelColorNormal.Value).ToArgbString());
+        OverlayWindow.Instance.ShowToast(LangDict.Shared.Get(enabled ? StringTable.Text256() : StringTable.Text255()), 750, 500, (enabled ? settings.LabelColorExecuted.Value : settings.LabelColorNormal.Value).ToArgbString());
     }
 
     void handleException()
