@@ -88,7 +88,7 @@ class MenuCommand : ICommand
 	};
 	
 	static GestureIntent _fakeIntent = new(l(""), true, _fakeGesture, null, false);
-	static TargetLocator _locator = new ScreenTargetLocator();
+	static TargetLocator _locator = new Automation.ActionRunner();
 	
 	public async Task Execute( MenuCommandItem item )
 	{
@@ -100,7 +100,7 @@ class MenuCommand : ICommand
 		var menuCenter = _curWin.PointToScreen(new(-2, -2)).ToVec2();
 		// Falls back to the menu origin when the cursor position can't be read.
 		var mouse = PInvoke.User32Ex.TryGetCursorPos()?.XY() is { } cursor
-				? cursor
+				? (Vec2) ((double) cursor.Item1, (double) cursor.Item2)
 				: menuCenter;
 		var winDown = _locator.Locate(menuCenter, mode);
 

@@ -228,7 +228,7 @@ namespace DortaRa.WGApp.Command
                     if (!string.IsNullOrEmpty(sendKeys))
                     {
                         msgOut?.Invoke(StringTable.Text534() + sendKeys);
-                        InputSender.A(sendKeys, HostContext.GetCurrent().InputTag, false, 5);
+                        InputSender.SendKeys(sendKeys, HostContext.GetCurrent().InputTag, false, 5);
                     }
                     return;
                 }

@@ -63,7 +63,7 @@ end";
 						WG.Log(e);
 					}
 
-					Run(code, PositionConverter.ToPoint(query.Pos), new IntPtr(query.WinId), new IntPtr(query.Pid), exe!, title, mode.ToString());
+					Run(code, query.Pos.ToPOINT(), new IntPtr(query.WinId), new IntPtr(query.Pid), exe!, title, mode.ToString());
 				});
 			}
 		}

@@ -204,7 +204,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void SendKeys(string keys, bool useTextByDefault = false)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
+			InputSender.SendKeys(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
 		}
 
 		public static void Sleep(int ms)
@@ -214,12 +214,12 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void KeysDown(string keys)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysDown(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static void KeysUp(string keys)
 		{
-			InputSender.a(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysUp(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		/// <summary>
@@ -242,7 +242,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void ToggleKeys(string keys)
 		{
-			InputSender.B(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysToggle(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static Process? FindProc(string name)
