@@ -1,4 +1,12 @@
+using System.Buffers;
+using DortaRa.CGMath;
+using DortaRa.StdEx;
 using DortaRa.WGApp;
+using DortaRa.WGApp.Command;
+using DortaRa.WGApp.LuaApi;
+using DortaRa.WGCore;
+using PInvoke;
+using Recognition;
 using static DortaRa.WGApp.InputSender;
 
 namespace DortaRa.Tests;
@@ -66,5 +74,59 @@ public class CommandTests
     {
         Assert.Throws<FormatException>(() => new InputSender(keys, false, false));
         Assert.Null(TextByKeys(keys, false, false));
+    }
+
+    [Fact]
+    public void TheSendKeysCommandShowsRefusedKeysAndSwallowsKeysWhileMapping()
+    {
+        var command = new SendKeysCommand("^c", false, SendKeysCommand.SendMode.Mapping, false, true, false);
+        Assert.Equal("Ctrl+C", command.RecordingKeys.Value);
+        Assert.Equal(ShellRegion.Secondary, ((ICommand)command).OnKeyDown(TypedId.CreateSecond((long)Keys.A)));
+
+        command.Keys.Value = "{Enter";
+        Assert.Equal("Send.CannotCovertToKeys", command.RecordingKeys.Value);
+
+        command.Mode.Value = SendKeysCommand.SendMode.DownUp;
+        Assert.Equal(ShellRegion.Primary, ((ICommand)command).OnKeyDown(TypedId.CreateSecond((long)Keys.A)));
+    }
+
+    [Fact]
+    public void AScriptsActionRunsWithTheTargetsValuesAndReachesWG()
+    {
+        var logged = new List<string>();
+        Action<string> onLog = logged.Add;
+        WG.LogHandler += onLog;
+        try
+        {
+            ScriptCommand.Run("""
+                function Text620(pos, wid, pid, exe, title, mode)
+                  WG.Log('{0},{1} {2} {3} {4} {5} {6}', pos.x, pos.y, wid, pid, exe, title, mode)
+                end
+                """, new POINT { x = 30, y = 40 }, 0x1234, 77, "/opt/app/app.exe", "标题", TargetMode.Focused.ToString());
+            ScriptCommand.Run("function Text620() error('no window') end", default, 0, 0, "", "", "");
+            ScriptCommand.Run("function elsewise() end", default, 0, 0, "", "", "");
+        }
+        finally
+        {
+            WG.LogHandler -= onLog;
+        }
+
+        Assert.Equal(3, logged.Count);
+        Assert.Equal("30,40 4660 77 /opt/app/app.exe 标题 Focused", logged[0]);
+        Assert.Contains("no window", logged[1]);
+    }
+
+    [Fact]
+    public void TheCmdCommandDescribesItsTargetInEnvironmentVariables()
+    {
+        using var vars = ArrayPool<(string, string)>.Shared.UsingRent(16);
+        vars.Length = 5;
+        CmdCommand.AddTargetVars(vars, new TargetQuery(new Vec2(120.6, 300.2), 77, 0x1234), TargetMode.UnderCursor, "/opt/app/app.exe", "Title", 1080);
+
+        Assert.Equal(new (string, string)[]
+        {
+            ("WG_TARGET_PID", "77"), ("WG_TARGET_EXE", "/opt/app/app.exe"), ("WG_TARGET_WID", "4660"), ("WG_TARGET_APP_NAME", "app.exe"),
+            ("WG_TARGET_WIN_NAME", "Title"), ("WG_MOUSE_X", "120"), ("WG_MOUSE_Y", "300"), ("WG_MOUSE_Y_FLIP", "780"), ("WG_TARGET_MODE", "UnderCursor"),
+        }, vars.AsSpan().ToArray());
     }
 }
