@@ -85,7 +85,7 @@ namespace DortaRa.WGApp.Command
                 if(shouldParseSelection || shouldParseClipboard)
                     selctedText = Application.Current.Dispatcher.Invoke(() => ClipboardEx.GetText())?.Trim();
 
-                if (shouldParseClipboard)
+                if (shouldParseSelection)
                 {
                     // The copy keystroke may not update the clipboard at once. The loop polls five
                     // times, 10 ms apart, and keeps the old text if nothing changed.
