@@ -57,19 +57,19 @@ namespace DortaRa.WGApp.LuaApi
 			// Queued without waiting, so a script is not blocked while the toast shows.
 			Application.Current.Dispatcher.InvokeAsync(delegate
 			{
-				T.A().A(msg, dur, 250, color);
+				OverlayWindow.Instance.ShowToast(msg, dur, 250, color);
 			});
 		}
 
 		public static bool IsPaused()
 		{
 			// The stored flag means "active", so paused is its negation.
-			return Application.Current.Dispatcher.Invoke<bool>(() => !AppHost.E().B().Value);
+			return Application.Current.Dispatcher.Invoke<bool>(() => !AppHost.Instance.IsEnabled.Value);
 		}
 
 		public static void SetPaused(bool paused)
 		{
-			Application.Current.Dispatcher.Invoke<bool>(() => AppHost.E().B().Value = !paused);
+			Application.Current.Dispatcher.Invoke<bool>(() => AppHost.Instance.IsEnabled.Value = !paused);
 		}
 
 		public static void ShowSettings()
@@ -88,7 +88,7 @@ namespace DortaRa.WGApp.LuaApi
 		{
 			return Application.Current.Dispatcher.Invoke<string?>(delegate
 			{
-				GestureSet value = AppHost.E().rv.A.Value;
+				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
 				TriggerDef? triggerDef;
 				TriggerDef? val;
 				if (!FindTrigger(targetName, triggerId, value, out var _, out triggerDef, out val))
@@ -109,7 +109,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			Application.Current.Dispatcher.Invoke(delegate
 			{
-				GestureSet value = AppHost.E().rv.A.Value;
+				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
 				GestureGroup? obj;
 				TriggerDef? target;
 				TriggerDef? exist;
@@ -163,7 +163,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			else
 			{
-				foreach (GestureGroup item in context.A())
+				foreach (GestureGroup item in context.AllTargets())
 				{
 					if (!(item.Name.Value != presetName))
 					{
@@ -204,7 +204,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void SendKeys(string keys, bool useTextByDefault = false)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
+			InputSender.SendKeys(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
 		}
 
 		public static void Sleep(int ms)
@@ -214,12 +214,12 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void KeysDown(string keys)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysDown(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static void KeysUp(string keys)
 		{
-			InputSender.a(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysUp(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		/// <summary>
@@ -229,10 +229,10 @@ namespace DortaRa.WGApp.LuaApi
 		public static bool IsKeysPressed(string keys)
 		{
 			InputSender val = new InputSender(keys, false, false);
-			var primitives = val.zx;
-			foreach (InputSender.hf val2 in primitives)
+			var primitives = val.Concated;
+			foreach (InputSender.KeyBD val2 in primitives)
 			{
-				if ((User32.GetKeyState((int)val2.zz) & 65280) == 0)
+				if ((User32.GetKeyState((int)val2.Key) & 65280) == 0)
 				{
 					return false;
 				}
@@ -242,7 +242,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void ToggleKeys(string keys)
 		{
-			InputSender.B(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysToggle(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static Process? FindProc(string name)
