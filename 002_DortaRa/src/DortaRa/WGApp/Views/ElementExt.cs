@@ -3,6 +3,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using DortaRa.StdEx;
 
@@ -27,6 +28,17 @@ namespace DortaRa.WGApp.Views
         public static void SetEnabled(this UIElement e, bool value)
         {
             e.SetValue(UIElement.IsEnabledProperty, BoxPool.Get<bool>(value));
+        }
+
+        /// <summary>
+        /// Drops the element's focus within its focus scope, and the keyboard focus when it is on
+        /// the element.
+        /// </summary>
+        public static void Blur(this UIElement e)
+        {
+            FocusManager.SetFocusedElement(FocusManager.GetFocusScope(e), null);
+            if (e.IsKeyboardFocusWithin)
+                Keyboard.ClearFocus();
         }
 
         public static void AddIsCheckedChangedHandler(this ToggleButton btn, RoutedEventHandler h)

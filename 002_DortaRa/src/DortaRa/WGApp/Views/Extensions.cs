@@ -13,6 +13,11 @@ public static class WpfSizeExt
     public static Point ToPoint(this Size s) => new(s.Width, s.Height);
 }
 
+public static class WpfPointExt
+{
+    public static Vec2 ToVec2(this Point p) => new(p.X, p.Y);
+}
+
 public static class SizeExt
 {
     public static Vec2 ToVec2(this System.Drawing.Size s) => new(s.Width, s.Height);
