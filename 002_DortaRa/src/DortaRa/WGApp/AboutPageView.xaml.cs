@@ -19,6 +19,7 @@ internal partial class AboutPageView : VmUserControl<AboutPageViewModel>
 
 		// Copies every view model value into the password box, which cannot be data-bound.
 		d( Vm.Serial.Subscribe( s => { txtKey.Password = s; } ) );
+		d( Vm.ResultMsg.Subscribe( m => { txtResult.Text = m; } ) );
 	}
 
 	private void TxtKey_OnChanged( object sender, RoutedEventArgs e )

@@ -19,7 +19,7 @@ namespace DortaRa.WGApp.Views
         public IObservable<bool> IsValid => SelectionTracker.Instance().IsValid;
 
         public IObservable<string> ResultMsg => IsValid.Select(v=>LangDict.Shared.Get(v ? "VALID_LICENSE" : "INVALID_LICENSE"));
-        public string Version => $"{AppEnvironment.GetAppVersion()}";
+        public string Version => AppEnvironment.GetVersionString();
         public string Copyright => LangDict.Shared.Get("COPYRIGHT{0}{1}",2014, DateTime.Now.Year);
         public override string ToString()
         {

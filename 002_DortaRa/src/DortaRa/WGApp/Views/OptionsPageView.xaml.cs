@@ -40,7 +40,7 @@ namespace DortaRa.WGApp.Views
         /// "Auto" is always the first entry, ahead of every resource name; each item's description
         /// is looked up under the key "Lang_" plus its code.
         /// </summary>
-        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames(Resources.StringTable.Text208()).Prepend("Auto")
+        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames(global::Resources.StringTable.Text208()).Prepend("Auto")
             .Select(l => new LangItem(l, LangDict.Shared.Get($"Lang_{l}")))
             .ToArray();
 
@@ -50,7 +50,7 @@ namespace DortaRa.WGApp.Views
 
             // The simplified points are copied into both previews inside this block, so the pooled
             // result can be disposed when it ends.
-            using (var ptss = Recognition.PathGeometry.PolyLineSimplification(pts, 0.5, 4))
+            using (var ptss = PolylineUtil.ChaikinSmoothing(pts, 0.5, 4))
             {
                 foreach (var pt in ptss)
                 {
@@ -79,6 +79,7 @@ namespace DortaRa.WGApp.Views
 
         protected override void OnRefresh(Action<IDisposable> d)
         {
+            (sliderPathThick.Minimum, sliderPathThick.Maximum) = Vm.LineWidthRange;
             // Handlers added in OnRefresh are released through d, so a repeated refresh does not
             // stack duplicate subscriptions.
             d(Vm.PathLineWidthDouble.Subscribe(v => { pathRecognized.LineWidth = pathUnRecognized.LineWidth = v; }));
@@ -102,6 +103,7 @@ namespace DortaRa.WGApp.Views
                 sliderGestureName.ValueChanged -= SliderGestureNamePos_OnValueChanged;
             }));
 
+            d(Vm.StartDragTimeoutStr.Subscribe(s => { tbStartTimeout.Text = s; }));
             d(Vm.PauseResumeHotkey.Subscribe(updateTxtHotkey));
             d(Vm.StrokeMinMove.Subscribe(v =>
             {
@@ -118,14 +120,14 @@ namespace DortaRa.WGApp.Views
             {
                 // A code that fails to parse is shown as no hotkey instead of throwing out of the
                 // subscription.
-                InputSender.ParseKeys(code, keys.List, false, false);
+                InputSender.Parse(code, keys.List, false, false);
             }
             catch (Exception e)
             {
                 keys.Clear();
             }
 
-            var hotkeyCode = HotkeyHelper.ToHotkey(keys.List);
+            var hotkeyCode = HotkeyFormatter.FromKeys(keys.List);
             // Key 0 means no usable key was parsed, for example from an empty or null code, and
             // shows an empty box.
             if (hotkeyCode.Key == 0)
@@ -145,11 +147,12 @@ namespace DortaRa.WGApp.Views
 
         private void showGestureName()
         {
-            var overlay = GestureNameOverlay.Get();
-            overlay.SetMonitor(MonitorHelper.FromPoint(NativePoint.ToPoint(User32.GetCursorPos())));
+            var overlay = OverlayWindow.Instance;
+            // Setting the position places the label on the monitor under the cursor.
+            overlay.GestureNamePos = Vm.GestureNamePos.Value;
             // Shows a sample label on the monitor under the cursor so the position slider can be
             // previewed live.
-            overlay.ShowOrUpdate("ABC", 100, 250, true);
+            overlay.ShowGestureToast("ABC", 100, 250, true);
         }
 
         private void SliderPathThickOnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -216,7 +219,7 @@ namespace DortaRa.WGApp.Views
 
         private void HotkeyTextBoxBehavior_OnKeysChanged(object? sender, List<(Keys, bool)> keys)
         {
-            Vm.PauseResumeHotkey.Value = InputSender.FormatKeys(keys, false, false);
+            Vm.PauseResumeHotkey.Value = InputSender.KeysByKeyList(keys, false, false);
         }
 
         private void Grid_OnMouseLeave(object sender, MouseEventArgs e)

@@ -20,7 +20,6 @@ using DortaRa.RxEx;
 using DortaRa.StdEx;
 using DortaRa.WGApp;
 using DortaRa.WGApp.Command;
-using DortaRa.WGApp.ViewModels;
 using DortaRa.WGCore;
 using Environment = System.Environment;
 
@@ -219,7 +218,7 @@ namespace DortaRa.WGApp.Views
                     // leaves the current settings unchanged.
                     SettingsStorage.CheckCompatibility(Path.Combine(unzipTo, "Version"));
                     SettingsStorage.LoadSettings(AppSettings.Instance(), Path.Combine(unzipTo, SettingsStorage.SETTING_FILE));
-                    AppHost.Instance().RxData.GestureTreeData.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
+                    AppHost.Instance.host.CurrentItem.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
                 }
                 catch (Exception ex)
                 {
@@ -230,14 +229,14 @@ namespace DortaRa.WGApp.Views
         private void Reset_OnClick(object sender, RoutedEventArgs e)
         {
             // Any answer other than Cancel, including closing the box, goes on to reset.
-            if (PInvoke.User32.MessageBox(new System.Windows.Interop.WindowInteropHelper(Window).Handle,
+            if (PInvoke.User32.MessageBox(new System.Windows.Interop.WindowInteropHelper(this).Handle,
                     LangDict.Shared.Get("ResetAlert"), "WGestures",
                     PInvoke.User32.MessageBoxOptions.MB_ICONQUESTION | PInvoke.User32.MessageBoxOptions.MB_OKCANCEL)
                 == PInvoke.User32.MessageBoxResult.IDCANCEL)
                 return;
-            string gstFile = AppEnvironment.GetResourcePath(Resources.StringTable.Text234(), Resources.StringTable.Text228(), Resources.StringTable.Text208());
-            string settingFile = AppEnvironment.GetResourcePath(Resources.StringTable.Text232(), Resources.StringTable.Text228(), Resources.StringTable.Text208());
-            using (var stm = File.OpenText(AppEnvironment.GetResourcePath(Resources.StringTable.Text236(), Resources.StringTable.Text228(), Resources.StringTable.Text208())))
+            string gstFile = AppEnvironment.GetResourcePath(global::Resources.StringTable.Text234(), global::Resources.StringTable.Text228(), global::Resources.StringTable.Text208());
+            string settingFile = AppEnvironment.GetResourcePath(global::Resources.StringTable.Text232(), global::Resources.StringTable.Text228(), global::Resources.StringTable.Text208());
+            using (var stm = File.OpenText(AppEnvironment.GetResourcePath(global::Resources.StringTable.Text236(), global::Resources.StringTable.Text228(), global::Resources.StringTable.Text208())))
             using (var reader = new JsonTextReader(stm))
             {
                 // Settings are copied from the bundled defaults; gestures are loaded from the
@@ -251,10 +250,10 @@ namespace DortaRa.WGApp.Views
                     }).Deserialize<Dictionary<string, string>>(reader)!);
                 // Default intent names are keys into the bootstrap dictionary and are replaced by
                 // their localized text.
-                foreach (var gst in gt.EnumAll())
+                foreach (var gst in gt.AllTargets())
                     foreach (var intent in gst.Intents)
                         intent.Name.Value = dict.Get(intent.Name.Value);
-                AppHost.Instance().RxData.GestureTreeData.Value = gt;
+                AppHost.Instance.host.CurrentItem.Value = gt;
             }
         }
 
