@@ -15,7 +15,7 @@ class SettingsPageViewModel : TreeViewModel
 	public RxProp<bool> Topmost => global::App.AppSettings.Instance().PrefWindowTopmost;
 	public SettingsPageViewModel()
 	{
-		SelectedIndex = new RxProp<int>();
+		SelectedIndex = Get<int>(true, nameof(SelectedIndex));
 
 		// Tab order matches SelectedIndex: 0 is gestures, 1 is options and 2 is about.
 		this.Children.Add(new GestureListPageViewModel());
