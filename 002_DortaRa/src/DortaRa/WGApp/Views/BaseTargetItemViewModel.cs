@@ -71,8 +71,8 @@ namespace DortaRa.WGApp.Views
             // Group children mirror the group's id list until Rc ends; they are links to existing
             // targets, removable but not renamable or draggable, and an id that is neither an app
             // nor special target throws.
-            g.Children.TakeUntil(Rc).Subscribe(change=> Children.Perform(change, id=> repo.A(id) is AppTarget app ? new AppTargetItemViewModel(app){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
-                    repo.A(id) is SpecialTarget special ? new SpecialTargetItemViewModel(special){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
+            g.Children.TakeUntil(Rc).Subscribe(change=> Children.Perform(change, id=> repo.Find(id) is AppTarget app ? new AppTargetItemViewModel(app){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
+                    repo.Find(id) is SpecialTarget special ? new SpecialTargetItemViewModel(special){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
                     throw new ArgumentOutOfRangeException()));
         }
     }

@@ -171,14 +171,14 @@ internal class IntentListViewModel : TreeViewModel
         if (beforeChange is not null)
         {
             if (replaceAllSimilarGestures)
-                AppHost.GetInstance().ReplaceSimilarGestures(atChange.Gesture, atChange.Gesture);
+                AppHost.Instance.AppendNearbyGestures(atChange.Gesture, atChange.Gesture);
             atChange.Gesture.CopyTo(beforeChange.Gesture);
 
             return;
         }
         
         if (replaceAllSimilarGestures)
-            AppHost.GetInstance().ReplaceSimilarGestures(atChange.Gesture, atChange.Gesture);
+            AppHost.Instance.AppendNearbyGestures(atChange.Gesture, atChange.Gesture);
 
         // A new intent goes just after the first selected one, or at the end when nothing is
         // selected.
@@ -190,7 +190,7 @@ internal class IntentListViewModel : TreeViewModel
 
         // Every group is scanned; the name is taken from the closest gesture in the last group
         // within the similarity threshold.
-        foreach (GestureGroup g in AppHost.GetInstance().GestureSystem.Targets.Value.AllGroups())
+        foreach (GestureGroup g in AppHost.Instance.host.CurrentItem.Value.AllTargets())
         {
             //find minimum distance.
             double minDist = Double.PositiveInfinity;
@@ -206,7 +206,7 @@ internal class IntentListViewModel : TreeViewModel
                 }
             }
 
-            if (minDist <= AppHost.GetInstance().SimilarityThreshold())
+            if (minDist <= AppHost.Instance.ProximityTolerance)
             {
                 atChange.Name.Value = g.Intents[matchIndex].Name.Value;
             }
@@ -227,7 +227,7 @@ internal class IntentListViewModel : TreeViewModel
     {
         // Clears the host-wide recording and the local pair, returning the pair that was active;
         // it is (null, null) when no recording was running.
-        AppHost.GetInstance().GetRecordingIntent().Value = null;
+        AppHost.Instance.CurrentIntent.Value = null;
         var recording = (RxProp<(GestureIntent? beforeChange, GestureIntent? atChange)>)RecordingIntent!;
         (GestureIntent? beforeChange, GestureIntent? atChange) = recording.Value;
         recording.Value = default;
@@ -239,7 +239,7 @@ internal class IntentListViewModel : TreeViewModel
     {
         // A fresh intent always receives the strokes; the edited one is only updated on confirm.
         var atChange = GestureIntent.Create();
-        AppHost.GetInstance().GetRecordingIntent().Value = atChange;
+        AppHost.Instance.CurrentIntent.Value = atChange;
         ((RxProp<(GestureIntent? beforeChange, GestureIntent? atChange)>)RecordingIntent!).Value = (toEdit, atChange);
     }
 

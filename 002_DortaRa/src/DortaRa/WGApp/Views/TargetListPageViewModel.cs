@@ -98,7 +98,7 @@ class TargetListViewModel : TreeViewModel
 				var (path, startArg) = ((string, string))newTarget;
 				if (path != null)
 				{
-					var newVal = AppTarget.A(path, startArg);
+					var newVal = AppTarget.Create(path, startArg);
 					var existingIndex = repo.Apps.IndexOf(newVal);
 					// Duplicate apps are never inserted. The existing entry is selected if exactly
 					// one selection is present, then scrolled into view.
@@ -149,13 +149,13 @@ class TargetListViewModel : TreeViewModel
 		}
 		else
 		{
-			item.Target.A(newProps);
+			item.Target.Attach(newProps);
 		}
 	}
 
 	public void OnUserAddGroup()
 	{
-		var newItem = TargetGroup.A();
+		var newItem = TargetGroup.Create();
 		// The default name uses the count before the add, so the first group is "group 0".
 		newItem.Name.Value = "group " + _repo.Groups.Count.ToString();
 		log.Info<TargetGroup>("group={}", newItem);

@@ -37,9 +37,9 @@ class GestureListPageViewModel : RcViewModel
 	public RxProp<TargetListViewModel?>? Targets => Get<TargetListViewModel?>(true, nameof(Targets));
 	public GestureListPageViewModel()
 	{
-		var gs = AppHost.GetInstance().GestureSystem;
+		var gs = AppHost.Instance.host;
 
-		var changedTargetListProp = gs.Targets;
+		var changedTargetListProp = gs.CurrentItem;
 		// Each new target list starts with the first row selected, so a target is shown without
 		// user action.
 		changedTargetListProp
@@ -98,7 +98,7 @@ class CommandSelectorViewModel : RcViewModel
 		// concrete type.
 		source.TakeUntil(Rc).Subscribe(cmd =>
 		{
-			cmd ??= CommandRegistry.GetInstance().Create(0);
+			cmd ??= CommandRegistry.Instance().Create(0);
 
 			// The cache keeps one command per type, so switching type and back restores the
 			// earlier instance and its settings.
@@ -111,13 +111,13 @@ class CommandSelectorViewModel : RcViewModel
 		// refires the handler above with the same type.
 		SelectedCommandType.Subscribe(t =>
 		{
-			source.Value = _cache.GetValueOrDefault(t!) ?? _cache.Added(t!, CommandRegistry.GetInstance().Create(t!));
+			source.Value = _cache.GetValueOrDefault(t!) ?? _cache.Added(t!, CommandRegistry.Instance().Create(t!));
 		});
 	}
 
 	public record CommandTypeItem(string Name, Type Type);
 	
-	public static CommandTypeItem[] CommandTypes { get; } = CommandRegistry.GetInstance().GetTypes()
+	public static CommandTypeItem[] CommandTypes { get; } = CommandRegistry.Instance().GetTypes()
 		.Select(t => new CommandTypeItem(LangDict.Shared.Get(CommandRegistry.GetName(t)), t))
 		.ToArray();
 }
