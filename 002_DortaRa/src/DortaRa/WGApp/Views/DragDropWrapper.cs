@@ -138,7 +138,7 @@ namespace DortaRa.WGApp.Views
                 _adorner = new ManualArrangedAdornerContainer(ao) { Child = new Rectangle { Fill = Brushes.Blue } };
             }
 
-            if (_adorner.Parent == null)
+            if (VisualTreeHelper.GetParent(_adorner) == null)
             {
                 AdornerLayer.GetAdornerLayer(ao).Add(_adorner);
             }

@@ -31,7 +31,7 @@ public static class TreeViewHelper
 	/// Returns an empty path for null; otherwise one index per level, outermost first, e.g. the
 	/// third child of the first root gives [0, 2].
 	/// </summary>
-	public static SmallStack<int> FindIndexPath(TreeViewItem? item)
+	public static SmallStack<int> FindIndexPath(this TreeViewItem? item)
 	{
 		var stack = default(SmallStack<int>);
 

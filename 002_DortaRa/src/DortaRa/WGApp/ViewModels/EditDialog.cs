@@ -1,0 +1,3 @@
+namespace DortaRa.WGApp.ViewModels.EditDialog
+{
+}
