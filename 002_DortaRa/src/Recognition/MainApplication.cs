@@ -17,7 +17,7 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using App;
 using Automation;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Newtonsoft.Json;
 using NLog;
 using NLog.Config;
@@ -297,6 +297,7 @@ class MainApplication : System.Windows.Application
         if (_trayIcon == null)
         {
             _trayIcon = (TaskbarIcon)FindResource(StringTable.Text216());
+            _trayIcon.ForceCreate(false);
         }
         
         _trayIcon.TrayLeftMouseUp += delegate { ShowPrefWindow(null); } ;
@@ -348,7 +349,7 @@ class MainApplication : System.Windows.Application
         // The counter is read before it is incremented, so the prompt appears on the 100th, 200th
         // and later events where the selection is invalid and Item3 is true.
         var mutedCounter = 1;
-        AppHost.Instance.AddActiveIntentChanged(args =>
+        AppHost.Instance.intentUpdate += args =>
         {
             if (!SelectionTracker.Instance().IsValid.Value && args.Item3)
             {
@@ -364,7 +365,7 @@ class MainApplication : System.Windows.Application
                     }, null);
                 }
             }
-        });
+        };
     }
 
     public void ShowPrefWindow(string page = null)
