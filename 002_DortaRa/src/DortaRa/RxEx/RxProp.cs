@@ -6,7 +6,7 @@ namespace DortaRa.RxEx
     /// An observable value. Subscribe delivers the current value at once, then each change; a set
     /// with a value equal to the current one changes nothing and notifies no one.
     /// </summary>
-    public class RxProp<T> : IObservable<T>, IObserver<T>, IComplete
+    public class RxProp<T> : IObservable<T>, IObserver<T>, IComplete, System.ComponentModel.INotifyPropertyChanged
     {
         private T _value;
         private readonly BehaviorSubject<T> _subject;
@@ -47,8 +47,14 @@ namespace DortaRa.RxEx
                     _handler(this, old, value, PropChange.ValueChanged);
                 }
                 _subject.OnNext(value);
+                PropertyChanged?.Invoke(this, ValueChangedArgs);
             }
         }
+
+        // Bindings to Value in XAML follow changes made in code.
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        private static readonly System.ComponentModel.PropertyChangedEventArgs ValueChangedArgs = new System.ComponentModel.PropertyChangedEventArgs(nameof(Value));
 
         public bool IsValueEqualsDefault => EqualityComparer<T>.Default.Equals(_value, default(T));
 
