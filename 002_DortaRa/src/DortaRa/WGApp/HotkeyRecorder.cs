@@ -49,7 +49,7 @@ namespace DortaRa.WGApp
 			{
 				if(!key.isMouse)
 				{
-					if(s_keys.Count == 0 && down) return; //ignore first modifier key down, no need to show
+					if(s_keys.Count == 0 && !down) return; //ignore a key up before any key down (the key released after starting the recording)
 
 					args.Block();
 					s_keys.Add(((Keys)key.keycode, down));
