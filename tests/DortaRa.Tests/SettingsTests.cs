@@ -126,6 +126,27 @@ public class SettingsTests
     }
 
     [Fact]
+    public void AVersionRunsForTheFirstTimeUntilItsFolderExistsAndLaterVersionsAreRefused()
+    {
+        var root = TempDir();
+        SettingsStorage.RecordVersion(root, (SmallStack<int>)(2, 8, 1));
+        Assert.True(SettingsStorage.IsFirstRun);
+        Directory.CreateDirectory(SettingsStorage.DataDir);
+        SettingsStorage.WriteVersionFile(SettingsStorage.VersionFilePath);
+        Assert.Equal((SmallStack<int>)(2, 8, 1), SettingsStorage.ReadVersion(SettingsStorage.VersionFilePath));
+
+        SettingsStorage.RecordVersion(root, (SmallStack<int>)(2, 8, 1));
+        Assert.False(SettingsStorage.IsFirstRun);
+        SettingsStorage.CheckCompatibility(SettingsStorage.VersionFilePath);
+
+        SettingsStorage.RecordVersion(root, (SmallStack<int>)(2, 10, 0));
+        Assert.True(SettingsStorage.IsFirstRun);
+        Assert.True(SettingsStorage.ReadVersion(SettingsStorage.VersionFilePath).Lt(SettingsStorage.CurrentVersion));
+        SettingsStorage.RecordVersion(root, (SmallStack<int>)(2, 7));
+        Assert.Throws<InvalidDataException>(() => SettingsStorage.CheckCompatibility(SettingsStorage.VersionFilePath));
+    }
+
+    [Fact]
     public void NoStoredSelectionMakesTheLicenceValid()
     {
         var dir = TempDir();
