@@ -1,4 +1,6 @@
 using System.Buffers;
+using System.Reactive.Linq;
+using App;
 using DortaRa.CGMath;
 using DortaRa.StdEx;
 using DortaRa.WGApp;
@@ -128,5 +130,53 @@ public class CommandTests
             ("WG_TARGET_PID", "77"), ("WG_TARGET_EXE", "/opt/app/app.exe"), ("WG_TARGET_WID", "4660"), ("WG_TARGET_APP_NAME", "app.exe"),
             ("WG_TARGET_WIN_NAME", "Title"), ("WG_MOUSE_X", "120"), ("WG_MOUSE_Y", "300"), ("WG_MOUSE_Y_FLIP", "780"), ("WG_TARGET_MODE", "UnderCursor"),
         }, vars.AsSpan().ToArray());
+    }
+
+    [Fact]
+    public void CommandsSurviveAGestureFileRoundTripWithTheirSettings()
+    {
+        T Make<T>() where T : ICommand => (T)CommandRegistry.Instance().Create(typeof(T));
+        var sendKeys = Make<SendKeysCommand>();
+        (sendKeys.Keys.Value, sendKeys.Secured.Value, sendKeys.Mode.Value) = ("^c", true, SendKeysCommand.SendMode.Toggle);
+        (sendKeys.UseTextByDefaultSyntax.Value, sendKeys.ActivateTargetWindow.Value, sendKeys.DiffLeftRightModifiers.Value) = (true, false, true);
+        var runApp = Make<RunAppCommand>();
+        (runApp.Path.Value, runApp.Cmd.Value, runApp.ActivationMethod.Value, runApp.SendKeys.Value, runApp.AsAdmin.Value) = ("/apps/editor.exe", "--new", AppActivation.SendKeys, "^n", true);
+        (runApp.MatchWinClass.Value, runApp.IsWinClassRegex.Value, runApp.WinClass.Value) = (false, true, "Edit.*");
+        (runApp.MatchWinTitle.Value, runApp.IsWinTitleRegex.Value, runApp.WinTitle.Value) = (true, false, "Doc");
+        var webSearch = Make<WebSearchCommand>();
+        webSearch.Engine.Value = "https://duckduckgo.com/?q={WG_SELECTED_TEXT}";
+        var windowControl = Make<WindowControlCommand>();
+        (windowControl.Command.Value, windowControl.AllowChild.Value) = (WindowControlCommand.WinCmd.WINDOW_CLOSE, true);
+        var cmd = Make<CmdCommand>();
+        (cmd.Code.Value, cmd.AutoSetWorkDir.Value, cmd.AsAdmin.Value) = ("echo %WG_TARGET_PID%", true, true);
+        var script = Make<ScriptCommand>();
+        script.Code.Value = "function Text620() end";
+
+        var set = GestureSet.Create();
+        foreach (var command in new ICommand[] { sendKeys, runApp, webSearch, windowControl, cmd, script })
+            set.General.Intents.Add(new GestureIntent(command.GetType().Name, false, new GesturePath { new ModifierTrigger(TypedId.FirstOne) }, command, false));
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, SettingsStorage.GESTURE_FILE);
+        SettingsStorage.SaveGestures(set, file);
+        var read = SettingsStorage.ReadGestures(file).General.Intents.E.Select(i => i.Command.Value).ToArray();
+
+        Assert.Equal(new[] { typeof(SendKeysCommand), typeof(RunAppCommand), typeof(WebSearchCommand), typeof(WindowControlCommand), typeof(CmdCommand), typeof(ScriptCommand) },
+            read.Select(c => c.GetType()));
+        var s = (SendKeysCommand)read[0];
+        Assert.Equal(("^c", true, SendKeysCommand.SendMode.Toggle, true, false, true),
+            (s.Keys.Value, s.Secured.Value, s.Mode.Value, s.UseTextByDefaultSyntax.Value, s.ActivateTargetWindow.Value, s.DiffLeftRightModifiers.Value));
+        var r = (RunAppCommand)read[1];
+        Assert.Equal(("/apps/editor.exe", "--new", AppActivation.SendKeys, "^n", true, false, true, "Edit.*", true, false, "Doc"),
+            (r.Path.Value, r.Cmd.Value, r.ActivationMethod.Value, r.SendKeys.Value, r.AsAdmin.Value, r.MatchWinClass.Value, r.IsWinClassRegex.Value, r.WinClass.Value,
+             r.MatchWinTitle.Value, r.IsWinTitleRegex.Value, r.WinTitle.Value));
+        Assert.Equal(webSearch.Engine.Value, ((WebSearchCommand)read[2]).Engine.Value);
+        var w = (WindowControlCommand)read[3];
+        Assert.Equal((WindowControlCommand.WinCmd.WINDOW_CLOSE, true), (w.Command.Value, w.AllowChild.Value));
+        var c = (CmdCommand)read[4];
+        Assert.Equal(("echo %WG_TARGET_PID%", true, true), (c.Code.Value, c.AutoSetWorkDir.Value, c.AsAdmin.Value));
+        Assert.Equal(script.Code.Value, ((ScriptCommand)read[5]).Code.Value);
+
+        // What the views show for each command.
+        Assert.Equal(new[] { "******", "editor.exe", "Web:duckduckgo.com", "WINDOW_CLOSE", "cmd> echo %WG_TARGET_PID%", "Text552" },
+            read.Select(command => command.Description(t => t).FirstAsync().Wait()));
     }
 }
