@@ -133,7 +133,7 @@ public class CommandTests
     }
 
     [Fact]
-    public void CommandsSurviveAGestureFileRoundTripWithTheirSettings()
+    public void TheSevenCommandsSurviveAGestureFileRoundTripWithTheirSettings()
     {
         T Make<T>() where T : ICommand => (T)CommandRegistry.Instance().Create(typeof(T));
         var sendKeys = Make<SendKeysCommand>();
@@ -151,15 +151,18 @@ public class CommandTests
         (cmd.Code.Value, cmd.AutoSetWorkDir.Value, cmd.AsAdmin.Value) = ("echo %WG_TARGET_PID%", true, true);
         var script = Make<ScriptCommand>();
         script.Code.Value = "function Text620() end";
+        var menu = Make<MenuCommand>();
+        menu.Commands.AddRange(new[] { new MenuCommandItem("Copy", sendKeys.Clone()), new MenuCommandItem("Close", windowControl.Clone()) });
+        menu.Columns.Value = 3;
 
         var set = GestureSet.Create();
-        foreach (var command in new ICommand[] { sendKeys, runApp, webSearch, windowControl, cmd, script })
+        foreach (var command in new ICommand[] { sendKeys, runApp, webSearch, windowControl, cmd, script, menu })
             set.General.Intents.Add(new GestureIntent(command.GetType().Name, false, new GesturePath { new ModifierTrigger(TypedId.FirstOne) }, command, false));
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, SettingsStorage.GESTURE_FILE);
         SettingsStorage.SaveGestures(set, file);
         var read = SettingsStorage.ReadGestures(file).General.Intents.E.Select(i => i.Command.Value).ToArray();
 
-        Assert.Equal(new[] { typeof(SendKeysCommand), typeof(RunAppCommand), typeof(WebSearchCommand), typeof(WindowControlCommand), typeof(CmdCommand), typeof(ScriptCommand) },
+        Assert.Equal(new[] { typeof(SendKeysCommand), typeof(RunAppCommand), typeof(WebSearchCommand), typeof(WindowControlCommand), typeof(CmdCommand), typeof(ScriptCommand), typeof(MenuCommand) },
             read.Select(c => c.GetType()));
         var s = (SendKeysCommand)read[0];
         Assert.Equal(("^c", true, SendKeysCommand.SendMode.Toggle, true, false, true),
@@ -174,9 +177,13 @@ public class CommandTests
         var c = (CmdCommand)read[4];
         Assert.Equal(("echo %WG_TARGET_PID%", true, true), (c.Code.Value, c.AutoSetWorkDir.Value, c.AsAdmin.Value));
         Assert.Equal(script.Code.Value, ((ScriptCommand)read[5]).Code.Value);
+        var m = (MenuCommand)read[6];
+        Assert.Equal(3, m.Columns.Value);
+        Assert.Equal(new[] { ("Copy", "^c"), ("Close", null) }, m.Commands.E.Select(i => (i.Name.Value, (i.Command.Value as SendKeysCommand)?.Keys.Value)));
+        Assert.Equal(WindowControlCommand.WinCmd.WINDOW_CLOSE, ((WindowControlCommand)m.Commands[1].Command.Value).Command.Value);
 
         // What the views show for each command.
-        Assert.Equal(new[] { "******", "editor.exe", "Web:duckduckgo.com", "WINDOW_CLOSE", "cmd> echo %WG_TARGET_PID%", "Text552" },
+        Assert.Equal(new[] { "******", "editor.exe", "Web:duckduckgo.com", "WINDOW_CLOSE", "cmd> echo %WG_TARGET_PID%", "Text552", "2 WG_NAME_CMD_MENU_TITLE" },
             read.Select(command => command.Description(t => t).FirstAsync().Wait()));
     }
 }
