@@ -1,6 +1,6 @@
 using App;
 using Recognition;
-using Targeting;
+using DortaRa.StdEx;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -93,7 +93,7 @@ class MenuCommand : ICommand
 	public async Task Execute( MenuCommandItem item )
 	{
 		var cmd = item.Command.Value;
-		var mode = AppHost.Instance().GetTargetMode();
+		var mode = AppHost.Instance.FallbackMode;
 
 		// The window's screen position at (-2, -2) is used as the menu origin; the target is
 		// located there, not at the cursor.
@@ -108,8 +108,8 @@ class MenuCommand : ICommand
 		// cursor, before each run.
 		var fakeGesture = (PointsSegment) _fakeGesture[1];
 		fakeGesture.Clear();
-		fakeGesture.AddPoint(menuCenter);
-		fakeGesture.AddPoint(mouse);
+		fakeGesture.Append(menuCenter);
+		fakeGesture.Append(mouse);
 
 		// The item runs against the window under the menu, with a fixed right-button intent in
 		// place of a real gesture.

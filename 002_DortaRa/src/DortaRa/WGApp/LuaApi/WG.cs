@@ -204,7 +204,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void SendKeys(string keys, bool useTextByDefault = false)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
+			InputSender.SendKeys(keys, HostContext.GetCurrent().InputTag, useTextByDefault, 5);
 		}
 
 		public static void Sleep(int ms)
@@ -214,12 +214,12 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void KeysDown(string keys)
 		{
-			InputSender.A(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysDown(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static void KeysUp(string keys)
 		{
-			InputSender.a(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysUp(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		/// <summary>
@@ -229,10 +229,10 @@ namespace DortaRa.WGApp.LuaApi
 		public static bool IsKeysPressed(string keys)
 		{
 			InputSender val = new InputSender(keys, false, false);
-			var primitives = val.zx;
-			foreach (InputSender.hf val2 in primitives)
+			var primitives = val.Concated;
+			foreach (InputSender.KeyBD val2 in primitives)
 			{
-				if ((User32.GetKeyState((int)val2.zz) & 65280) == 0)
+				if ((User32.GetKeyState((int)val2.Key) & 65280) == 0)
 				{
 					return false;
 				}
@@ -242,7 +242,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void ToggleKeys(string keys)
 		{
-			InputSender.B(keys, HostContext.GetCurrent().InputTag, 5);
+			InputSender.SendKeysToggle(keys, HostContext.GetCurrent().InputTag, 5);
 		}
 
 		public static Process? FindProc(string name)
