@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using App;
-using B;
+using Automation;
 using Recognition;
 using DortaRa.StdEx;
 using Window = System.Windows.Window;
@@ -161,13 +161,13 @@ namespace DortaRa.WGApp.Views
                     var fullNames = WindowUtilities.AppPackage.GetPackageFullNamesByFamily(aumid);
                     if(fullNames.Length != 0)
                         package = WindowUtilities.AppPackage.FromFullName(fullNames[0]);
-                    var packageApp = package?.Applications().FirstOrDefault(application => application.AppDisplayName() == app);
+                    var packageApp = package?.Applications.FirstOrDefault(application => application.AppDisplayName == app);
                     // Takes the first non-null resource name in this order, falling back to the
                     // package description.
-                    var icon = packageApp?.BackgroundColor() ?? packageApp?.Square71Logo() ?? packageApp?.WideLogo()
-                                               ?? packageApp?.SplashScreen() ?? packageApp?.AppDescription()
-                                               ?? packageApp?.AppLogo() ?? packageApp?.Square150Logo()
-                                               ?? packageApp?.Square44Logo() ?? package?.Description();
+                    var icon = packageApp?.BackgroundColor ?? packageApp?.Square71Logo ?? packageApp?.WideLogo
+                                               ?? packageApp?.SplashScreen ?? packageApp?.AppDescription
+                                               ?? packageApp?.AppLogo ?? packageApp?.Square150Logo
+                                               ?? packageApp?.Square44Logo ?? package?.Description;
                     if(icon != null)
                     {
                         var file = package.FindLatestSuffixedFile(icon);

@@ -16,7 +16,7 @@ namespace DortaRa.WGApp.Views
         {
             base.OnVmChanged();
             if(Vm != null)
-                SetValue(HeightProperty, ((BaseTargetItemViewModel)Vm).IsLink ? LinkHeight: NormalHeight);
+                SetValue(HeightProperty, Vm is BaseTargetItemViewModel { IsLink: true } ? LinkHeight: NormalHeight);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using App;
-using B;
+using Automation;
 using DortaRa.I18N;
 using DortaRa.Mvvm;
 using DortaRa.StdEx;
@@ -42,7 +42,7 @@ namespace DortaRa.WGApp.Views
         {
             lbName.Foreground = Vm.IsLink ? Brushes.DodgerBlue : Brushes.Black;
             lbName.SetValue(MarginProperty, Vm.IsLink ? LinkMargin : NormalMargin);
-            lbName.SetValue(FontSizeProperty, Vm.IsLink ? LinkFontSize : NormalFontSize);
+            lbName.SetValue(System.Windows.Controls.Control.FontSizeProperty, Vm.IsLink ? LinkFontSize : NormalFontSize);
             // Only renamable items can take focus, so only those ever reach the LostFocus rename.
             lbName.SetValue(FocusableProperty, BoxPool.Get(Vm.CanRename));
             
@@ -105,7 +105,7 @@ namespace DortaRa.WGApp.Views
             // none; an unchanged path does nothing.
             if(path != target.Path.Value)
             {
-                var newTarget = AppTarget.New(path, PathTarget.Create(path, name ?? target.Name.Value));
+                var newTarget = AppTarget.Create(path, PathTarget.Create(path, name ?? target.Name.Value));
                 object ancestor = Vm.Context;
                 // Climbs the Context chain to the first TargetListViewModel, which performs the
                 // move; without one nothing happens.

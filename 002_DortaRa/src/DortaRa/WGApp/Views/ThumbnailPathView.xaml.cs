@@ -190,17 +190,17 @@ namespace DortaRa.WGApp.Views
                     }
                     else if (cmd is PointsSegment move)
                     {
-                        if (move.Points is null) continue;
+                        if (move.GetPoints() is null) continue;
 
                         // Raw duration is 1.25 × the stroke's length in gesture units. It is
                         // rescaled once the guide has been fitted to the box.
-                        var speed = (float)new List<Vec2>(move.Points).Length() * 1.25f;
+                        var speed = (float)new List<Vec2>(move.GetPoints()).Length() * 1.25f;
 
-                        guide.AddRange(move.Points!);
+                        guide.AddRange(move.GetPoints()!);
                         _animSeq.Add(new AnimStep
                         {
                             target = _path,
-                            from = guide.Count - move.Points!.Count,
+                            from = guide.Count - move.GetPoints()!.Count,
                             to = guide.Count,
                             dur = speed,
                         });
