@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace DortaRa.WGApp.Views
+{
+    /// <summary>
+    /// Editor of a SendKeysCommand: the keys, how they are sent, and its options.
+    /// </summary>
+    partial class SendKeysCommandView : UserControl
+    {
+        public SendKeysCommandView()
+        {
+            InitializeComponent();
+        }
+    }
+}
