@@ -171,7 +171,7 @@ internal class IntentListViewModel : TreeViewModel
         if (beforeChange is not null)
         {
             if (replaceAllSimilarGestures)
-                AppHost.Instance.AppendNearbyGestures(atChange.Gesture, atChange.Gesture);
+                AppHost.Instance.AppendNearbyGestures(beforeChange.Gesture, atChange.Gesture);
             atChange.Gesture.CopyTo(beforeChange.Gesture);
 
             return;

@@ -17,7 +17,11 @@ namespace DortaRa.WGApp.Views;
 /// </summary>
 class GestureListPageViewModel : RcViewModel
 {
-	public RxProp<BaseTargetItemViewModel?>? SelectedTarget => Get<BaseTargetItemViewModel?>(true, nameof(SelectedTarget));
+	/// <summary>
+	/// The selected row stays the target tree's: it is not held as a child of the page, which
+	/// would release it when the selection moves on.
+	/// </summary>
+	public RxProp<BaseTargetItemViewModel?>? SelectedTarget { get; } = new();
 	public RxProp<TriggerDefListViewModel?>? Triggers => Get<TriggerDefListViewModel?>(true, nameof(Triggers));
 
 
