@@ -17,7 +17,11 @@ namespace DortaRa.WGApp.Views;
 /// </summary>
 class GestureListPageViewModel : RcViewModel
 {
-	public RxProp<BaseTargetItemViewModel?>? SelectedTarget => Get<BaseTargetItemViewModel?>(true, nameof(SelectedTarget));
+	/// <summary>
+	/// The selected row stays the target tree's: it is not held as a child of the page, which
+	/// would release it when the selection moves on.
+	/// </summary>
+	public RxProp<BaseTargetItemViewModel?>? SelectedTarget { get; } = new();
 	public RxProp<TriggerDefListViewModel?>? Triggers => Get<TriggerDefListViewModel?>(true, nameof(Triggers));
 
 
@@ -37,9 +41,9 @@ class GestureListPageViewModel : RcViewModel
 	public RxProp<TargetListViewModel?>? Targets => Get<TargetListViewModel?>(true, nameof(Targets));
 	public GestureListPageViewModel()
 	{
-		var gs = AppHost.GetInstance().GestureSystem;
+		var gs = AppHost.Instance.host;
 
-		var changedTargetListProp = gs.Targets;
+		var changedTargetListProp = gs.CurrentItem;
 		// Each new target list starts with the first row selected, so a target is shown without
 		// user action.
 		changedTargetListProp
@@ -98,7 +102,7 @@ class CommandSelectorViewModel : RcViewModel
 		// concrete type.
 		source.TakeUntil(Rc).Subscribe(cmd =>
 		{
-			cmd ??= CommandRegistry.GetInstance().Create(0);
+			cmd ??= CommandRegistry.Instance().Create(0);
 
 			// The cache keeps one command per type, so switching type and back restores the
 			// earlier instance and its settings.
@@ -111,13 +115,13 @@ class CommandSelectorViewModel : RcViewModel
 		// refires the handler above with the same type.
 		SelectedCommandType.Subscribe(t =>
 		{
-			source.Value = _cache.GetValueOrDefault(t!) ?? _cache.Added(t!, CommandRegistry.GetInstance().Create(t!));
+			source.Value = _cache.GetValueOrDefault(t!) ?? _cache.Added(t!, CommandRegistry.Instance().Create(t!));
 		});
 	}
 
 	public record CommandTypeItem(string Name, Type Type);
 	
-	public static CommandTypeItem[] CommandTypes { get; } = CommandRegistry.GetInstance().GetTypes()
+	public static CommandTypeItem[] CommandTypes { get; } = CommandRegistry.Instance().GetTypes()
 		.Select(t => new CommandTypeItem(LangDict.Shared.Get(CommandRegistry.GetName(t)), t))
 		.ToArray();
 }
