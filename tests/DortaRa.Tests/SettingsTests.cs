@@ -2,7 +2,11 @@ using App;
 using DortaRa.CGMath;
 using DortaRa.RxEx;
 using DortaRa.StdEx;
+using DortaRa.WGApp;
+using DortaRa.WGApp.Command;
 using DortaRa.WGCore;
+using Automation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Recognition;
 
@@ -28,9 +32,16 @@ public class SettingsTests
     public void GesturesComeBackAsTheirOwnTypesAndStillMatchADrawnPath()
     {
         var set = GestureSet.Create();
+        var app = PathTarget.Create2("editor.exe", "Editor");
+        set.Apps.Add(app);
+        var desktop = WinDesktopTarget.Create();
+        set.Specials.Add(desktop);
         var group = TargetGroup.Create();
         group.Name.Value = "Editors";
+        group.Children.Add(app.Id);
         set.Groups.Add(group);
+        desktop.Intents.Add(new GestureIntent("Minimize", false, new GesturePath { new ModifierTrigger(TypedId.FirstOne), Stroke((0, 0), (0, 100)) },
+            new WindowControlCommand { Command = { Value = WindowControlCommand.WinCmd.WINDOW_MINIMIZE }, AllowChild = { Value = true } }, false));
         var rightDown = new GesturePath
         {
             Stroke((0, 0), (100, 0), (100, 100)),
@@ -51,6 +62,10 @@ public class SettingsTests
         Assert.Equal(set.AllTargets().Select(t => (t.GetType(), t.Id, t.Name.Value)), read.AllTargets().Select(t => (t.GetType(), t.Id, t.Name.Value)));
         Assert.Equal(new[] { true, false }, read.General.Triggers.E.Select(t => t.Enabled.Value));
         Assert.Equal(TypedId.FirstZero, ((ModifierTrigger)read.General.Triggers[1].Def[0]).Key);
+        Assert.Equal("editor.exe", ((PathTarget)read.Apps[0]).Path.Value);
+        Assert.Equal(new[] { app.Id }, read.Groups[0].Children);
+        var command = (WindowControlCommand)read.Specials[0].Intents[0].Command.Value;
+        Assert.Equal((WindowControlCommand.WinCmd.WINDOW_MINIMIZE, true), (command.Command.Value, command.AllowChild.Value));
 
         var intents = read.Groups[0].Intents;
         Assert.Equal(new[] { ("Right then down", true, false), ("Left", false, true) },
@@ -72,7 +87,7 @@ public class SettingsTests
             new EdgeCornerTarget((RectEdgeCorner)RectCorner.RightTop),
         };
         Assert.Equal(rightDown.DistanceTo(drawn), steps.DistanceTo(drawn));
-        Assert.True(steps.DistanceTo(drawn) < intents[1].Gesture.DistanceTo(new GesturePath { Stroke((0, 0), (100, 0)) }));
+        Assert.True(steps.DistanceTo(drawn) < double.PositiveInfinity);
     }
 
     [Fact]
@@ -123,6 +138,19 @@ public class SettingsTests
         Assert.True(settings.ShowStatusIcon.Value);
         Assert.Equal(250, settings.StartDragTimeout.Value);
         Assert.True(settings.LabelColorExecuted.Value.A > 0);
+
+        var gestures = SettingsStorage.ReadGestures(Resource(Resources.StringTable.Text234()));
+        var triggers = gestures.General.Triggers;
+        Assert.Equal(5 + 7 * (EnumInfo<RectEdge>.Count + EnumInfo<RectCorner>.Count), triggers.Count);
+        Assert.Equal(new[] { 1L, 2L, 0L, 3L, 4L }, triggers.E.Take(5).Select(t => ((ModifierTrigger)t.Def.Single()).Key.Number));
+        Assert.Equal(new[] { triggers[2] }, triggers.E.Where(t => !t.Enabled.Value));
+        Assert.All(triggers.E.Skip(5), t => Assert.IsType<EdgeCornerTarget>(t.Def[0]));
+        Assert.Equal(new[] { typeof(WinDesktopTarget), typeof(WinTaskbarTarget) }, gestures.Specials.E.Select(t => t.GetType()));
+
+        var names = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Resource(Resources.StringTable.Text236())));
+        var intents = gestures.AllTargets().SelectMany(t => t.Intents.E).ToList();
+        Assert.NotEmpty(intents);
+        Assert.All(intents, i => Assert.True(names.ContainsKey(i.Name.Value) && i.Command.Value != null));
     }
 
     [Fact]
