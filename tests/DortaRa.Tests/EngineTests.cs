@@ -74,38 +74,9 @@ public class EngineTests
         }
     }
 
-    sealed class Locator : TargetLocator
-    {
-        public override TargetQuery Locate(Vec2 pos, TargetMode mode) => new TargetQuery(pos, 1, 1);
-        public override bool IsFullScreen(Vec2 pos) => false;
-    }
-
-    sealed class HitTester : IHitTester
-    {
-        public AppTarget? App;
-        public SpecialTarget? HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => null;
-        public AppTarget? HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => App;
-    }
-
     sealed class TestApp : AppTarget
     {
         public override void Attach(AppTarget other) { }
-    }
-
-    sealed class CountingCommand : ICommand
-    {
-        public int Runs, Ends;
-        public ValueTask Execute(GestureIntent intent, GesturePath gesture, TargetQuery query, TargetLocator locator, TargetMode mode)
-        {
-            Runs++;
-            return default;
-        }
-        public ValueTask OnEnd()
-        {
-            Ends++;
-            return default;
-        }
-        public ICommand Clone() => this;
     }
 
     sealed class Engine

@@ -27,10 +27,6 @@ public class GesturePageTests
         public override void OnActiveChanged() { }
     }
 
-    sealed class NoWheel : StrokeCallbacks { }
-
-    sealed class NoEdges : EdgeSettings { }
-
     sealed class FirstCommand : ICommand
     {
         public ValueTask Execute(GestureIntent intent, GesturePath gesture, TargetQuery query, TargetLocator locator, TargetMode mode) => default;

@@ -23,30 +23,6 @@ public class InputTests
     const int WM_MOUSEMOVE = 0x0200, WM_RBUTTONDOWN = 0x0204, WM_RBUTTONUP = 0x0205,
         WM_MBUTTONDOWN = 0x0207, WM_MBUTTONUP = 0x0208, WM_MOUSEWHEEL = 0x020A;
 
-    sealed class Locator : TargetLocator
-    {
-        public override TargetQuery Locate(Vec2 pos, TargetMode mode) => new TargetQuery(pos, 1, 1);
-        public override bool IsFullScreen(Vec2 pos) => false;
-    }
-
-    sealed class HitTester : IHitTester
-    {
-        public SpecialTarget? HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => null;
-        public AppTarget? HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => null;
-    }
-
-    sealed class CountingCommand : ICommand
-    {
-        public int Runs;
-        public ValueTask Execute(GestureIntent intent, GesturePath gesture, TargetQuery query, TargetLocator locator, TargetMode mode)
-        {
-            Runs++;
-            return default;
-        }
-        public ValueTask OnEnd() => default;
-        public ICommand Clone() => this;
-    }
-
     sealed class Machine
     {
         readonly InputHook hook = (InputHook)RuntimeHelpers.GetUninitializedObject(typeof(InputHook));

@@ -47,34 +47,6 @@ public class StartTests
         }
     }
 
-    sealed class NoWheel : StrokeCallbacks { }
-
-    sealed class NoEdges : EdgeSettings { }
-
-    sealed class Locator : TargetLocator
-    {
-        public override TargetQuery Locate(Vec2 pos, TargetMode mode) => new TargetQuery(pos, 1, 1);
-        public override bool IsFullScreen(Vec2 pos) => false;
-    }
-
-    sealed class NoWindows : IHitTester
-    {
-        public SpecialTarget? HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => null;
-        public AppTarget? HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => null;
-    }
-
-    sealed class CountingCommand : ICommand
-    {
-        public int Runs;
-        public ValueTask Execute(GestureIntent intent, GesturePath gesture, TargetQuery query, TargetLocator locator, TargetMode mode)
-        {
-            Runs++;
-            return default;
-        }
-        public ValueTask OnEnd() => default;
-        public ICommand Clone() => this;
-    }
-
     static readonly Vec2[] RightThenDown = { new(100, 100), new(200, 100), new(200, 200) };
 
     [Fact]
@@ -95,7 +67,7 @@ public class StartTests
             CurrentItem = new RxProp<GestureSet>(set),
             Profile = new GestureRecognizer(buttons, new NoWheel(), new NoEdges()),
             Preferences = new Locator(),
-            Session = new NoWindows()
+            Session = new HitTester()
         });
         var tray = new StatusIconViewModel(host, false);
         var told = new List<string>();
