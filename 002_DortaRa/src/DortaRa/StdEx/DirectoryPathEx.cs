@@ -5,25 +5,33 @@ namespace DortaRa.StdEx
     public static class DirectoryPathEx
     {
         /// <summary>
-        /// The path without its last part, e.g. "root/xx" for "root/xx/file".
+        /// The path without its last component: "root/xx/file" gives "root/xx".
         /// </summary>
-        public static string DeleteLastPathComponent(string path) => Path.GetDirectoryName(path);
+        public static string DeleteLastPathComponent(string path)
+        {
+            return Path.GetDirectoryName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        }
 
         /// <summary>
-        /// Copies the files of sourceDir into destDir, which is created if needed, replacing files
-        /// of the same name; with copySubDirs the folders below are copied the same way.
+        /// Copies the files of src into dest, which is created if missing; files already in dest
+        /// are overwritten. With copySubDirs the subdirectories are copied the same way.
         /// </summary>
-        public static void DirectoryCopy(string sourceDir, string destDir, bool copySubDirs)
+        public static void DirectoryCopy(string src, string dest, bool copySubDirs)
         {
-            var source = new DirectoryInfo(sourceDir);
-            Directory.CreateDirectory(destDir);
-            foreach (var file in source.GetFiles())
-                file.CopyTo(Path.Combine(destDir, file.Name), true);
+            var dir = new DirectoryInfo(src);
+            Directory.CreateDirectory(dest);
+            foreach (var file in dir.GetFiles())
+            {
+                file.CopyTo(Path.Combine(dest, file.Name), true);
+            }
 
-            if (!copySubDirs)
-                return;
-            foreach (var dir in source.GetDirectories())
-                DirectoryCopy(dir.FullName, Path.Combine(destDir, dir.Name), true);
+            if (copySubDirs)
+            {
+                foreach (var sub in dir.GetDirectories())
+                {
+                    DirectoryCopy(sub.FullName, Path.Combine(dest, sub.Name), true);
+                }
+            }
         }
     }
 }
