@@ -40,7 +40,7 @@ namespace DortaRa.WGApp.Views
         /// "Auto" is always the first entry, ahead of every resource name; each item's description
         /// is looked up under the key "Lang_" plus its code.
         /// </summary>
-        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames(global::Resources.StringTable.Text208()).Prepend("Auto")
+        public LangItem[] Langs { get; } = AppEnvironment.GetResourceNames(global::Resources.StringTable.Text208()).Prepend(global::Resources.StringTable.Text211())
             .Select(l => new LangItem(l, LangDict.Shared.Get($"Lang_{l}")))
             .ToArray();
 
