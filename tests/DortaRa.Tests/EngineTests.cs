@@ -31,10 +31,14 @@ public class EngineTests
                 Moved?.Invoke(this, MovedArgs.Reset(GetAnchor(), pos));
         }
 
-        public void Release(Vec2 pos)
+        /// <summary>
+        /// Returns whether the gesture took the release, so the click is not handed back.
+        /// </summary>
+        public bool Release(Vec2 pos, bool timedOut = false)
         {
-            Released?.Invoked(this, ReleasedArgs.Reset(GetAnchor(), pos, false, false));
+            var taken = Released.Invoked(this, ReleasedArgs.Reset(GetAnchor(), pos, false, timedOut)).IsValidDrag;
             OnActiveChanged();
+            return taken;
         }
 
         public override void ApplyAnchor(TypedId? anchor)
@@ -172,6 +176,22 @@ public class EngineTests
 
         engine.Buttons.Release(RightThenDown[2]);
         Assert.Equal((1, 1), (command.Runs, command.Ends));
+    }
+
+    [Fact]
+    public void TimedOutPressAndHoldDropsItsIntentAndHandsTheClickBack()
+    {
+        var engine = new Engine();
+        var command = new CountingCommand();
+        engine.Set.General.Intents.Add(Intent(command, false, new ModifierTrigger(TypedId.FirstOne)));
+
+        Assert.True(engine.Buttons.Press(TypedId.FirstOne, RightThenDown[0]));
+        Assert.False(engine.Buttons.Release(RightThenDown[0], timedOut: true));
+        Assert.Equal(0, command.Runs);
+
+        engine.Buttons.Press(TypedId.FirstOne, RightThenDown[0]);
+        Assert.True(engine.Buttons.Release(RightThenDown[0]));
+        Assert.Equal(1, command.Runs);
     }
 
     [Fact]
