@@ -176,6 +176,11 @@ public class GesturePageTests
         Assert.All(page.Triggers.Value.Children.E.Cast<TriggerDefViewModel>(), r => Assert.Equal(TriggerDefState.Off, r.GetState()));
         page.Triggers.Value.UserInheritAll();
         Assert.Empty(app.Triggers);
+        // A script's change to the general triggers rebuilds the rows; the new rows still store
+        // the target's own trigger.
+        set.General.Triggers.Reset(_ => { });
+        page.Triggers.Value.Children.E.Cast<TriggerDefViewModel>().First().SetState(TriggerDefState.Off);
+        Assert.False(Assert.Single(app.Triggers).Enabled.Value);
 
         // The general target has nothing to inherit from: its rows switch the triggers themselves.
         page.Targets.Value.OnUserSelect((SmallStack<int>)0);

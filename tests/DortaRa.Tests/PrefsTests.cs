@@ -1,9 +1,43 @@
+using DortaRa.RxEx;
+using DortaRa.StdEx;
 using DortaRa.WGApp;
+using DortaRa.WGApp.Views;
+using Recognition;
 
 namespace DortaRa.Tests;
 
 public class PrefsTests
 {
+    sealed class NoButtons : RecognizerBase
+    {
+        public override void ApplyAnchor(TypedId? e) { }
+        public override void Reset() { }
+        public override void OnActiveChanged() { }
+    }
+
+    [Fact]
+    public void ThePreferencesTabAndTheTabsSelectionFollowEachOther()
+    {
+        // The Gestures page reads the gestures in use from the AppHost.
+        new AppHost(new ItemViewModel
+        {
+            CurrentItem = new RxProp<GestureSet>(GestureSet.Create()),
+            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+        });
+        var prefs = new SettingsPageViewModel();
+        Assert.Equal(0, prefs.SelectedIndex.Value);
+        Assert.IsType<GestureListPageViewModel>(prefs.LocateSelection(0));
+
+        // The licence command of the window shows the About page.
+        prefs.SelectedIndex.Value = prefs.Children.FindIndex(o => o is AboutPageViewModel);
+        Assert.Equal((SmallStack<int>)2, Assert.Single(prefs.Selections));
+
+        // A tab the user picks is the one the window shows.
+        prefs.OnUserSelect((SmallStack<int>)1);
+        Assert.Equal(1, prefs.SelectedIndex.Value);
+        Assert.IsType<OptionsPageViewModel>(prefs.LocateSelection(0));
+    }
+
     [Fact]
     public void ThePauseHotkeyIsTheComboOfItsRecordedKeysAndNeedsAKeyBesideModifiers()
     {

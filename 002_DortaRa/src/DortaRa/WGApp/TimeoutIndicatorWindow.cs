@@ -21,7 +21,7 @@ namespace DortaRa.WGApp
 		}
 		protected override void DrawRect(System.Drawing.Rectangle dirtyRect, System.Drawing.Graphics g)
 		{
-			var p = Frame;
+			var p = new System.Drawing.Rectangle(System.Drawing.Point.Empty, Frame.Size);
 			// The frame shrinks by 4 px per side, so a 40×40 frame draws a 32×32 circle. This
 			// leaves room for the 2 px outline.
 			p.Inflate(-4, -4);

@@ -1,10 +1,13 @@
 using System;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using App;
 using DortaRa.Mvvm;
+using DortaRa.RxEx;
 using DortaRa.StdEx;
 using DortaRa.WGCore;
 using Microsoft.Xaml.Behaviors;
@@ -34,6 +37,10 @@ namespace DortaRa.WGApp.Views
         protected override void OnRefresh(Action<IDisposable> d)
         {
             d(Vm.Targets.Subscribe(t => targets.ItemsSource = t));
+            // An added target, or one the list points at, is scrolled into view once its row exists.
+            d(Vm.Targets.SelectManyNullSafe(t => t.ScrollToTarget.Merge(t.DidAddTarget))
+                .Where(p => p.Count > 0)
+                .Subscribe(p => Dispatcher.BeginInvoke(() => targets.Locate(p, true, true), DispatcherPriority.Loaded)));
             d(Vm.Triggers.Subscribe(t => triggers.DataContext = t));
             d(Vm.Intents.Subscribe(i => intents.DataContext = i));
 

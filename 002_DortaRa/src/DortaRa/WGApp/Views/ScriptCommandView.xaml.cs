@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 
 namespace DortaRa.WGApp.Views
@@ -10,6 +11,14 @@ namespace DortaRa.WGApp.Views
         public ScriptCommandView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The log window shows what scripts write with WG.Log while it is open.
+        /// </summary>
+        void ShowLog_OnClick(object sender, RoutedEventArgs e)
+        {
+            ScriptLogWindow.Open(Window.GetWindow(this));
         }
     }
 }

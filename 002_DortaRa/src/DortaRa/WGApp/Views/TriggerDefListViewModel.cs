@@ -57,11 +57,11 @@ namespace DortaRa.WGApp.Views
                                 break;
                             }
                 });
+
+                // Attached to each new set of rows, after the target's own states are applied.
+                foreach (TriggerDefViewModel row in Children) row.OnStateChanged += OnRowStateChanged;
             });
 
-
-            // Attaches only to the rows present when the constructor runs.
-            foreach (TriggerDefViewModel row in Children) row.OnStateChanged += OnRowStateChanged;
 
             // Yields null unless exactly one row is selected.
             SelectedItem = Selections.O.Select((change) => change.List.Count == 1 ? LocateSelection<TriggerDefViewModel>(0) : null);
