@@ -119,6 +119,30 @@ public class CommandTests
     }
 
     [Fact]
+    public void AScriptRunsAProgramWithVariablesFromATableAndReadsWhatItPrints()
+    {
+        var (file, args) = OperatingSystem.IsWindows() ? ("cmd.exe", "/c \"echo %WG_X%& more\"") : ("/bin/sh", "-c \"echo $WG_X; cat\"");
+        var logged = new List<string>();
+        Action<string> onLog = logged.Add;
+        WG.LogHandler += onLog;
+        try
+        {
+            ScriptCommand.Run($$"""
+                function Text620()
+                  local out = WG.Run([[{{file}}]], true, [[{{args}}]], 'typed', { WG_X = 'from lua' }, [[{{Path.GetTempPath()}}]])
+                  WG.Log(out.StdOut)
+                end
+                """, default, 0, 0, "", "", "");
+        }
+        finally
+        {
+            WG.LogHandler -= onLog;
+        }
+
+        Assert.Equal(new[] { "from lua", "typed" }, Assert.Single(logged).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+    }
+
+    [Fact]
     public void TheCmdCommandDescribesItsTargetInEnvironmentVariables()
     {
         using var vars = ArrayPool<(string, string)>.Shared.UsingRent(16);

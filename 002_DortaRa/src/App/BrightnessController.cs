@@ -24,12 +24,12 @@ internal static class BrightnessController
 				// Only the first instance whose InstanceName matches is used. No match gives -1.
 				if (!(wmiInstanceName != text))
 				{
-					uint num = (uint)item.GetPropertyValue("Level");
-					byte[] array = (byte[])item.GetPropertyValue("Levels");
+					uint num = (uint)item.GetPropertyValue("Levels");
+					byte[] array = (byte[])item.GetPropertyValue("Level");
 					int num2 = (byte)item.GetPropertyValue("CurrentBrightness");
 					if (num > 1)
 					{
-						// Level is the number of entries in Levels. Example: Levels 0..100 (101
+						// Levels is the number of entries in Level. Example: Level 0..100 (101
 						// entries) and current 50 give 50 * 100 / 100 = 50.
 						return num2 * 100 / (array[(int)num - 1] - array[0]);
 					}

@@ -123,7 +123,7 @@ namespace DortaRa.WGApp.LuaApi
 				{
 					WG.Log("cannot delete from general preset", Array.Empty<object>());
 				}
-				else if (state == "delete" && exist != null)
+				else if (state == "delete")
 				{
 					obj!.Triggers.Remove(exist);
 				}

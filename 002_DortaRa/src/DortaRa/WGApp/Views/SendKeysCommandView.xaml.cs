@@ -11,5 +11,6 @@ namespace DortaRa.WGApp.Views
         {
             InitializeComponent();
         }
+        void Record_OnKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e) => ((Command.SendKeysCommand)DataContext).SetRecording(e.RoutedEvent == GotKeyboardFocusEvent);
     }
 }
