@@ -19,7 +19,6 @@ namespace DortaRa.WGApp.Views
         /// </summary>
         public GesturePath? Gesture
         {
-            get => thumbnail.Gesture;
             set => thumbnail.Gesture = value!;
         }
 
