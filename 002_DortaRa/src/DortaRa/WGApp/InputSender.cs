@@ -39,13 +39,9 @@ namespace DortaRa.WGApp
 		const User32.WindowMessage WM_KEYDOWN = (User32.WindowMessage)0x0100;
 		const User32.WindowMessage WM_KEYUP = (User32.WindowMessage)0x0101;
 		const User32.WindowMessage WM_LBUTTONDOWN = (User32.WindowMessage)0x0201;
-		const User32.WindowMessage WM_LBUTTONUP = (User32.WindowMessage)0x0202;
 		const User32.WindowMessage WM_RBUTTONDOWN = (User32.WindowMessage)0x0204;
-		const User32.WindowMessage WM_RBUTTONUP = (User32.WindowMessage)0x0205;
 		const User32.WindowMessage WM_MBUTTONDOWN = (User32.WindowMessage)0x0207;
-		const User32.WindowMessage WM_MBUTTONUP = (User32.WindowMessage)0x0208;
 		const User32.WindowMessage WM_XBUTTONDOWN = (User32.WindowMessage)0x020B;
-		const User32.WindowMessage WM_XBUTTONUP = (User32.WindowMessage)0x020C;
 
 		const uint KEYEVENTF_EXTENDEDKEY = 0x1, KEYEVENTF_KEYUP = 0x2, KEYEVENTF_UNICODE = 0x4;
 		const uint MOUSEEVENTF_LEFTDOWN = 0x2, MOUSEEVENTF_LEFTUP = 0x4, MOUSEEVENTF_RIGHTDOWN = 0x8, MOUSEEVENTF_RIGHTUP = 0x10,

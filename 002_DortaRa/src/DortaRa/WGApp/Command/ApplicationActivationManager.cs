@@ -10,13 +10,9 @@ namespace DortaRa.WGApp.Command
     {
         static readonly Guid CLSID_ApplicationActivationManager = new Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C");
 
-        [Flags]
         public enum ActivateOptions
         {
             None = 0x0,
-            DesignMode = 0x1,
-            NoErrorUI = 0x2,
-            NoSplashScreen = 0x4,
         }
 
         [ComImport, Guid("2e941141-7f97-4756-ba1d-9decde894a3d"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -24,12 +20,6 @@ namespace DortaRa.WGApp.Command
         {
             [PreserveSig]
             int ActivateApplication([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In, MarshalAs(UnmanagedType.LPWStr)] string? arguments, [In] ActivateOptions options, [Out] out uint processId);
-
-            [PreserveSig]
-            int ActivateForFile([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In] IntPtr itemArray, [In, MarshalAs(UnmanagedType.LPWStr)] string verb, [Out] out uint processId);
-
-            [PreserveSig]
-            int ActivateForProtocol([In, MarshalAs(UnmanagedType.LPWStr)] string appUserModelId, [In] IntPtr itemArray, [Out] out uint processId);
         }
 
         public static IApplicationActivationManager New()

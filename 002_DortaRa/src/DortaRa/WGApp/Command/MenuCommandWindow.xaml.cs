@@ -16,14 +16,12 @@ partial class MenuCommandWindow
 	static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
 	readonly MenuCommand _command;
-	readonly TypedId? _key;
 	readonly IDisposable? _title;
 	bool _closing;
 
 	public MenuCommandWindow(TypedId? key, MenuCommand command)
 	{
 		InitializeComponent();
-		_key = key;
 		_command = command;
 
 		grid.Columns = command.Columns.Value;
