@@ -1,6 +1,0 @@
-namespace DortaRa
-{
-    public static class IUtil
-    {
-    }
-}
