@@ -1,5 +1,5 @@
 // The two interfaces of the shell's "Microsoft Internet Controls" type library (SHDocVw) that
-// WindowUtilities uses, declared by hand in place of the generated interop assembly.
+// WindowUtilities uses, in place of the type library's interop assembly.
 using System.Collections;
 using System.Runtime.InteropServices;
 

@@ -10,11 +10,6 @@ namespace PInvoke
 	{
 		public enum AppxPkgArch : uint
 		{
-			X86 = 0,
-			Arm = 5,
-			X64 = 9,
-			Neutral = 11,
-			Arm64 = 12,
 		}
 
 		[StructLayout(LayoutKind.Sequential, Pack = 4)]

@@ -1,13 +1,12 @@
 namespace DortaRa.WGApp
 {
 	/// <summary>
-	/// Key codes: the Windows virtual-key codes in the low word, modifier flags in the high word.
+	/// Key codes: the Windows virtual-key codes in the low word.
 	/// </summary>
 	[Flags]
 	public enum Keys
 	{
 		KeyCode = 0xFFFF,
-		Modifiers = unchecked((int)0xFFFF0000),
 		None = 0,
 		LButton = 1,
 		RButton = 2,
@@ -195,9 +194,6 @@ namespace DortaRa.WGApp
 		NoName = 252,
 		Pa1 = 253,
 		OemClear = 254,
-		Shift = 0x10000,
-		Control = 0x20000,
-		Alt = 0x40000,
 	}
 
 	public static class KeysExt

@@ -49,7 +49,7 @@ namespace DortaRa.WGApp
 		SolidColorBrush _labelExeColor = new SolidColorBrush(new System.Windows.Media.Color() { R = 0, G = 180, B = 200, A = 255 });
 		public Rgba LabelColorExecuted { set => _labelExeColor.Color = new System.Windows.Media.Color() { A = value.A, R = value.R, G = value.G, B = value.B }; }
 		public float PathLineWidth { get => _path.LineWidth; set => _path.LineWidth = value; }
-		public float PathBorderWidth { get => _path.BorderWidth; set => _path.BorderWidth = value; }
+		public float PathBorderWidth { set => _path.BorderWidth = value; }
 		public float LabelBorderWidth { set => _label.Bg.BorderThickness = new Thickness(value); }
 		bool _showGestureName = true; public bool ShowGestureName { get => _showGestureName; set { _showGestureName = value; _label.Visibility = value ? Visibility.Visible : Visibility.Hidden; } }
 		

@@ -30,7 +30,6 @@ namespace DortaRa.WGApp
 
 		public float BorderWidth
 		{
-			get => _borderWidth;
 			set => Path.SetLineWidth(_lineWidth, _borderWidth = value, 1.0f, _dpiScale);
 		}
 
