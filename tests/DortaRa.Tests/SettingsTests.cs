@@ -133,10 +133,12 @@ public class SettingsTests
         var settings = AppSettings.Instance();
         settings.ShowStatusIcon.Value = false;
         settings.StartDragTimeout.Value = 0;
+        settings.PauseResumeHotkey.Value = "hotkey";
         SettingsStorage.LoadSettings(settings, Resource(Resources.StringTable.Text232()));
 
         Assert.True(settings.ShowStatusIcon.Value);
         Assert.Equal(250, settings.StartDragTimeout.Value);
+        Assert.Equal("", settings.PauseResumeHotkey.Value);
         Assert.True(settings.LabelColorExecuted.Value.A > 0);
 
         var gestures = SettingsStorage.ReadGestures(Resource(Resources.StringTable.Text234()));

@@ -1,6 +1,7 @@
 namespace Resources
 {
-    // Stand-in for the program's hidden string table: each entry returns its own name.
+    // Stand-in for the program's hidden string table: each entry returns its own name, in the form its
+    // use needs (a component file name, a private-use culture tag, the empty value).
     public static class StringTable
     {
         public static string Text7() => "Text7";
@@ -12,7 +13,7 @@ namespace Resources
         public static string Text37() => "Text37";
         public static string Text38() => "Text38";
         public static string Text124() => "Text124";
-        public static string Text127() => "Text127";
+        public static string Text127() => "";
         public static string Text131() => "Text131";
         public static string Text135() => "Text135";
         public static string Text136() => "Text136";
@@ -77,7 +78,7 @@ namespace Resources
         public static string Text206() => "Text206";
         public static string Text207() => "Text207";
         public static string Text208() => "Text208";
-        public static string Text209() => "Text209";
+        public static string Text209() => "x-Text209";
         public static string Text210() => "Text210";
         public static string Text211() => "Text211";
         public static string Text212() => "Text212";
@@ -110,7 +111,7 @@ namespace Resources
         public static string Text239() => "Text239";
         public static string Text240() => "Text240";
         public static string Text241() => "Text241";
-        public static string Text242() => "Text242";
+        public static string Text242() => "Text242.xaml";
         public static string Text243() => "Text243";
         public static string Text244() => "Text244";
         public static string Text245() => "Text245";
