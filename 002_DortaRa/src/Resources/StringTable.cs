@@ -112,7 +112,7 @@ namespace Resources
         public static string Text240() => "Text240";
         public static string Text241() => "Text241";
         public static string Text242() => "Text242.xaml";
-        public static string Text243() => "Text243";
+        public static string Text243() => Recognition.ProjectLinks.Site + "Text243/";
         public static string Text244() => "Text244";
         public static string Text245() => "Text245";
         public static string Text246() => "Text246";
