@@ -39,6 +39,25 @@ public class PrefsTests
     }
 
     [Fact]
+    public void ClosingThePreferencesReleasesItsPages()
+    {
+        var gestures = new RxProp<GestureSet>(GestureSet.Create());
+        new AppHost(new ItemViewModel
+        {
+            CurrentItem = gestures,
+            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+        });
+        var prefs = new SettingsPageViewModel();
+        var targets = ((GestureListPageViewModel)prefs.Children[0]).Targets;
+        var shown = targets.Value;
+
+        // The window releases its view model when it closes; an import then brings a new set.
+        prefs.Release();
+        gestures.Value = GestureSet.Create();
+        Assert.Same(shown, targets.Value);
+    }
+
+    [Fact]
     public void ThePauseHotkeyIsTheComboOfItsRecordedKeysAndNeedsAKeyBesideModifiers()
     {
         // The Options page stores the recorded keys as a key string; the program parses it back

@@ -17,10 +17,13 @@ class SettingsPageViewModel : TreeViewModel
 	{
 		SelectedIndex = Get<int>(true, nameof(SelectedIndex));
 
-		// Tab order matches SelectedIndex: 0 is gestures, 1 is options and 2 is about.
+		// Tab order matches SelectedIndex: 0 is gestures, 1 is options and 2 is about. The pages that
+		// are view models are owned here, so the window's release on close releases them.
 		this.Children.Add(new GestureListPageViewModel());
 		this.Children.Add(new OptionsPageViewModel());
 		this.Children.Add(new AboutPageViewModel());
+		foreach (var page in Children.OfType<RcObject>())
+			AddComp(page);
 
 
 		// Starts with the first tab selected.
