@@ -17,8 +17,9 @@ internal partial class AboutPageView : VmUserControl<AboutPageViewModel>
 	{
 		base.OnRefresh( d );
 
-		// Copies every view model value into the password box, which cannot be data-bound.
-		d( Vm.Serial.Subscribe( s => { txtKey.Password = s; } ) );
+		// Copies a view model value into the password box, which cannot be data-bound; only one that
+		// differs, since setting the password puts the caret at the start.
+		d( Vm.Serial.Subscribe( s => { if( txtKey.Password != s ) txtKey.Password = s; } ) );
 		d( Vm.ResultMsg.Subscribe( m => { txtResult.Text = m; } ) );
 	}
 
