@@ -1,7 +1,8 @@
 namespace Resources
 {
     // Stand-in for the program's hidden string table: each entry returns its own name, in the form its
-    // use needs (a component file name, a private-use culture tag, the empty value).
+    // use needs (a component file name, a private-use culture tag, the empty value, an address on the
+    // stand-in site).
     public static class StringTable
     {
         public static string Text7() => "Text7";
