@@ -30,7 +30,7 @@ namespace DortaRa.WGCore
 		}
 
 		public void Reset() {
-			_ecd.Current = RectEdgeCorner.TopLeft;
+			_ecd.Current = default;
 		}
 
 		public bool Paused {

@@ -141,7 +141,9 @@ public class GestureDriver
 				if (now - _lastScrollTime < ScrollThrottle) {
 					// A throttled scroll returns the answer for isScrollContinued without ending
 					// the gesture.
-					return AllowGestureStart?.Invoke(((Recognizer.Gesture, pos, true))) ?? false;
+					var allow = AllowGestureStart?.Invoke(((Recognizer.Gesture, pos, true))) ?? false;
+					Recognizer.Pop();
+					return allow;
 				}
 				_lastScrollTime = now;
 			}

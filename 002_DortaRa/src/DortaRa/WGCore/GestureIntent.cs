@@ -61,7 +61,7 @@ namespace DortaRa.WGCore
         /// Each command change switches to that command's description; a null command gives the
         /// default text.
         /// </summary>
-        private IObservable<string?> desc => Command.SelectMany(c => c?.Description(L) ?? Observable.Return<string?>(Resources.StringTable.Text127()));
+        private IObservable<string?> desc => Command.Select(c => c?.Description(L) ?? Observable.Return<string?>(Resources.StringTable.Text127())).Switch();
 
         /// <summary>
         /// Parameterless constructor for Create and deserialization, with the default name and an

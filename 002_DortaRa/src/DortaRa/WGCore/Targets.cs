@@ -267,7 +267,8 @@ namespace DortaRa.WGCore
                 }
 
                 matchedTrigger ??= special.Triggers.FindBy(trigger, TriggerDef.HIT_TEST);
-                matchedTrigger ??= GetInheritedGesturesFromGroups(trigger, special.Id, outputIntents);
+                var inheritedTrigger = GetInheritedGesturesFromGroups(trigger, special.Id, outputIntents);
+                matchedTrigger ??= inheritedTrigger;
             }
 
             if (app != null)
