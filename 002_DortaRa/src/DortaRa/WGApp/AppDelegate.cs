@@ -414,9 +414,9 @@ namespace DortaRa.WGApp
 		{
 			_pipeThread = new Thread(() =>
 			{
-				// The listener runs only while the mutex is held. Any line other than the two
-				// commands ends the loop, including an empty line or a null from a client that
-				// closed without writing.
+				// The listener runs only while the mutex is held. An empty line, as PostIpcCmd("")
+				// sends on the way out, or a null from a client that closed without writing ends
+				// the loop; other lines are ignored.
 				while (_mutex != null)
 				{
 					using (var pipe = new NamedPipeServerStream(PIPENAME))
@@ -433,7 +433,7 @@ namespace DortaRa.WGApp
 							{
 								Environment.Exit(2);
 							}
-							else
+							else if (string.IsNullOrEmpty(line))
 							{
 								break;
 							}

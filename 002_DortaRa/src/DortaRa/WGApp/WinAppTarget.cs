@@ -38,7 +38,8 @@ public class WinAppTarget : AppTarget
 	/// <summary>
 	/// Picks a display name in order: the text after the last '-', then the file description, then
 	/// the file name, with a trailing ".exe" removed. For example, "Doc - Notepad" gives "Notepad".
-	/// A missing file "C:\x\foo.exe" with an empty name gives "foo".
+	/// A rooted path drops the given name, so "C:\x\foo.exe" with "Doc - Foo" gives its file
+	/// description, or "foo" for a missing file.
 	/// </summary>
 	public static string FindBestName( string path, string name )
 	{
