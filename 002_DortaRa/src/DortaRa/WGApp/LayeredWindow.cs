@@ -22,7 +22,7 @@ public unsafe class LayeredWindow : NativeWindow
         set{
             if(value == Frame) return;
             base.Frame = value;
-            SetNeedsDisplayInRect(value);
+            SetNeedsDisplayInRect(new(0, 0, value.Width, value.Height));
         }
     }
 

@@ -60,7 +60,7 @@ public unsafe partial class NativeWindow : IDisposable
     public virtual bool Visible
     {
         get => (Styles & WindowStyles.WS_VISIBLE) != 0;
-        set => SetStyleFlag(WindowStyles.WS_VISIBLE, !value);
+        set => ShowWindow(Handle, value ? WindowShowStyle.SW_SHOWNA : WindowShowStyle.SW_HIDE);
     }
     
     public bool IgnoreMouse

@@ -246,6 +246,9 @@ namespace DortaRa.WGApp
 		public void Dispose()
 		{
 			path.Dispose();
+			_pathPen.Dispose();
+			_borderPen.Dispose();
+			_shadowPen.Dispose();
 		}
 	}
 }
