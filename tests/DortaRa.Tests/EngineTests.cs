@@ -179,6 +179,18 @@ public class EngineTests
     }
 
     [Fact]
+    public void ExecuteOnRecognizeIntentWithoutACommandEndsItsGesture()
+    {
+        var engine = new Engine();
+        engine.Set.General.Intents.Add(Drawn(null!, RightThenDown, executeOnRecognize: true));
+
+        engine.Buttons.Press(TypedId.FirstOne, RightThenDown[0]);
+        engine.Buttons.Move(RightThenDown[1]);
+        engine.Buttons.Move(RightThenDown[2]);
+        Assert.True(engine.Buttons.Release(RightThenDown[2]));
+    }
+
+    [Fact]
     public void TimedOutPressAndHoldDropsItsIntentAndHandsTheClickBack()
     {
         var engine = new Engine();

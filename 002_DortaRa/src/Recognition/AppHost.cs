@@ -188,7 +188,7 @@ namespace Recognition
                     // Already executed on recognition, so only OnEnd runs here. The result is
                     // consumed only when the caller's flag is false.
                     consumed = !ExecutionCalled;
-                    data.intent?.Command.Value!.OnEnd();
+                    data.intent?.Command.Value?.OnEnd();
                 }
 
 
@@ -306,7 +306,7 @@ namespace Recognition
             // A command that already ran gets OnEnd before a different intent takes over.
             if (previousExecBundle is { Item3: true } exec && exec.Item1 != toBeExecuted)
             {
-                exec.Item1.Command.Value.OnEnd();
+                exec.Item1.Command.Value?.OnEnd();
             }
 
             if (toBeExecuted == null)
