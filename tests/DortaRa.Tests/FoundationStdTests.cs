@@ -29,6 +29,14 @@ public class FoundationStdTests
         Assert.Equal("1.2.10", v1_2_10.ToString());
     }
 
+    [Fact]
+    public void BoxGetterForBoolGivesTheSharedBoxes()
+    {
+        var value = true;
+        Assert.True(BoxPool.Getter<bool>()(ref value, out var boxed));
+        Assert.Same(BoxPool.True, boxed);
+    }
+
     static PointsSegment Stroke(params (double x, double y)[] points)
     {
         var stroke = new PointsSegment();

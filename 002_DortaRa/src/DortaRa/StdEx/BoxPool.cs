@@ -100,7 +100,7 @@ namespace DortaRa.StdEx
             if (!genericArg.IsValueType)
                 return null!;
 
-            if (!genericArg.IsEnum && genericArg.GetMethod("Equals").DeclaringType != genericArg)
+            if (!genericArg.IsEnum && genericArg.GetMethod("Equals", new[] { typeof(object) })!.DeclaringType != genericArg)
                 return null!;
             var getter = genericArg == typeof(bool) ? typeof(BoolBoxes) : (genericArg.IsEnum ? typeof(EnumBoxes<>) : typeof(StructBoxes<>)).MakeGenericType(genericArg);
             // Picks the TryGet overload taking ref T or ref T?, matching the requested type, with
