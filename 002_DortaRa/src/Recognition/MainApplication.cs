@@ -201,6 +201,9 @@ class MainApplication : System.Windows.Application
         SettingsStorage.LoadSelection(null, null);
         log.Info(StringTable.Text213(), SelectionTracker.Instance().User.Value, SelectionTracker.Instance().IsValid.Value);
         
+        // The factory is set before gestures are read, because the fallback DefaultTriggers
+        // creates an AppTarget.
+        AppTarget.factory = PathTarget.Create2;
         // Migration runs before settings are loaded because it copies the previous version's
         // config, or creates it from the default resource, and LoadAppSettings reads that file.
         MigrateSettings();
@@ -401,10 +404,6 @@ class MainApplication : System.Windows.Application
 
     void InitWg()
     {
-        // The factory is set before gestures are read, because the fallback DefaultTriggers
-        // creates an AppTarget.
-        AppTarget.factory = PathTarget.Create2;
-
         var gestures = ReadSettingsOrDefault(SettingsStorage.GesturesPath);
         _inputHook = HostContext.GetCurrent();
         _inputHook.EnableStateChanged += onInputHookFailed;
@@ -919,13 +918,15 @@ class MainApplication : System.Windows.Application
     {
         try
         {
-            // Unregistering first means an empty or unparsable string leaves no hotkey registered.
+            // Unregistering first means an empty or unparsable string leaves no hotkey registered,
+            // and the tray menu then shows none.
             _hotkeys.Unregister(StringTable.Text252());
             using (var m = ListPool<InputSender.KeyInput>.Shared.Rent())
             {
                 InputSender.Parse(newValue, m.List, false, false);
                 if (m.Count == 0)
                 {
+                    ((StatusIconViewModel)_trayIcon.DataContext).PauseResumeHotkey = null;
                     return;
                 }
                 
@@ -955,6 +956,10 @@ class MainApplication : System.Windows.Application
         var owner = _prefWin == null ? IntPtr.Zero : new WindowInteropHelper(_prefWin).Handle;
         if (User32.MessageBox(owner, LangDict.Shared.Get(StringTable.Text254()), StringTable.Text220(), User32.MessageBoxOptions.MB_YESNO | User32.MessageBoxOptions.MB_ICONQUESTION) == User32.MessageBoxResult.IDYES)
         {
+            // As in QuitDebugAndRestart: the pipe write wakes this process's own listener and the
+            // mutex is released, so the new process becomes the primary instance.
+            WriteAdminPipeMessage(StringTable.Text127());
+            _mutex?.Dispose();
             Process.Start(new ProcessStartInfo(AppEnvironment.GetProcessIdentity()){UseShellExecute = true});
             Shutdown();
         }
