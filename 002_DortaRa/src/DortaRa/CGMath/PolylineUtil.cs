@@ -123,6 +123,7 @@ namespace DortaRa.CGMath {
 				return factor*(clipInput(k+1, array) - clipInput(k-1, array))/2;
 			}
 
+			t = Clamp(t, 0, curve.Count - 1);
 			int i = (int)Floor(t);
 			var m0 = getTangent(i, tangentFactor, curve);
 			var m1 = getTangent(i+1, tangentFactor, curve);
