@@ -2,6 +2,7 @@ using App;
 using DortaRa.CGMath;
 using DortaRa.RxEx;
 using DortaRa.StdEx;
+using DortaRa.WGApp;
 using DortaRa.WGCore;
 using Recognition;
 
@@ -227,6 +228,25 @@ public class EngineTests
         engine.Draw(DownThenRight);
 
         Assert.Equal((0, 1, 1), (general.Runs, ofApp.Runs, ofGroup.Runs));
+    }
+
+    [Fact]
+    public void SpecialTargetWithItsOwnTriggerStillGetsItsGroupsIntents()
+    {
+        var engine = new Engine();
+        var ofGroup = new CountingCommand();
+        var desktop = WinDesktopTarget.Create();
+        desktop.Triggers.Add(new TriggerDef(new GesturePath { new ModifierTrigger(TypedId.FirstOne) }, true));
+        engine.Set.Specials.Add(desktop);
+        var group = TargetGroup.Create();
+        group.Children.Add(desktop.Id);
+        group.Intents.Add(Drawn(ofGroup, RightThenDown));
+        engine.Set.Groups.Add(group);
+        engine.Windows.Special = desktop;
+
+        engine.Draw(RightThenDown);
+
+        Assert.Equal(1, ofGroup.Runs);
     }
 
     [Fact]

@@ -16,7 +16,8 @@ sealed class Locator : TargetLocator
 sealed class HitTester : IHitTester
 {
     public AppTarget? App;
-    public SpecialTarget? HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => null;
+    public SpecialTarget? Special;
+    public SpecialTarget? HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => Special;
     public AppTarget? HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => App;
 }
 

@@ -153,10 +153,10 @@ namespace Recognition
                         outputIntents.Add((intent, special));
                 if (hitted is null)
                     hitted = special.Triggers.FindBy(input, TriggerDef.HIT_TEST);
-                // The special target's groups are searched only when the special target itself has
-                // no hit, so their intents are skipped after a hit.
-                if (hitted == null)
-                    hitted = ResolveGroup(input, special.Id, outputIntents);
+                // The special target's groups always run, as the app's do, so their intents are
+                // added even after a hit. Any earlier hit is kept.
+                var groupHit = ResolveGroup(input, special.Id, outputIntents);
+                hitted ??= groupHit;
             }
 
             if (app != null)

@@ -1032,8 +1032,7 @@ class MainApplication : System.Windows.Application
                 using (var reader = new StreamReader(server))
                 {
                     // ReadLine returns null when a client disconnects without writing. That, or
-                    // any line other than the two commands below, breaks the loop, and after that
-                    // no further launch can reach this instance.
+                    // the empty wake-up line, breaks the loop; any other line is ignored.
                     var line = reader.ReadLine();
                     if (line == StringTable.Text200())
                     {
@@ -1048,7 +1047,8 @@ class MainApplication : System.Windows.Application
                         Environment.Exit(2);
                     }
 
-                    break;
+                    if (string.IsNullOrEmpty(line))
+                        break;
                 }
             }
         }
