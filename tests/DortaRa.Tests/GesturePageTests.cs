@@ -242,5 +242,12 @@ public class GesturePageTests
         intents.UserReorder(1, 0);
         Assert.Equal(new[] { added, copy }, set.General.Intents.E);
         Assert.Same(added, page.SelectedIntent.Value);
+
+        // While filtered, the moved rows are filtered again and the selected gesture stays selected.
+        intents.IntentFilter.Value = "Copy";
+        intents.OnUserSelect((SmallStack<int>)0);
+        intents.UserReorder(0, 1);
+        Assert.Equal(new[] { copy, added }, set.General.Intents.E);
+        Assert.Same(added, page.SelectedIntent.Value);
     }
 }

@@ -266,6 +266,7 @@ internal class IntentListViewModel : TreeViewModel
 
         // With no selection, FirstOrDefault gives a default stack whose Count is checked below.
         SmallStack<int> selections = Selections.E.FirstOrDefault();
+        var selected = selections.Count > 0 ? ((RxList<object>)this.Children)[selections[0]] : null;
 
         var fromIdx = this.Target.Intents.IndexOf((GestureIntent)((RxList<object>)this.Children)[from]);
         var toIdx = this.Target.Intents.IndexOf((GestureIntent)((RxList<object>)this.Children)[to]);
@@ -289,7 +290,12 @@ internal class IntentListViewModel : TreeViewModel
                 idx++;
             }
 
-            this.Selections[0] = idx;
+            // While filtering, the move reran the filter, which cleared the selections and ranks
+            // the rows anew, so the selected gesture is selected again at its new row.
+            if (this.Selections.Count == 0)
+                this.Selections.Add(((RxList<object>)this.Children).IndexOf(selected));
+            else
+                this.Selections[0] = idx;
         }
 
     }
