@@ -35,8 +35,8 @@ namespace DortaRa.WGApp.Views
 
             var baseTriggers = general.Triggers;
             // Skip(1) drops the current value so that the per-target subscription below ends only
-            // when the general trigger list changes again. A rebuild then drops subscriptions
-            // bound to rows that no longer exist.
+            // when the general trigger list changes again, or when this list is released. A
+            // rebuild then drops subscriptions bound to rows that no longer exist.
             var baseChanged = baseTriggers.O.Skip(1);
             baseTriggers.TakeUntil(Rc).Subscribe((change) =>
             {
@@ -44,7 +44,7 @@ namespace DortaRa.WGApp.Views
                 Children.Clear();
                 Children.AddRange(baseTriggers.E.Select((def) => new TriggerDefViewModel(def, target.Target == general)));
 
-                target.Target.Triggers.TakeUntil(baseChanged).Subscribe((change) =>
+                target.Target.Triggers.TakeUntil(baseChanged).TakeUntil(Rc).Subscribe((change) =>
                 {
                     foreach (var item in change.List)
                         foreach (TriggerDefViewModel row in Children)
