@@ -181,9 +181,9 @@ namespace DortaRa.WGApp.Views
 
 
 
-                var r = new Rect(0, 0, _targetItem.ActualWidth, 2);
+                var r = new Rect(0, 0, (_targetItem ?? pc!).ActualWidth, 2);
                 // An empty parent puts the marker at the parent's own origin. At tree root it
-                // stays at (0,0).
+                // stays at (0,0). Over no item, the marker takes the parent's width.
                 if (count == 0)
                 {
                     if (pc != ao)
@@ -232,7 +232,7 @@ namespace DortaRa.WGApp.Views
             // Within 32px of an edge the scroll step grows with depth into the band. 10px from the
             // top scrolls -22 per DragOver, 10px from the bottom +22.
             if (pos.Y < (padding.Top + scrollThreshold)) scrollSpeed *= -(int)(scrollThreshold - (pos.Y - padding.Top));
-            else if (pos.Y > (ao.ActualHeight + padding.Bottom - scrollThreshold)) scrollSpeed *= (int)(scrollThreshold - (ao.ActualHeight + padding.Bottom - pos.Y));
+            else if (pos.Y > (ao.ActualHeight - padding.Bottom - scrollThreshold)) scrollSpeed *= (int)(scrollThreshold - (ao.ActualHeight - padding.Bottom - pos.Y));
             else scrollSpeed = 0;
 
             if (scrollSpeed != 0)

@@ -74,10 +74,8 @@ public static class TreeViewHelper
 			if (container.DataContext == item)
 				return container as TreeViewItem;
 
-			bool prevExpanded = true;
 			if (container is TreeViewItem treeViewItem && !treeViewItem.IsExpanded)
 			{
-				prevExpanded = false;
 				// Expanding first is what makes the child containers get generated.
 				container.SetValue(TreeViewItem.IsExpandedProperty, true);
 			}
@@ -117,11 +115,12 @@ public static class TreeViewHelper
 				else
 				{
 					subContainer = (TreeViewItem)container.ItemContainerGenerator.ContainerFromIndex(i);
-					subContainer.BringIntoView();
+					subContainer?.BringIntoView();
 				}
 
 				if (subContainer is not null)
 				{
+					var subExpanded = subContainer.IsExpanded;
 					var resultContainer = LocateTreeViewItem(subContainer, item, ref indexPath);
 					if (resultContainer is not null)
 					{
@@ -130,9 +129,9 @@ public static class TreeViewHelper
 					}
 					else
 					{
-						// Restores this container's original expanded state on its children that
-						// did not hold the item.
-						subContainer.IsExpanded = prevExpanded;
+						// Restores the original expanded state of each child that did not hold
+						// the item.
+						subContainer.IsExpanded = subExpanded;
 					}
 				}
 			}
