@@ -134,11 +134,11 @@ namespace DortaRa.WGApp.Views
         
         /// <summary>
         /// The token only stops work that has not started on the worker; a lookup already running
-        /// completes anyway.
+        /// completes anyway, but its result is dropped if the token was cancelled meanwhile.
         /// </summary>
         private static async Task<ImageSource> LoadAppIconAsync(string path, CancellationToken token) 
         {
-            return await Task.Factory.StartNew(() =>
+            var found = await Task.Factory.StartNew(() =>
             {
                 ImageSource ret = null;
                 if(!Path.IsPathRooted(path))
@@ -162,10 +162,10 @@ namespace DortaRa.WGApp.Views
                     if(fullNames.Length != 0)
                         package = WindowUtilities.AppPackage.FromFullName(fullNames[0]);
                     var packageApp = package?.Applications.FirstOrDefault(application => application.AppDisplayName == app);
-                    // Takes the first non-null resource name in this order, falling back to the
+                    // Takes the first non-null image file name in this order, falling back to the
                     // package description.
-                    var icon = packageApp?.BackgroundColor ?? packageApp?.Square71Logo ?? packageApp?.WideLogo
-                                               ?? packageApp?.SplashScreen ?? packageApp?.AppDescription
+                    var icon = packageApp?.Square71Logo ?? packageApp?.WideLogo
+                                               ?? packageApp?.SplashScreen
                                                ?? packageApp?.AppLogo ?? packageApp?.Square150Logo
                                                ?? packageApp?.Square44Logo ?? package?.Description;
                     if(icon != null)
@@ -201,6 +201,8 @@ namespace DortaRa.WGApp.Views
                 ret?.Freeze();
                 return ret;
             }, token, TaskCreationOptions.None, Worker).ConfigureAwait(true);
+            token.ThrowIfCancellationRequested();
+            return found;
         }
 
         protected override void OnRender(DrawingContext dc)

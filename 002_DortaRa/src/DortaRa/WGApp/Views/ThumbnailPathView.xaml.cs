@@ -98,6 +98,9 @@ namespace DortaRa.WGApp.Views
             var obj = (ThumbnailPathView)d;
             var g = (GesturePath)e.NewValue;
 
+            // A replay in progress indexes _animSeq, which the rebuild clears, so it is stopped
+            // first, whether the change comes from the setter, a binding or SetValue.
+            obj.StopReplay();
             obj.SetDirty();
         }
 
@@ -166,8 +169,9 @@ namespace DortaRa.WGApp.Views
 
             {
                 if (gesture == null) return;
-                // Fitting needs a real box. Sizes under 1 would make fit (box - padding) negative.
-                if (boxSize.IsEmpty || boxSize.Width < 1 || boxSize.Height < 1) return;
+                // Fitting needs a real box. Sizes under the padding (10, 14) would make fit
+                // (box - padding) negative.
+                if (boxSize.IsEmpty || boxSize.Width < 10 || boxSize.Height < 14) return;
 
                 using var guide = ListPool<Vec2>.Shared.Rent();
 

@@ -115,7 +115,8 @@ namespace DortaRa.WGApp.Views
                 // user is typing in.
                 if(!IsKeyboardFocusWithin)
                 {
-                    if(vis) Refresh();
+                    // Without a Vm there is nothing to build yet; the Vm's arrival refreshes.
+                    if(vis) { if(Vm != null) Refresh(); }
                     else Reset();
                 }
             }
