@@ -40,7 +40,7 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
 
         // The old source loses its handlers before the new one is hooked, so one element never
         // carries duplicate handlers. Rehooking only happens once the behaviour is attached.
-        that._detach(e.OldValue as UIElement, that.Target);
+        that._detach(e.OldValue as UIElement ?? that.AssociatedObject, that.Target);
 
         if (that.AssociatedObject != null)
             that.OnAttached();
@@ -50,7 +50,7 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
     {
         var that = (ForwardFocusBehavior)d;
 
-        that._detach(that.Source, e.OldValue as UIElement);
+        that._detach(that.Source ?? that.AssociatedObject, e.OldValue as UIElement);
 
         if (that.AssociatedObject != null)
             that.OnAttached();
@@ -79,6 +79,9 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
         source.PreviewMouseLeftButtonDown += OnPreviewLeftMouseDown;
         source.MouseLeftButtonUp += OnLeftMouseUp;
         source.GotFocus += OnSourceOnGotFocus;
+        // With AutoBlurSource, focus leaving the target is dropped from the source's scope.
+        if (AutoBlurSource && Target != null)
+            Target.LostKeyboardFocus += OnTargetLostFocus;
     }
 
     private void _detach(UIElement? source, UIElement? target)
