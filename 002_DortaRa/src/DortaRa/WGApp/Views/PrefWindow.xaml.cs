@@ -209,11 +209,11 @@ namespace DortaRa.WGApp.Views
             var r = f.ShowDialog();
             if (r == true)
             {
+                // Each import unpacks into a fresh GUID-named temp folder, so repeated imports
+                // never collide with earlier extractions; the folder is deleted afterwards.
+                string unzipTo = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
                 try
                 {
-                    // Each import unpacks into a fresh GUID-named temp folder, so repeated imports
-                    // never collide with earlier extractions.
-                    string unzipTo = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString());
                     ZipFile.ExtractToDirectory(f.FileName, unzipTo);
                     // Runs before anything is applied, so an incompatible backup that throws
                     // leaves the current settings unchanged.
@@ -224,6 +224,10 @@ namespace DortaRa.WGApp.Views
                 catch (Exception ex)
                 {
                     MessageBox.Show(LangDict.Shared.Get("Error_Import", ex.Message), LangDict.Shared.Get("Error"));
+                }
+                finally
+                {
+                    if (Directory.Exists(unzipTo)) Directory.Delete(unzipTo, true);
                 }
             }
         }
