@@ -218,7 +218,7 @@ namespace DortaRa.Mvvm
                             //after siblings removed
                             var new_Path = el.Slice(0, path.Count - 1).Push(Math.Max(0, el[path.Count - 1] - 1));
                             if (el.Count > path.Count)
-                                new_Path = new_Path.Push(el.Slice(path.Count, el.Count - path.Count + 1));
+                                new_Path = new_Path.Push(el.Slice(path.Count, el.Count - path.Count));
                             new_.Add(new_Path);
                         }
                         else
