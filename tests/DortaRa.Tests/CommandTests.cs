@@ -143,6 +143,21 @@ public class CommandTests
     }
 
     [Fact]
+    public async Task ARunThatWaitsReadsAProgramThatWritesMuchToStandardError()
+    {
+        var (file, args) = OperatingSystem.IsWindows() ? ("cmd.exe", "/c \"(for /l %i in (1,1,30000) do @echo %i 1>&2) & echo done\"") : ("/bin/sh", "-c \"seq 1 100000 >&2; echo done\"");
+        var run = Task.Run(() => WG.Run(file, true, args));
+        var command = Task.Run(() => WindowUtilities.RunCommand(file, args));
+
+        await Task.WhenAll(run, command).WaitAsync(TimeSpan.FromSeconds(30));
+        foreach (var output in new[] { await run, await command })
+        {
+            Assert.Equal("done", output.StdOut.Trim());
+            Assert.EndsWith(OperatingSystem.IsWindows() ? "30000" : "100000", output.StdError.Trim());
+        }
+    }
+
+    [Fact]
     public void TheCmdCommandDescribesItsTargetInEnvironmentVariables()
     {
         using var vars = ArrayPool<(string, string)>.Shared.UsingRent(16);

@@ -424,10 +424,11 @@ namespace App
             var ret = new DortaRa.WGApp.CmdOutput() {
                 Proc = proc,
             };
-            // Stdout is read fully before stderr; a process that fills the stderr pipe first can
-            // block both sides until it exits.
+            // Stderr is read in the background while stdout is read to the end, so a process that
+            // fills the stderr pipe first cannot block both sides.
+            var stdErr = runas ? null : proc.StandardError.ReadToEndAsync();
             ret.StdOut = runas ? Resources.StringTable.Text127() : proc.StandardOutput.ReadToEnd();
-            ret.StdError = runas ? Resources.StringTable.Text127() : proc.StandardError.ReadToEnd();
+            ret.StdError = runas ? Resources.StringTable.Text127() : stdErr.Result;
             proc.WaitForExit();
             return ret;
         }

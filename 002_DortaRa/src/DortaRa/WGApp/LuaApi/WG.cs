@@ -410,9 +410,11 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			CmdOutput result = new CmdOutput { Proc = process };
 			// Output is read only when waiting. A runas start goes through the shell, so no output
-			// is read for it. Both streams are read to the end before WaitForExit.
+			// is read for it. Both streams are read to the end before WaitForExit; stderr is read
+			// in the background, so a child that fills it first cannot block on it.
+			var stdErr = (asAdmin || !wait) ? null : process.StandardError.ReadToEndAsync();
 			result.StdOut = ((asAdmin || !wait) ? null : process.StandardOutput.ReadToEnd());
-			result.StdError = ((asAdmin || !wait) ? null : process.StandardError.ReadToEnd());
+			result.StdError = stdErr?.Result;
 			if (wait)
 			{
 				process.WaitForExit();
@@ -433,8 +435,9 @@ namespace DortaRa.WGApp.LuaApi
 				val?.Dispose();
 			}
 			CmdOutput result = new CmdOutput { Proc = process };
+			var stdErr = (asAdmin || !wait) ? null : process.StandardError.ReadToEndAsync();
 			result.StdOut = ((asAdmin || !wait) ? null : process.StandardOutput.ReadToEnd());
-			result.StdError = ((asAdmin || !wait) ? null : process.StandardError.ReadToEnd());
+			result.StdError = stdErr?.Result;
 			if (wait)
 			{
 				process.WaitForExit();
