@@ -29,9 +29,10 @@ internal static class BrightnessController
 					int num2 = (byte)item.GetPropertyValue("CurrentBrightness");
 					if (num > 1)
 					{
-						// Levels is the number of entries in Level. Example: Level 0..100 (101
-						// entries) and current 50 give 50 * 100 / 100 = 50.
-						return num2 * 100 / (array[(int)num - 1] - array[0]);
+						// Levels is the number of entries in Level; the result is the percent of the
+						// range from the lowest to the highest level. Example: Level 10..100 and
+						// current 55 give (55 - 10) * 100 / 90 = 50.
+						return (num2 - array[0]) * 100 / (array[(int)num - 1] - array[0]);
 					}
 					if (num == 1)
 					{
@@ -47,6 +48,22 @@ internal static class BrightnessController
 
 	public static bool WriteBrightness(string wmiInstanceName, int brightness)
 	{
+		// brightness is a percent of the Level range, as ReadBrightness gives it, and is mapped
+		// back onto that range, since the method takes the level itself.
+		using (ManagementClass levelClass = new ManagementClass("WmiMonitorBrightness"))
+		{
+			levelClass.Scope = new ManagementScope("\\\\.\\Root\\WMI");
+			using ManagementObjectCollection levelObjects = levelClass.GetInstances();
+			foreach (ManagementObject item in levelObjects)
+			{
+				if ((string)item.GetPropertyValue("InstanceName") == wmiInstanceName)
+				{
+					byte[] level = (byte[])item.GetPropertyValue("Level");
+					brightness = level[0] + brightness * (level[level.Length - 1] - level[0]) / 100;
+					break;
+				}
+			}
+		}
 		ManagementClass managementClass = new ManagementClass("WmiMonitorBrightnessMethods");
 		managementClass.Scope = new ManagementScope("\\\\.\\Root\\WMI");
 		using (managementClass)

@@ -496,11 +496,12 @@ namespace DortaRa.WGApp.LuaApi
 				{
 					throw new Exception("failed to get monitor brightness");
 				}
-				// Example: min 0, max 100, current 50 gives 50. A zero range gives -1.
+				// The percent of the min..max range. Example: min 0, max 100, current 50 gives 50.
+				// A zero range gives -1.
 				uint num2 = maximumBrightness - minimumBrightness;
 				if (num2 > 0)
 				{
-					return (int)(100 * currentBrightness / num2);
+					return (int)(100 * (currentBrightness - minimumBrightness) / num2);
 				}
 				return -1;
 			}
@@ -575,7 +576,7 @@ namespace DortaRa.WGApp.LuaApi
 				{
 					// The delta is scaled by the range. Example: min 0, max 200, current 100,
 					// delta +10 gives 100 + 20 = 120, clamped to min..max.
-					currentBrightness = (uint)Math.Clamp(currentBrightness + (long)(maximumBrightness - minimumBrightness) * percent_abs_or_delta / 100L + minimumBrightness, minimumBrightness, maximumBrightness);
+					currentBrightness = (uint)Math.Clamp(currentBrightness + (long)(maximumBrightness - minimumBrightness) * percent_abs_or_delta / 100L, minimumBrightness, maximumBrightness);
 				}
 				else
 				{
@@ -589,7 +590,7 @@ namespace DortaRa.WGApp.LuaApi
 					return -1;
 				}
 				// Converts the raw level back to a percent of the range for the caller.
-				return (int)(currentBrightness * 100 / (maximumBrightness - minimumBrightness));
+				return (int)((currentBrightness - minimumBrightness) * 100 / (maximumBrightness - minimumBrightness));
 			}
 			catch (Exception ex)
 			{
