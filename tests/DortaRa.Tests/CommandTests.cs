@@ -158,6 +158,17 @@ public class CommandTests
     }
 
     [Fact]
+    public void TheRunAppCommandMatchesWindowsByItsEditedClassPattern()
+    {
+        var command = new RunAppCommand { IsWinClassRegex = { Value = true } };
+        command.WinClass.Value = "Edit.*";
+        _ = command.Execute(null!, null!, default, null!, TargetMode.Focused);
+
+        command.WinClass.Value = "Edit(";
+        Assert.ThrowsAny<ArgumentException>(() => command.Execute(null!, null!, default, null!, TargetMode.Focused));
+    }
+
+    [Fact]
     public void TheCmdCommandDescribesItsTargetInEnvironmentVariables()
     {
         using var vars = ArrayPool<(string, string)>.Shared.UsingRent(16);

@@ -55,7 +55,7 @@ namespace DortaRa.WGApp.Command
         public RxProp<string> WinTitle { get; } = new(StringTable.Text127());
         public RxProp<string> SendKeys { get; } = new(StringTable.Text127());
         public RxProp<bool> AsAdmin { get; } = new(false);
-        public bool ShouldSerializeAsAdmin => AsAdmin.Value;
+        public bool ShouldSerializeAsAdmin() => AsAdmin.Value;
 
 
 
@@ -81,14 +81,15 @@ namespace DortaRa.WGApp.Command
             WinClass.Value = StringTable.Text533();
             ActivationMethod.Value = AppActivation.ActivateWindows;
 
-            // Switching any match or regex flag drops the cached patterns, so the next Execute
-            // builds them again from the current text. Editing WinClass or WinTitle alone does not
-            // clear them, so a pattern built earlier stays in use.
+            // Switching any match or regex flag, or editing WinClass or WinTitle, drops the cached
+            // patterns, so the next Execute builds them again from the current text.
             Action<bool> _ = _ => { _regTitle = _regClass = null; };
             MatchWinClass.Subscribe(_);
             IsWinClassRegex.Subscribe(_);
             MatchWinTitle.Subscribe(_);
             IsWinTitleRegex.Subscribe(_);
+            WinClass.Subscribe(s => _(true));
+            WinTitle.Subscribe(s => _(true));
         }
 
         public ICommand Clone()
