@@ -9,7 +9,7 @@ namespace PInvoke
 
         public enum TOKEN_INFORMATION_CLASS : int
         {
-            TokenUIAccess = 26,
+            TokenElevation = 20,
         }
 
         [DllImport("advapi32.dll", SetLastError = true)]

@@ -250,9 +250,9 @@ namespace App
                     break;
                 }
 
-                // A title that fills the whole buffer may have been truncated, so the call is
-                // retried with 128 more chars until it comes back shorter than the buffer.
-                if (len == bufCap) // cut, need larger buffer
+                // A title that fills the whole buffer, less its terminating null, may have been
+                // truncated, so the call is retried with 128 more chars until it comes back shorter.
+                if (len >= buf.Array.Length - 1) // cut, need larger buffer
                 {
                     buf.Dispose();
                     bufCap += 128;
@@ -669,7 +669,7 @@ namespace App
         }
 
         /// <summary>
-        /// Reads the TokenUIAccess flag of the current process token; any failure leaves the result
+        /// Reads the TokenElevation flag of the current process token; any failure leaves the result
         /// false.
         /// </summary>
         public static bool IsElevated()
@@ -684,7 +684,7 @@ namespace App
                         var tokenInfLength = Marshal.SizeOf(token);
                         var tokenInformation = Marshal.AllocHGlobal(tokenInfLength);
 
-                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenUIAccess, tokenInformation, tokenInfLength, out var returnLength))
+                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
                         {
                             token = Marshal.ReadInt32(tokenInformation);
                             Marshal.FreeHGlobal(tokenInformation);
@@ -938,6 +938,7 @@ namespace App
                     yield break;
 
                 var buffer = IntPtr.Zero;
+                IPackageReaderFactory factory = null;
                 try
                 {
                     var length = 0;
@@ -947,7 +948,7 @@ namespace App
                     if (length <= 0)
                         yield break;
 
-                    var factory = (IPackageReaderFactory) (object) new PackageResources();
+                    factory = (IPackageReaderFactory) (object) new PackageResources();
                     buffer = Marshal.AllocHGlobal(length);
                     Kernel32Ex.GetPackageInfo(packageInfo, flags, ref length, buffer, out count);
 
@@ -1011,11 +1012,11 @@ namespace App
 
                         yield return pkg;
                     }
-
-                    Marshal.ReleaseComObject(factory);
                 }
                 finally
                 {
+                    if (factory != null)
+                        Marshal.ReleaseComObject(factory);
                     if (buffer != IntPtr.Zero)
                         Marshal.FreeHGlobal(buffer);
                     Kernel32Ex.ClosePackageInfo(packageInfo);

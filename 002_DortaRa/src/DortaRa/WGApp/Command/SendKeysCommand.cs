@@ -68,7 +68,7 @@ namespace DortaRa.WGApp.Command
 
         private readonly RxProp<bool> _mDiffLeftRightModifiers = new RxProp<bool>(false);
         public RxProp<bool> DiffLeftRightModifiers => _mDiffLeftRightModifiers;
-        public bool ShouldSerializeDiffLeftRightModifiers => DiffLeftRightModifiers.Value;
+        public bool ShouldSerializeDiffLeftRightModifiers() => DiffLeftRightModifiers.Value;
 
         /// <summary>
         /// The Command that is currently recording keys
@@ -126,10 +126,10 @@ namespace DortaRa.WGApp.Command
             {
                 if (!string.IsNullOrEmpty(k.Item1))
                 {
-                    // On a parse failure the previous _cachedSend is kept, so Execute still sends
-                    // the last keys that parsed.
+                    // On a parse failure the sender is dropped, so Execute sends nothing rather
+                    // than keys that no longer match the text.
                     try { _cachedSend = new InputSender(k.Item1, k.Item2, k.Item3); }
-                    catch (Exception) { } // invalid syntax
+                    catch (Exception) { _cachedSend = null; } // invalid syntax
                 }
                 else
                     _cachedSend = null;

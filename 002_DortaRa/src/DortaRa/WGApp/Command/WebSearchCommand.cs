@@ -145,6 +145,7 @@ namespace DortaRa.WGApp.Command
             if (regKey == null)
                 return list;
 
+            using var key = regKey;
             var rgname = regKey.GetSubKeyNames();
             try
             {
