@@ -250,9 +250,9 @@ namespace App
                     break;
                 }
 
-                // A title that fills the whole buffer may have been truncated, so the call is
-                // retried with 128 more chars until it comes back shorter than the buffer.
-                if (len == bufCap) // cut, need larger buffer
+                // A title that fills the whole buffer, less its terminating null, may have been
+                // truncated, so the call is retried with 128 more chars until it comes back shorter.
+                if (len >= buf.Array.Length - 1) // cut, need larger buffer
                 {
                     buf.Dispose();
                     bufCap += 128;
@@ -424,10 +424,11 @@ namespace App
             var ret = new DortaRa.WGApp.CmdOutput() {
                 Proc = proc,
             };
-            // Stdout is read fully before stderr; a process that fills the stderr pipe first can
-            // block both sides until it exits.
+            // Stderr is read in the background while stdout is read to the end, so a process that
+            // fills the stderr pipe first cannot block both sides.
+            var stdErr = runas ? null : proc.StandardError.ReadToEndAsync();
             ret.StdOut = runas ? Resources.StringTable.Text127() : proc.StandardOutput.ReadToEnd();
-            ret.StdError = runas ? Resources.StringTable.Text127() : proc.StandardError.ReadToEnd();
+            ret.StdError = runas ? Resources.StringTable.Text127() : stdErr.Result;
             proc.WaitForExit();
             return ret;
         }
@@ -668,7 +669,7 @@ namespace App
         }
 
         /// <summary>
-        /// Reads the TokenUIAccess flag of the current process token; any failure leaves the result
+        /// Reads the TokenElevation flag of the current process token; any failure leaves the result
         /// false.
         /// </summary>
         public static bool IsElevated()
@@ -683,7 +684,7 @@ namespace App
                         var tokenInfLength = Marshal.SizeOf(token);
                         var tokenInformation = Marshal.AllocHGlobal(tokenInfLength);
 
-                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenUIAccess, tokenInformation, tokenInfLength, out var returnLength))
+                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
                         {
                             token = Marshal.ReadInt32(tokenInformation);
                             Marshal.FreeHGlobal(tokenInformation);
@@ -937,6 +938,7 @@ namespace App
                     yield break;
 
                 var buffer = IntPtr.Zero;
+                IPackageReaderFactory factory = null;
                 try
                 {
                     var length = 0;
@@ -946,7 +948,7 @@ namespace App
                     if (length <= 0)
                         yield break;
 
-                    var factory = (IPackageReaderFactory) (object) new PackageResources();
+                    factory = (IPackageReaderFactory) (object) new PackageResources();
                     buffer = Marshal.AllocHGlobal(length);
                     Kernel32Ex.GetPackageInfo(packageInfo, flags, ref length, buffer, out count);
 
@@ -1010,11 +1012,11 @@ namespace App
 
                         yield return pkg;
                     }
-
-                    Marshal.ReleaseComObject(factory);
                 }
                 finally
                 {
+                    if (factory != null)
+                        Marshal.ReleaseComObject(factory);
                     if (buffer != IntPtr.Zero)
                         Marshal.FreeHGlobal(buffer);
                     Kernel32Ex.ClosePackageInfo(packageInfo);
