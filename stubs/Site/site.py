@@ -5,7 +5,7 @@
 import http.server
 import pathlib
 
-PORT = 8243  # the same port as ProjectLinks.Site in 002_DortaRa/src/Recognition/ProjectLinks.cs
+PORT = 8243  # the same port as ProjectLinks.Site in DortaRa/src/Recognition/ProjectLinks.cs
 VERSION_FILE = pathlib.Path(__file__).with_name("version.json")
 PAGES = {"/home/": "Homepage", "/releases/": "Releases", "/feedback/": "Feedback"}
 
