@@ -53,15 +53,15 @@ namespace DortaRa.Mvvm
         }
 
 
-        private PropChange changeHandler<T>(object sender, string name, T value, T newValue, PropChange type)
+        private PropChange changeHandler<T>(object sender, string name, T oldValue, T newValue, PropChange type)
         {
             if(type == PropChange.SubscriberChanged)
             {
                 // The new value is retained as a child before the old one is released.
-                if (newValue is RcObject rc)
-                    AddComp(rc);
-                if (value is RcObject rc2)
-                    RemoveComp(rc2);
+                if (newValue is RcObject newRc)
+                    AddComp(newRc);
+                if (oldValue is RcObject oldRc)
+                    RemoveComp(oldRc);
 
             }else if(type == PropChange.ValueChanged)
             {
@@ -82,8 +82,8 @@ namespace DortaRa.Mvvm
                 return;
 
             comps.Add(rc);
-            if (rc is RcViewModel vm2)
-                vm2.Context = this;
+            if (rc is RcViewModel vm)
+                vm.Context = this;
 
             rc.Retain();
         }
@@ -96,8 +96,8 @@ namespace DortaRa.Mvvm
                 return;
             comps.Remove(rc);
 
-            if (rc is RcViewModel vm2)
-                vm2.Context = null;
+            if (rc is RcViewModel vm)
+                vm.Context = null;
 
             rc.Release();
         }
@@ -121,8 +121,8 @@ namespace DortaRa.Mvvm
                 {
                     // Context is cleared before the child is released, so it never points back at
                     // this parent.
-                    if (comp is RcViewModel vm2)
-                        vm2.Context = null;
+                    if (comp is RcViewModel vm)
+                        vm.Context = null;
 
                     (comp as RcObject)?.Release();
                 }

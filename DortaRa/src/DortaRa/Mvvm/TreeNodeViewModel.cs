@@ -191,7 +191,7 @@ namespace DortaRa.Mvvm
 
             var changed = false;
 
-            using (var new_ = ListPool<SmallStack<int>>.Shared.Rent(Selections.Count))
+            using (var newSelections = ListPool<SmallStack<int>>.Shared.Rent(Selections.Count))
             {
                 foreach (var el in Selections)
                 {
@@ -207,7 +207,7 @@ namespace DortaRa.Mvvm
 
                             if (siblingsCnt > 0)
                             {
-                                new_.Add(parentPath.Push(Math.Max(
+                                newSelections.Add(parentPath.Push(Math.Max(
                                     0, 
                                     path[^1] - (siblingsCnt <= path[^1] ? 1 : 0)
                                 )));
@@ -216,27 +216,27 @@ namespace DortaRa.Mvvm
                         else if (el.StartsWith(path.Pop()))
                         {
                             //after siblings removed
-                            var new_Path = el.Slice(0, path.Count - 1).Push(Math.Max(0, el[path.Count - 1] - 1));
+                            var newPath = el.Slice(0, path.Count - 1).Push(Math.Max(0, el[path.Count - 1] - 1));
                             if (el.Count > path.Count)
-                                new_Path = new_Path.Push(el.Slice(path.Count, el.Count - path.Count));
-                            new_.Add(new_Path);
+                                newPath = newPath.Push(el.Slice(path.Count, el.Count - path.Count));
+                            newSelections.Add(newPath);
                         }
                         else
                         {
-                            new_.Add(el);
+                            newSelections.Add(el);
                         }
                     }
                     else
                     {
-                        new_.Add(el);
+                        newSelections.Add(el);
                     }
                 }
 
                 // Replacing only on a real change keeps Selections from raising notifications for
                 // nothing.
-                if (changed || !Selections.HasSameItems(new_.List))
+                if (changed || !Selections.HasSameItems(newSelections.List))
                 {
-                    Selections.ReplaceAll(new_.List);
+                    Selections.ReplaceAll(newSelections.List);
                 }
             }
         }

@@ -12,9 +12,9 @@ namespace DortaRa.Mvvm
         public Object Key { get; }
         public string Variation { get; }
 
-        public VmViewTag(Object vmType, string viewTag = null)
+        public VmViewTag(Object vmType, string variation = null)
         {
-            (Key, Variation) = (vmType, viewTag);
+            (Key, Variation) = (vmType, variation);
         }
 
 
@@ -104,8 +104,8 @@ namespace DortaRa.Mvvm
             if (item.IsEmpty)
                 return;
 
-            if (item.Value is IVmView x)
-                x.Recycle();
+            if (item.Value is IVmView view)
+                view.Recycle();
             
             base.Return(item);
         }
