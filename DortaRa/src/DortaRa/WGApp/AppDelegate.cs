@@ -563,7 +563,7 @@ namespace DortaRa.WGApp
 							foreach (var t in repo.AsBaseTargets())
 								foreach (var intent in t.Intents)
 								{
-									StrokeStep toklep = null;
+									StrokeStep lastStroke = null;
 									// Migrates data saved by 2.1.0 or earlier. Scanning backwards,
 									// each run of adjacent StrokeSteps merges into its last
 									// stroke, which starts at (0,0) and gains one point per
@@ -576,9 +576,9 @@ namespace DortaRa.WGApp
 										var stroke = intent.Gesture.Steps[i] as StrokeStep;
 										if(stroke != null)
 										{
-											if (toklep == null)
+											if (lastStroke == null)
 											{
-												toklep = stroke;
+												lastStroke = stroke;
 												stroke.Append((Vec2)(0d, 0d));
 											}
 											else
@@ -586,11 +586,11 @@ namespace DortaRa.WGApp
 												intent.Gesture.Steps.RemoveAt(i);
 											}
 
-											toklep.Append(toklep.Last() - stroke._direction.ToVec2() * 50);
+											lastStroke.Append(lastStroke.Last() - stroke._direction.ToVec2() * 50);
 										}
 										else
 										{
-											toklep = null;
+											lastStroke = null;
 										}
 									}
 
