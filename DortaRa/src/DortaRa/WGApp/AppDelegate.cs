@@ -359,8 +359,8 @@ namespace DortaRa.WGApp
 			var repo = TargetRepository.Create();
 			SetDefaultTriggers(repo);
 
-			var _explorer = AppTarget.FromPath(@"C:\Windows\explorer.exe", null);
-			repo.Apps.Add(_explorer);
+			var explorer = AppTarget.FromPath(@"C:\Windows\explorer.exe", null);
+			repo.Apps.Add(explorer);
 
 			var desktop = WinDesktopTarget.Create();
 			desktop.Name.Value = LangDict.Shared.Get("Desktop");
@@ -598,8 +598,8 @@ namespace DortaRa.WGApp
 									// strokes A then B the points (0,0), -50·dB, -50·dB-50·dA
 									// become -50·dB-50·dA, -50·dB, (0,0): 50 units along A, then
 									// 50 along B.
-									foreach (var i in intent.Gesture.Steps)
-										if (i is StrokeStep s) s.Reverse();
+									foreach (var step in intent.Gesture.Steps)
+										if (step is StrokeStep s) s.Reverse();
 								}
 
 							// Replaces the migrated trigger list with the current defaults.
