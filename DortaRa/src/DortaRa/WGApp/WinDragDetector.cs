@@ -48,23 +48,23 @@ public class WinDragDetector : AbstractDragDetector
 			}
 		}
 		{
-			if( ev.GetScroll( out var pare ) )
+			if( ev.GetScroll( out _ ) )
 			{
 				OnScroll( ref args );
 				return;
 			}
 		}
 		{
-			if( ev.GetKeyDown( out var pare ) )
+			if( ev.GetKeyDown( out var key ) )
 			{
-				OnKeyDown( ref args, (Key)pare );
+				OnKeyDown( ref args, (Key)key );
 				return;
 			}
 		}
 		{
-			if( ev.GetKeyUp( out var pare ) )
+			if( ev.GetKeyUp( out var key ) )
 			{
-				OnKeyUp( ref args, (Key)pare );
+				OnKeyUp( ref args, (Key)key );
 				return;
 			}
 		}

@@ -30,14 +30,14 @@ public class WinKeyDetector : AbstractKeyDetector
 			}
 		}
 		{
-			if( ev.GetScroll( out var pare ) )
+			if( ev.GetScroll( out var delta ) )
 			{
 				// A scroll with both deltas zero is ignored. A vertical delta is used only when
 				// the horizontal one is zero.
-				if( pare.h == 0 && pare.v == 0 )
+				if( delta.h == 0 && delta.v == 0 )
 					return;
 
-				Key key = pare.h == 0 ? Key.VScroll( pare.v ) : Key.HScroll( pare.h );
+				Key key = delta.h == 0 ? Key.VScroll( delta.v ) : Key.HScroll( delta.h );
 				if( KeyDown?.Invoke( key, ev.Pos.XY() ) == true )
 				{
 					args.Block();
@@ -50,26 +50,26 @@ public class WinKeyDetector : AbstractKeyDetector
 			}
 		}
 		{
-			if( ev.GetKeyDown( out var pare ) )
+			if( ev.GetKeyDown( out var key ) )
 			{
-				if( KeyDown?.Invoke( (Key)pare, ev.Pos.XY() ) == true )
+				if( KeyDown?.Invoke( (Key)key, ev.Pos.XY() ) == true )
 				{
 					args.Block();
 					// Only presses that were consumed are remembered, so only their releases are
 					// blocked and reported.
-					_pressed.Add( (Key)pare );
+					_pressed.Add( (Key)key );
 				}
 
 				return;
 			}
 		}
 		{
-			if( ev.GetKeyUp( out var pare ) )
+			if( ev.GetKeyUp( out var key ) )
 			{
-				if( _pressed.Remove( (Key)pare ) == true )
+				if( _pressed.Remove( (Key)key ) == true )
 				{
 					args.Block();
-					KeyUp?.Invoke( (Key)pare );
+					KeyUp?.Invoke( (Key)key );
 				}
 			}
 		}
