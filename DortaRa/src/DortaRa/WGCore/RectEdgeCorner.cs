@@ -39,7 +39,7 @@ readonly struct RectEdgeCorner : IEquatable<RectEdgeCorner>
     /// </summary>
     public static implicit operator RectEdgeCorner(int value)
     {
-        return new((int)value);
+        return new(value);
     }
     public static implicit operator RectEdgeCorner(RectEdge value)
     {
