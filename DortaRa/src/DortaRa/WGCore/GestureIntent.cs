@@ -45,7 +45,7 @@ namespace DortaRa.WGCore
         /// only when the observable produces one during Subscribe, otherwise the default text
         /// stays.
         /// </summary>
-        public string _curCmdDesc()
+        public string CurrentCommandDescription()
         {
             string? value = Resources.StringTable.Text127();
             CommandDescription.Subscribe((string? s) =>

@@ -99,7 +99,7 @@ internal class IntentListViewModel : TreeViewModel
                 foreach (GestureIntent intent in Target.Intents)
                 {
                     var name = intent.Name.Value;
-                    var cmd = intent._curCmdDesc();
+                    var cmd = intent.CurrentCommandDescription();
                     var gest = intent.Gesture.ToString()!;
 
                     // Rank 0 for a direct gesture text match, rank 1 for a match after a direction
