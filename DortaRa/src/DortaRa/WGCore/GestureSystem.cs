@@ -145,17 +145,17 @@ public class GestureSystem {
 
         _minMatchesbyLevels.Clear();
         foreach(var (intent, target) in _possibleGestures) {
-            var m = intent.Gesture.HitTest(gesture);
-            if(m > MinScore) {
+            var score = intent.Gesture.HitTest(gesture);
+            if(score > MinScore) {
                 continue;
             }
 
             var level         = target.Level();
-            var (_mi, _, ms)  = _minMatchesbyLevels.GetValueOrDefault(level);
+            var (levelIntent, _, levelScore)  = _minMatchesbyLevels.GetValueOrDefault(level);
             // Keeps the lowest score per level, and on a tie the later candidate wins. A missing
             // level reads as a default tuple with a null intent.
-            if(_mi == null || m <= ms)
-                _minMatchesbyLevels[level] = (intent, target, m);
+            if(levelIntent == null || score <= levelScore)
+                _minMatchesbyLevels[level] = (intent, target, score);
         }
 
         using var _minMatches = ListPool<(GestureIntent, BaseTarget, double)>.Shared.RentCopy(_minMatchesbyLevels.Values);
