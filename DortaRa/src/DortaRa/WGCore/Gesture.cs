@@ -91,10 +91,10 @@ public class Gesture : IEnumerable<IStep> {
 	/// <summary>
 	/// Clears the target first and clones every step, so the two gestures share no step objects.
 	/// </summary>
-	public void CloneTo(Gesture b) {
-		b.Steps.Clear();
+	public void CloneTo(Gesture target) {
+		target.Steps.Clear();
 		foreach (var step in Steps) {
-			b.Steps.Add(step.Clone());
+			target.Steps.Add(step.Clone());
 		}
 	}
 	public Gesture Clone() {
