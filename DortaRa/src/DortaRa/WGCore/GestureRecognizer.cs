@@ -46,7 +46,7 @@ public class GestureRecognizer {
             NotifyGestureChanged();
     }
 
-    public void EdgeCorner(RectEdgeCorner e, Vec2 pos, bool notify = false) {
+    public void EdgeCorner(RectEdgeCorner edgeCorner, Vec2 pos, bool notify = false) {
         if(_gesture.Steps.Count >= MaxSteps)
             return;
 
@@ -55,7 +55,7 @@ public class GestureRecognizer {
             Clear();
         _lastPos = pos;
         MoveToEdgeCornerStep step = _ecPool.Get();
-        step.EdgeCorner = e;
+        step.EdgeCorner = edgeCorner;
 
         _gesture.Steps.Add(step);
 
