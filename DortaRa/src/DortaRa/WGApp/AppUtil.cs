@@ -45,8 +45,8 @@ namespace DortaRa.WGApp
 			if(LangDirs.IndexOf(culture) < 0) culture = "Base";
 
 			// Lookup order is localized file, then Res, then FileNotFoundException.
-			var localratedPath = Combine(BundleDir, "i18n", culture, filename);
-			if(File.Exists(localratedPath)) return localratedPath;
+			var localizedPath = Combine(BundleDir, "i18n", culture, filename);
+			if(File.Exists(localizedPath)) return localizedPath;
 
 			var path = Combine(BundleDir, "Res", filename);
 			if(File.Exists(path)) return path;
