@@ -107,7 +107,7 @@ public class WinDragDetector : AbstractDragDetector
 			var trigEv = _triggerEvent.Value;
 			var endEv = _endEvent;
 			var key = DraggingKey;
-			var timeout = _isTimeout();
+			var timeout = IsTimedOut();
 
 			Reset();
 
@@ -208,7 +208,7 @@ public class WinDragDetector : AbstractDragDetector
 			args.Blocked = true;
 	}
 
-	bool _isTimeout()
+	bool IsTimedOut()
 	{
 		Key key = DraggingKey.Value;
 		var timeout = StartTimeOut;
@@ -240,7 +240,7 @@ public class WinDragDetector : AbstractDragDetector
 			if( distance < minMove )
 				return;
 
-			if( _isTimeout() )
+			if( IsTimedOut() )
 			{
 				log.Debug( "Move: Timeout" );
 				EndDrag();
