@@ -81,7 +81,7 @@ public class WinEdgeCornerDetector : AbstractEdgeCornerDetector
 		}
 		else
 		{
-			if( _captured && cur.AsEdge( out var edge ) && ev.GetMove( out var edge2 ) )
+			if( _captured && cur.AsEdge( out var edge ) && ev.GetMove( out _ ) )
 			{
 				// MoveOnEdge fires each time the pointer travels more than 20 px along the edge
 				// since the last report. On the top edge from x=100, it fires past 120 or below
