@@ -100,7 +100,7 @@ public class GestureRecognizer {
         if(_gesture.Steps.Count >= MaxSteps)
             return;
 
-        if(_gesture.LastStep() is StrokeStep @stroke && @stroke.Count() > MaxStrokePointCount)
+        if(_gesture.LastStep() is StrokeStep stroke && stroke.Count() > MaxStrokePointCount)
             return;
 
 
