@@ -333,7 +333,7 @@ namespace DortaRa.CGMath {
 		/// the direction of the segment leaving that corner in half turns; the last entry only
 		/// ends the stroke. Spans of corners of one stroke are matched to spans of the other
 		/// (each at most twice as long as its partner), and the cheapest chain of matches from
-		/// the first corners to the last ones is summed with ek. Equal strokes give 0; a right
+		/// the first corners to the last ones is summed with spanCost. Equal strokes give 0; a right
 		/// stroke against a down one gives 0.5. Infinity when no chain fits.
 		/// </summary>
 		public static unsafe double StrokeDistance(Vec2[] a, Vec2[] b, int na, int nb) {
@@ -384,7 +384,7 @@ namespace DortaRa.CGMath {
 			if (!(dx1 >= 0.000001 && dx2 >= 0.000001 && dx1 <= 2 * dx2 && dx2 <= 2 * dx1)) {
 				return;
 			}
-			var d = dist[i * nb + j] + ek(a, b, i, j, ref k, i2, j2);
+			var d = dist[i * nb + j] + spanCost(a, b, i, j, ref k, i2, j2);
 			if (d < dist[i2 * nb + j2]) {
 				dist[i2 * nb + j2] = d;
 			}
@@ -395,7 +395,7 @@ namespace DortaRa.CGMath {
 		/// difference over the normalised overlap of both spans and scales the result by their
 		/// total length. Increments k once per call.
 		/// </summary>
-		internal static unsafe double ek(Vec2* strokeA, Vec2* strokeB, int i, int j, ref int k, int i2, int j2) {
+		internal static unsafe double spanCost(Vec2* strokeA, Vec2* strokeB, int i, int j, ref int k, int i2, int j2) {
 			var x1 = strokeA[i].X;
 			var x2 = strokeB[j].X;
 			var dx1 = strokeA[i2].X - x1;
@@ -404,14 +404,14 @@ namespace DortaRa.CGMath {
 			var x1p = (strokeA[i+1].X - x1)/dx1;
 			var x2p = (strokeB[j+1].X - x2)/dx2;
 			var xp = 0.000000001;
-			var ek = 0.0;
+			var cost = 0.0;
 			while (true) {
 				var adiff = angleDiff(strokeA[i].Y, strokeB[j].Y);
 				var xpp = Min(x1p, x2p);
 				if (xpp >= 0.999999) {
 					xpp = 1;
 				}
-				ek += (xpp - xp)*adiff*adiff;
+				cost += (xpp - xp)*adiff*adiff;
 				if (xpp >= 1) {
 					break;
 				}
@@ -423,7 +423,7 @@ namespace DortaRa.CGMath {
 					x2p = (strokeB[++j+1].X - x2)/dx2;
 				}
 			}
-			return ek*(dx1 + dx2);
+			return cost*(dx1 + dx2);
 		}
 	}
 }
