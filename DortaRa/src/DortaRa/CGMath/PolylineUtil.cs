@@ -400,7 +400,7 @@ namespace DortaRa.CGMath {
 			var x2 = strokeB[j].X;
 			var dx1 = strokeA[i2].X - x1;
 			var dx2 = strokeB[j2].X - x2;
-			var steps = ++k; // # segments compared
+			++k; // # segments compared
 			var x1p = (strokeA[i+1].X - x1)/dx1;
 			var x2p = (strokeB[j+1].X - x2)/dx2;
 			var xp = 0.000000001;
