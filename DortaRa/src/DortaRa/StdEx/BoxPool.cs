@@ -58,9 +58,9 @@ namespace DortaRa.StdEx
         public static object? Get<T>(ref T? value)
             where T: struct
         {
-            if (value.Let(out var not))
+            if (value.Let(out var inner))
             {
-                return Get(ref not);
+                return Get(ref inner);
             }
 
             return null;
@@ -133,7 +133,7 @@ namespace DortaRa.StdEx
             public static bool TryGet(ref bool? value, out object? boxed)
             {
                 // Null maps to null. Otherwise one of the two fixed boxes is returned.
-                boxed = value is {} not ? (not ? True : False) : null;
+                boxed = value is {} inner ? (inner ? True : False) : null;
                 return true;
             }
         }
@@ -186,8 +186,8 @@ namespace DortaRa.StdEx
 
             public static bool TryGet(ref T? value, out object? boxed)
             {
-                if (value.Let(out var not))
-                    return TryGet(ref not, out boxed);
+                if (value.Let(out var inner))
+                    return TryGet(ref inner, out boxed);
 
                 boxed = null;
                 // A null value counts as found, with a null box.
@@ -260,8 +260,8 @@ namespace DortaRa.StdEx
 
             public static bool TryGet(ref T? value, out object? boxed)
             {
-                if (value.Let(out var right))
-                    return TryGet(ref right, out boxed);
+                if (value.Let(out var inner))
+                    return TryGet(ref inner, out boxed);
 
                 boxed = null;
                 return true;
