@@ -66,12 +66,12 @@ namespace DortaRa.WGApp.Views
             this UIElement elem, Type ancestorType, bool includeSelf = false, string? name = null
         )
         {
-            DependencyObject? b = includeSelf ? elem : VisualTreeHelper.GetParent(elem);
+            DependencyObject? ancestor = includeSelf ? elem : VisualTreeHelper.GetParent(elem);
             
-            while (b != null && !ancestorType.IsInstanceOfType(b)
-                   && (name is null || ((b as FrameworkElement)?.Name != name)))
-                b = VisualTreeHelper.GetParent(b);
-            return b;
+            while (ancestor != null && !ancestorType.IsInstanceOfType(ancestor)
+                   && (name is null || ((ancestor as FrameworkElement)?.Name != name)))
+                ancestor = VisualTreeHelper.GetParent(ancestor);
+            return ancestor;
         }
     }
 }
