@@ -172,28 +172,28 @@ namespace DortaRa.WGApp.Views
 
                 // Pop removes the last index, leaving the parent's path. The parent container, or
                 // the tree itself at root, holds the insertion point.
-                ItemsControl? pc = ((ItemsControl?)TreeViewHelper.Locate(ao, effect.Item2.Pop(), true, false) ?? ao);
+                ItemsControl? parent = ((ItemsControl?)TreeViewHelper.Locate(ao, effect.Item2.Pop(), true, false) ?? ao);
 
-                int count = pc?.ItemContainerGenerator.Items.Count ?? 0;
+                int count = parent?.ItemContainerGenerator.Items.Count ?? 0;
                 // After Pop, ^1 reads the index within that parent, which can equal count when
                 // inserting after the last item.
                 var idx = effect.Item2[^1];
 
 
 
-                var r = new Rect(0, 0, (_targetItem ?? pc!).ActualWidth, 2);
+                var r = new Rect(0, 0, (_targetItem ?? parent!).ActualWidth, 2);
                 // An empty parent puts the marker at the parent's own origin. At tree root it
                 // stays at (0,0). Over no item, the marker takes the parent's width.
                 if (count == 0)
                 {
-                    if (pc != ao)
+                    if (parent != ao)
                     {
-                        r.Location = ((UIElement)pc).TranslatePoint(new Point(), ao);
+                        r.Location = parent.TranslatePoint(new Point(), ao);
                     }
                 }
                 else
                 {
-                    var item = (TreeViewItem)pc!.ItemContainerGenerator.ContainerFromIndex(Math.Clamp(idx, 0, count - 1));
+                    var item = (TreeViewItem)parent!.ItemContainerGenerator.ContainerFromIndex(Math.Clamp(idx, 0, count - 1));
                     r.Location = item.TranslatePoint(new Point(), ao);
 
                     // Past the end, the 2px marker goes under the last item instead of above it.
