@@ -62,7 +62,7 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
     public bool CanClickToFocus { get => (bool)GetValue(CanClickToFocusProperty); set => SetValue(CanClickToFocusProperty, BoxPool.Get(value)); }
     public bool AutoBlurSource { get; set; }
 
-    bool _scopeFocused = false;
+    bool _focusOnRelease = false;
 
     protected override void OnAttached()
     {
@@ -88,7 +88,7 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
     {
         // Reset so that a press recorded on the old source cannot focus the target on a later
         // release.
-        _scopeFocused = false;
+        _focusOnRelease = false;
 
         if (source != null)
         {
@@ -129,14 +129,14 @@ public class ForwardFocusBehavior : Behavior<FrameworkElement>
         // Decided at press time. With CanClickToFocus off, a release focuses the target only when
         // its enclosing TreeViewItem is already selected, so a first click on an unselected item
         // just selects it.
-        _scopeFocused = CanClickToFocus || (target.FindAncestor<TreeViewItem>()?.IsSelected ?? false);
+        _focusOnRelease = CanClickToFocus || (target.FindAncestor<TreeViewItem>()?.IsSelected ?? false);
     }
 
     void OnLeftMouseUp(object sender, MouseButtonEventArgs e)
     {
         if (sender is UIElement src && !src.Focusable) return;
 
-        if (_scopeFocused)
+        if (_focusOnRelease)
         {
             e.Handled = true;
             focus();
