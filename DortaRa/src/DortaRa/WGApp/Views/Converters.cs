@@ -40,12 +40,12 @@ namespace DortaRa.WGApp.Views
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool neg, isbool;
-            if (value is bool b) { neg = b; isbool = true; }
-            else { neg = isbool = false; }
+            bool isTrue, isbool;
+            if (value is bool b) { isTrue = b; isbool = true; }
+            else { isTrue = isbool = false; }
 
             // Visible only when the value is a bool and true.
-            var val = ((isbool ? 1 : 0) & (neg ? 1 : 0)) != 0;
+            var val = ((isbool ? 1 : 0) & (isTrue ? 1 : 0)) != 0;
             return BoxPool.Get(val ? Visibility.Visible : Visibility.Collapsed);
         }
 
