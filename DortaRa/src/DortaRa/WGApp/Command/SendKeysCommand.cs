@@ -91,10 +91,10 @@ namespace DortaRa.WGApp.Command
                 var later = ls[1];
                 // The handler is always removed first, so switching straight from one command to
                 // another never leaves it subscribed twice.
-                HotkeyRecorder.KeysChanged -= OnRordingKeysChanged;
+                HotkeyRecorder.KeysChanged -= OnRecordingKeysChanged;
                 if (later != null)
                 {
-                    HotkeyRecorder.KeysChanged += OnRordingKeysChanged;
+                    HotkeyRecorder.KeysChanged += OnRecordingKeysChanged;
                     HotkeyRecorder.Recording = true;
                     later.RecordingKeys.Value = LangDict.Shared.Get("Send.NoKeyRecorded");
                 }
@@ -154,7 +154,7 @@ namespace DortaRa.WGApp.Command
                     Keys.Value += " ";
         }
 
-        private static void OnRordingKeysChanged(List<(Keys, bool)> keys)
+        private static void OnRecordingKeysChanged(List<(Keys, bool)> keys)
         {
             // This runs only while the handler is registered, which happens only when a non-null
             // target is set.
