@@ -105,19 +105,19 @@ namespace DortaRa.WGApp.Command
                 if (selctedText == null)
                     selctedText = string.Empty;
 
-                var u = selctedText;
+                var url = selctedText;
 
                 // Text that is already an absolute URI, or becomes one after URL-decoding, is
                 // opened directly. Otherwise it is URL-encoded into the engine template.
                 if (!Uri.IsWellFormedUriString(selctedText, UriKind.Absolute))
-                    if (!Uri.IsWellFormedUriString(u = HttpUtility.UrlDecode(u), UriKind.Absolute))
-                        u = engine.Replace(shouldParseClipboard ? WG_CLIPBOARD_TEXT : WG_SELECTED_TEXT, HttpUtility.UrlEncode(selctedText));
+                    if (!Uri.IsWellFormedUriString(url = HttpUtility.UrlDecode(url), UriKind.Absolute))
+                        url = engine.Replace(shouldParseClipboard ? WG_CLIPBOARD_TEXT : WG_SELECTED_TEXT, HttpUtility.UrlEncode(selctedText));
 
                 try
                 {
                     // The URL is quoted so that characters such as spaces or '&' reach the browser
                     // as a single argument.
-                    var str = $"\"{u}\"";
+                    var str = $"\"{url}\"";
                     var psi = new ProcessStartInfo(browser) { UseShellExecute = true, Arguments = str };
                     Process.Start(psi);
                 }
@@ -146,15 +146,15 @@ namespace DortaRa.WGApp.Command
                 return list;
 
             using var key = regKey;
-            var rgname = regKey.GetSubKeyNames();
+            var clientNames = regKey.GetSubKeyNames();
             try
             {
-                foreach (var item in rgname)
-                    using (var k1 = regKey.OpenSubKey(item))
-                    using (var k2 = k1?.OpenSubKey("shell\\open\\command"))
+                foreach (var item in clientNames)
+                    using (var clientKey = regKey.OpenSubKey(item))
+                    using (var commandKey = clientKey?.OpenSubKey("shell\\open\\command"))
                     {
-                        var name = (string)k1?.GetValue(null);
-                        var path = (string)k2?.GetValue(null);
+                        var name = (string)clientKey?.GetValue(null);
+                        var path = (string)commandKey?.GetValue(null);
                         if(!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(path))
                             list.Add((name, path));
                     }
@@ -169,8 +169,8 @@ namespace DortaRa.WGApp.Command
 
         private static string GetDefaultBrowserPath()
         {
-            using var path = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice");
-            var progId = path?.GetValue("ProgId", null);
+            using var userChoice = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice");
+            var progId = userChoice?.GetValue("ProgId", null);
             if (progId != null)
                 using (RegistryKey progIdKey = Registry.ClassesRoot.OpenSubKey(progId + @"\shell\open\command"))
                 {
