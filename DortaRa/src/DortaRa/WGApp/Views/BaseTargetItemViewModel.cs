@@ -66,12 +66,12 @@ namespace DortaRa.WGApp.Views
 
     class TargetItemGroupViewModel : BaseTargetItemViewModel<TargetGroup>
     {
-        public TargetItemGroupViewModel(TargetGroup g, GestureSet repo): base(g)
+        public TargetItemGroupViewModel(TargetGroup group, GestureSet repo): base(group)
         {
             // Group children mirror the group's id list until Rc ends; they are links to existing
             // targets, removable but not renamable or draggable, and an id that is neither an app
             // nor special target throws.
-            g.Children.TakeUntil(Rc).Subscribe(change=> Children.Perform(change, id=> repo.Find(id) is AppTarget app ? new AppTargetItemViewModel(app){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
+            group.Children.TakeUntil(Rc).Subscribe(change=> Children.Perform(change, id=> repo.Find(id) is AppTarget app ? new AppTargetItemViewModel(app){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
                     repo.Find(id) is SpecialTarget special ? new SpecialTargetItemViewModel(special){CanRemove=true, CanRename=false, CanDrag=false, IsLink=true} :
                     throw new ArgumentOutOfRangeException()));
         }
