@@ -83,13 +83,13 @@ namespace DortaRa.WGApp.Command
 
             // Switching any match or regex flag, or editing WinClass or WinTitle, drops the cached
             // patterns, so the next Execute builds them again from the current text.
-            Action<bool> _ = _ => { _regTitle = _regClass = null; };
-            MatchWinClass.Subscribe(_);
-            IsWinClassRegex.Subscribe(_);
-            MatchWinTitle.Subscribe(_);
-            IsWinTitleRegex.Subscribe(_);
-            WinClass.Subscribe(s => _(true));
-            WinTitle.Subscribe(s => _(true));
+            Action<bool> dropPatterns = _ => { _regTitle = _regClass = null; };
+            MatchWinClass.Subscribe(dropPatterns);
+            IsWinClassRegex.Subscribe(dropPatterns);
+            MatchWinTitle.Subscribe(dropPatterns);
+            IsWinTitleRegex.Subscribe(dropPatterns);
+            WinClass.Subscribe(s => dropPatterns(true));
+            WinTitle.Subscribe(s => dropPatterns(true));
         }
 
         public ICommand Clone()
