@@ -97,23 +97,23 @@ class MenuCommand : ICommand
 
 		// The window's screen position at (-2, -2) is used as the menu origin; the target is
 		// located there, not at the cursor.
-		var menuCenter = _curWin.PointToScreen(new(-2, -2)).ToVec2();
+		var menuOrigin = _curWin.PointToScreen(new(-2, -2)).ToVec2();
 		// Falls back to the menu origin when the cursor position can't be read.
 		var mouse = PInvoke.User32Ex.TryGetCursorPos()?.XY() is { } cursor
 				? (Vec2) ((double) cursor.Item1, (double) cursor.Item2)
-				: menuCenter;
-		var winDown = _locator.Locate(menuCenter, mode);
+				: menuOrigin;
+		var query = _locator.Locate(menuOrigin, mode);
 
 		// The shared static gesture is reset and refilled with two points, from menu origin to
 		// cursor, before each run.
-		var fakeGesture = (PointsSegment) _fakeGesture[1];
-		fakeGesture.Clear();
-		fakeGesture.Append(menuCenter);
-		fakeGesture.Append(mouse);
+		var fakeSegment = (PointsSegment) _fakeGesture[1];
+		fakeSegment.Clear();
+		fakeSegment.Append(menuOrigin);
+		fakeSegment.Append(mouse);
 
 		// The item runs against the window under the menu, with a fixed right-button intent in
 		// place of a real gesture.
-		await cmd.Execute(_fakeIntent, _fakeGesture, winDown, _locator, mode);
+		await cmd.Execute(_fakeIntent, _fakeGesture, query, _locator, mode);
 		await cmd.OnEnd();
 	}
 	
