@@ -80,7 +80,7 @@ namespace DortaRa.WGApp.Views
                 }
             };
         }
-        private TreeView ao => AssociatedObject;
+        private TreeView treeView => AssociatedObject;
 
         /// <summary>
         /// Exceptions from drag handlers are logged and swallowed so a failure doesn't escape the
@@ -99,30 +99,30 @@ namespace DortaRa.WGApp.Views
         protected override void OnAttached()
         {
             // The wrapped delegates are cached so OnDetaching can unsubscribe the same instances.
-            ao.DragEnter += _onDragEnter ??= catched(OnDragEnter);
-            ao.DragOver += _onDragOver ??= catched(OnDragOver);
-            ao.DragLeave += _onDragLeave ??= catched(OnDragLeave);
-            ao.Drop += _onDrop ??= catched(OnDrop);
+            treeView.DragEnter += _onDragEnter ??= catched(OnDragEnter);
+            treeView.DragOver += _onDragOver ??= catched(OnDragOver);
+            treeView.DragLeave += _onDragLeave ??= catched(OnDragLeave);
+            treeView.Drop += _onDrop ??= catched(OnDrop);
 
             if (_adorner == null)
             {
-                _adorner = new ManualArrangedAdornerContainer(ao) { Child = new Rectangle { Fill = Brushes.Blue } };
+                _adorner = new ManualArrangedAdornerContainer(treeView) { Child = new Rectangle { Fill = Brushes.Blue } };
             }
 
 
         }
         protected override void OnDetaching()
         {
-            ao.DragEnter -= _onDragEnter;
-            ao.DragOver -= _onDragOver;
-            ao.DragLeave -= _onDragLeave;
-            ao.Drop -= _onDrop;
+            treeView.DragEnter -= _onDragEnter;
+            treeView.DragOver -= _onDragOver;
+            treeView.DragLeave -= _onDragLeave;
+            treeView.Drop -= _onDrop;
 
             _expandTimer.Stop();
 
             clearClues(_targetItem);
 
-            AdornerLayer.GetAdornerLayer(ao)?.Remove(_adorner);
+            AdornerLayer.GetAdornerLayer(treeView)?.Remove(_adorner);
         }
 
         private Point _lastCursorPos;
@@ -135,19 +135,19 @@ namespace DortaRa.WGApp.Views
 
             if (_adorner == null)
             {
-                _adorner = new ManualArrangedAdornerContainer(ao) { Child = new Rectangle { Fill = Brushes.Blue } };
+                _adorner = new ManualArrangedAdornerContainer(treeView) { Child = new Rectangle { Fill = Brushes.Blue } };
             }
 
             if (VisualTreeHelper.GetParent(_adorner) == null)
             {
-                AdornerLayer.GetAdornerLayer(ao).Add(_adorner);
+                AdornerLayer.GetAdornerLayer(treeView).Add(_adorner);
             }
 
         }
 
         private void OnDragOver(object sender, DragEventArgs e)
         {
-            var pos = e.GetPosition(ao);
+            var pos = e.GetPosition(treeView);
 
             if (_lastCursorPos != pos)
             {
@@ -172,7 +172,7 @@ namespace DortaRa.WGApp.Views
 
                 // Pop removes the last index, leaving the parent's path. The parent container, or
                 // the tree itself at root, holds the insertion point.
-                ItemsControl? parent = ((ItemsControl?)TreeViewHelper.Locate(ao, effect.Item2.Pop(), true, false) ?? ao);
+                ItemsControl? parent = ((ItemsControl?)TreeViewHelper.Locate(treeView, effect.Item2.Pop(), true, false) ?? treeView);
 
                 int count = parent?.ItemContainerGenerator.Items.Count ?? 0;
                 // After Pop, ^1 reads the index within that parent, which can equal count when
@@ -186,15 +186,15 @@ namespace DortaRa.WGApp.Views
                 // stays at (0,0). Over no item, the marker takes the parent's width.
                 if (count == 0)
                 {
-                    if (parent != ao)
+                    if (parent != treeView)
                     {
-                        r.Location = parent.TranslatePoint(new Point(), ao);
+                        r.Location = parent.TranslatePoint(new Point(), treeView);
                     }
                 }
                 else
                 {
                     var item = (TreeViewItem)parent!.ItemContainerGenerator.ContainerFromIndex(Math.Clamp(idx, 0, count - 1));
-                    r.Location = item.TranslatePoint(new Point(), ao);
+                    r.Location = item.TranslatePoint(new Point(), treeView);
 
                     // Past the end, the 2px marker goes under the last item instead of above it.
                     if (idx >= count/*last item*/)
@@ -208,7 +208,7 @@ namespace DortaRa.WGApp.Views
 
             else if (effect.Item1 == DragOverTreeViewItemEffect.Assign)
             {
-                var item = TreeViewHelper.Locate(ao, effect.Item2, true, false);
+                var item = TreeViewHelper.Locate(treeView, effect.Item2, true, false);
                 item?.SetValue(TreeViewItem.BackgroundProperty, Brushes.CornflowerBlue);
                 if(item != _targetItem)
                 {
@@ -228,11 +228,11 @@ namespace DortaRa.WGApp.Views
             int scrollSpeed = 1, scrollThreshold = 32;
 
 
-            var padding = ao.Padding;
+            var padding = treeView.Padding;
             // Within 32px of an edge the scroll step grows with depth into the band. 10px from the
             // top scrolls -22 per DragOver, 10px from the bottom +22.
             if (pos.Y < (padding.Top + scrollThreshold)) scrollSpeed *= -(int)(scrollThreshold - (pos.Y - padding.Top));
-            else if (pos.Y > (ao.ActualHeight - padding.Bottom - scrollThreshold)) scrollSpeed *= (int)(scrollThreshold - (ao.ActualHeight - padding.Bottom - pos.Y));
+            else if (pos.Y > (treeView.ActualHeight - padding.Bottom - scrollThreshold)) scrollSpeed *= (int)(scrollThreshold - (treeView.ActualHeight - padding.Bottom - pos.Y));
             else scrollSpeed = 0;
 
             if (scrollSpeed != 0)
@@ -263,7 +263,7 @@ namespace DortaRa.WGApp.Views
             var old = _targetItem;
             // DragLeave also fires when moving between child elements, just before a new
             // DragEnter. Cleanup is deferred so a drag that re-entered keeps its current clues.
-            ao.Dispatcher.BeginInvoke(() =>
+            treeView.Dispatcher.BeginInvoke(() =>
             {
                 if (old != _targetItem)
                 {
