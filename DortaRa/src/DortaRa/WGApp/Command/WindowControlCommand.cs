@@ -83,7 +83,7 @@ namespace DortaRa.WGApp.Command
         /// </summary>
         public static unsafe void DoOperation(IntPtr win, WinCmd cmd, bool allowChild)
         {
-            var ancst = User32.GetAncestor(win, User32.GetAncestorFlags.GA_ROOT);
+            var root = User32.GetAncestor(win, User32.GetAncestorFlags.GA_ROOT);
 
             // Zero leaves child windows eligible; otherwise WS_CHILD joins WS_DISABLED as a
             // disqualifying style bit.
@@ -95,7 +95,7 @@ namespace DortaRa.WGApp.Command
                 case WinCmd.WINDOW_TOGGLE_MAXIMIZE:
                     // Focus goes to the root first so the show command applies to an active
                     // top-level window.
-                    User32.SetForegroundWindow(ancst);
+                    User32.SetForegroundWindow(root);
                     while (true)
                     {
                         var style = (User32.WindowStyles)User32.GetWindowLong(win, User32.WindowLongIndexFlags.GWL_STYLE);
@@ -108,14 +108,14 @@ namespace DortaRa.WGApp.Command
                         {
                             if (cmd == WinCmd.WINDOW_TOGGLE_MAXIMIZE)
                             {
-                                var pl = new User32.WINDOWPLACEMENT();
+                                var placement = new User32.WINDOWPLACEMENT();
                                 // GetWindowPlacement requires length set to the struct size before
                                 // the call; a failed call ends the whole operation with no change.
-                                pl.length = Marshal.SizeOf(typeof(User32.WINDOWPLACEMENT));
-                                if (!User32.GetWindowPlacement(win, &pl))
+                                placement.length = Marshal.SizeOf(typeof(User32.WINDOWPLACEMENT));
+                                if (!User32.GetWindowPlacement(win, &placement))
                                     return;
 
-                                if (pl.showCmd == User32.WindowShowStyle.SW_MAXIMIZE)
+                                if (placement.showCmd == User32.WindowShowStyle.SW_MAXIMIZE)
                                 {
                                     // ShowWindowAsync posts the request, so a hung target window
                                     // does not block this worker thread.
@@ -134,7 +134,7 @@ namespace DortaRa.WGApp.Command
                         }
                         // Checking after the style test lets the root itself be acted on before
                         // the walk ends.
-                        if (win == ancst || win == IntPtr.Zero)
+                        if (win == root || win == IntPtr.Zero)
                             break;
                         win = User32.GetAncestor(win, User32.GetAncestorFlags.GA_PARENT);
                     }
@@ -152,7 +152,7 @@ namespace DortaRa.WGApp.Command
                             User32Ex.ShowWindowAsync(win, User32.WindowShowStyle.SW_MINIMIZE);
                             break;
                         }
-                        if (win == ancst || win == IntPtr.Zero)
+                        if (win == root || win == IntPtr.Zero)
                             break;
                         win = User32.GetAncestor(win, User32.GetAncestorFlags.GA_PARENT);
                     }
@@ -171,7 +171,7 @@ namespace DortaRa.WGApp.Command
                             User32.PostMessage(win, User32.WindowMessage.WM_SYSCOMMAND, new IntPtr((int)User32.SysCommands.SC_CLOSE), IntPtr.Zero);
                             break;
                         }
-                        if (win == ancst || win == IntPtr.Zero)
+                        if (win == root || win == IntPtr.Zero)
                             break;
                         win = User32.GetAncestor(win, User32.GetAncestorFlags.GA_PARENT);
                     }
@@ -180,11 +180,11 @@ namespace DortaRa.WGApp.Command
                 // walk.
                 case WinCmd.WINDOW_TOGGLE_TOPMOST:
                     {
-                        var ext = (User32.WindowStylesEx)User32.GetWindowLong(ancst, User32.WindowLongIndexFlags.GWL_EXSTYLE);
+                        var ext = (User32.WindowStylesEx)User32.GetWindowLong(root, User32.WindowLongIndexFlags.GWL_EXSTYLE);
                         // Zero position and size are ignored because of SWP_NOMOVE and SWP_NOSIZE;
                         // only the z-order changes.
-                        User32.SetWindowPos(ancst, (ext & User32.WindowStylesEx.WS_EX_TOPMOST) != 0 ? new IntPtr((int)User32.SpecialWindowHandles.HWND_NOTOPMOST) : new IntPtr((int)User32.SpecialWindowHandles.HWND_TOPMOST), 0, 0, 0, 0, User32.SetWindowPosFlags.SWP_NOMOVE | User32.SetWindowPosFlags.SWP_NOSIZE);
-                        User32.SetForegroundWindow(ancst);
+                        User32.SetWindowPos(root, (ext & User32.WindowStylesEx.WS_EX_TOPMOST) != 0 ? new IntPtr((int)User32.SpecialWindowHandles.HWND_NOTOPMOST) : new IntPtr((int)User32.SpecialWindowHandles.HWND_TOPMOST), 0, 0, 0, 0, User32.SetWindowPosFlags.SWP_NOMOVE | User32.SetWindowPosFlags.SWP_NOSIZE);
+                        User32.SetForegroundWindow(root);
                     }
                     break;
                 default:
