@@ -79,11 +79,11 @@ namespace DortaRa.WGApp.Command
                 if (browser == "default" || string.IsNullOrEmpty(browser))
                     browser = GetDefaultBrowserPath();
 
-                var selctedText = string.Empty;
+                var selectedText = string.Empty;
                 var shouldParseSelection = engine.Contains(WG_SELECTED_TEXT);
                 var shouldParseClipboard = engine.Contains(WG_CLIPBOARD_TEXT);
                 if(shouldParseSelection || shouldParseClipboard)
-                    selctedText = Application.Current.Dispatcher.Invoke(() => ClipboardEx.GetText())?.Trim();
+                    selectedText = Application.Current.Dispatcher.Invoke(() => ClipboardEx.GetText())?.Trim();
 
                 if (shouldParseSelection)
                 {
@@ -95,23 +95,23 @@ namespace DortaRa.WGApp.Command
                     {
                         Thread.Sleep(10);
                         var ctext = Application.Current.Dispatcher.Invoke(() => ClipboardEx.GetText())?.Trim();
-                        if (ctext != selctedText)
+                        if (ctext != selectedText)
                         {
-                            selctedText = ctext;
+                            selectedText = ctext;
                             break;
                         }
                     }
                 }
-                if (selctedText == null)
-                    selctedText = string.Empty;
+                if (selectedText == null)
+                    selectedText = string.Empty;
 
-                var url = selctedText;
+                var url = selectedText;
 
                 // Text that is already an absolute URI, or becomes one after URL-decoding, is
                 // opened directly. Otherwise it is URL-encoded into the engine template.
-                if (!Uri.IsWellFormedUriString(selctedText, UriKind.Absolute))
+                if (!Uri.IsWellFormedUriString(selectedText, UriKind.Absolute))
                     if (!Uri.IsWellFormedUriString(url = HttpUtility.UrlDecode(url), UriKind.Absolute))
-                        url = engine.Replace(shouldParseClipboard ? WG_CLIPBOARD_TEXT : WG_SELECTED_TEXT, HttpUtility.UrlEncode(selctedText));
+                        url = engine.Replace(shouldParseClipboard ? WG_CLIPBOARD_TEXT : WG_SELECTED_TEXT, HttpUtility.UrlEncode(selectedText));
 
                 try
                 {
