@@ -239,12 +239,12 @@ namespace DortaRa.WGApp.Command
                 bool isRelative = !System.IO.Path.IsPathRooted(path);
                 foreach (var win in wins)
                 {
-                    using var clazz0 = WindowUtilities.RentWindowClassName(win);
-                    if (clazz0 == null) continue;
+                    using var winClass = WindowUtilities.RentWindowClassName(win);
+                    if (winClass == null) continue;
 
                     // A relative path whose window has the explorer class is marked as exact, and
                     // its window is kept as is rather than replaced by its root.
-                    bool exact = isRelative && WindowUtilities.MatchesExplorerClass(clazz0);
+                    bool exact = isRelative && WindowUtilities.MatchesExplorerClass(winClass);
                     exact_match |= exact;
                     if (exact)
                     {
@@ -274,23 +274,23 @@ namespace DortaRa.WGApp.Command
                         bool found_this = true;
                         if (clazz != null)
                         {
-                            using var clazz0 = WindowUtilities.RentWindowClassName(win);
+                            using var winClass = WindowUtilities.RentWindowClassName(win);
                             // A window whose class or title cannot be read is skipped, and it does
                             // not count as found.
-                            if (clazz0 == null) continue;
+                            if (winClass == null) continue;
                             // With no regex the class must match exactly, compared by ordinal
                             // value.
-                            var class_ok = regClass?.IsMatch(new string(clazz0)) ?? clazz0.AsSpan().SequenceEqual(clazz);
+                            var class_ok = regClass?.IsMatch(new string(winClass)) ?? winClass.AsSpan().SequenceEqual(clazz);
                             found_this &= class_ok;
-                            msgOut?.Invoke($"{StringTable.Text535()}{type(regClass)}{StringTable.Text168()}{clazz}{StringTable.Text536()}{new string(clazz0)}{StringTable.Text536()}{class_ok}");
+                            msgOut?.Invoke($"{StringTable.Text535()}{type(regClass)}{StringTable.Text168()}{clazz}{StringTable.Text536()}{new string(winClass)}{StringTable.Text536()}{class_ok}");
                         }
                         if (title != null)
                         {
-                            using var title0 = WindowUtilities.RentWindowTitle(win);
-                            if (title0 == null) continue;
-                            var title_ok = regTitle?.IsMatch(new string(title0)) ?? title0.AsSpan().SequenceEqual(title);
+                            using var winTitle = WindowUtilities.RentWindowTitle(win);
+                            if (winTitle == null) continue;
+                            var title_ok = regTitle?.IsMatch(new string(winTitle)) ?? winTitle.AsSpan().SequenceEqual(title);
                             found_this &= title_ok;
-                            msgOut?.Invoke($"{StringTable.Text537()}{type(regTitle)}{StringTable.Text135()}{title}{StringTable.Text168()}{new string(title0)}{StringTable.Text536()}{title_ok}");
+                            msgOut?.Invoke($"{StringTable.Text537()}{type(regTitle)}{StringTable.Text135()}{title}{StringTable.Text168()}{new string(winTitle)}{StringTable.Text536()}{title_ok}");
                         }
                         found |= found_this;
 
