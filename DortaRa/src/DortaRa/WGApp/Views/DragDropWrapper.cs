@@ -13,19 +13,8 @@ using System.Windows.Threading;
 using System.Windows.Automation;
 
 using DortaRa.StdEx;
-using DortaRa.StdEx.JObjects;
-using DortaRa.StdEx.Disposables;
-using DortaRa.CGMath.WPF;
 using DortaRa.Mvvm;
-using DortaRa.Mvvm.Reaction;
-using DortaRa.Mvvm.Reaction.TargetConverters;
-using DortaRa.Mvvm.Reaction.Reactions;
-using DortaRa.Mvvm.Reaction.Sources;
-using DortaRa.Mvvm.WPF.Reaction.DependencyProperties;
 using DortaRa.I18N;
-using DortaRa.Mvvm.WPF.Reaction.ReactionAction.Builders;
-using DortaRa.Mvvm.WPF.Reaction.Reactive;
-using DortaRa.WGApp.ViewModels.EditDialog;
 
 namespace DortaRa.WGApp.Views
 {

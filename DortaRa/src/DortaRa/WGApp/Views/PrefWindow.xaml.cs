@@ -20,7 +20,6 @@ using DortaRa.RxEx;
 using DortaRa.StdEx;
 using DortaRa.WGApp;
 using DortaRa.WGApp.Command;
-using DortaRa.WGApp.ViewModels;
 using DortaRa.WGCore;
 using Environment = System.Environment;
 

@@ -1,7 +1,0 @@
-namespace DortaRa.StdEx.JObjects
-{
-}
-
-namespace DortaRa.StdEx.Disposables
-{
-}

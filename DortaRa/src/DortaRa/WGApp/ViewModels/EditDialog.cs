@@ -1,3 +1,0 @@
-namespace DortaRa.WGApp.ViewModels.EditDialog
-{
-}
