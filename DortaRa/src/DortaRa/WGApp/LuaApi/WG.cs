@@ -42,9 +42,7 @@ namespace DortaRa.WGApp.LuaApi
 			// msg is logged through ToString, and a null msg is logged as "null".
 			if (!(msg is string format) || args.Length == 0)
 			{
-				Action<string> val = logHandler;
-				object obj = msg;
-				val(((obj != null) ? obj.ToString() : null) ?? "null");
+				logHandler(msg?.ToString() ?? "null");
 			}
 			else
 			{
@@ -88,14 +86,14 @@ namespace DortaRa.WGApp.LuaApi
 		{
 			return Application.Current.Dispatcher.Invoke<string?>(delegate
 			{
-				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
+				GestureSet gestureSet = AppHost.Instance.host.CurrentItem.Value;
 				TriggerDef? triggerDef;
-				TriggerDef? val;
-				if (!FindTrigger(targetName, triggerId, value, out var _, out triggerDef, out val))
+				TriggerDef? exist;
+				if (!FindTrigger(targetName, triggerId, gestureSet, out var _, out triggerDef, out exist))
 				{
 					return null;
 				}
-				return (val == null) ? "delete" : (val.Enabled.Value ? "enable" : "disable");
+				return (exist == null) ? "delete" : (exist.Enabled.Value ? "enable" : "disable");
 			}, DispatcherPriority.Normal);
 		}
 
@@ -109,23 +107,23 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			Application.Current.Dispatcher.Invoke(delegate
 			{
-				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
-				GestureGroup? obj;
+				GestureSet gestureSet = AppHost.Instance.host.CurrentItem.Value;
+				GestureGroup? preset;
 				TriggerDef? target;
 				TriggerDef? exist;
-				if (!FindTrigger(targetName, triggerId, value, out obj, out target, out exist))
+				if (!FindTrigger(targetName, triggerId, gestureSet, out preset, out target, out exist))
 				{
 					return;
 				}
 				// The general preset is where every trigger is defined, so deleting from it is
 				// refused.
-				if (obj == value.General && state == "delete")
+				if (preset == gestureSet.General && state == "delete")
 				{
 					WG.Log("cannot delete from general preset", Array.Empty<object>());
 				}
 				else if (state == "delete")
 				{
-					obj!.Triggers.Remove(exist);
+					preset!.Triggers.Remove(exist);
 				}
 				else
 				{
@@ -134,13 +132,13 @@ namespace DortaRa.WGApp.LuaApi
 						// A preset without its own entry gets a clone of the general definition,
 						// which is then enabled or disabled.
 						TriggerDef item = target!.Clone();
-						exist = obj!.Triggers.Added(item);
+						exist = preset!.Triggers.Added(item);
 					}
 					exist.Enabled.Value = state == "enable";
 				}
 				// The empty callback only makes the trigger list raise its reset, so listeners see
 				// the change.
-				obj!.Triggers.Reset(delegate(List<TriggerDef> _)
+				preset!.Triggers.Reset(delegate(List<TriggerDef> _)
 				{
 				});
 			});
@@ -165,7 +163,7 @@ namespace DortaRa.WGApp.LuaApi
 			{
 				foreach (GestureGroup item in context.AllTargets())
 				{
-					if (!(item.Name.Value != presetName))
+					if (item.Name.Value == presetName)
 					{
 						preset = item;
 						break;
@@ -177,7 +175,7 @@ namespace DortaRa.WGApp.LuaApi
 				WG.Log("No such preset: " + presetName + ".", Array.Empty<object>());
 				return false;
 			}
-			target = context.General.Triggers.Find((TriggerDef _) => _.Def.ToString() == triggerId);
+			target = context.General.Triggers.Find((TriggerDef t) => t.Def.ToString() == triggerId);
 			if (target == null)
 			{
 				WG.Log("No such trigger: " + triggerId + ".", Array.Empty<object>());
@@ -228,11 +226,10 @@ namespace DortaRa.WGApp.LuaApi
 		/// </summary>
 		public static bool IsKeysPressed(string keys)
 		{
-			InputSender val = new InputSender(keys, false, false);
-			var primitives = val.Concated;
-			foreach (InputSender.KeyBD val2 in primitives)
+			InputSender sender = new InputSender(keys, false, false);
+			foreach (InputSender.KeyBD key in sender.Concated)
 			{
-				if ((User32.GetKeyState((int)val2.Key) & 65280) == 0)
+				if ((User32.GetKeyState((int)key.Key) & 65280) == 0)
 				{
 					return false;
 				}
@@ -265,11 +262,11 @@ namespace DortaRa.WGApp.LuaApi
 			// The search object is passed to the native callback through lParam using a GCHandle.
 			// EnumWindows finishes all callbacks before it returns, so the handle can be freed
 			// right after.
-			WindowSearch val = new WindowSearch(new Regex(regex), prop);
-			GCHandle keep_alive = GCHandle.Alloc(val);
+			WindowSearch search = new WindowSearch(new Regex(regex), prop);
+			GCHandle keep_alive = GCHandle.Alloc(search);
 			EnumWindows(EnumWinCbk, GCHandle.ToIntPtr(keep_alive));
 			keep_alive.Free();
-			return val.Results;
+			return search.Results;
 		}
 
 		public static void FocusWin(nint wid)
@@ -397,16 +394,16 @@ namespace DortaRa.WGApp.LuaApi
 		public static CmdOutput Run(string file, bool wait = false, string? args = "", string? stdIn = null, LuaTable? vars = null, string? workDir = null, bool asAdmin = false)
 		{
 			Process process;
-			PooledArray<(string, string)>? val = SetVars(vars);
+			PooledArray<(string, string)>? envVars = SetVars(vars);
 			// The pooled variables array is returned to the pool as soon as the process has
 			// started, even if the start throws.
 			try
 			{
-				process = WindowUtilities.StartCommandProcess(file, args, stdIn, (val != null) ? (Span<(string, string)>)val : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
+				process = WindowUtilities.StartCommandProcess(file, args, stdIn, (envVars != null) ? (Span<(string, string)>)envVars : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
 			}
 			finally
 			{
-				val?.Dispose();
+				envVars?.Dispose();
 			}
 			CmdOutput result = new CmdOutput { Proc = process };
 			// Output is read only when waiting. A runas start goes through the shell, so no output
@@ -425,14 +422,14 @@ namespace DortaRa.WGApp.LuaApi
 		public static CmdOutput Cmd(string cmd, bool wait = false, LuaTable? vars = null, string? workDir = null, bool asAdmin = false)
 		{
 			Process process;
-			PooledArray<(string, string)>? val = SetVars(vars);
+			PooledArray<(string, string)>? envVars = SetVars(vars);
 			try
 			{
-				process = WindowUtilities.StartShellCommand(cmd, (val != null) ? (Span<(string, string)>)val : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
+				process = WindowUtilities.StartShellCommand(cmd, (envVars != null) ? (Span<(string, string)>)envVars : Span<(string, string)>.Empty, workDir, asAdmin ? "runas" : "");
 			}
 			finally
 			{
-				val?.Dispose();
+				envVars?.Dispose();
 			}
 			CmdOutput result = new CmdOutput { Proc = process };
 			var stdErr = (asAdmin || !wait) ? null : process.StandardError.ReadToEndAsync();
@@ -454,14 +451,13 @@ namespace DortaRa.WGApp.LuaApi
 			{
 				return null;
 			}
-			PooledArray<(string, string)> val = ArrayPool<(string, string)>.Shared.UsingRent(varsTbl.Keys.Count);
-			int num = 0;
+			PooledArray<(string, string)> vars = ArrayPool<(string, string)>.Shared.UsingRent(varsTbl.Keys.Count);
+			int i = 0;
 			foreach (KeyValuePair<object, object> item in varsTbl)
 			{
-				KeyValuePair<object, object> val2 = item;
-				val[num++] = (val2.Key.ToString(), val2.Value?.ToString());
+				vars[i++] = (item.Key.ToString(), item.Value?.ToString());
 			}
-			return val;
+			return vars;
 		}
 
 		public static int GetBrightness(POINT pt)
@@ -473,17 +469,17 @@ namespace DortaRa.WGApp.LuaApi
 				// The nearest monitor is used when the point lies on no monitor. The built-in
 				// panel is handled through WMI, and any other monitor through DDC/CI from the
 				// dxva2 library.
-				nint num = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
-				if (ScreenUtil.IsBuiltinMonitor(num, out var internalMonitor))
+				nint monitor = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
+				if (ScreenUtil.IsBuiltinMonitor(monitor, out var internalMonitor))
 				{
-					return BrightnessController.ReadBrightness(internalMonitor.Item2);
+					return BrightnessController.ReadBrightness(internalMonitor.instanceName);
 				}
-				if (!Dxva2Ex.GetNumberOfPhysicalMonitorsFromHMONITOR(num, ref monitorCount))
+				if (!Dxva2Ex.GetNumberOfPhysicalMonitorsFromHMONITOR(monitor, ref monitorCount))
 				{
 					throw new Exception("failed to get number of monitors");
 				}
 				array = new Dxva2Ex.PHYSICAL_MONITOR[monitorCount];
-				if (!Dxva2Ex.GetPhysicalMonitorsFromHMONITOR(num, monitorCount, array))
+				if (!Dxva2Ex.GetPhysicalMonitorsFromHMONITOR(monitor, monitorCount, array))
 				{
 					throw new Exception("failed to get number of monitors from handle");
 				}
@@ -498,10 +494,10 @@ namespace DortaRa.WGApp.LuaApi
 				}
 				// The percent of the min..max range. Example: min 0, max 100, current 50 gives 50.
 				// A zero range gives -1.
-				uint num2 = maximumBrightness - minimumBrightness;
-				if (num2 > 0)
+				uint range = maximumBrightness - minimumBrightness;
+				if (range > 0)
 				{
-					return (int)(100 * (currentBrightness - minimumBrightness) / num2);
+					return (int)(100 * (currentBrightness - minimumBrightness) / range);
 				}
 				return -1;
 			}
@@ -531,24 +527,24 @@ namespace DortaRa.WGApp.LuaApi
 				uint minimumBrightness;
 				uint maximumBrightness;
 				uint currentBrightness;
-				int num2;
-				nint num3;
+				int newLevel;
+				nint hPhysicalMonitor;
 				nint monitor = MonitorFromPoint(pt, MonitorOptions.MONITOR_DEFAULTTONEAREST);
 				if (ScreenUtil.IsBuiltinMonitor(monitor, out var internalMonitor))
 				{
-					int num4 = BrightnessController.ReadBrightness(internalMonitor.Item2);
-					if (num4 < 0)
+					int oldLevel = BrightnessController.ReadBrightness(internalMonitor.instanceName);
+					if (oldLevel < 0)
 					{
 						return -1;
 					}
 					// The result is clamped to 0..100. The new level is returned on success and
 					// the old level when the write fails.
-					num2 = Math.Clamp(((!isDelta) ? 0 : num4) + percent_abs_or_delta, 0, 100);
-					if (BrightnessController.WriteBrightness(internalMonitor.Item2, num2))
+					newLevel = Math.Clamp(((!isDelta) ? 0 : oldLevel) + percent_abs_or_delta, 0, 100);
+					if (BrightnessController.WriteBrightness(internalMonitor.instanceName, newLevel))
 					{
-						return num2;
+						return newLevel;
 					}
-					return num4;
+					return oldLevel;
 				}
 				if (!Dxva2Ex.GetNumberOfPhysicalMonitorsFromHMONITOR(monitor, ref monitorCount))
 				{
@@ -559,11 +555,11 @@ namespace DortaRa.WGApp.LuaApi
 				{
 					throw new Exception("failed to get number of monitors from handle");
 				}
-				num3 = array[0].hPhysicalMonitor;
+				hPhysicalMonitor = array[0].hPhysicalMonitor;
 				minimumBrightness = 0u;
 				maximumBrightness = 0u;
 				currentBrightness = 0u;
-				if (!Dxva2Ex.GetMonitorBrightness(num3, ref minimumBrightness, ref currentBrightness, ref maximumBrightness))
+				if (!Dxva2Ex.GetMonitorBrightness(hPhysicalMonitor, ref minimumBrightness, ref currentBrightness, ref maximumBrightness))
 				{
 					throw new Exception("failed to get monitor brightness: " + Kernel32.GetLastError());
 				}
@@ -585,7 +581,7 @@ namespace DortaRa.WGApp.LuaApi
 					// 100.
 					currentBrightness = ((uint)((int)(maximumBrightness - minimumBrightness) * percent_abs_or_delta) / 100u + minimumBrightness);
 				}
-				if (!Dxva2Ex.SetMonitorBrightness(num3, currentBrightness))
+				if (!Dxva2Ex.SetMonitorBrightness(hPhysicalMonitor, currentBrightness))
 				{
 					return -1;
 				}
