@@ -307,16 +307,14 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static void SetWinTop(nint wid, bool top)
 		{
-			// -1 and -2 are the Win32 HWND_TOPMOST and HWND_NOTOPMOST handles. The flags keep the
-			// window's size and position.
-			SetWindowPos(wid, new nint(top ? (-1) : (-2)), 0, 0, 0, 0, SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE);
+			// The flags keep the window's size and position.
+			SetWindowPos(wid, top ? (nint)SpecialWindowHandles.HWND_TOPMOST : (nint)SpecialWindowHandles.HWND_NOTOPMOST, 0, 0, 0, 0, SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE);
 		}
 
 		public static bool IsWinTop(nint wid)
 		{
 			int windowLong = GetWindowLong(wid, WindowLongIndexFlags.GWL_EXSTYLE);
-			// 8 is WS_EX_TOPMOST.
-			return (windowLong & 8) != 0;
+			return (windowLong & (int)WindowStylesEx.WS_EX_TOPMOST) != 0;
 		}
 
 		public static string? GetWinState(nint wid)
