@@ -61,8 +61,8 @@ public class CommandTests
         }, typed);
 
         // Mouse buttons become mouse messages, which make SendKeysCommand pin the cursor.
-        Assert.All(new InputSender("{LButton}{XButton2}", false, false).Concated, k => Assert.InRange((int)k.W, 512, 526));
-        Assert.All(new InputSender("^c", false, false).Concated, k => Assert.InRange((int)k.W, 256, 257));
+        Assert.All(new InputSender("{LButton}{XButton2}", false, false).Concated, k => Assert.InRange((int)k.Message, 512, 526));
+        Assert.All(new InputSender("^c", false, false).Concated, k => Assert.InRange((int)k.Message, 256, 257));
     }
 
     [Theory]

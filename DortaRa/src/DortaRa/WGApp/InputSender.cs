@@ -28,12 +28,12 @@ namespace DortaRa.WGApp
 		public readonly record struct KeyInput(Keys Key, bool IsDown, char Char = '\0');
 
 		/// <summary>
-		/// One input ready to send: W is the message it makes (key down/up, or a mouse button's
+		/// One input ready to send: Message is the message it makes (key down/up, or a mouse button's
 		/// down/up), Key its virtual key, Char the text of a Packet.
 		/// </summary>
-		public readonly record struct KeyBD(User32.WindowMessage W, Keys Key, char Char)
+		public readonly record struct KeyBD(User32.WindowMessage Message, Keys Key, char Char)
 		{
-			public bool IsDown => W == WM_KEYDOWN || W == WM_LBUTTONDOWN || W == WM_RBUTTONDOWN || W == WM_MBUTTONDOWN || W == WM_XBUTTONDOWN;
+			public bool IsDown => Message == WM_KEYDOWN || Message == WM_LBUTTONDOWN || Message == WM_RBUTTONDOWN || Message == WM_MBUTTONDOWN || Message == WM_XBUTTONDOWN;
 		}
 
 		const User32.WindowMessage WM_KEYDOWN = (User32.WindowMessage)0x0100;
@@ -100,7 +100,7 @@ namespace DortaRa.WGApp
 					case KeyAct.Toggle:
 						if (!key.IsDown) continue;
 						if (key.Key != Keys.Packet && (User32.GetKeyState((int)key.Key) & 0x8000) != 0)
-							item = key with { W = key.W + 1 };
+							item = key with { Message = key.Message + 1 };
 						break;
 				}
 				var input = ToInput(item, tag);
@@ -311,7 +311,7 @@ namespace DortaRa.WGApp
 		{
 			var input = new User32.INPUT();
 			bool up = !key.IsDown;
-			if (key.W == WM_KEYDOWN || key.W == WM_KEYUP)
+			if (key.Message == WM_KEYDOWN || key.Message == WM_KEYUP)
 			{
 				input.type = User32.InputType.INPUT_KEYBOARD;
 				input.Inputs.ki.dwExtraInfo = tag;

@@ -206,7 +206,7 @@ namespace DortaRa.WGApp.Command
 
                         if (shouldSetCursorPos)
                             foreach (var key in send.Concated)
-                                if ((int)key.W >= 512 && (int)key.W <= 526)
+                                if ((int)key.Message >= 512 && (int)key.Message <= 526)
                                 {
                                     didSetCursorPos = true;
                                     User32.SetCursorPos((int)query.Pos.X, (int)query.Pos.Y);
