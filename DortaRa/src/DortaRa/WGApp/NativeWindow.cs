@@ -86,7 +86,7 @@ public unsafe partial class NativeWindow : IDisposable
         }
     }
 
-    public bool TopMost { set => SetWindowPos(Handle, value ? new(-1) : new(-2), 0, 0, 0, 0, SetWindowPosFlags.SWP_NOACTIVATE | SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE); }
+    public bool TopMost { set => SetWindowPos(Handle, value ? (nint)SpecialWindowHandles.HWND_TOPMOST : (nint)SpecialWindowHandles.HWND_NOTOPMOST, 0, 0, 0, 0, SetWindowPosFlags.SWP_NOACTIVATE | SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE); }
 
     public NativeWindow(Rectangle frame, WindowStylesEx exStyle, WindowStyles styles)
     {
