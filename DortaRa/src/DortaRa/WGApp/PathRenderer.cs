@@ -91,13 +91,13 @@ namespace DortaRa.WGApp
 				EndCap = LineCap.Round,
 				LineJoin = LineJoin.Round,
 			};
-			_borderPen = new Pen(Color.FromArgb((int)255, (int)255, (int)255, (int)255), 1.0f)
+			_borderPen = new Pen(Color.FromArgb(255, 255, 255, 255), 1.0f)
 			{
 				StartCap = LineCap.Round,
 				EndCap = LineCap.Round,
 				LineJoin = LineJoin.Round,
 			};
-			_shadowPen = new Pen(Color.FromArgb((int)17, (int)0, (int)0, (int)0), 1.0f)
+			_shadowPen = new Pen(Color.FromArgb(17, 0, 0, 0), 1.0f)
 			{
 				StartCap = LineCap.Round,
 				EndCap = LineCap.Round,
@@ -182,7 +182,7 @@ namespace DortaRa.WGApp
 			{
 				// Progress is clamped to [0, 1], and changes no larger than float.Epsilon are
 				// ignored.
-				value = (float)Math.Clamp(value, 0f, 1f);
+				value = Math.Clamp(value, 0f, 1f);
 				if (Math.Abs(value - _progress) > float.Epsilon)
 				{
 					_progress = value;
