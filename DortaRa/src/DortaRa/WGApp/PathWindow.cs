@@ -62,14 +62,12 @@ namespace DortaRa.WGApp
 
 		protected override void DrawRect(Rectangle dirtyRect, Graphics graphics)
 		{
-			var g = graphics;
-
-			g.SmoothingMode = SmoothingMode.AntiAlias;
-			g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+			graphics.SmoothingMode = SmoothingMode.AntiAlias;
+			graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 			// In Debug each repaint gets a random translucent tint, which shows the redrawn
 			// regions.
-			g.Clear(!Debug ? Color.Transparent : Color.FromArgb(50, (byte)rng.Next(255), (byte)rng.Next(255), (byte)rng.Next(255)));
-			Path.Draw(g);
+			graphics.Clear(!Debug ? Color.Transparent : Color.FromArgb(50, (byte)rng.Next(255), (byte)rng.Next(255), (byte)rng.Next(255)));
+			Path.Draw(graphics);
 		}
 
 		protected override void Dispose(bool disposing)
