@@ -310,7 +310,7 @@ namespace DortaRa.WGApp
 	/// on every tick until the tween stops.
 	/// </summary>
 	public class Tweener{
-		TinyTween.FloatTween _tw = new TinyTween.FloatTween();
+		TinyTween.FloatTween _tween = new TinyTween.FloatTween();
 		
 		public event EventHandler<float> Update;
 		ExTimer _timer = new ExTimer();
@@ -326,7 +326,7 @@ namespace DortaRa.WGApp
 		public void Animate(float delay, float start, float end, float duration, TinyTween.ScaleFunc scaleFunc){
 			Stop();
 
-			_tw.Start(start, end, duration, scaleFunc);
+			_tween.Start(start, end, duration, scaleFunc);
 			
 			var delayms = (int)(delay * 1000);
 			// Delays of 10ms or less start at once instead of waiting on the timer.
@@ -353,14 +353,14 @@ namespace DortaRa.WGApp
 			_timer.Tick2 -= _start;
 			_timer.Tick2 += _tick ?? (_tick = tick);
 			_timer.Start();
-			Update?.Invoke(this, _tw.CurrentValue);
+			Update?.Invoke(this, _tween.CurrentValue);
 		}
 
 		private void tick(object sender, long elapsed){
 			// Elapsed milliseconds are turned into seconds, the unit Animate takes for duration.
-			_tw.Update(elapsed/1000.0f);
-			Update?.Invoke(this, _tw.CurrentValue);
-			if(_tw.State == TinyTween.TweenState.Stopped){
+			_tween.Update(elapsed/1000.0f);
+			Update?.Invoke(this, _tween.CurrentValue);
+			if(_tween.State == TinyTween.TweenState.Stopped){
 				Stop();
 			}
 		}
