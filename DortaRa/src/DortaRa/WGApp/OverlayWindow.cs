@@ -158,9 +158,9 @@ namespace DortaRa.WGApp
 				if (ShowPath && _path.PointCount < maxPCount) {
 					// Points are stored relative to the overlay: a cursor at (1930,50) on a frame
 					// at (1920,0) is appended as (10,50).
-					Vec2 ppp = e.Pos - _path.Frame.Location.ToVec2();
+					Vec2 localPos = e.Pos - _path.Frame.Location.ToVec2();
 
-					_path.Append(ppp);
+					_path.Append(localPos);
 				}else if (ShowPath){
 					FadeOutLabel("💀", Brushes.Red, delay:100, dur: 250);
 				}
@@ -259,13 +259,13 @@ namespace DortaRa.WGApp
 		#region UI
 		void updateLabelPos(Rectangle screen)
 		{
-			var u = _label.NativeFrame;
-			var x = screen.Left + screen.Width / 2 - u.Width / 2;
+			var frame = _label.NativeFrame;
+			var x = screen.Left + screen.Width / 2 - frame.Width / 2;
 			// A position of 0 puts the label at the screen bottom and 1 at the top: height 1080,
 			// label 80 and 0.75 give y = 0 + 1000 * 0.25 = 250.
-			var y = (float)(screen.Top + (screen.Height - u.Height) * (1 - _gestureNamePos));
+			var y = (float)(screen.Top + (screen.Height - frame.Height) * (1 - _gestureNamePos));
 
-			_label.NativeFrame = new Rectangle((int)x, (int)y, u.Width, u.Height);
+			_label.NativeFrame = new Rectangle((int)x, (int)y, frame.Width, frame.Height);
 		}
 		
 		public void FillScreen(Rectangle screen)
