@@ -21,13 +21,13 @@ namespace DortaRa.WGApp
 		}
 		protected override void DrawRect(System.Drawing.Rectangle dirtyRect, System.Drawing.Graphics g)
 		{
-			var p = new System.Drawing.Rectangle(System.Drawing.Point.Empty, Frame.Size);
+			var bounds = new System.Drawing.Rectangle(System.Drawing.Point.Empty, Frame.Size);
 			// The frame shrinks by 4 px per side, so a 40×40 frame draws a 32×32 circle. This
 			// leaves room for the 2 px outline.
-			p.Inflate(-4, -4);
+			bounds.Inflate(-4, -4);
 			g.Clear(System.Drawing.Color.Transparent);
-			g.FillEllipse(System.Drawing.Brushes.Red, p);
-			g.DrawEllipse(pen, p);
+			g.FillEllipse(System.Drawing.Brushes.Red, bounds);
+			g.DrawEllipse(pen, bounds);
 		}
 		System.Drawing.Pen pen = new System.Drawing.Pen(System.Drawing.Color.White, 2);
 	}
