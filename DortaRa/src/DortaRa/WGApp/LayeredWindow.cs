@@ -164,11 +164,11 @@ public unsafe class LayeredWindow : NativeWindow
     }
 
     void _ensureBitmap(){
-        var size = Frame;
+        var frame = Frame;
         // The bitmap only grows; a smaller frame reuses the larger bitmap.
-        if(_bitmap == null || (_bitmap.Size.Width < size.Width || _bitmap.Size.Height < size.Height) ){
+        if(_bitmap == null || (_bitmap.Size.Width < frame.Width || _bitmap.Size.Height < frame.Height) ){
             _bitmap?.Dispose();
-            _bitmap = new DiBitmap(size.Size, PixelFormat.Format32bppArgb);
+            _bitmap = new DiBitmap(frame.Size, PixelFormat.Format32bppArgb);
         }
 
     }
