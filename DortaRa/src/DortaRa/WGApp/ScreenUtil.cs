@@ -10,9 +10,9 @@ namespace DortaRa.WGApp
 		public static Rectangle NearestBounds(POINT pos)
 		{
 			// DEFAULTTONEAREST means a point outside every screen still resolves to a monitor.
-			var h = User32.MonitorFromPoint(pos, User32.MonitorOptions.MONITOR_DEFAULTTONEAREST);
+			var monitor = User32.MonitorFromPoint(pos, User32.MonitorOptions.MONITOR_DEFAULTTONEAREST);
 			var info = User32.MONITORINFO.Create();
-			User32.GetMonitorInfo(h, ref info);
+			User32.GetMonitorInfo(monitor, ref info);
 			return info.rcMonitor.ToRectangle();
 		}
 
