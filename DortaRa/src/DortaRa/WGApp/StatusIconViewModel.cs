@@ -39,13 +39,13 @@ namespace DortaRa.WGApp
 
         public string? Info => $"{AppEnvironment.GetAppName()}\t\tInputAheadCount={AppEnvironment.GetAppVersion()}";
 
-        public StatusIconViewModel(AppHost interpreter, bool debug)
+        public StatusIconViewModel(AppHost host, bool debug)
         {
             _debug = debug;
             // On each IsEnabled change, the label offers the opposite action, e.g.
             // "disable.wgestures" while enabled. Both properties are set before either change is
             // announced.
-            interpreter.IsEnabled.Subscribe(e =>
+            host.IsEnabled.Subscribe(e =>
             {
                 Enabled = e;
                 ToggleWGestures = LangDict.Shared.Get(e? "disable.wgestures": "enable.wgestures");
