@@ -363,7 +363,7 @@ namespace DortaRa.WGApp
 					}
 				case EMIT_KEY_EVENTS:
 					{
-						// wParam is read as a pointer to the sender's HookEventArgs, so changes
+						// wParam is read as a pointer to the sender's HookContext, so changes
 						// such as Block are written back to it. The pointer must stay valid until
 						// this returns.
 						Events?.Invoke(this, ref Unsafe.AsRef<HookContext>((wParam).ToPointer()));
