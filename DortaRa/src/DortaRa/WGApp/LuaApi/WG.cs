@@ -119,7 +119,7 @@ namespace DortaRa.WGApp.LuaApi
 				// refused.
 				if (preset == gestureSet.General && state == "delete")
 				{
-					WG.Log("cannot delete from general preset", Array.Empty<object>());
+					WG.Log("cannot delete from general preset");
 				}
 				else if (state == "delete")
 				{
@@ -172,13 +172,13 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			if (preset == null)
 			{
-				WG.Log("No such preset: " + presetName + ".", Array.Empty<object>());
+				WG.Log("No such preset: " + presetName + ".");
 				return false;
 			}
 			target = context.General.Triggers.Find((TriggerDef t) => t.Def.ToString() == triggerId);
 			if (target == null)
 			{
-				WG.Log("No such trigger: " + triggerId + ".", Array.Empty<object>());
+				WG.Log("No such trigger: " + triggerId + ".");
 				return false;
 			}
 			exist = ((IReadOnlyList<TriggerDef>)preset.Triggers).FindBy(target, TriggerDef.FIND);
@@ -502,7 +502,7 @@ namespace DortaRa.WGApp.LuaApi
 			catch (Exception ex)
 			{
 				// Every failure is logged and reported as -1 rather than thrown to the script.
-				WG.Log(ex, Array.Empty<object>());
+				WG.Log(ex);
 				return -1;
 			}
 			finally
@@ -588,7 +588,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			catch (Exception ex)
 			{
-				WG.Log(ex, Array.Empty<object>());
+				WG.Log(ex);
 				return -1;
 			}
 			finally
