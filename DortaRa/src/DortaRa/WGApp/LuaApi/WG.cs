@@ -150,18 +150,18 @@ namespace DortaRa.WGApp.LuaApi
 		/// Def.ToString(). exist is the matching entry in the chosen preset, or null when it has
 		/// none.
 		/// </summary>
-		private static bool FindTrigger(string? presetName, string triggerId, GestureSet context, out GestureGroup? preset, out TriggerDef? target, out TriggerDef? exist)
+		private static bool FindTrigger(string? presetName, string triggerId, GestureSet gestureSet, out GestureGroup? preset, out TriggerDef? target, out TriggerDef? exist)
 		{
 			preset = null;
 			target = null;
 			exist = null;
 			if (presetName == null)
 			{
-				preset = context.General;
+				preset = gestureSet.General;
 			}
 			else
 			{
-				foreach (GestureGroup item in context.AllTargets())
+				foreach (GestureGroup item in gestureSet.AllTargets())
 				{
 					if (item.Name.Value == presetName)
 					{
@@ -175,7 +175,7 @@ namespace DortaRa.WGApp.LuaApi
 				WG.Log("No such preset: " + presetName + ".");
 				return false;
 			}
-			target = context.General.Triggers.Find((TriggerDef t) => t.Def.ToString() == triggerId);
+			target = gestureSet.General.Triggers.Find((TriggerDef t) => t.Def.ToString() == triggerId);
 			if (target == null)
 			{
 				WG.Log("No such trigger: " + triggerId + ".");
