@@ -244,7 +244,7 @@ namespace DortaRa.WGApp.LuaApi
 
 		public static Process? FindProc(string name)
 		{
-			return Enumerable.FirstOrDefault(Process.GetProcessesByName(name));
+			return Process.GetProcessesByName(name).FirstOrDefault();
 		}
 
 		public static List<FindWinItem> FindWinByTitle(string regex)
