@@ -158,9 +158,9 @@ namespace DortaRa.WGApp
 				if (ShowPath && _path.PointCount < maxPCount) {
 					// Points are stored relative to the overlay: a cursor at (1930,50) on a frame
 					// at (1920,0) is appended as (10,50).
-					Vec2 ppp = e.Pos - _path.Frame.Location.ToVec2();
+					Vec2 localPos = e.Pos - _path.Frame.Location.ToVec2();
 
-					_path.Append(ppp);
+					_path.Append(localPos);
 				}else if (ShowPath){
 					FadeOutLabel("💀", Brushes.Red, delay:100, dur: 250);
 				}
@@ -259,13 +259,13 @@ namespace DortaRa.WGApp
 		#region UI
 		void updateLabelPos(Rectangle screen)
 		{
-			var u = _label.NativeFrame;
-			var x = screen.Left + screen.Width / 2 - u.Width / 2;
+			var frame = _label.NativeFrame;
+			var x = screen.Left + screen.Width / 2 - frame.Width / 2;
 			// A position of 0 puts the label at the screen bottom and 1 at the top: height 1080,
 			// label 80 and 0.75 give y = 0 + 1000 * 0.25 = 250.
-			var y = (float)(screen.Top + (screen.Height - u.Height) * (1 - _gestureNamePos));
+			var y = (float)(screen.Top + (screen.Height - frame.Height) * (1 - _gestureNamePos));
 
-			_label.NativeFrame = new Rectangle((int)x, (int)y, u.Width, u.Height);
+			_label.NativeFrame = new Rectangle((int)x, (int)y, frame.Width, frame.Height);
 		}
 		
 		public void FillScreen(Rectangle screen)
@@ -310,7 +310,7 @@ namespace DortaRa.WGApp
 	/// on every tick until the tween stops.
 	/// </summary>
 	public class Tweener{
-		TinyTween.FloatTween _tw = new TinyTween.FloatTween();
+		TinyTween.FloatTween _tween = new TinyTween.FloatTween();
 		
 		public event EventHandler<float> Update;
 		ExTimer _timer = new ExTimer();
@@ -326,7 +326,7 @@ namespace DortaRa.WGApp
 		public void Animate(float delay, float start, float end, float duration, TinyTween.ScaleFunc scaleFunc){
 			Stop();
 
-			_tw.Start(start, end, duration, scaleFunc);
+			_tween.Start(start, end, duration, scaleFunc);
 			
 			var delayms = (int)(delay * 1000);
 			// Delays of 10ms or less start at once instead of waiting on the timer.
@@ -353,14 +353,14 @@ namespace DortaRa.WGApp
 			_timer.Tick2 -= _start;
 			_timer.Tick2 += _tick ?? (_tick = tick);
 			_timer.Start();
-			Update?.Invoke(this, _tw.CurrentValue);
+			Update?.Invoke(this, _tween.CurrentValue);
 		}
 
 		private void tick(object sender, long elapsed){
 			// Elapsed milliseconds are turned into seconds, the unit Animate takes for duration.
-			_tw.Update(elapsed/1000.0f);
-			Update?.Invoke(this, _tw.CurrentValue);
-			if(_tw.State == TinyTween.TweenState.Stopped){
+			_tween.Update(elapsed/1000.0f);
+			Update?.Invoke(this, _tween.CurrentValue);
+			if(_tween.State == TinyTween.TweenState.Stopped){
 				Stop();
 			}
 		}
