@@ -179,16 +179,16 @@ class TargetListViewModel : TreeViewModel
 			return false;
 
 		var bak = Selections.E.FirstOrDefault();
-		var repoIndex = (TargetItemHeaderViewModel)Locate((int)oldIndex[0]);
-		if (repoIndex.Source == _repo.Apps)
+		var header = (TargetItemHeaderViewModel)Locate(oldIndex[0]);
+		if (header.Source == _repo.Apps)
 		{
 			_repo.Apps.Move(oldIndex[^1], newIndex);
 		}
-		else if (repoIndex.Source == _repo.Groups)
+		else if (header.Source == _repo.Groups)
 		{
 			_repo.Groups.Move(oldIndex[^1], newIndex);
 		}
-		else if (repoIndex.Source == _repo.Specials)
+		else if (header.Source == _repo.Specials)
 		{
 			_repo.Specials.Move(oldIndex[^1], newIndex);
 		}
@@ -228,10 +228,10 @@ class TargetListViewModel : TreeViewModel
 	public void UserAddTargetToGroup(SmallStack<int> group, SmallStack<int> target)
 	{
 		log.Info<SmallStack<int>, SmallStack<int>>("targetIndex={}, groupIndex={}", target, group);
-		var targettt = Locate<BaseTargetItemViewModel>(target);
-		var gggg = Locate<TargetItemGroupViewModel>(group);
-		log.Info<BaseTargetItemViewModel, TargetItemGroupViewModel>("from {} to {}", targettt, gggg);
-		gggg.Target.Children.Add(targettt.Id);
+		var targetItem = Locate<BaseTargetItemViewModel>(target);
+		var groupItem = Locate<TargetItemGroupViewModel>(group);
+		log.Info<BaseTargetItemViewModel, TargetItemGroupViewModel>("from {} to {}", targetItem, groupItem);
+		groupItem.Target.Children.Add(targetItem.Id);
 	}
 
 	public override void OnUserSelect(List<SmallStack<int>> paths)
