@@ -13,8 +13,8 @@ public readonly struct UnsafeUnboxDpSetter<T> where T : struct
 {
 	static EqualityComparer<T> eq = EqualityComparer<T>.Default;
 
-	readonly object a;
-	readonly object b;
+	readonly object box1;
+	readonly object box2;
 
 	public readonly DependencyObject Target;
 	readonly DependencyProperty prop;
@@ -23,8 +23,8 @@ public readonly struct UnsafeUnboxDpSetter<T> where T : struct
 	{
 		this.Target = o ?? throw new ArgumentNullException(nameof(o));
 		this.prop = p ?? throw new ArgumentNullException(nameof(p));
-		a = default(T);
-		b = default(T);
+		box1 = default(T);
+		box2 = default(T);
 	}
 
 	public void Set(T value)
@@ -39,7 +39,7 @@ public readonly struct UnsafeUnboxDpSetter<T> where T : struct
 
 		// Writes into whichever box the property does not currently hold, so the stored value is
 		// never changed in place before SetValue.
-		var boxToUse = (object?)actual == a ? b : a;
+		var boxToUse = actual == box1 ? box2 : box1;
 		Unsafe.Unbox<T>(boxToUse) = value;
 		this.Target.SetValue(this.prop, boxToUse);
 	}
