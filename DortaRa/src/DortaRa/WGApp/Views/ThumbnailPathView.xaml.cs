@@ -34,13 +34,13 @@ namespace DortaRa.WGApp.Views
         {
             Console.WriteLine("new replayTimer");
             var r = new ReplayTimer();
-            ((ITimerControl)r).Interval = 10;
-            ((ITimerControl)r).Enabled = false;
+            r.Interval = 10;
+            r.Enabled = false;
 
             return r;
         }, timer =>
         {
-            ((ITimerControl)timer).Enabled = false;
+            timer.Enabled = false;
             // Pooled timers are reset so a returned one keeps no link to a previous view.
             timer.Context = null;
             timer.Tick = null;
@@ -164,8 +164,8 @@ namespace DortaRa.WGApp.Views
             }
             grid.Children.Clear();
 
-            Thickness _b = default;
-            _edgeSetter.Set(_b);
+            Thickness edgeThickness = default;
+            _edgeSetter.Set(edgeThickness);
 
             {
                 if (gesture == null) return;
@@ -198,7 +198,7 @@ namespace DortaRa.WGApp.Views
 
                         // Raw duration is 1.25 × the stroke's length in gesture units. It is
                         // rescaled once the guide has been fitted to the box.
-                        var speed = (float)new List<Vec2>(move.GetPoints()).Length() * 1.25f;
+                        var duration = (float)new List<Vec2>(move.GetPoints()).Length() * 1.25f;
 
                         guide.AddRange(move.GetPoints()!);
                         _animSeq.Add(new AnimStep
@@ -206,7 +206,7 @@ namespace DortaRa.WGApp.Views
                             target = _path,
                             from = guide.Count - move.GetPoints()!.Count,
                             to = guide.Count,
-                            dur = speed,
+                            dur = duration,
                         });
 
                         // A (-1, null, null) entry closes the current group of modifier labels.
@@ -218,14 +218,14 @@ namespace DortaRa.WGApp.Views
                     {
                         if (trg.EdgeCorner.AsEdge(out var edge))
                         {
-                            _b = edge switch
+                            edgeThickness = edge switch
                             {
                                 RectEdge.Top => new(0, 2, 0, 0),
                                 RectEdge.Right => new(0, 0, 2, 0),
                                 RectEdge.Bottom => new(0, 0, 0, 2),
                                 RectEdge.Left => new(2, 0, 0, 0),
                             };
-                            _edgeSetter.Set(_b);
+                            _edgeSetter.Set(edgeThickness);
 
                             _edge.BorderBrush = TriggerStringUtil.GetColor(trg.ToString()[0]);
                         }
@@ -261,17 +261,17 @@ namespace DortaRa.WGApp.Views
                 // laid out.
                 modifierLabels.Add((-1, default!, default!));
 
-                // Gesture length is measured before recentering and scaling, so count0 is in
-                // original units and count1 is in box units.
-                float count0 = (float)new List<Vec2>(guide).Length();
+                // Gesture length is measured before recentering and scaling, so rawLength is in
+                // original units and fittedLength is in box units.
+                float rawLength = (float)new List<Vec2>(guide).Length();
 
-                double count1 = 0;
+                double fittedLength = 0;
                 Vec2 padding = (10, 14);
 
                 if (guide.Count > 0)
                 {
                     (guide.List as List<Vec2>).RecenterInPlace();
-                    count1 = (guide.List as List<Vec2>).Length();
+                    fittedLength = (guide.List as List<Vec2>).Length();
 
                     Vec2 fit = boxSize.ToVec2() - padding;
                     // A uniform scale by the smaller available extent keeps the aspect ratio. The
@@ -301,13 +301,13 @@ namespace DortaRa.WGApp.Views
                         // fractions of the whole path here. Points 10..30 of 40 become 0.25..0.75.
                         anim.from /= guide.Count;
                         anim.to /= guide.Count;
-                        if (count0 > 0)
+                        if (rawLength > 0)
                         {
                             // Rescales each stroke's duration from raw gesture length to on-screen
-                            // length: dur = count1 * dur / count0 * 0.5, floored at 0.1s. With
-                            // count0 = 200, count1 = 100 and dur = 250 (1.25 × a 200-long stroke),
+                            // length: dur = fittedLength * dur / rawLength * 0.5, floored at 0.1s. With
+                            // rawLength = 200, fittedLength = 100 and dur = 250 (1.25 × a 200-long stroke),
                             // this gives 62.5s.
-                            anim.dur = Math.Max(0.1f, (float)count1 * anim.dur / count0 * 0.5f);
+                            anim.dur = Math.Max(0.1f, (float)fittedLength * anim.dur / rawLength * 0.5f);
                         }
 
                         else anim.dur = 0.1f;
