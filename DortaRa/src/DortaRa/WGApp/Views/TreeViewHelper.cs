@@ -43,8 +43,8 @@ public static class TreeViewHelper
 		for (var parent = VisualTreeHelper.GetParent(item); parent is not null; parent = VisualTreeHelper.GetParent(parent))
 		{
 			var treeViewItem = parent as TreeViewItem;
-			var parentIsTreeView = parent as TreeView;
-			var parentAsItemsControl = (ItemsControl?)treeViewItem ?? parentIsTreeView;
+			var parentAsTreeView = parent as TreeView;
+			var parentAsItemsControl = (ItemsControl?)treeViewItem ?? parentAsTreeView;
 
 			if (parentAsItemsControl is not null)
 			{
@@ -52,7 +52,7 @@ public static class TreeViewHelper
 				stack = stack.Push(index);
 			}
 
-			if (parentIsTreeView is not null)
+			if (parentAsTreeView is not null)
 				break;
 
 			// Only a TreeViewItem ancestor becomes the next child to look up, so non-item visuals
