@@ -16,7 +16,7 @@ partial class DefsListView : VmUserControl<TriggerDefListViewModel>
 	}
 
 
-	void EnableAll_Click (object b, RoutedEventArgs e) => Vm.UserEnableAll();
-	void DisableAll_Click (object b, RoutedEventArgs e) => Vm.UserDisableAll();
-	void InheritAll_Click (object b, RoutedEventArgs e) => Vm.UserInheritAll();
+	void EnableAll_Click (object sender, RoutedEventArgs e) => Vm.UserEnableAll();
+	void DisableAll_Click (object sender, RoutedEventArgs e) => Vm.UserDisableAll();
+	void InheritAll_Click (object sender, RoutedEventArgs e) => Vm.UserInheritAll();
 }
