@@ -18,31 +18,31 @@ public static class VisualExt
 		var rootVisual = src.RootVisual;
 		var relativeToParent = relativeTo.TransformToAncestor(rootVisual).Transform(point);
 
-		var matt = Matrix.Identity;
+		var matrix = Matrix.Identity;
 		Transform? transform = VisualTreeHelper.GetTransform(rootVisual);
 		if (transform != null)
 		{
-			matt = Matrix.Multiply(matt, transform.Value);
+			matrix = Matrix.Multiply(matrix, transform.Value);
 		}
 		Vector offset = VisualTreeHelper.GetOffset(rootVisual);
 
-		matt.Translate(offset.X, offset.Y);
+		matrix.Translate(offset.X, offset.Y);
 
-		Point transformToDescendant = matt.Transform(relativeToParent);
+		Point transformToDescendant = matrix.Transform(relativeToParent);
 
 		// Converts from device-independent units to device pixels before the Win32 call, which
 		// works in pixels.
 		transformToDescendant = src.CompositionTarget.TransformToDevice.Transform(transformToDescendant);
 
 		// Rounds half away from zero: 2.5 gives 3 and -2.5 gives -3.
-		var poi = new PInvoke.POINT
+		var screenPoint = new PInvoke.POINT
 		{
 			x = transformToDescendant.X > 0f ? (int) (transformToDescendant.X + 0.5f) : (int)(transformToDescendant.X - 0.5f),
 			y = transformToDescendant.Y > 0f ? (int) (transformToDescendant.Y + 0.5f) : (int) (transformToDescendant.Y - 0.5f),
 		};
 
 		// If the conversion fails, the result is the point (0, 0) rather than null.
-		return PInvoke.User32.ClientToScreen(src.Handle, ref poi) ? new Point(poi.x, poi.y) : new Point();
+		return PInvoke.User32.ClientToScreen(src.Handle, ref screenPoint) ? new Point(screenPoint.x, screenPoint.y) : new Point();
 	}
 
 	public static Point? LocalToScreen(this Visual relativeTo, double x, double y)
