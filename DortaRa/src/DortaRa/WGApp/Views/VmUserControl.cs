@@ -11,7 +11,6 @@ using static System.Windows.FrameworkPropertyMetadataOptions;
 namespace DortaRa.WGApp.Views
 {
 
-    using _ = Border;
     /// <summary>
     /// Routes DataContext changes to an instance method via a metadata override, avoiding a
     /// DataContextChanged handler per instance.
