@@ -90,7 +90,6 @@ namespace DortaRa.WGApp.Views
             _selectionSub?.Dispose();
             _selectionSub = null;
             var source = (TreeViewModel)ItemsSource;
-            var rc = source?.RcValue;
             _selectionSub = source?.Selections?.Subscribe( _ => _scheduleSync());
         }
 
