@@ -31,7 +31,6 @@ namespace DortaRa.WGApp.Views
                 return;
             }
 
-            TargetItemHeaderViewModel vmm = (TargetItemHeaderViewModel)((FrameworkElement)e.OriginalSource).DataContext;
             var picker = new TargetPickerWindow() {Owner = Window.GetWindow(this)};
             // Returns only after the modal picker closes; a cancel or close adds nothing.
             var ok = picker.ShowDialog();
@@ -43,7 +42,7 @@ namespace DortaRa.WGApp.Views
             var name = createInfo.name;
 
             // Sent on this view's Vm subject, with the item's own view model as the first value.
-            Vm.RequestAdd.OnNext((vmm,(path, name)));
+            Vm.RequestAdd.OnNext((vm,(path, name)));
         }
 
         // MenuItem stupidly stacks context menu layers, thus subsequent OS mouseDown events are chained to parent contextMenu
