@@ -136,11 +136,8 @@ class IntentDetailViewModel : CommandSelectorViewModel
 	/// </summary>
 	public IntentDetailViewModel(GestureIntent intent) : base(intent.Command)
 	{
-		var eogr = intent.ExecuteOnRecognize;
-		var dsgn = intent.DontShowName;
-
-		ExecuteOnRecognize = eogr;
-		DontShowGestureName = dsgn;
+		ExecuteOnRecognize = intent.ExecuteOnRecognize;
+		DontShowGestureName = intent.DontShowName;
 	}
 }
 
