@@ -58,11 +58,11 @@ namespace DortaRa.WGApp.Views
             // the new one loads.
             icon.Target = null;
             icon.TargetPath = null;
-            if(Vm.Target is PathTarget w)
+            if(Vm.Target is PathTarget pathTarget)
             {
                 // Follows later path changes, so the icon reloads whenever the target is moved to
                 // another program.
-                d.Invoke(w.Path.Subscribe(p =>
+                d.Invoke(pathTarget.Path.Subscribe(p =>
                 {
                     icon.TargetPath = p;
                 }));
@@ -112,9 +112,9 @@ namespace DortaRa.WGApp.Views
                 while(ancestor != null)
                 {
                     ancestor = (ancestor as RcViewModel)?.Context;
-                    if(ancestor is TargetListViewModel p)
+                    if(ancestor is TargetListViewModel list)
                     {
-                        p.UserRelocateAppTarget((AppTargetItemViewModel)Vm, newTarget);
+                        list.UserRelocateAppTarget((AppTargetItemViewModel)Vm, newTarget);
                         break;
                     }
                 }
