@@ -21,10 +21,10 @@ namespace DortaRa.WGApp.Views
         /// Static counter giving each instance a distinct id for trace output; not thread-safe,
         /// which holds as long as these are built only on the UI thread.
         /// </summary>
-        private static int i = 0;
+        private static int nextId = 0;
         public string Id => $"{id}";
 
-        private int id = i++;
+        private int id = nextId++;
         public VmFactoryView()
         {
             _log.Trace("{id} ctor");
