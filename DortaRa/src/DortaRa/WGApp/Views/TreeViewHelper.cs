@@ -16,15 +16,15 @@ public static class TreeViewHelper
 	/// </summary>
 	public static int FindLevelInTreeView(DependencyObject value)
 	{
-		int index = 0;
+		int level = 0;
 		DependencyObject parent = VisualTreeHelper.GetParent(value);
 		while (!(parent is TreeView) && parent is not null)
 		{
 			if (parent is TreeViewItem)
-				index++;
+				level++;
 			parent = VisualTreeHelper.GetParent(parent);
 		}
-		return index;
+		return level;
 	}
 
 	/// <summary>
@@ -164,11 +164,11 @@ public static class TreeViewHelper
 	/// Walks the path from the root, expanding each parent before asking for the next child's
 	/// container; stops early and returns the last found item if a level has no container.
 	/// </summary>
-	public static TreeViewItem? Locate(this TreeView thiz, SmallStack<int> path, bool expand = true, bool bringIntoView = false)
+	public static TreeViewItem? Locate(this TreeView treeView, SmallStack<int> path, bool expand = true, bool bringIntoView = false)
 	{
-		ItemContainerGenerator generator = thiz.ItemContainerGenerator;
+		ItemContainerGenerator generator = treeView.ItemContainerGenerator;
 		TreeViewItem? item = null;
-		ItemsControl current = thiz;
+		ItemsControl current = treeView;
 		foreach (var index in path)
 		{
 			current.ApplyTemplate();
@@ -211,8 +211,8 @@ public static class TreeViewHelper
 		return item;
 	}
 
-	public static T? PART_Header<T>(this TreeViewItem thiz)
+	public static T? PART_Header<T>(this TreeViewItem treeViewItem)
 	{
-		return (T?)thiz.Template.FindName("PART_Header", thiz);
+		return (T?)treeViewItem.Template.FindName("PART_Header", treeViewItem);
 	}
 }
