@@ -74,23 +74,23 @@ namespace DortaRa.WGApp.Views
             // in the general list and nothing is stored per target.
             if (row.IsGeneral) return;
             
-            var over = row.Override;
-            if (over != null)
+            var overrideDef = row.Override;
+            if (overrideDef != null)
             {
                 // The override keeps its identity across Auto and back, because the state handler
                 // never clears it. That lets this lookup find the same entry it added earlier.
-                int cur = Target.Triggers.FindIndexBy(over, TriggerDef.FIND);
+                int index = Target.Triggers.FindIndexBy(overrideDef, TriggerDef.FIND);
 
 
                 if (row.GetState() == TriggerDefState.Auto)
                 {
-                    if (cur >= 0) Target.Triggers.RemoveAt(cur);
+                    if (index >= 0) Target.Triggers.RemoveAt(index);
                 }
                 else
                 {
                     // It is added only when absent, so repeated On/Off switches never duplicate
                     // the entry.
-                    if (cur < 0) Target.Triggers.Add(over);
+                    if (index < 0) Target.Triggers.Add(overrideDef);
                 }
                 
             }
