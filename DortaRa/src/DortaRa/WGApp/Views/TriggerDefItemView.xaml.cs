@@ -50,12 +50,12 @@ partial class TriggerDefItemView : VmUserControl<TriggerDefViewModel>
 
 		d(Vm.Desc.Subscribe(s => desc.Text = s));
 
-		d(Vm.GestureName.Subscribe(n =>
+		d(Vm.GestureName.Subscribe(name =>
 		{
 			// Assumes at least one symbol; a second is optional, and when absent step1 shows the
 			// default char and keeps its old brush.
-			var step0 = n[0];
-			var step1 = n.Length > 1 ? n[1] : default;
+			var step0 = name[0];
+			var step1 = name.Length > 1 ? name[1] : default;
 			this.step0.Text = step0.ToString();
 			this.step1.Text = step1.ToString();
 			this.step0.Foreground = TriggerStringUtil.GetColor(step0);
