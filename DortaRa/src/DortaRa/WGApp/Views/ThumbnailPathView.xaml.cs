@@ -96,7 +96,6 @@ namespace DortaRa.WGApp.Views
         private static void OnGestureChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var obj = (ThumbnailPathView)d;
-            var g = (GesturePath)e.NewValue;
 
             // A replay in progress indexes _animSeq, which the rebuild clears, so it is stopped
             // first, whether the change comes from the setter, a binding or SetValue.
