@@ -178,7 +178,7 @@ class TargetListViewModel : TreeViewModel
 		if (oldIndex[^1] == newIndex)
 			return false;
 
-		var bak = Selections.E.FirstOrDefault();
+		var savedSelection = Selections.E.FirstOrDefault();
 		var header = (TargetItemHeaderViewModel)Locate(oldIndex[0]);
 		if (header.Source == _repo.Apps)
 		{
@@ -199,11 +199,11 @@ class TargetListViewModel : TreeViewModel
 
 		// The selection is adjusted only when it sits in the same header as the moved item; the
 		// leading index of both paths is compared.
-		if(bak.Count >0 && bak.Pop() == oldIndex.Pop())
+		if(savedSelection.Count >0 && savedSelection.Pop() == oldIndex.Pop())
 		{
 			var moved = oldIndex[^1];
 			var to = newIndex;
-			var current = bak[^1];
+			var current = savedSelection[^1];
 			// Keeps the selection on the same item after the move. For example, with the selection
 			// at 3, moving 1 to 4 shifts it to 2, and moving 5 to 2 shifts it to 4.
 			if (moved < current && to >= current)
@@ -221,7 +221,7 @@ class TargetListViewModel : TreeViewModel
 
 
 			// The adjusted index replaces the last level of the saved selection path.
-			Selections[0] =  bak.Pop().Push(current);
+			Selections[0] =  savedSelection.Pop().Push(current);
 		}
 		return true;
 	}
