@@ -15,7 +15,7 @@ namespace DortaRa.Tests;
 
 public class CommandTests
 {
-    static (Keys, bool)[] Downs(string keys, bool textByDefault, bool diffLR)
+    static (Keys, bool)[] DownsAndUps(string keys, bool textByDefault, bool diffLR)
         => new InputSender(keys, textByDefault, diffLR).Concated.Select(k => (k.Key, k.IsDown)).ToArray();
 
     [Fact]
@@ -25,32 +25,32 @@ public class CommandTests
 
         var plain = KeysByKeyList(recorded, false, false);
         Assert.Equal("^+t", plain);
-        Assert.Equal(new[] { (Keys.ControlKey, true), (Keys.ShiftKey, true), (Keys.T, true), (Keys.T, false), (Keys.ShiftKey, false), (Keys.ControlKey, false) }, Downs(plain, false, false));
+        Assert.Equal(new[] { (Keys.ControlKey, true), (Keys.ShiftKey, true), (Keys.T, true), (Keys.T, false), (Keys.ShiftKey, false), (Keys.ControlKey, false) }, DownsAndUps(plain, false, false));
 
         var sided = KeysByKeyList(recorded, false, true);
         Assert.Equal("^>+t", sided);
-        Assert.Equal(recorded.ToArray(), Downs(sided, false, true));
+        Assert.Equal(recorded.ToArray(), DownsAndUps(sided, false, true));
         Assert.Equal("Ctrl+Shift+T", TextByKeys(sided, false, true));
         // The SendKeys editor records with sides; a command that does not tell them apart sends the plain modifiers.
-        Assert.Equal(Downs(plain, false, false), Downs(sided, false, false));
+        Assert.Equal(DownsAndUps(plain, false, false), DownsAndUps(sided, false, false));
 
         // A modifier pressed and released alone is stored by its name; a key left down, as down only.
         var lone = KeysByKeyList(new() { (Keys.LMenu, true), (Keys.LMenu, false), (Keys.F5, true) }, false, false);
         Assert.Equal("{Menu}{F5 down}", lone);
-        Assert.Equal(new[] { (Keys.Menu, true), (Keys.Menu, false), (Keys.F5, true) }, Downs(lone, false, false));
+        Assert.Equal(new[] { (Keys.Menu, true), (Keys.Menu, false), (Keys.F5, true) }, DownsAndUps(lone, false, false));
     }
 
     [Fact]
     public void NamedKeysGroupsAndTextByDefault()
     {
         Assert.Equal(new[] { (Keys.Return, true), (Keys.Return, false), (Keys.Tab, true), (Keys.Tab, false), (Keys.Tab, true), (Keys.Tab, false) },
-            Downs("{enter}{Tab 2}", false, false));
+            DownsAndUps("{enter}{Tab 2}", false, false));
         Assert.Equal(new[] { (Keys.LWin, true), (Keys.D, true), (Keys.D, false), (Keys.E, true), (Keys.E, false), (Keys.LWin, false) },
-            Downs("#(de)", false, false));
+            DownsAndUps("#(de)", false, false));
 
         // Keys by default: letters are keys whatever their case; text by default: they are typed,
         // except after a modifier.
-        Assert.Equal(new[] { (Keys.H, true), (Keys.H, false), (Keys.I, true), (Keys.I, false) }, Downs("Hi", false, false));
+        Assert.Equal(new[] { (Keys.H, true), (Keys.H, false), (Keys.I, true), (Keys.I, false) }, DownsAndUps("Hi", false, false));
         var typed = new List<KeyInput>();
         Parse("Hi^a{^}", typed, true, false);
         Assert.Equal(new[]
