@@ -22,7 +22,7 @@ public class GesturePageTests
 {
     sealed class NoButtons : RecognizerBase
     {
-        public override void ApplyAnchor(TypedId? e) { }
+        public override void ApplyAnchor(TypedId? anchor) { }
         public override void Reset() { }
         public override void OnActiveChanged() { }
     }

@@ -10,7 +10,7 @@ public class PrefsTests
 {
     sealed class NoButtons : RecognizerBase
     {
-        public override void ApplyAnchor(TypedId? e) { }
+        public override void ApplyAnchor(TypedId? anchor) { }
         public override void Reset() { }
         public override void OnActiveChanged() { }
     }

@@ -22,10 +22,10 @@ public class SettingsTests
 
     static PointsSegment Stroke(params (double x, double y)[] points)
     {
-        var s = new PointsSegment();
+        var stroke = new PointsSegment();
         foreach (var p in points)
-            s.Append((Vec2)p);
-        return s;
+            stroke.Append((Vec2)p);
+        return stroke;
     }
 
     [Fact]
