@@ -22,9 +22,9 @@ namespace DortaRa.WGApp.Views
             public float from, to;
         }
 
-        private static readonly ObjectPool<ModifierLabel> labelPool = new(() => new(), tf => 
+        private static readonly ObjectPool<ModifierLabel> labelPool = new(() => new(), label => 
         {
-            tf.Visibility = Visibility.Visible; 
+            label.Visibility = Visibility.Visible; 
         }, -1);
 
         ReplayTimer _replayTimer;
@@ -60,14 +60,14 @@ namespace DortaRa.WGApp.Views
         static void OnIsReplayingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var val = (bool)e.NewValue;
-            var tp = (ThumbnailPathView)d;
+            var view = (ThumbnailPathView)d;
             if (val)
             {
-                tp.Replay();
+                view.Replay();
             }
             else
             {
-                tp.StopReplay();
+                view.StopReplay();
             }
         }
 
