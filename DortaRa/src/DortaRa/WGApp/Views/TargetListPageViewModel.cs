@@ -178,17 +178,17 @@ class TargetListViewModel : TreeViewModel
 		if (oldIndex[^1] == newIndex)
 			return false;
 
-		var bak = Selections.E.FirstOrDefault();
-		var repoIndex = (TargetItemHeaderViewModel)Locate((int)oldIndex[0]);
-		if (repoIndex.Source == _repo.Apps)
+		var savedSelection = Selections.E.FirstOrDefault();
+		var header = (TargetItemHeaderViewModel)Locate(oldIndex[0]);
+		if (header.Source == _repo.Apps)
 		{
 			_repo.Apps.Move(oldIndex[^1], newIndex);
 		}
-		else if (repoIndex.Source == _repo.Groups)
+		else if (header.Source == _repo.Groups)
 		{
 			_repo.Groups.Move(oldIndex[^1], newIndex);
 		}
-		else if (repoIndex.Source == _repo.Specials)
+		else if (header.Source == _repo.Specials)
 		{
 			_repo.Specials.Move(oldIndex[^1], newIndex);
 		}
@@ -199,11 +199,11 @@ class TargetListViewModel : TreeViewModel
 
 		// The selection is adjusted only when it sits in the same header as the moved item; the
 		// leading index of both paths is compared.
-		if(bak.Count >0 && bak.Pop() == oldIndex.Pop())
+		if(savedSelection.Count >0 && savedSelection.Pop() == oldIndex.Pop())
 		{
 			var moved = oldIndex[^1];
 			var to = newIndex;
-			var current = bak[^1];
+			var current = savedSelection[^1];
 			// Keeps the selection on the same item after the move. For example, with the selection
 			// at 3, moving 1 to 4 shifts it to 2, and moving 5 to 2 shifts it to 4.
 			if (moved < current && to >= current)
@@ -221,17 +221,17 @@ class TargetListViewModel : TreeViewModel
 
 
 			// The adjusted index replaces the last level of the saved selection path.
-			Selections[0] =  bak.Pop().Push(current);
+			Selections[0] =  savedSelection.Pop().Push(current);
 		}
 		return true;
 	}
 	public void UserAddTargetToGroup(SmallStack<int> group, SmallStack<int> target)
 	{
 		log.Info<SmallStack<int>, SmallStack<int>>("targetIndex={}, groupIndex={}", target, group);
-		var targettt = Locate<BaseTargetItemViewModel>(target);
-		var gggg = Locate<TargetItemGroupViewModel>(group);
-		log.Info<BaseTargetItemViewModel, TargetItemGroupViewModel>("from {} to {}", targettt, gggg);
-		gggg.Target.Children.Add(targettt.Id);
+		var targetItem = Locate<BaseTargetItemViewModel>(target);
+		var groupItem = Locate<TargetItemGroupViewModel>(group);
+		log.Info<BaseTargetItemViewModel, TargetItemGroupViewModel>("from {} to {}", targetItem, groupItem);
+		groupItem.Target.Children.Add(targetItem.Id);
 	}
 
 	public override void OnUserSelect(List<SmallStack<int>> paths)
