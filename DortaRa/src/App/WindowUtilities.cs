@@ -25,7 +25,7 @@ namespace App
         {
             if (pid < 0)
                 return null;
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return GetProcessImagePathFromHandle((nint) h);
         }
 
@@ -64,7 +64,7 @@ namespace App
         {
             if (pid < 0)
                 return null;
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return RentProcessImagePath((nint) h);
         }
 
@@ -78,7 +78,7 @@ namespace App
             using var buf = ArrayPool<char>.Shared.UsingRent(512);
             buf.Length = buf.Array.Length;
 
-            var h = Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            var h = Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             try
             {
                 var length = Psapi.GetModuleFileNameEx(h, default, buf.Array, buf.Length);
@@ -510,13 +510,13 @@ namespace App
 
         public static string GetProcessAppUserModelId(int pid)
         {
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return ReadAppUserModelId((nint) h);
         }
 
         public static PooledArray<char> RentProcessAppUserModelId(int pid)
         {
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return RentAppUserModelId((nint) h);
         }
 
@@ -836,7 +836,7 @@ namespace App
 
             public static AppPackage FromProcessId(int pid)
             {
-                var h = Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+                var h = Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
                 try
                 {
                     return FromHandle(h);
@@ -948,7 +948,7 @@ namespace App
                     if (length <= 0)
                         yield break;
 
-                    factory = (IPackageReaderFactory) (object) new PackageResources();
+                    factory = (IPackageReaderFactory) new PackageResources();
                     buffer = Marshal.AllocHGlobal(length);
                     Kernel32Ex.GetPackageInfo(packageInfo, flags, ref length, buffer, out count);
 
@@ -965,7 +965,7 @@ namespace App
                         pkg.PublisherId = Marshal.PtrToStringUni(info.packageId.publisherId);
                         pkg.ResourceId = Marshal.PtrToStringUni(info.packageId.resourceId);
                         pkg.Architecture = info.packageId.processorArchitecture;
-                        pkg.Version = new System.Version((int) info.packageId.VersionMajor, (int) info.packageId.VersionMinor, (int) info.packageId.VersionBuild, (int) info.packageId.VersionRevision);
+                        pkg.Version = new System.Version(info.packageId.VersionMajor, info.packageId.VersionMinor, info.packageId.VersionBuild, info.packageId.VersionRevision);
 
                         // Without a readable manifest stream the package is still yielded, with
                         // only the identity fields set.
