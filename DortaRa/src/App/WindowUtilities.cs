@@ -164,9 +164,7 @@ namespace App
                 main = parent;
             }
 
-            var library = FindEmbeddedChildWindow(main);
-
-            return library ?? main;
+            return FindEmbeddedChildWindow(main) ?? main;
         }
 
         public static bool HasWindowClass(IntPtr hWnd, ReadOnlySpan<char> name)
@@ -539,7 +537,7 @@ namespace App
             // 122 is the error for a buffer that is too small; on that return the call has written
             // the needed length, including the terminating null, into cap, so a second rent of
             // that size is expected to succeed.
-            if (err == 122) // Buffer insufficient
+            if (err == (int) Kernel32.Win32ErrorCode.ERROR_INSUFFICIENT_BUFFER) // Buffer insufficient
             {
                 bufApp.Dispose();
                 bufApp = ArrayPool<char>.Shared.UsingRent(cap);
