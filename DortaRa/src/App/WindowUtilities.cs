@@ -582,10 +582,10 @@ namespace App
                 // array size, and the byte size passed below matches it.
                 cap = pids.Length = pids.Array.Length;
 
-                bool err;
+                bool succeeded;
                 unsafe {
-                    err = PsapiEx.EnumProcesses(pids.Array, (uint) (cap * sizeof(uint)), out var n);
-                    if (err)
+                    succeeded = PsapiEx.EnumProcesses(pids.Array, (uint) (cap * sizeof(uint)), out var n);
+                    if (succeeded)
                     {
                         var count = (int) (n / sizeof(uint));
                         // EnumProcesses gives no count of missing entries, so a full buffer is
@@ -662,7 +662,7 @@ namespace App
             // integer. It is freed right after EnumWindows returns, because the callback only runs
             // while EnumWindows is on the stack.
             var h = GCHandle.Alloc(cxt.Array);
-            EnumWindows(cb, (nint) h);
+            EnumWindows(collectMatchingWindowProc, (nint) h);
             h.Free();
         }
 
@@ -672,24 +672,24 @@ namespace App
         /// </summary>
         public static bool IsElevated()
         {
-            var token = 0;
+            var elevation = 0;
             using (var process = Kernel32.GetCurrentProcess())
             {
-                if (AdvApi32.OpenProcessToken(process.DangerousGetHandle(), AdvApi32.KEY_READ, out var result))
+                if (AdvApi32.OpenProcessToken(process.DangerousGetHandle(), AdvApi32.KEY_READ, out var token))
                 {
-                    using (result)
+                    using (token)
                     {
-                        var tokenInfLength = Marshal.SizeOf(token);
+                        var tokenInfLength = Marshal.SizeOf(elevation);
                         var tokenInformation = Marshal.AllocHGlobal(tokenInfLength);
 
-                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
+                        if (AdvApi32.GetTokenInformation(token, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
                         {
-                            token = Marshal.ReadInt32(tokenInformation);
+                            elevation = Marshal.ReadInt32(tokenInformation);
                             Marshal.FreeHGlobal(tokenInformation);
                         }
                     }
                 }
-                return token != 0;
+                return elevation != 0;
             }
         }
 
@@ -697,7 +697,7 @@ namespace App
         /// The delegate is held in a static field so it stays alive for as long as native code may
         /// call it.
         /// </summary>
-        static WNDENUMPROC cb = CollectMatchingWindow;
+        static WNDENUMPROC collectMatchingWindowProc = CollectMatchingWindow;
         static bool CollectMatchingWindow(IntPtr hWnd, IntPtr lParam)
         {
             var cxt = (object[]) GCHandle.FromIntPtr(lParam).Target;
