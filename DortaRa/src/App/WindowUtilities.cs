@@ -794,7 +794,7 @@ namespace App
             public string FindLatestSuffixedFile(string file)
             {
                 if (file == null) throw new ArgumentNullException(Resources.StringTable.Text520());
-                var names = new List<int>();
+                var suffixes = new List<int>();
                 var name = System.IO.Path.GetFileNameWithoutExtension(file);
                 var ext = System.IO.Path.GetExtension(file);
                 foreach (var f in System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file)), name + Resources.StringTable.Text521() + ext))
@@ -803,14 +803,14 @@ namespace App
                     // The suffix starts after the last separator; names whose remainder is not an
                     // int are ignored.
                     var i = v.LastIndexOf(Resources.StringTable.Text522()) + Resources.StringTable.Text522().Length;
-                    if (Int32.TryParse(v[i..], out var id))
-                        names.Add(id);
+                    if (Int32.TryParse(v[i..], out var suffix))
+                        suffixes.Add(suffix);
                 }
-                if (names.Count == 0)
+                if (suffixes.Count == 0)
                     return null;
                 //pick max
-                names.Sort();
-                return System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file), name + Resources.StringTable.Text522() + names.Last() + ext);
+                suffixes.Sort();
+                return System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file), name + Resources.StringTable.Text522() + suffixes.Last() + ext);
             }
 
             public override string ToString()
