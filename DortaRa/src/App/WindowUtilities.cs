@@ -85,22 +85,22 @@ namespace App
                 if (length <= 0)
                     return null;
 
-                var p = InternString(buf.Array.AsSpan(0, length), paths);
+                var path = InternString(buf.Array.AsSpan(0, length), paths);
 
-                if (!desc.TryGetValue(p, out var d))
+                if (!desc.TryGetValue(path, out var description))
                 {
                     try
                     {
-                        d = ReadAppUserModelId(h);
+                        description = ReadAppUserModelId(h);
                     } // very tolerant, anything goes wrong, just ignore
                     catch
                     {
-                        d = Resources.StringTable.Text127();
+                        description = Resources.StringTable.Text127();
                     }
-                    desc.Add(p, d);
+                    desc.Add(path, description);
                 }
                 // When the cached description is null, the path is used as the display name.
-                return (p, d ?? p);
+                return (path, description ?? path);
             }
             finally
             {
@@ -378,15 +378,15 @@ namespace App
         /// Returns false to stop the enumeration at the first matching child, after writing its
         /// handle into the nint that lparam points to.
         /// </summary>
-        private static unsafe bool FindExplorerWindow(IntPtr w, IntPtr lparam)
+        private static unsafe bool FindExplorerWindow(IntPtr hWnd, IntPtr lparam)
         {
-            if (MatchWindowClass(w, explorerClasses) == null)
+            if (MatchWindowClass(hWnd, explorerClasses) == null)
                 return true;
-            *(nint*) lparam.ToPointer() = w;
+            *(nint*) lparam.ToPointer() = hWnd;
             return false;
         }
 
-        private delegate bool EnumChildWindowProc(IntPtr w, IntPtr lparam);
+        private delegate bool EnumChildWindowProc(IntPtr hWnd, IntPtr lparam);
 
         public static int GetWindowProcessId(IntPtr hwnd)
         {
@@ -744,14 +744,14 @@ namespace App
         /// Linear search over cache; a new string is allocated and appended only when no equal
         /// entry exists, so callers can compare the results by reference.
         /// </summary>
-        internal static string InternString(ReadOnlySpan<char> x, List<string> cache)
+        internal static string InternString(ReadOnlySpan<char> text, List<string> cache)
         {
-            foreach (var a in cache)
+            foreach (var entry in cache)
             {
-                if (SpanEquals(x, a))
-                    return a;
+                if (SpanEquals(text, entry))
+                    return entry;
             }
-            return cache.Added(new string(x));
+            return cache.Added(new string(text));
         }
 
         public sealed partial class AppPackage
