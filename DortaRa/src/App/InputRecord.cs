@@ -4,15 +4,15 @@ using static PInvoke.User32;
 namespace App;
 
 /// <summary>
-/// Pairs an optional input with a sequence number.
+/// Pairs an optional input with the delay, in milliseconds, to wait before it is sent.
 /// </summary>
 internal struct InputRecord
 {
     public INPUT? Input;
-    public int Sequence;
-    public InputRecord(INPUT? i, int tms)
+    public int Delay;
+    public InputRecord(INPUT? input, int delay)
     {
-        Input = i;
-        Sequence = tms;
+        Input = input;
+        Delay = delay;
     }
 }

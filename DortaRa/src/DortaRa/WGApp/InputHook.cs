@@ -148,7 +148,7 @@ namespace DortaRa.WGApp
 									{
 										// Sleeping blocks the replay thread, so each delay also
 										// holds back every input queued after it.
-										if(p.Sequence > 0) Thread.Sleep(p.Sequence);
+										if(p.Delay > 0) Thread.Sleep(p.Delay);
 										if(p.Input.Let(out var input))
 										{
 											// SendInput returns how many inputs it inserted.
