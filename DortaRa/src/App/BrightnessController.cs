@@ -19,25 +19,25 @@ internal static class BrightnessController
 			using ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
 			foreach (ManagementObject item in managementObjectCollection)
 			{
-				string text = (string)item.GetPropertyValue("InstanceName");
-				WG.Log("WMI InstanceName: " + text, Array.Empty<object>());
+				string instanceName = (string)item.GetPropertyValue("InstanceName");
+				WG.Log("WMI InstanceName: " + instanceName, Array.Empty<object>());
 				// Only the first instance whose InstanceName matches is used. No match gives -1.
-				if (!(wmiInstanceName != text))
+				if (wmiInstanceName == instanceName)
 				{
-					uint num = (uint)item.GetPropertyValue("Levels");
-					byte[] array = (byte[])item.GetPropertyValue("Level");
-					int num2 = (byte)item.GetPropertyValue("CurrentBrightness");
-					if (num > 1)
+					uint levelCount = (uint)item.GetPropertyValue("Levels");
+					byte[] levels = (byte[])item.GetPropertyValue("Level");
+					int current = (byte)item.GetPropertyValue("CurrentBrightness");
+					if (levelCount > 1)
 					{
 						// Levels is the number of entries in Level; the result is the percent of the
 						// range from the lowest to the highest level. Example: Level 10..100 and
 						// current 55 give (55 - 10) * 100 / 90 = 50.
-						return (num2 - array[0]) * 100 / (array[(int)num - 1] - array[0]);
+						return (current - levels[0]) * 100 / (levels[levelCount - 1] - levels[0]);
 					}
-					if (num == 1)
+					if (levelCount == 1)
 					{
 						// With a single level the panel reads as either full or off.
-						return (num2 >= array[0]) ? 100 : 0;
+						return (current >= levels[0]) ? 100 : 0;
 					}
 					return -1;
 				}
@@ -70,16 +70,16 @@ internal static class BrightnessController
 		{
 			using ManagementObjectCollection managementObjectCollection = managementClass.GetInstances();
 			// The method arguments are a timeout of 1 and the target brightness.
-			object[] array = new object[2] { 1, brightness };
+			object[] args = new object[2] { 1, brightness };
 			{
 				foreach (ManagementObject item in managementObjectCollection)
 				{
 					if ((string)item.GetPropertyValue("InstanceName") == wmiInstanceName)
 					{
-						object obj = item.InvokeMethod("WmiSetBrightness", array);
-						WG.Log("WMI SetBrightness: " + obj, Array.Empty<object>());
+						object result = item.InvokeMethod("WmiSetBrightness", args);
+						WG.Log("WMI SetBrightness: " + result, Array.Empty<object>());
 						// A null return from the method is taken as success.
-						return obj == null;
+						return result == null;
 					}
 				}
 				return false;
