@@ -19,8 +19,8 @@ namespace App {
         public ModifierTrigger(TypedId key) { Key = key; }
 
         public override double Distance(GestureStroke step) {
-            var kds = step as ModifierTrigger;
-            if (kds == null || kds.Key != this.Key) return double.PositiveInfinity;
+            var other = step as ModifierTrigger;
+            if (other == null || other.Key != this.Key) return double.PositiveInfinity;
             return 0;
         }
 

@@ -20,12 +20,12 @@ namespace App {
         /// matched here, only through Equals.
         /// </summary>
         public override double Distance(GestureStroke step) {
-            var kds = step as ModifierTrigger;
-            if (kds == null || !(kds.Key.IsFourth() && this.IsHorizontal || kds.Key.IsThird() && !this.IsHorizontal)) return double.PositiveInfinity;
+            var other = step as ModifierTrigger;
+            if (other == null || !(other.Key.IsFourth() && this.IsHorizontal || other.Key.IsThird() && !this.IsHorizontal)) return double.PositiveInfinity;
             return 0;
         }
 
-        public override bool Equals(object obj) => this == obj || obj is NoModifiers stp && stp.IsHorizontal == this.IsHorizontal;
+        public override bool Equals(object obj) => this == obj || obj is NoModifiers other && other.IsHorizontal == this.IsHorizontal;
         public override string ToString() => IsHorizontal ? HSCROLL_CHAR : VSCROLL_CHAR;
     }
 }

@@ -168,13 +168,13 @@ namespace App {
         // Match logic
         
         public override double Distance(GestureStroke step) {
-            if (!(step is PointsSegment stk)) return Double.PositiveInfinity;
+            if (!(step is PointsSegment other)) return Double.PositiveInfinity;
             
             // Both sides need a direction, and candidates with more than 128 corners are rejected.
-            if (_points.Count < 2 || stk._points.Count < 2 || stk._points.Count > 128) return Double.PositiveInfinity;
+            if (_points.Count < 2 || other._points.Count < 2 || other._points.Count > 128) return Double.PositiveInfinity;
             
             var gesture1 = (List<Vec2>)GetPolar();
-            var gesture2 = (List<Vec2>)stk.GetPolar();
+            var gesture2 = (List<Vec2>)other.GetPolar();
             
             // Corner counts more than 8 times apart never match.
             if (gesture1.Count > gesture2.Count * 8 || gesture2.Count > gesture1.Count * 8) return Double.PositiveInfinity;
@@ -185,9 +185,7 @@ namespace App {
             
             gesture1.CopyTo(b1.Array);
             gesture2.CopyTo(b2.Array);
-            var ret = PolylineUtil.StrokeDistance(b1.Array, b2.Array, gesture1.Count, gesture2.Count);
-            
-            return ret;
+            return PolylineUtil.StrokeDistance(b1.Array, b2.Array, gesture1.Count, gesture2.Count);
         }
 
         /// <summary>
