@@ -272,14 +272,14 @@ namespace App
             // counts too.
             var root = GetRootWindow(hwnd);
 
-            var r = MatchWindowClass(root, desktopClasses);
+            var matchedClass = MatchWindowClass(root, desktopClasses);
 
-            if (r == Resources.StringTable.Text413())
+            if (matchedClass == Resources.StringTable.Text413())
                 return true;
 
             // The second desktop class counts only when its window covers exactly the same rect as
             // the shell window.
-            if (r != null)
+            if (matchedClass != null)
             {
                 var shell = GetShellWindow();
                 if (GetWindowRect(shell, out var shellRect) && GetWindowRect(root, out var hwndRect) && shellRect.Equals(hwndRect))
@@ -799,11 +799,11 @@ namespace App
                 var ext = System.IO.Path.GetExtension(file);
                 foreach (var f in System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file)), name + Resources.StringTable.Text521() + ext))
                 {
-                    var v = System.IO.Path.GetFileNameWithoutExtension(f);
+                    var candidate = System.IO.Path.GetFileNameWithoutExtension(f);
                     // The suffix starts after the last separator; names whose remainder is not an
                     // int are ignored.
-                    var i = v.LastIndexOf(Resources.StringTable.Text522()) + Resources.StringTable.Text522().Length;
-                    if (Int32.TryParse(v[i..], out var suffix))
+                    var i = candidate.LastIndexOf(Resources.StringTable.Text522()) + Resources.StringTable.Text522().Length;
+                    if (Int32.TryParse(candidate[i..], out var suffix))
                         suffixes.Add(suffix);
                 }
                 if (suffixes.Count == 0)
@@ -890,18 +890,18 @@ namespace App
                 if (err != (int) Kernel32.Win32ErrorCode.ERROR_INSUFFICIENT_BUFFER || count == 0)
                     return Array.Empty<string>();
 
-                var namePtrs = stackalloc char[bufLen];
-                var ptrPtrs = stackalloc nint[count];
-                var lens = stackalloc int[count];
+                var nameBuffer = stackalloc char[bufLen];
+                var fullNamePtrs = stackalloc nint[count];
+                var properties = stackalloc int[count];
 
-                err = Kernel32Ex.FindPackagesByPackageFamily(packageFamilyName, 16, ref count, ptrPtrs, ref bufLen, namePtrs, lens);
+                err = Kernel32Ex.FindPackagesByPackageFamily(packageFamilyName, 16, ref count, fullNamePtrs, ref bufLen, nameBuffer, properties);
                 if (err != 0)
                     return Array.Empty<string>();
 
                 var ret = new string[count];
-                // Each pointer refers into namePtrs, which stays valid only inside this method.
+                // Each pointer refers into nameBuffer, which stays valid only inside this method.
                 for (var i = 0; i < count; ++i)
-                    ret[i] = new string((char*)ptrPtrs[i]);
+                    ret[i] = new string((char*)fullNamePtrs[i]);
 
                 return ret;
             }
