@@ -8,7 +8,7 @@ namespace PInvoke
 	public static class PsapiEx
 	{
 		/// <summary>
-		/// cb and bytesReturned count bytes, not ids.
+		/// cb and lpcbNeeded count bytes, not ids.
 		/// </summary>
 		[DllImport("psapi.dll", SetLastError = true)]
 		public static extern bool EnumProcesses([Out] uint[] lpidProcess, uint cb, out uint lpcbNeeded);
