@@ -68,16 +68,16 @@ static class AppEnvironment
     public static CultureInfo SetCulture(string languageTag)
     {
         // Accepts "en_US" as well as "en-US".
-        var cl = CultureInfo.GetCultureInfo(languageTag.Replace('_', '-'));
+        var culture = CultureInfo.GetCultureInfo(languageTag.Replace('_', '-'));
         // Sets both the current thread and the defaults for new threads, so threads started later
         // use the same culture.
-        Thread.CurrentThread.CurrentCulture = cl;
-        Thread.CurrentThread.CurrentUICulture = cl;
-        CultureInfo.DefaultThreadCurrentCulture = cl;
-	    CultureInfo.DefaultThreadCurrentUICulture = cl;
-	    CultureInfo.CurrentUICulture = cl;
-	    CultureInfo.CurrentCulture = cl;
-        return cl;
+        Thread.CurrentThread.CurrentCulture = culture;
+        Thread.CurrentThread.CurrentUICulture = culture;
+        CultureInfo.DefaultThreadCurrentCulture = culture;
+	    CultureInfo.DefaultThreadCurrentUICulture = culture;
+	    CultureInfo.CurrentUICulture = culture;
+	    CultureInfo.CurrentCulture = culture;
+        return culture;
     }
 
     /// <summary>
