@@ -25,7 +25,7 @@ namespace App
         {
             if (pid < 0)
                 return null;
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return GetProcessImagePathFromHandle((nint) h);
         }
 
@@ -64,7 +64,7 @@ namespace App
         {
             if (pid < 0)
                 return null;
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return RentProcessImagePath((nint) h);
         }
 
@@ -78,29 +78,29 @@ namespace App
             using var buf = ArrayPool<char>.Shared.UsingRent(512);
             buf.Length = buf.Array.Length;
 
-            var h = Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            var h = Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             try
             {
                 var length = Psapi.GetModuleFileNameEx(h, default, buf.Array, buf.Length);
                 if (length <= 0)
                     return null;
 
-                var p = InternString(buf.Array.AsSpan(0, length), paths);
+                var path = InternString(buf.Array.AsSpan(0, length), paths);
 
-                if (!desc.TryGetValue(p, out var d))
+                if (!desc.TryGetValue(path, out var description))
                 {
                     try
                     {
-                        d = ReadAppUserModelId(h);
+                        description = ReadAppUserModelId(h);
                     } // very tolerant, anything goes wrong, just ignore
                     catch
                     {
-                        d = Resources.StringTable.Text127();
+                        description = Resources.StringTable.Text127();
                     }
-                    desc.Add(p, d);
+                    desc.Add(path, description);
                 }
                 // When the cached description is null, the path is used as the display name.
-                return (p, d ?? p);
+                return (path, description ?? path);
             }
             finally
             {
@@ -164,9 +164,7 @@ namespace App
                 main = parent;
             }
 
-            var library = FindEmbeddedChildWindow(main);
-
-            return library ?? main;
+            return FindEmbeddedChildWindow(main) ?? main;
         }
 
         public static bool HasWindowClass(IntPtr hWnd, ReadOnlySpan<char> name)
@@ -274,14 +272,14 @@ namespace App
             // counts too.
             var root = GetRootWindow(hwnd);
 
-            var r = MatchWindowClass(root, desktopClasses);
+            var matchedClass = MatchWindowClass(root, desktopClasses);
 
-            if (r == Resources.StringTable.Text413())
+            if (matchedClass == Resources.StringTable.Text413())
                 return true;
 
             // The second desktop class counts only when its window covers exactly the same rect as
             // the shell window.
-            if (r != null)
+            if (matchedClass != null)
             {
                 var shell = GetShellWindow();
                 if (GetWindowRect(shell, out var shellRect) && GetWindowRect(root, out var hwndRect) && shellRect.Equals(hwndRect))
@@ -380,15 +378,15 @@ namespace App
         /// Returns false to stop the enumeration at the first matching child, after writing its
         /// handle into the nint that lparam points to.
         /// </summary>
-        private static unsafe bool FindExplorerWindow(IntPtr w, IntPtr lparam)
+        private static unsafe bool FindExplorerWindow(IntPtr hWnd, IntPtr lparam)
         {
-            if (MatchWindowClass(w, explorerClasses) == null)
+            if (MatchWindowClass(hWnd, explorerClasses) == null)
                 return true;
-            *(nint*) lparam.ToPointer() = w;
+            *(nint*) lparam.ToPointer() = hWnd;
             return false;
         }
 
-        private delegate bool EnumChildWindowProc(IntPtr w, IntPtr lparam);
+        private delegate bool EnumChildWindowProc(IntPtr hWnd, IntPtr lparam);
 
         public static int GetWindowProcessId(IntPtr hwnd)
         {
@@ -510,13 +508,13 @@ namespace App
 
         public static string GetProcessAppUserModelId(int pid)
         {
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return ReadAppUserModelId((nint) h);
         }
 
         public static PooledArray<char> RentProcessAppUserModelId(int pid)
         {
-            using var h = (ProcessHandle) Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            using var h = (ProcessHandle) Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             return RentAppUserModelId((nint) h);
         }
 
@@ -539,7 +537,7 @@ namespace App
             // 122 is the error for a buffer that is too small; on that return the call has written
             // the needed length, including the terminating null, into cap, so a second rent of
             // that size is expected to succeed.
-            if (err == 122) // Buffer insufficient
+            if (err == (int) Kernel32.Win32ErrorCode.ERROR_INSUFFICIENT_BUFFER) // Buffer insufficient
             {
                 bufApp.Dispose();
                 bufApp = ArrayPool<char>.Shared.UsingRent(cap);
@@ -584,10 +582,10 @@ namespace App
                 // array size, and the byte size passed below matches it.
                 cap = pids.Length = pids.Array.Length;
 
-                bool err;
+                bool succeeded;
                 unsafe {
-                    err = PsapiEx.EnumProcesses(pids.Array, (uint) (cap * sizeof(uint)), out var n);
-                    if (err)
+                    succeeded = PsapiEx.EnumProcesses(pids.Array, (uint) (cap * sizeof(uint)), out var n);
+                    if (succeeded)
                     {
                         var count = (int) (n / sizeof(uint));
                         // EnumProcesses gives no count of missing entries, so a full buffer is
@@ -664,7 +662,7 @@ namespace App
             // integer. It is freed right after EnumWindows returns, because the callback only runs
             // while EnumWindows is on the stack.
             var h = GCHandle.Alloc(cxt.Array);
-            EnumWindows(cb, (nint) h);
+            EnumWindows(collectMatchingWindowProc, (nint) h);
             h.Free();
         }
 
@@ -674,24 +672,24 @@ namespace App
         /// </summary>
         public static bool IsElevated()
         {
-            var token = 0;
+            var elevation = 0;
             using (var process = Kernel32.GetCurrentProcess())
             {
-                if (AdvApi32.OpenProcessToken(process.DangerousGetHandle(), AdvApi32.KEY_READ, out var result))
+                if (AdvApi32.OpenProcessToken(process.DangerousGetHandle(), AdvApi32.KEY_READ, out var token))
                 {
-                    using (result)
+                    using (token)
                     {
-                        var tokenInfLength = Marshal.SizeOf(token);
+                        var tokenInfLength = Marshal.SizeOf(elevation);
                         var tokenInformation = Marshal.AllocHGlobal(tokenInfLength);
 
-                        if (AdvApi32.GetTokenInformation(result, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
+                        if (AdvApi32.GetTokenInformation(token, AdvApi32.TOKEN_INFORMATION_CLASS.TokenElevation, tokenInformation, tokenInfLength, out var returnLength))
                         {
-                            token = Marshal.ReadInt32(tokenInformation);
+                            elevation = Marshal.ReadInt32(tokenInformation);
                             Marshal.FreeHGlobal(tokenInformation);
                         }
                     }
                 }
-                return token != 0;
+                return elevation != 0;
             }
         }
 
@@ -699,7 +697,7 @@ namespace App
         /// The delegate is held in a static field so it stays alive for as long as native code may
         /// call it.
         /// </summary>
-        static WNDENUMPROC cb = CollectMatchingWindow;
+        static WNDENUMPROC collectMatchingWindowProc = CollectMatchingWindow;
         static bool CollectMatchingWindow(IntPtr hWnd, IntPtr lParam)
         {
             var cxt = (object[]) GCHandle.FromIntPtr(lParam).Target;
@@ -746,14 +744,14 @@ namespace App
         /// Linear search over cache; a new string is allocated and appended only when no equal
         /// entry exists, so callers can compare the results by reference.
         /// </summary>
-        internal static string InternString(ReadOnlySpan<char> x, List<string> cache)
+        internal static string InternString(ReadOnlySpan<char> text, List<string> cache)
         {
-            foreach (var a in cache)
+            foreach (var entry in cache)
             {
-                if (SpanEquals(x, a))
-                    return a;
+                if (SpanEquals(text, entry))
+                    return entry;
             }
-            return cache.Added(new string(x));
+            return cache.Added(new string(text));
         }
 
         public sealed partial class AppPackage
@@ -796,23 +794,23 @@ namespace App
             public string FindLatestSuffixedFile(string file)
             {
                 if (file == null) throw new ArgumentNullException(Resources.StringTable.Text520());
-                var names = new List<int>();
+                var suffixes = new List<int>();
                 var name = System.IO.Path.GetFileNameWithoutExtension(file);
                 var ext = System.IO.Path.GetExtension(file);
                 foreach (var f in System.IO.Directory.EnumerateFiles(System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file)), name + Resources.StringTable.Text521() + ext))
                 {
-                    var v = System.IO.Path.GetFileNameWithoutExtension(f);
+                    var candidate = System.IO.Path.GetFileNameWithoutExtension(f);
                     // The suffix starts after the last separator; names whose remainder is not an
                     // int are ignored.
-                    var i = v.LastIndexOf(Resources.StringTable.Text522()) + Resources.StringTable.Text522().Length;
-                    if (Int32.TryParse(v[i..], out var id))
-                        names.Add(id);
+                    var i = candidate.LastIndexOf(Resources.StringTable.Text522()) + Resources.StringTable.Text522().Length;
+                    if (Int32.TryParse(candidate[i..], out var suffix))
+                        suffixes.Add(suffix);
                 }
-                if (names.Count == 0)
+                if (suffixes.Count == 0)
                     return null;
                 //pick max
-                names.Sort();
-                return System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file), name + Resources.StringTable.Text522() + names.Last() + ext);
+                suffixes.Sort();
+                return System.IO.Path.Combine(Path, System.IO.Path.GetDirectoryName(file), name + Resources.StringTable.Text522() + suffixes.Last() + ext);
             }
 
             public override string ToString()
@@ -836,7 +834,7 @@ namespace App
 
             public static AppPackage FromProcessId(int pid)
             {
-                var h = Kernel32Ex.OpenProcess((uint) Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+                var h = Kernel32Ex.OpenProcess(Kernel32.ProcessAccess.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
                 try
                 {
                     return FromHandle(h);
@@ -892,18 +890,18 @@ namespace App
                 if (err != (int) Kernel32.Win32ErrorCode.ERROR_INSUFFICIENT_BUFFER || count == 0)
                     return Array.Empty<string>();
 
-                var namePtrs = stackalloc char[bufLen];
-                var ptrPtrs = stackalloc nint[count];
-                var lens = stackalloc int[count];
+                var nameBuffer = stackalloc char[bufLen];
+                var fullNamePtrs = stackalloc nint[count];
+                var properties = stackalloc int[count];
 
-                err = Kernel32Ex.FindPackagesByPackageFamily(packageFamilyName, 16, ref count, ptrPtrs, ref bufLen, namePtrs, lens);
+                err = Kernel32Ex.FindPackagesByPackageFamily(packageFamilyName, 16, ref count, fullNamePtrs, ref bufLen, nameBuffer, properties);
                 if (err != 0)
                     return Array.Empty<string>();
 
                 var ret = new string[count];
-                // Each pointer refers into namePtrs, which stays valid only inside this method.
+                // Each pointer refers into nameBuffer, which stays valid only inside this method.
                 for (var i = 0; i < count; ++i)
-                    ret[i] = new string((char*)ptrPtrs[i]);
+                    ret[i] = new string((char*)fullNamePtrs[i]);
 
                 return ret;
             }
@@ -948,7 +946,7 @@ namespace App
                     if (length <= 0)
                         yield break;
 
-                    factory = (IPackageReaderFactory) (object) new PackageResources();
+                    factory = (IPackageReaderFactory) new PackageResources();
                     buffer = Marshal.AllocHGlobal(length);
                     Kernel32Ex.GetPackageInfo(packageInfo, flags, ref length, buffer, out count);
 
@@ -965,7 +963,7 @@ namespace App
                         pkg.PublisherId = Marshal.PtrToStringUni(info.packageId.publisherId);
                         pkg.ResourceId = Marshal.PtrToStringUni(info.packageId.resourceId);
                         pkg.Architecture = info.packageId.processorArchitecture;
-                        pkg.Version = new System.Version((int) info.packageId.VersionMajor, (int) info.packageId.VersionMinor, (int) info.packageId.VersionBuild, (int) info.packageId.VersionRevision);
+                        pkg.Version = new System.Version(info.packageId.VersionMajor, info.packageId.VersionMinor, info.packageId.VersionBuild, info.packageId.VersionRevision);
 
                         // Without a readable manifest stream the package is still yielded, with
                         // only the identity fields set.
