@@ -1,5 +1,5 @@
 using System.Windows.Media;
-using _ = System.Windows.Controls.Border;
+using System.Windows.Controls;
 
 namespace DortaRa.WGApp.Views
 {
@@ -7,7 +7,7 @@ namespace DortaRa.WGApp.Views
     /// Border that counts its whole rectangle as hit even with no background, so empty areas still
     /// receive mouse input.
     /// </summary>
-    public class HitBorder: _
+    public class HitBorder: Border
     {
         protected override HitTestResult HitTestCore(PointHitTestParameters hitTestParameters)
         {
