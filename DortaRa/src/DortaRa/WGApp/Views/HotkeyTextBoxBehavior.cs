@@ -43,7 +43,7 @@ public class HotkeyTextBoxBehavior : Behavior<TextBox>
         int count = 0;
         // A key-down counts -1 and a key-up +1. Ctrl down, A down, A up, Ctrl up sums to 0,
         // meaning every pressed key was released. An empty list also sums to 0 and ends recording.
-        foreach (var (key, b) in keys) count += b ? -1 : 1;
+        foreach (var (key, isKeyDown) in keys) count += isKeyDown ? -1 : 1;
 
         var hotkey = HotkeyFormatter.Format(keys);
 
