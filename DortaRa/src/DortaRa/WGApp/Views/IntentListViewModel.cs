@@ -49,10 +49,10 @@ internal class IntentListViewModel : TreeViewModel
         this.Title = target.Title;
         this.Target = target.Target;
         this.IntentFilter = filter;
-        var c = new RxProp<(GestureIntent? beforeChange, GestureIntent? atChange)>();
-        this.RecordingIntent = c;
+        var recording = new RxProp<(GestureIntent? beforeChange, GestureIntent? atChange)>();
+        this.RecordingIntent = recording;
         // Emits the recorded gesture again on each stroke change of the intent being recorded.
-        this.RecordingGesture = ((IObservable<(GestureIntent? beforeChange, GestureIntent? atChange)>)c)
+        this.RecordingGesture = recording
             .Where(i => i.atChange != null)
             .SelectMany(gi => ((IObservable<ListChange<GestureStroke>>)gi.atChange!.Gesture)
                 .Select(_ => (GesturePath?)gi.atChange.Gesture));
@@ -67,13 +67,13 @@ internal class IntentListViewModel : TreeViewModel
                 this.doFilter();
                 return;
             }
-            ((RxList<object>)this.Children).Perform(change, (GestureIntent gi) => (object)gi);
+            this.Children.Perform(change, (GestureIntent gi) => (object)gi);
         }, () =>
         {
         });
         this.CanRemoveSelected = ((IObservable<ListChange<SmallStack<int>>>)base.Selections).Select(ch => ch.List.Count > 0);
         this.SelectedItem = base.Selections.O.Select(change => (change.List.Count == 1) ? base.LocateSelection<GestureIntent>(0) : null);
-        ((IObservable<string?>)filter).Skip(1).TakeUntil(this.Rc).Subscribe(s =>
+        filter.Skip(1).TakeUntil(this.Rc).Subscribe(s =>
         {
             this.doFilter();
         });
@@ -85,7 +85,7 @@ internal class IntentListViewModel : TreeViewModel
         // Selections are cleared first because their indices point into the children about to be
         // replaced.
         base.Selections.Clear();
-        ((RxList<object>)this.Children).Reset(ls =>
+        this.Children.Reset(ls =>
         {
             ls.Clear();
             if (String.IsNullOrEmpty(s))
@@ -136,7 +136,7 @@ internal class IntentListViewModel : TreeViewModel
     public void UserRemove(int index)
     {
         endRecord();
-        var toRemove = ((RxList<object>)this.Children)[index];
+        var toRemove = this.Children[index];
         // Maps the child index to the real intent index, which differs while filtering.
         var idx = Target.Intents.IndexOf(toRemove);
         // isRemoving stops selection callbacks fired by the removal from reaching the base
@@ -183,7 +183,7 @@ internal class IntentListViewModel : TreeViewModel
         // A new intent goes just after the first selected one, or at the end when nothing is
         // selected.
         int addIndex = this.Selections.Count > 0 ?
-            this.Target.Intents.IndexOf((GestureIntent)((RxList<object>)this.Children)[this.Selections[0][0]]) + 1 :
+            this.Target.Intents.IndexOf((GestureIntent)this.Children[this.Selections[0][0]]) + 1 :
             this.Target.Intents.Count;
 
         this.Selections.Clear();
@@ -215,11 +215,11 @@ internal class IntentListViewModel : TreeViewModel
         Target.Intents.Insert(addIndex, atChange);
 
         //select the newly added intent
-        addIndex = ((RxList<object>)this.Children).IndexOf(atChange);
+        addIndex = this.Children.IndexOf(atChange);
         if (addIndex >= 0)
         {
             this.Selections.Add(addIndex);
-            ((Subject<int>)(object)this.DidAddIntent).OnNext(addIndex);
+            ((Subject<int>)this.DidAddIntent).OnNext(addIndex);
         }
     }
 
@@ -266,10 +266,10 @@ internal class IntentListViewModel : TreeViewModel
 
         // With no selection, FirstOrDefault gives a default stack whose Count is checked below.
         SmallStack<int> selections = Selections.E.FirstOrDefault();
-        var selected = selections.Count > 0 ? ((RxList<object>)this.Children)[selections[0]] : null;
+        var selected = selections.Count > 0 ? this.Children[selections[0]] : null;
 
-        var fromIdx = this.Target.Intents.IndexOf((GestureIntent)((RxList<object>)this.Children)[from]);
-        var toIdx = this.Target.Intents.IndexOf((GestureIntent)((RxList<object>)this.Children)[to]);
+        var fromIdx = this.Target.Intents.IndexOf((GestureIntent)this.Children[from]);
+        var toIdx = this.Target.Intents.IndexOf((GestureIntent)this.Children[to]);
         this.Target.Intents.Move(fromIdx, toIdx);
 
         if (selections.Count > 0)
@@ -293,7 +293,7 @@ internal class IntentListViewModel : TreeViewModel
             // While filtering, the move reran the filter, which cleared the selections and ranks
             // the rows anew, so the selected gesture is selected again at its new row.
             if (this.Selections.Count == 0)
-                this.Selections.Add(((RxList<object>)this.Children).IndexOf(selected));
+                this.Selections.Add(this.Children.IndexOf(selected));
             else
                 this.Selections[0] = idx;
         }
