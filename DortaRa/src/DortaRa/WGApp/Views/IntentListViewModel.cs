@@ -121,9 +121,9 @@ internal class IntentListViewModel : TreeViewModel
                 // Sort by rank, lowest first; an intent matched several ways is kept only at its
                 // first, best place.
                 filteredIntents.List.Sort((a, b) => a.Item1 - b.Item1);
-                foreach ((int, GestureIntent) w in filteredIntents.List)
+                foreach ((int, GestureIntent) match in filteredIntents.List)
                 {
-                    var gi = w.Item2;
+                    var gi = match.Item2;
                     if (!ls.Contains(gi))
                     {
                         ls.Add(gi);
@@ -265,16 +265,16 @@ internal class IntentListViewModel : TreeViewModel
             return;
 
         // With no selection, FirstOrDefault gives a default stack whose Count is checked below.
-        SmallStack<int> selections = Selections.E.FirstOrDefault();
-        var selected = selections.Count > 0 ? this.Children[selections[0]] : null;
+        SmallStack<int> selection = Selections.E.FirstOrDefault();
+        var selected = selection.Count > 0 ? this.Children[selection[0]] : null;
 
         var fromIdx = this.Target.Intents.IndexOf((GestureIntent)this.Children[from]);
         var toIdx = this.Target.Intents.IndexOf((GestureIntent)this.Children[to]);
         this.Target.Intents.Move(fromIdx, toIdx);
 
-        if (selections.Count > 0)
+        if (selection.Count > 0)
         {
-            int idx = selections[0];
+            int idx = selection[0];
             // Adjusts the selected index for the move. For example, with 5 items, selection 2,
             // moving 0 to 3 shifts it to 1, and moving 4 to 1 shifts it to 3.
             if (fromIdx < idx && toIdx >= idx)
