@@ -30,9 +30,9 @@ namespace DortaRa.WGApp.Views
 		/// Reaches the item view through the header template to move keyboard focus onto its name
 		/// label; fresh marks a newly added gesture.
 		/// </summary>
-		void focusName(TreeViewItem tree, bool fresh)
+		void focusName(TreeViewItem item, bool fresh)
 		{
-			var part = TreeViewHelper.PART_Header<ContentPresenter>(tree);
+			var part = TreeViewHelper.PART_Header<ContentPresenter>(item);
 			var fac = (VmFactoryView)part.ContentTemplate.FindName("fac", part);
 			var itemView = (IntentItemView)fac.Child;
 			itemView.IsFresh = fresh;
@@ -73,14 +73,14 @@ namespace DortaRa.WGApp.Views
 			}));
 			d(Vm.RecordingIntent.Subscribe(value =>
 			{
-				if (value.Item2 != null)
+				if (value.atChange != null)
 				{
 					win = new AddGestureWindow
 					{
 						Owner = Window.GetWindow(this),
 					};
 					win.btnOk.IsEnabled = false;
-					win.Gesture = value.Item1?.Gesture;
+					win.Gesture = value.beforeChange?.Gesture;
 					// ShowDialog blocks here, so win remains set while recording updates arrive
 					// and is cleared only after the dialog closes.
 					if (win.ShowDialog() == true)
@@ -152,11 +152,11 @@ namespace DortaRa.WGApp.Views
 
 			if (isIntent && destData is GestureIntent)
 			{
-				var item = TreeViewHelper.PART_Header<FrameworkElement>(dest);
-				var p = e.GetPosition(item);
+				var header = TreeViewHelper.PART_Header<FrameworkElement>(dest);
+				var p = e.GetPosition(header);
 				// Pointer in the lower half of the target header means inserting after it, e.g.
 				// index 3 becomes 4.
-				if (p.Y > item.ActualHeight / 2) { path = path.Pop().Push(path[^1] + 1); }
+				if (p.Y > header.ActualHeight / 2) { path = path.Pop().Push(path[^1] + 1); }
 				return (DragOverTreeViewItemEffect.Insert, path);
 			}
 
