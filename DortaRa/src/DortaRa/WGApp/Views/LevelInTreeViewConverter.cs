@@ -49,7 +49,7 @@ namespace DortaRa.WGApp.Views
         public object ConvertBack(
             object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // The exception is returned rather than thrown, so WGUI gets it as a value.
+            // The exception is returned rather than thrown, so WPF gets it as a value.
             return new NotSupportedException();
         }
     }
