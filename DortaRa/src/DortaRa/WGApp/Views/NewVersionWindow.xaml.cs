@@ -54,7 +54,7 @@ namespace DortaRa.WGApp.Views
             Close();
         }
 
-        private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
+        private void BtnClose_OnClick(object sender, RoutedEventArgs e)
         {
             Close();
         }
