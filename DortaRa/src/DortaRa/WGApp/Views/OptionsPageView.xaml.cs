@@ -28,7 +28,7 @@ namespace DortaRa.WGApp.Views
         public record LangItem(string LanguageCode, string Description);
 
         /// <summary>
-        /// Fixed zig-zag sample stroke used only to fill the two path previews; it is simplified
+        /// Fixed zig-zag sample stroke used only to fill the two path previews; it is smoothed
         /// once in the constructor.
         /// </summary>
         private static List<Vec2> pts = new()
@@ -48,11 +48,11 @@ namespace DortaRa.WGApp.Views
         {
             InitializeComponent();
 
-            // The simplified points are copied into both previews inside this block, so the pooled
+            // The smoothed points are copied into both previews inside this block, so the pooled
             // result can be disposed when it ends.
-            using (var ptss = PolylineUtil.ChaikinSmoothing(pts, 0.5, 4))
+            using (var smoothed = PolylineUtil.ChaikinSmoothing(pts, 0.5, 4))
             {
-                foreach (var pt in ptss)
+                foreach (var pt in smoothed)
                 {
                     pathRecognized.Add(pt.X, pt.Y);
                     pathUnRecognized.Add(pt.X, pt.Y);
@@ -224,7 +224,7 @@ namespace DortaRa.WGApp.Views
 
         private void Grid_OnMouseLeave(object sender, MouseEventArgs e)
         {
-            // Leaving the page drops focus from the hotkey box, which presumably ends key capture.
+            // Leaving the page drops focus from the hotkey box, which ends key capture.
             txtHotkey.Blur();
         }
 
