@@ -116,8 +116,6 @@ namespace DortaRa.WGApp.Views
         {
             InitializeComponent();
             
-            _pen.Clone();
-
             cursor.RenderTransform = _cursorMove;
             _cursor_MoveX = new(_cursorMove, TranslateTransform.XProperty);
             _cursor_MoveY = new(_cursorMove, TranslateTransform.YProperty);
