@@ -119,8 +119,8 @@ namespace DortaRa.WGApp.Views
                 await Task.Yield();
                 // Removes the "cover" element from its parent grid once content is ready; this
                 // assumes the template has it and its parent is a Grid.
-                var l = (UIElement) Template.FindName("cover", this);
-                ((Panel) (Grid) VisualTreeHelper.GetParent(l)).Children.Remove(l);
+                var cover = (UIElement) Template.FindName("cover", this);
+                ((Grid) VisualTreeHelper.GetParent(cover)).Children.Remove(cover);
                 Task.Run(() => { Thread.Sleep(100); GC.Collect(); });
             };
         }
@@ -247,7 +247,7 @@ namespace DortaRa.WGApp.Views
                 // Settings are copied from the bundled defaults; gestures are loaded from the
                 // bundled file and published only after their names are translated.
                 SettingsStorage.LoadSettings(AppSettings.Instance(), settingFile);
-                var gt = SettingsStorage.ReadGestures(gstFile);
+                var gestures = SettingsStorage.ReadGestures(gstFile);
                 var dict = new LangDict("bootstrap",
                     JsonSerializer.Create(new JsonSerializerSettings()
                     {
@@ -255,10 +255,10 @@ namespace DortaRa.WGApp.Views
                     }).Deserialize<Dictionary<string, string>>(reader)!);
                 // Default intent names are keys into the bootstrap dictionary and are replaced by
                 // their localized text.
-                foreach (var gst in gt.AllTargets())
-                    foreach (var intent in gst.Intents)
+                foreach (var target in gestures.AllTargets())
+                    foreach (var intent in target.Intents)
                         intent.Name.Value = dict.Get(intent.Name.Value);
-                AppHost.Instance.host.CurrentItem.Value = gt;
+                AppHost.Instance.host.CurrentItem.Value = gestures;
             }
         }
 
