@@ -39,10 +39,10 @@ namespace DortaRa.WGApp.Views
             {
                 desc.Text = s;
             }));
-            d(Vm.ExecuteOnRecognize.Subscribe(e =>
+            d(Vm.ExecuteOnRecognize.Subscribe(execute =>
             {
                 // Hidden rather than Collapsed keeps the row layout steady as the flag toggles.
-                flash.SetValue(VisibilityProperty, BoxPool.Get(e ? Visibility.Visible : Visibility.Hidden));
+                flash.SetValue(VisibilityProperty, BoxPool.Get(execute ? Visibility.Visible : Visibility.Hidden));
             }));
             d(Vm.Name.Subscribe(n =>
             {
