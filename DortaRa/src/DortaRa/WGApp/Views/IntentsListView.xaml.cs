@@ -183,7 +183,7 @@ namespace DortaRa.WGApp.Views
 			}
 		}
 
-		private void Image_MouseDown(object sender, MouseButtonEventArgs e)
+		private void ClearSearch_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			txtSearch.Clear();
 		}
