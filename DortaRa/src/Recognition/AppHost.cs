@@ -47,7 +47,7 @@ namespace Recognition
         double proximityTolerance = 0.01;
         
         bool skipFullScreenTargets;
-        public readonly ItemViewModel host;
+        public readonly ItemViewModel platform;
 
         /// <summary>
         /// Filled by Resolve when a gesture starts and cleared when an update arrives with an empty
@@ -63,7 +63,7 @@ namespace Recognition
         /// </summary>
         (GestureIntent intent, GesturePath j, bool ExecutionCalled)? pending;
 
-        public GestureRecognizer context;
+        public GestureRecognizer recognizer;
 
         int overlayPriority = 250;
 
@@ -97,17 +97,17 @@ namespace Recognition
 
         public int ZOrder
         {
-            get => context.GetBuilderCount();
-            set => context.SetBuilderCount(value);
+            get => recognizer.GetBuilderCount();
+            set => recognizer.SetBuilderCount(value);
         }
 
         public int OverlayPriority
         {
             get => overlayPriority;
-            set => context.Settings().SetMinIntervalMs((overlayPriority = value));
+            set => recognizer.Settings().SetMinIntervalMs((overlayPriority = value));
         }
 
-        RxProp<GestureSet> CurrentSet => host.CurrentItem;
+        RxProp<GestureSet> CurrentSet => platform.CurrentItem;
 
         /// <summary>
         /// Holds at most one match per Level. It is cleared on every update and reused.
@@ -122,25 +122,25 @@ namespace Recognition
         
         public static AppHost Instance { get; private set; }
 
-        public AppHost(ItemViewModel kit)
+        public AppHost(ItemViewModel platform)
         {
             // Always points to the most recently constructed host.
             Instance = this;
-            host = kit;
-            context = kit.Profile;
+            this.platform = platform;
+            recognizer = platform.Profile;
             CurrentIntent.Subscribe(OnCurrentIntentChanged);
-            context.AcceptFilter = OnGestureStarting;
-            context.builder.AddCompletionCheck(OnGestureUpdated);
-            context.AddGestureCompletedHandler(OnGestureEnded);
-            context.IgnoreKey = OnKeyDown;
-            context.SuppressPointMove = IsExecutionCalled;
+            recognizer.AcceptFilter = OnGestureStarting;
+            recognizer.builder.AddCompletionCheck(OnGestureUpdated);
+            recognizer.AddGestureCompletedHandler(OnGestureEnded);
+            recognizer.IgnoreKey = OnKeyDown;
+            recognizer.SuppressPointMove = IsExecutionCalled;
         }
 
         /// <summary>
         /// While an intent is executing the overlay gets int.MaxValue. Otherwise it falls back to
         /// OverlayPriority.
         /// </summary>
-        void OnCurrentIntentChanged(GestureIntent value) => context.Settings().SetMinIntervalMs(value != null ? int.MaxValue : OverlayPriority);
+        void OnCurrentIntentChanged(GestureIntent value) => recognizer.Settings().SetMinIntervalMs(value != null ? int.MaxValue : OverlayPriority);
 
         bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
         {
@@ -179,7 +179,7 @@ namespace Recognition
                     {
                         logger.Debug(StringTable.Text155(), data.intent);
                         intentExecute?.Invoke((data.intent, data.j));
-                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, host.Preferences, targetMode);
+                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, platform.Preferences, targetMode);
                         data.intent.Command.Value?.OnEnd();
                     }
                 }
@@ -327,12 +327,12 @@ namespace Recognition
                 {
                     logger.Debug(StringTable.Text158(), toBeExecuted);
                     intentExecute?.Invoke((toBeExecuted, j));
-                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, host.Preferences, targetMode);
+                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, platform.Preferences, targetMode);
 
                     if(j.Last() is global::App.ModifierTrigger pt1)
                         pt1.EatsLaterKeys = true;
 
-                    context.builder.SetLocked(true);
+                    recognizer.builder.SetLocked(true);
                 }
 
                 intentRecognize?.Invoke((toBeExecuted, execWhenRecognized, false));
@@ -361,7 +361,7 @@ namespace Recognition
                 return false;
             }
 
-            if (skipFullScreenTargets && host.Preferences.IsFullScreen(e.Item2))
+            if (skipFullScreenTargets && platform.Preferences.IsFullScreen(e.Item2))
             {
                 logger.Debug(StringTable.Text161()); 
                 return false;
@@ -382,14 +382,14 @@ namespace Recognition
                 ? TargetMode.Focused 
                 : fallbackMode;
 
-            targetQuery = host.Preferences.Locate(e.Item2, targetMode);
+            targetQuery = platform.Preferences.Locate(e.Item2, targetMode);
 
             logger.Debug(StringTable.Text163(), targetQuery);
 
             //get the match candidates
             candidates.Clear();
             
-            if (CurrentSet.Value.Resolve(host.Session, e.Item1, in targetQuery, candidates, out var info))
+            if (CurrentSet.Value.Resolve(platform.Session, e.Item1, in targetQuery, candidates, out var info))
             {
                 var count = candidates.Count;
                 if (count == 0)
@@ -419,7 +419,7 @@ namespace Recognition
 
         public void AppendNearbyGestures(GesturePath j, GesturePath k)
         {
-            var procedures = host.CurrentItem.Value.AllTargets();
+            var procedures = platform.CurrentItem.Value.AllTargets();
             // Copies k into the gesture of every other intent lying within ProximityTolerance of
             // j.
             foreach (var result in FindNearbyIntents(procedures, j, ProximityTolerance))

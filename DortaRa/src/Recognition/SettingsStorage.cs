@@ -118,7 +118,7 @@ namespace Recognition
         /// </summary>
         public static void SaveGestures(GestureSet settings, string path)
         {
-            settings ??= AppHost.Instance?.host.CurrentItem.Value;
+            settings ??= AppHost.Instance?.platform.CurrentItem.Value;
             if (settings == null)
                 return;
             Write(path ?? GesturesPath, settings, typeof(GestureSet));

@@ -88,7 +88,7 @@ namespace DortaRa.WGApp.LuaApi
 		{
 			return Application.Current.Dispatcher.Invoke<string?>(delegate
 			{
-				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
+				GestureSet value = AppHost.Instance.platform.CurrentItem.Value;
 				TriggerDef? triggerDef;
 				TriggerDef? val;
 				if (!FindTrigger(targetName, triggerId, value, out var _, out triggerDef, out val))
@@ -109,7 +109,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			Application.Current.Dispatcher.Invoke(delegate
 			{
-				GestureSet value = AppHost.Instance.host.CurrentItem.Value;
+				GestureSet value = AppHost.Instance.platform.CurrentItem.Value;
 				GestureGroup? obj;
 				TriggerDef? target;
 				TriggerDef? exist;

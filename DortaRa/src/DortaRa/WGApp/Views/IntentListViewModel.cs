@@ -190,7 +190,7 @@ internal class IntentListViewModel : TreeViewModel
 
         // Every group is scanned; the name is taken from the closest gesture in the last group
         // within the similarity threshold.
-        foreach (GestureGroup g in AppHost.Instance.host.CurrentItem.Value.AllTargets())
+        foreach (GestureGroup g in AppHost.Instance.platform.CurrentItem.Value.AllTargets())
         {
             //find minimum distance.
             double minDist = Double.PositiveInfinity;

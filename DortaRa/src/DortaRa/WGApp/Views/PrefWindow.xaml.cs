@@ -219,7 +219,7 @@ namespace DortaRa.WGApp.Views
                     // leaves the current settings unchanged.
                     SettingsStorage.CheckCompatibility(Path.Combine(unzipTo, "Version"));
                     SettingsStorage.LoadSettings(AppSettings.Instance(), Path.Combine(unzipTo, SettingsStorage.SETTING_FILE));
-                    AppHost.Instance.host.CurrentItem.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
+                    AppHost.Instance.platform.CurrentItem.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
                 }
                 catch (Exception ex)
                 {
@@ -258,7 +258,7 @@ namespace DortaRa.WGApp.Views
                 foreach (var gst in gt.AllTargets())
                     foreach (var intent in gst.Intents)
                         intent.Name.Value = dict.Get(intent.Name.Value);
-                AppHost.Instance.host.CurrentItem.Value = gt;
+                AppHost.Instance.platform.CurrentItem.Value = gt;
             }
         }
 

@@ -41,7 +41,7 @@ class GestureListPageViewModel : RcViewModel
 	public RxProp<TargetListViewModel?>? Targets => Get<TargetListViewModel?>(true, nameof(Targets));
 	public GestureListPageViewModel()
 	{
-		var gs = AppHost.Instance.host;
+		var gs = AppHost.Instance.platform;
 
 		var changedTargetListProp = gs.CurrentItem;
 		// Each new target list starts with the first row selected, so a target is shown without
