@@ -106,9 +106,9 @@ public class EngineTests
             Host = new AppHost(new ItemViewModel
             {
                 CurrentItem = new RxProp<GestureSet>(Set),
-                Profile = recognizer,
-                Preferences = new Locator(),
-                Session = Windows
+                Recognizer = recognizer,
+                Locator = new Locator(),
+                HitTester = Windows
             });
             Host.FallbackMode = TargetMode.UnderCursor;
         }

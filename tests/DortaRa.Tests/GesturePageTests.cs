@@ -54,7 +54,7 @@ public class GesturePageTests
         new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(set),
-            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+            Recognizer = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
         });
     }
 

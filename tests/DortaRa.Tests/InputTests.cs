@@ -46,9 +46,9 @@ public class InputTests
             var host = new AppHost(new ItemViewModel
             {
                 CurrentItem = new RxProp<GestureSet>(Set),
-                Profile = recognizer,
-                Preferences = new Locator(),
-                Session = new HitTester()
+                Recognizer = recognizer,
+                Locator = new Locator(),
+                HitTester = new HitTester()
             });
             host.FallbackMode = TargetMode.UnderCursor;
             // No start timeout: a slow first run must not time the press out into a replay.

@@ -22,7 +22,7 @@ public class PrefsTests
         new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(GestureSet.Create()),
-            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+            Recognizer = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
         });
         var prefs = new SettingsPageViewModel();
         Assert.Equal(0, prefs.SelectedIndex.Value);
@@ -45,7 +45,7 @@ public class PrefsTests
         new AppHost(new ItemViewModel
         {
             CurrentItem = gestures,
-            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+            Recognizer = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
         });
         var prefs = new SettingsPageViewModel();
         var targets = ((GestureListPageViewModel)prefs.Children[0]).Targets;

@@ -65,9 +65,9 @@ public class StartTests
         var host = new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(set),
-            Profile = new GestureRecognizer(buttons, new NoWheel(), new NoEdges()),
-            Preferences = new Locator(),
-            Session = new HitTester()
+            Recognizer = new GestureRecognizer(buttons, new NoWheel(), new NoEdges()),
+            Locator = new Locator(),
+            HitTester = new HitTester()
         });
         var tray = new StatusIconViewModel(host, false);
         var told = new List<string>();

@@ -127,7 +127,7 @@ namespace Recognition
             // Always points to the most recently constructed host.
             Instance = this;
             this.platform = platform;
-            recognizer = platform.Profile;
+            recognizer = platform.Recognizer;
             CurrentIntent.Subscribe(OnCurrentIntentChanged);
             recognizer.AcceptFilter = OnGestureStarting;
             recognizer.builder.AddCompletionCheck(OnGestureUpdated);
@@ -179,7 +179,7 @@ namespace Recognition
                     {
                         logger.Debug(StringTable.Text155(), data.intent);
                         intentExecute?.Invoke((data.intent, data.j));
-                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, platform.Preferences, targetMode);
+                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, platform.Locator, targetMode);
                         data.intent.Command.Value?.OnEnd();
                     }
                 }
@@ -327,7 +327,7 @@ namespace Recognition
                 {
                     logger.Debug(StringTable.Text158(), toBeExecuted);
                     intentExecute?.Invoke((toBeExecuted, j));
-                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, platform.Preferences, targetMode);
+                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, platform.Locator, targetMode);
 
                     if(j.Last() is global::App.ModifierTrigger pt1)
                         pt1.EatsLaterKeys = true;
@@ -361,7 +361,7 @@ namespace Recognition
                 return false;
             }
 
-            if (skipFullScreenTargets && platform.Preferences.IsFullScreen(e.Item2))
+            if (skipFullScreenTargets && platform.Locator.IsFullScreen(e.Item2))
             {
                 logger.Debug(StringTable.Text161()); 
                 return false;
@@ -382,14 +382,14 @@ namespace Recognition
                 ? TargetMode.Focused 
                 : fallbackMode;
 
-            targetQuery = platform.Preferences.Locate(e.Item2, targetMode);
+            targetQuery = platform.Locator.Locate(e.Item2, targetMode);
 
             logger.Debug(StringTable.Text163(), targetQuery);
 
             //get the match candidates
             candidates.Clear();
             
-            if (CurrentSet.Value.Resolve(platform.Session, e.Item1, in targetQuery, candidates, out var info))
+            if (CurrentSet.Value.Resolve(platform.HitTester, e.Item1, in targetQuery, candidates, out var info))
             {
                 var count = candidates.Count;
                 if (count == 0)

@@ -6,8 +6,8 @@ namespace Recognition
 	class ItemViewModel
 	{
 		public DortaRa.RxEx.RxProp<GestureSet> CurrentItem;
-		public GestureRecognizer Profile;
-		public TargetLocator Preferences;
-		public IHitTester Session;
+		public GestureRecognizer Recognizer;
+		public TargetLocator Locator;
+		public IHitTester HitTester;
 	}
 }

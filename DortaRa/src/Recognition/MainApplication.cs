@@ -414,9 +414,9 @@ class MainApplication : System.Windows.Application
         var viewModel = new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(gestures),
-            Profile = recognizer,
-            Preferences = new ActionRunner(),
-            Session = new TargetResolver()
+            Recognizer = recognizer,
+            Locator = new ActionRunner(),
+            HitTester = new TargetResolver()
         };
         CommandRegistry.Instance().CommandTypes().AddRange(new[] { typeof(SendKeysCommand), typeof(RunAppCommand), typeof(WebSearchCommand), typeof(WindowControlCommand), typeof(MenuCommand), typeof(CmdCommand), typeof(ScriptCommand) });
 
