@@ -95,10 +95,10 @@ namespace Recognition
             set => skipFullScreenTargets = value;
         }
 
-        public int ZOrder
+        public int StrokeTolerance
         {
-            get => recognizer.GetBuilderCount();
-            set => recognizer.SetBuilderCount(value);
+            get => recognizer.GetStrokeTolerance();
+            set => recognizer.SetStrokeTolerance(value);
         }
 
         public int OverlayPriority

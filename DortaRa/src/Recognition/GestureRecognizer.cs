@@ -42,12 +42,9 @@ namespace Recognition
 
         public void RemoveGestureCompletedHandler(Func<GesturePath, bool, bool> handler) => gestureCompleted -= handler;
 
-        /// <summary>
-        /// Despite the name, this reads and writes the builder's tolerance.
-        /// </summary>
-        public int GetBuilderCount() => builder.GetTolerance();
+        public int GetStrokeTolerance() => builder.GetTolerance();
 
-        public void SetBuilderCount(int value) => builder.SetTolerance(value);
+        public void SetStrokeTolerance(int value) => builder.SetTolerance(value);
 
         public GestureRecognizer(RecognizerBase settings, StrokeCallbacks strokes, EdgeSettings edges)
         {

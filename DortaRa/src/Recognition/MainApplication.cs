@@ -835,7 +835,7 @@ class MainApplication : System.Windows.Application
         settings.TargetMode.Subscribe(v => host.FallbackMode = v);
         settings.ShowStatusIcon.Subscribe(v => showTrayIcon(v));
         AppSettings.Instance().DisableInFullscreen.Subscribe(v => host.SkipFullScreenTargets = v);
-        settings.StrokeMinMove.Subscribe(v => host.ZOrder = v);
+        settings.StrokeMinMove.Subscribe(v => host.StrokeTolerance = v);
         if (overlay != null)
         {
             settings.ShowPath.Subscribe(v => overlay.ShowPath = v);
