@@ -52,7 +52,7 @@ public class InputTests
             });
             host.FallbackMode = TargetMode.UnderCursor;
             // No start timeout: a slow first run must not time the press out into a replay.
-            host.OverlayPriority = 0;
+            host.StartDragTimeout = 0;
         }
 
         /// <summary>

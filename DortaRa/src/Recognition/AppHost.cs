@@ -65,7 +65,7 @@ namespace Recognition
 
         public GestureRecognizer recognizer;
 
-        int overlayPriority = 250;
+        int startDragTimeout = 250;
 
         public RxProp<GestureIntent> CurrentIntent => currentIntent;
 
@@ -101,10 +101,10 @@ namespace Recognition
             set => recognizer.SetStrokeTolerance(value);
         }
 
-        public int OverlayPriority
+        public int StartDragTimeout
         {
-            get => overlayPriority;
-            set => recognizer.Settings().SetMinIntervalMs((overlayPriority = value));
+            get => startDragTimeout;
+            set => recognizer.Settings().SetStartDragTimeoutMs((startDragTimeout = value));
         }
 
         RxProp<GestureSet> CurrentSet => platform.CurrentItem;
@@ -137,10 +137,10 @@ namespace Recognition
         }
 
         /// <summary>
-        /// While an intent is executing the overlay gets int.MaxValue. Otherwise it falls back to
-        /// OverlayPriority.
+        /// While an intent is executing the start drag timeout is int.MaxValue. Otherwise it falls
+        /// back to StartDragTimeout.
         /// </summary>
-        void OnCurrentIntentChanged(GestureIntent value) => recognizer.Settings().SetMinIntervalMs(value != null ? int.MaxValue : OverlayPriority);
+        void OnCurrentIntentChanged(GestureIntent value) => recognizer.Settings().SetStartDragTimeoutMs(value != null ? int.MaxValue : StartDragTimeout);
 
         bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
         {

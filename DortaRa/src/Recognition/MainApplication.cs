@@ -831,7 +831,7 @@ class MainApplication : System.Windows.Application
         var host = AppHost.Instance;
         var overlay = OverlayWindow.Instance;
         settings.AutoStart.Subscribe(v => setAutoStart(v));
-        settings.StartDragTimeout.Subscribe(v => host.OverlayPriority = v);
+        settings.StartDragTimeout.Subscribe(v => host.StartDragTimeout = v);
         settings.TargetMode.Subscribe(v => host.FallbackMode = v);
         settings.ShowStatusIcon.Subscribe(v => showTrayIcon(v));
         AppSettings.Instance().DisableInFullscreen.Subscribe(v => host.SkipFullScreenTargets = v);

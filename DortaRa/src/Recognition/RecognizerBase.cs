@@ -22,8 +22,8 @@ namespace Recognition
 
         public abstract void OnActiveChanged();
 
-        public int GetMinIntervalMs() => minIntervalMs;
-        public void SetMinIntervalMs(int value) => minIntervalMs = value;
+        public int GetStartDragTimeoutMs() => startDragTimeoutMs;
+        public void SetStartDragTimeoutMs(int value) => startDragTimeoutMs = value;
 
         /// <summary>
         /// Returns the live list, so callers that change it change this object's state.
@@ -57,9 +57,9 @@ namespace Recognition
         protected StrokeEndEventArgs ReleasedArgs = new StrokeEndEventArgs();
         protected MouseMove MovedArgs = new MouseMove();
         /// <summary>
-        /// Defaults: 250 ms minimum interval and 20 units between recorded points.
+        /// Defaults: a 250 ms start drag timeout and 20 units between recorded points.
         /// </summary>
-        private int minIntervalMs = 250;
+        private int startDragTimeoutMs = 250;
         private readonly List<TypedId> recentPoints = new List<TypedId>(5);
         private int pointSpacing = 20;
     }

@@ -413,7 +413,7 @@ namespace Automation {
 		private bool IsWavingTimedOut()
 		{
 			var gesture = GetAnchor( ).Value;
-			var wavingTimeout = base.GetMinIntervalMs( );
+			var wavingTimeout = base.GetStartDragTimeoutMs( );
 			if (wavingTimeout > 0)
 			{
 				// Kinds 3 and 4 wait at least 500 ms. A configured 200 becomes 500, and 0 disables

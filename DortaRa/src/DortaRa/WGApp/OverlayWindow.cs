@@ -122,7 +122,7 @@ namespace DortaRa.WGApp
 				// The countdown is only armed for non-click starts with a positive timeout, and
 				// only for a single non-scroll key-down or a corner step followed by a non-scroll
 				// key-down.
-				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.OverlayPriority > 0)
+				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.StartDragTimeout > 0)
 				{
 					var g = args.gesture;
 					
@@ -134,7 +134,7 @@ namespace DortaRa.WGApp
 						// the last, so one of the two casts always succeeds.
 						var key = (((g.First() as ModifierTrigger) ?? (g.Last() as ModifierTrigger))!).Key;
 
-						int interval = gestureSystem.OverlayPriority;
+						int interval = gestureSystem.StartDragTimeout;
 						// Mouse buttons 3 and 4 wait at least 500ms, so a 200ms timeout becomes
 						// 500ms while 800ms stays 800ms.
 						if(key.IsFirst(3) || key.IsFirst(4)) interval = Math.Max(500, interval);
