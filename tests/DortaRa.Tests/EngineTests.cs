@@ -21,7 +21,7 @@ public class EngineTests
         public bool Press(TypedId key, Vec2 pos)
         {
             pressPos = pos;
-            if (GetRecentPoints().Contains(key))
+            if (GetTriggerKeys().Contains(key))
                 ApplyAnchor(key);
             return GetIsActive();
         }
@@ -102,7 +102,7 @@ public class EngineTests
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget(RectEdge.Left), new NoModifiers(false) }, true));
 
             var recognizer = new GestureRecognizer(Buttons, Wheel, Edges);
-            recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L) });
+            recognizer.Buttons().GetTriggerKeys().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L) });
             Host = new AppHost(new ItemViewModel
             {
                 CurrentItem = new RxProp<GestureSet>(Set),

@@ -41,7 +41,7 @@ public class InputTests
             // exist only on Windows; it stays unhooked here.
             var edges = (ScreenEdgeWatcher)RuntimeHelpers.GetUninitializedObject(typeof(ScreenEdgeWatcher));
             var recognizer = new GestureRecognizer(new ClickGesture(hook), new WheelGesture(hook), edges);
-            recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
+            recognizer.Buttons().GetTriggerKeys().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
             recognizer.DebounceInterval = TimeSpan.Zero;
             var host = new AppHost(new ItemViewModel
             {

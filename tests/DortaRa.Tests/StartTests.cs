@@ -61,7 +61,7 @@ public class StartTests
         set.General.Intents.Add(new GestureIntent("intent", false, new GesturePath { new ModifierTrigger(TypedId.FirstOne), segment }, command, false));
 
         var buttons = new Buttons();
-        buttons.GetRecentPoints().Add(TypedId.FirstOne);
+        buttons.GetTriggerKeys().Add(TypedId.FirstOne);
         var host = new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(set),

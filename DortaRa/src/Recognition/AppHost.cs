@@ -104,7 +104,7 @@ namespace Recognition
         public int StartDragTimeout
         {
             get => startDragTimeout;
-            set => recognizer.Settings().SetStartDragTimeoutMs((startDragTimeout = value));
+            set => recognizer.Buttons().SetStartDragTimeoutMs((startDragTimeout = value));
         }
 
         RxProp<GestureSet> CurrentSet => platform.CurrentItem;
@@ -140,7 +140,7 @@ namespace Recognition
         /// While an intent is executing the start drag timeout is int.MaxValue. Otherwise it falls
         /// back to StartDragTimeout.
         /// </summary>
-        void OnCurrentIntentChanged(GestureIntent value) => recognizer.Settings().SetStartDragTimeoutMs(value != null ? int.MaxValue : StartDragTimeout);
+        void OnCurrentIntentChanged(GestureIntent value) => recognizer.Buttons().SetStartDragTimeoutMs(value != null ? int.MaxValue : StartDragTimeout);
 
         bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
         {

@@ -13,9 +13,9 @@ namespace Recognition
     /// </summary>
     internal class GestureRecognizer
     {
-        private readonly RecognizerBase settings;
+        private readonly RecognizerBase buttons;
         private readonly EdgeSettings edges;
-        private readonly StrokeCallbacks strokes;
+        private readonly StrokeCallbacks keys;
 
         public TimeSpan DebounceInterval = TimeSpan.FromMilliseconds(100);
         private DateTime lastDebounce;
@@ -28,11 +28,11 @@ namespace Recognition
         /// </summary>
         private event Func<GesturePath, bool, bool> gestureCompleted;
 
-        public RecognizerBase Settings() => settings;
+        public RecognizerBase Buttons() => buttons;
 
         public EdgeSettings Edges() => edges;
 
-        public StrokeCallbacks Strokes() => strokes;
+        public StrokeCallbacks Keys() => keys;
 
         public Func<(GesturePath, Vec2, bool), bool> AcceptFilter { private get; set; }
         public Func<TypedId, bool> IgnoreKey { private get; set; }
@@ -46,22 +46,22 @@ namespace Recognition
 
         public void SetStrokeTolerance(int value) => builder.SetTolerance(value);
 
-        public GestureRecognizer(RecognizerBase settings, StrokeCallbacks strokes, EdgeSettings edges)
+        public GestureRecognizer(RecognizerBase buttons, StrokeCallbacks keys, EdgeSettings edges)
         {
             this.edges = edges;
-            this.settings = settings;
-            this.strokes = strokes;
+            this.buttons = buttons;
+            this.keys = keys;
             builder = new StrokeRecognizer();
 
-            Settings().Pressed += OnPressed;
+            Buttons().Pressed += OnPressed;
             Edges().CornerFilter += OnCornerFilter;
-            Strokes().PointFilter += OnPointFilter;
-            Strokes().PointHeld += OnPointHeld;
-            Settings().Moved += OnMoved;
-            Settings().Released += OnReleased;
+            Keys().PointFilter += OnPointFilter;
+            Keys().PointHeld += OnPointHeld;
+            Buttons().Moved += OnMoved;
+            Buttons().Released += OnReleased;
             Edges().CornerPressed += OnCornerPressed;
             Edges().EdgeSwiped += OnEdgeSwiped;
-            Strokes().PointMoved += OnPointMoved;
+            Keys().PointMoved += OnPointMoved;
         }
 
         void OnPressed(object sender, GestureEventArgs e)
@@ -160,7 +160,7 @@ namespace Recognition
             if (!state.HasValue) return false;
             if (IgnoreKey?.Invoke(key) ?? false) return false;
 
-            if (Settings().GetIsActive() && Settings().GetAnchor() != key)
+            if (Buttons().GetIsActive() && Buttons().GetAnchor() != key)
             {
                 // Wheel ticks inside DebounceInterval are claimed but not recorded; with 100 ms,
                 // ticks at 0, 40 and 120 ms record the first and the last.
@@ -266,7 +266,7 @@ namespace Recognition
             }
 
             // With no held anchor, the corner gesture finishes at once.
-            if (!Settings().GetIsActive() || Settings().GetAnchor() == default(TypedId))
+            if (!Buttons().GetIsActive() || Buttons().GetAnchor() == default(TypedId))
             {
                 Complete(false);
                 builder.Reset(false);

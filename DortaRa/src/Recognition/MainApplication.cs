@@ -409,7 +409,7 @@ class MainApplication : System.Windows.Application
         _inputHook.EnableStateChanged += onInputHookFailed;
 
         var recognizer = new GestureRecognizer(new ClickGesture(_inputHook), new WheelGesture(_inputHook), new ScreenEdgeWatcher(_inputHook));
-        recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
+        recognizer.Buttons().GetTriggerKeys().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
 
         var viewModel = new ItemViewModel
         {

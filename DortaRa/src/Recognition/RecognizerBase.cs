@@ -28,7 +28,7 @@ namespace Recognition
         /// <summary>
         /// Returns the live list, so callers that change it change this object's state.
         /// </summary>
-        public List<TypedId> GetRecentPoints() => recentPoints;
+        public List<TypedId> GetTriggerKeys() => triggerKeys;
 
         public bool GetIsActive() => isActive;
         protected void SetIsActive(bool value) => isActive = value;
@@ -60,7 +60,7 @@ namespace Recognition
         /// Defaults: a 250 ms start drag timeout and 20 units between recorded points.
         /// </summary>
         private int startDragTimeoutMs = 250;
-        private readonly List<TypedId> recentPoints = new List<TypedId>(5);
+        private readonly List<TypedId> triggerKeys = new List<TypedId>(5);
         private int pointSpacing = 20;
     }
 }

@@ -349,8 +349,8 @@ namespace Automation {
 			}
 			else
 			{
-				// Only real presses of keys listed in GetRecentPoints can start a gesture.
-				if(!ctx.IsInjected && GetRecentPoints().Contains(key))
+				// Only real presses of keys listed in GetTriggerKeys can start a gesture.
+				if(!ctx.IsInjected && GetTriggerKeys().Contains(key))
 				{
 					pressEvent = ctx.EventData;
 

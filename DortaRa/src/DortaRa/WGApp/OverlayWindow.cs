@@ -103,7 +103,7 @@ namespace DortaRa.WGApp
 			};
 
             #region 监听驱动
-            gestureSystem.recognizer.Settings().Pressed += (object sender, GestureEventArgs args) => { //准备执行手势的拖动
+            gestureSystem.recognizer.Buttons().Pressed += (object sender, GestureEventArgs args) => { //准备执行手势的拖动
 				if (!args.ShouldStart)
 					return;
 
@@ -151,7 +151,7 @@ namespace DortaRa.WGApp
 					
 				}
 			};
-			gestureSystem.recognizer.Settings().Moved += (object? o, MouseMove e)=> {  //手势运行中鼠标移动
+			gestureSystem.recognizer.Buttons().Moved += (object? o, MouseMove e)=> {  //手势运行中鼠标移动
 				var recognizer = gestureSystem.recognizer.builder;
 				var maxPCount = recognizer.MaxSpan;
 				if (recognizer.Tail is ModifierTrigger k && k.EatsLaterKeys) return; //block until key up ... kind of a previsionary fix.
@@ -166,7 +166,7 @@ namespace DortaRa.WGApp
 				}
 				clearTimeoutIndicator();
 			};
-			gestureSystem.recognizer.Settings().Released += (object o, StrokeEndEventArgs e) => { //手势运行完了
+			gestureSystem.recognizer.Buttons().Released += (object o, StrokeEndEventArgs e) => { //手势运行完了
 				_path.Clear();
 				clearTimeoutIndicator();
 			};
