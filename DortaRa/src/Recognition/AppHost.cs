@@ -30,8 +30,8 @@ namespace Recognition
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
         public event Action<(GesturePath, Vec2, bool)> gesture;
         public event Action<(GestureIntent intent, bool fin, bool tested)> intentRecognize;
-        public event Action<(GestureIntent intent, GesturePath j, bool fin, bool tested)> intentUpdate;
-        public event Action<(GestureIntent intent, GesturePath j)> intentExecute;
+        public event Action<(GestureIntent intent, GesturePath path, bool fin, bool tested)> intentUpdate;
+        public event Action<(GestureIntent intent, GesturePath path)> intentExecute;
         readonly RxProp<GestureIntent> currentIntent = new RxProp<GestureIntent>();
         TargetMode fallbackMode;
         readonly RxProp<bool> isEnabled = new RxProp<bool>(true);
@@ -61,7 +61,7 @@ namespace Recognition
         /// <summary>
         /// Valid only when it has a value; <c>ExecutionCalled</c> tells whether the command of <c>intent</c> has already been executed.
         /// </summary>
-        (GestureIntent intent, GesturePath j, bool ExecutionCalled)? pending;
+        (GestureIntent intent, GesturePath path, bool ExecutionCalled)? pending;
 
         public GestureRecognizer recognizer;
 
@@ -117,7 +117,7 @@ namespace Recognition
         /// Orders by Level ascending. It never returns 0, so entries with equal levels keep no
         /// defined order.
         /// </summary>
-        private static readonly Comparison<(GestureIntent intent, GestureGroup procedure, double distance)> levelComparison = (a, b) => a.procedure.Level() <= b.procedure.Level() ? -1 : 1;
+        private static readonly Comparison<(GestureIntent intent, GestureGroup target, double distance)> levelComparison = (a, b) => a.target.Level() <= b.target.Level() ? -1 : 1;
         private static readonly Stopwatch stopwatch = new Stopwatch();
         
         public static AppHost Instance { get; private set; }
@@ -142,16 +142,16 @@ namespace Recognition
         /// </summary>
         void OnCurrentIntentChanged(GestureIntent value) => recognizer.Buttons().SetStartDragTimeoutMs(value != null ? int.MaxValue : StartDragTimeout);
 
-        bool OnGestureEnded(GesturePath j, bool ExecutionCalled)
+        bool OnGestureEnded(GesturePath path, bool ExecutionCalled)
         {
-            logger.Debug(StringTable.Text153(), j);
+            logger.Debug(StringTable.Text153(), path);
 
             // An executing intent only gets a final update. A lone ModifierTrigger with key
             // FirstZero is reported as not consumed.
             if (CurrentIntent.Value != null)
             {
-                intentUpdate?.Invoke((null, j, false, true));
-                if (j.Count == 1 && j.Last() is global::App.ModifierTrigger pt && pt.Key == TypedId.FirstZero)
+                intentUpdate?.Invoke((null, path, false, true));
+                if (path.Count == 1 && path.Last() is global::App.ModifierTrigger pt && pt.Key == TypedId.FirstZero)
                     return false;
                 
                 return true;
@@ -169,7 +169,7 @@ namespace Recognition
                 {
                     // A press-and-hold whose execution was already called elsewhere is handed back
                     // unconsumed. Its intent is dropped, so the final update carries null.
-                    if (GestureExtensions.IsPressAndHold(j) && ExecutionCalled)
+                    if (GestureExtensions.IsPressAndHold(path) && ExecutionCalled)
                     {
                         data.ExecutionCalled = true;
                         data.intent = null;
@@ -178,8 +178,8 @@ namespace Recognition
                     else
                     {
                         logger.Debug(StringTable.Text155(), data.intent);
-                        intentExecute?.Invoke((data.intent, data.j));
-                        data.intent.Command.Value?.Execute(data.intent, data.j, targetQuery, platform.Locator, targetMode);
+                        intentExecute?.Invoke((data.intent, data.path));
+                        data.intent.Command.Value?.Execute(data.intent, data.path, targetQuery, platform.Locator, targetMode);
                         data.intent.Command.Value?.OnEnd();
                     }
                 }
@@ -193,11 +193,11 @@ namespace Recognition
 
 
                 // fin is true only when the command was executed in this call.
-                intentUpdate?.Invoke((data.intent, data.j, !data.ExecutionCalled, false));
+                intentUpdate?.Invoke((data.intent, data.path, !data.ExecutionCalled, false));
                 return consumed;
             }
 
-            intentUpdate?.Invoke((null, j, false, false));
+            intentUpdate?.Invoke((null, path, false, false));
             return false;
         }
 
@@ -216,40 +216,40 @@ namespace Recognition
             return true;
         }
         
-        bool OnGestureUpdated(GesturePath j)
+        bool OnGestureUpdated(GesturePath path)
         {
-            logger.Trace(StringTable.Text156(), j);
+            logger.Trace(StringTable.Text156(), path);
             
             // no updates while executing
             if (CurrentIntent.Let(out var executing) != null)
-                return UpdateExecuting(j, executing);
+                return UpdateExecuting(path, executing);
             
             if (logger.IsDebugEnabled)
                 stopwatch.Restart();
             // An empty path drops all candidates, so nothing can match until the next start
             // resolves them again.
-            if (j.Count == 0)
+            if (path.Count == 0)
                 candidates.Clear();
 
             bestPerLevel.Clear();
-            foreach (var intent in candidates)
+            foreach (var candidate in candidates)
             {
-                var (gestInstance, pos) = intent;
+                var (intent, target) = candidate;
 
-                var distance = gestInstance.Gesture.DistanceTo(j);
+                var distance = intent.Gesture.DistanceTo(path);
 
                 // just do not compare and store
                 if(distance > matchThreshold)
                     continue;
                 
                 //filter successors
-                bestPerLevel.TryGetValue(pos.Level(), out var it2);
+                bestPerLevel.TryGetValue(target.Level(), out var stored);
                 // A default entry (null intent) means this level has no match yet. Using <= lets a
                 // later candidate at equal distance replace it.
-                if (it2.Item1 == null || distance <= it2.Item3)
+                if (stored.Item1 == null || distance <= stored.Item3)
                 {
                     //storing it in the filtering dict
-                    bestPerLevel[pos.Level()] = (gestInstance, pos, distance);
+                    bestPerLevel[target.Level()] = (intent, target, distance);
                 }
             }
 
@@ -263,13 +263,13 @@ namespace Recognition
             //sorting ascending
             ranked.Sort(levelComparison);
 
-            var best = default((GestureIntent intent, GestureGroup procedure, double distance));
+            var best = default((GestureIntent intent, GestureGroup target, double distance));
             foreach (var pair in ranked)
             {
-                var (intentCurrent, procedureCurrent, distanceCurrent) = pair;
+                var (intentCurrent, targetCurrent, distanceCurrent) = pair;
                 if (best.intent == null)
                 {
-                    best = (intentCurrent, procedureCurrent, distanceCurrent);
+                    best = (intentCurrent, targetCurrent, distanceCurrent);
                 }
                 else
                 {
@@ -283,7 +283,7 @@ namespace Recognition
                     if (distanceCurrent < best.distance || 
                         // or less distance while their priority are close
                         shapeDist < proximityTolerance)
-                        best = (intentCurrent, procedureCurrent, distanceCurrent);
+                        best = (intentCurrent, targetCurrent, distanceCurrent);
                 }
             }
             
@@ -298,7 +298,7 @@ namespace Recognition
             // The same winner while points are still being drawn keeps pending as is, so the
             // command is not executed again. This also returns true when nothing is pending and
             // nothing matched.
-            if (pending?.intent == toBeExecuted && j.Last() is global::App.PointsSegment) return true;
+            if (pending?.intent == toBeExecuted && path.Last() is global::App.PointsSegment) return true;
             
             // if last execuatble has not yet been invoked onEnd()
             var previousExecBundle = pending;
@@ -321,15 +321,15 @@ namespace Recognition
                 var execWhenRecognized = toBeExecuted.ExecuteOnRecognize.Value;
                 // The third item records whether Execute already ran, so OnGestureEnded only calls
                 // OnEnd for it.
-                pending = (toBeExecuted, j, execWhenRecognized);
+                pending = (toBeExecuted, path, execWhenRecognized);
 
                 if (execWhenRecognized)
                 {
                     logger.Debug(StringTable.Text158(), toBeExecuted);
-                    intentExecute?.Invoke((toBeExecuted, j));
-                    toBeExecuted.Command.Value?.Execute(toBeExecuted, j, targetQuery, platform.Locator, targetMode);
+                    intentExecute?.Invoke((toBeExecuted, path));
+                    toBeExecuted.Command.Value?.Execute(toBeExecuted, path, targetQuery, platform.Locator, targetMode);
 
-                    if(j.Last() is global::App.ModifierTrigger pt1)
+                    if(path.Last() is global::App.ModifierTrigger pt1)
                         pt1.EatsLaterKeys = true;
 
                     recognizer.builder.SetLocked(true);
@@ -417,25 +417,25 @@ namespace Recognition
             }
         }
 
-        public void AppendNearbyGestures(GesturePath j, GesturePath k)
+        public void AppendNearbyGestures(GesturePath path, GesturePath newPath)
         {
-            var procedures = platform.CurrentItem.Value.AllTargets();
-            // Copies k into the gesture of every other intent lying within ProximityTolerance of
-            // j.
-            foreach (var result in FindNearbyIntents(procedures, j, ProximityTolerance))
+            var targets = platform.CurrentItem.Value.AllTargets();
+            // Copies newPath into the gesture of every other intent lying within
+            // ProximityTolerance of path.
+            foreach (var result in FindNearbyIntents(targets, path, ProximityTolerance))
             {
                 var intent = result.intent;
                 logger.Debug(StringTable.Text167(), intent);
-                k.CopyTo(intent.Gesture);
+                newPath.CopyTo(intent.Gesture);
             }
         }
 
-        public IEnumerable<(GestureGroup process, GestureIntent intent, double distance)> FindNearbyIntents(
-            IEnumerable<GestureGroup> procedures, GesturePath gesture, double threshold)
+        public IEnumerable<(GestureGroup target, GestureIntent intent, double distance)> FindNearbyIntents(
+            IEnumerable<GestureGroup> targets, GesturePath gesture, double threshold)
         {
-            foreach (var proc in procedures)
+            foreach (var target in targets)
             {
-                var intents = proc.Intents;
+                var intents = target.Intents;
                 foreach (var intent in intents)
                 {
                     // Skips the intent that owns this exact path instance. Equal shapes held in
@@ -447,19 +447,19 @@ namespace Recognition
                     // lazily per enumeration.
                     if (dist >= threshold)
                         continue;
-                    yield return (proc, intent, dist);
+                    yield return (target, intent, dist);
                 }
             }
         }
 
-        bool OnKeyDown(TypedId msg)
+        bool OnKeyDown(TypedId key)
         {
             var command = pending?.intent?.Command.Value;
             // Keys reach the command only after it has executed. Primary means not consumed,
             // Secondary and Tertiary mean consumed, and any other value falls through to false.
             if (command != null && pending.Value.ExecutionCalled)
             {
-                switch (command.OnKeyDown(msg))
+                switch (command.OnKeyDown(key))
                 {
                     case ShellRegion.Primary: return false;
                     case ShellRegion.Tertiary: return true;
