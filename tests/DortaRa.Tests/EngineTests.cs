@@ -74,7 +74,7 @@ public class EngineTests
     {
         public bool Hit(Vec2 pos)
         {
-            Tracker.Update(new Vec4(0, 0, 1920, 1080), pos, out Tolerance);
+            Tracker.Update(new Vec4(0, 0, 1920, 1080), pos, out CurrentDistance);
             return CornerFilter?.Invoke(Tracker.Current, pos) ?? false;
         }
     }

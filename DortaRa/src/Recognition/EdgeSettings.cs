@@ -11,18 +11,18 @@ namespace Recognition
     internal abstract class EdgeSettings
     {
         public Func<RectEdgeCorner, Vec2, bool> CornerFilter;
-        public Action<RectEdgeCorner, Vec2, double> CornerPressed;
+        public Action<RectEdgeCorner, Vec2, double> CornerLeft;
         public Action<RectEdge, Vec2> EdgeSwiped;
-        public double Tolerance;
+        public double CurrentDistance;
 
         public bool GetIsEnabled() => isEnabled;
         public void SetIsEnabled(bool value) => isEnabled = value;
 
-        public double GetEdgeThreshold() => Tracker.HitDistance;
-        public void SetEdgeThreshold(double value) => Tracker.HitDistance = value;
+        public double GetHitDistance() => Tracker.HitDistance;
+        public void SetHitDistance(double value) => Tracker.HitDistance = value;
 
-        public double GetCornerThreshold() => Tracker.EdgeLeaveDistance;
-        public void SetCornerThreshold(double value) => Tracker.EdgeLeaveDistance = value;
+        public double GetEdgeLeaveDistance() => Tracker.EdgeLeaveDistance;
+        public void SetEdgeLeaveDistance(double value) => Tracker.EdgeLeaveDistance = value;
 
         public RectEdgeCorner GetCurrentCorner() => Tracker.Current;
 

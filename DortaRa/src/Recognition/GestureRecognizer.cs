@@ -59,7 +59,7 @@ namespace Recognition
             Keys().PointHeld += OnPointHeld;
             Buttons().Moved += OnMoved;
             Buttons().Released += OnReleased;
-            Edges().CornerPressed += OnCornerPressed;
+            Edges().CornerLeft += OnCornerLeft;
             Edges().EdgeSwiped += OnEdgeSwiped;
             Keys().PointMoved += OnPointMoved;
         }
@@ -246,7 +246,7 @@ namespace Recognition
             builder.Reset(false);
         }
 
-        void OnCornerPressed(RectEdgeCorner corner, Vec2 pos, double progress)
+        void OnCornerLeft(RectEdgeCorner corner, Vec2 pos, double distance)
         {
             logger.Debug(Resources.StringTable.Text149(), corner, state);
             lastCornerHover = (DateTime.UtcNow, corner);
@@ -258,8 +258,8 @@ namespace Recognition
             }
             if (state != TrackState.Edge) return;
 
-            // Edges are compared with the corner threshold and corners with the edge threshold.
-            if (progress < (corner.IsEdge() ? Edges().GetCornerThreshold() : Edges().GetEdgeThreshold()))
+            // Edges are compared with the edge leave distance and corners with the hit distance.
+            if (distance < (corner.IsEdge() ? Edges().GetEdgeLeaveDistance() : Edges().GetHitDistance()))
             {
                 logger.Debug(Resources.StringTable.Text150());
                 builder.Reset(true);

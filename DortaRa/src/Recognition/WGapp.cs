@@ -522,7 +522,7 @@ namespace Automation
 			if (tempRect.IsEmpty)
 				return;
 			Tracker.Update(new Vec4( tempRect.X, tempRect.Y, tempRect.Width, tempRect.Height), cursor.XY(), out dist);
-			Tolerance = dist;
+			CurrentDistance = dist;
 
 			if(GetIsLocked()) return;
 			var edge = GetCurrentCorner();
@@ -531,7 +531,7 @@ namespace Automation
 				// Leaving an edge or corner reports the old one and deactivates swiping.
 				if(lastEdge.HasValue())
 				{
-                    CornerPressed?.Invoke(lastEdge, cursor.XY(), dist);
+                    CornerLeft?.Invoke(lastEdge, cursor.XY(), dist);
                     edgeActive = false;
 				}
 
