@@ -367,8 +367,8 @@ namespace Recognition
                 return false;
             }
 
-            // A true result from IsAllowed rejects the gesture.
-            if (CurrentSet.Value.IsAllowed(e.Item1))
+            // A true result from MatchesNoTrigger rejects the gesture.
+            if (CurrentSet.Value.MatchesNoTrigger(e.Item1))
             {
                 logger.Trace(StringTable.Text162(), e.Item1);
                 return false;

@@ -80,7 +80,7 @@ namespace Recognition
         /// Returns false as soon as any enabled trigger of any target matches the input exactly
         /// (distance 0). Disabled triggers are ignored.
         /// </summary>
-        public bool IsAllowed(GesturePath input)
+        public bool MatchesNoTrigger(GesturePath input)
         {
             //Each SpecialTargets
             foreach (var special in Specials)
@@ -109,17 +109,17 @@ namespace Recognition
         }
 
         /// <summary>
-        /// Every group that lists violatingTarget as a child adds its intents whose gesture starts
+        /// Every group that lists childId as a child adds its intents whose gesture starts
         /// with the input. The first exact trigger hit, in group order, is returned. Later groups
         /// still add intents but cannot replace that hit.
         /// </summary>
-        public TriggerDef? ResolveGroup(GesturePath input, Guid violatingTarget,
+        public TriggerDef? ResolveGroup(GesturePath input, Guid childId,
                                        List<(GestureIntent intent, GestureGroup target)> output)
         {
             TriggerDef? hit = null;
             foreach (var group in Groups)
             {
-                if (group.Children.Contains(violatingTarget))
+                if (group.Children.Contains(childId))
                 {
                     foreach (var intent in group.Intents)
                         if (intent.Gesture.StartsWith(input))
@@ -135,15 +135,15 @@ namespace Recognition
 
         /// <summary>
         /// Intents are collected from the special target, its groups, the app target, its groups
-        /// and General, in that order. The first exact trigger hit wins. With a null cursor only
+        /// and General, in that order. The first exact trigger hit wins. With a null hit tester only
         /// General is consulted. Returns true when any trigger matched.
         /// </summary>
-        public bool Resolve(IHitTester? cursor, GesturePath input, in TargetQuery query,
+        public bool Resolve(IHitTester? hitTester, GesturePath input, in TargetQuery query,
                                    List<(GestureIntent intent, GestureGroup target)> outputIntents,
                                    out TriggerDef? hitted)
         {
-            var app     = cursor?.HitApp(query,     Apps);
-            var special = cursor?.HitSpecial(query, Specials);
+            var app     = hitTester?.HitApp(query,     Apps);
+            var special = hitTester?.HitSpecial(query, Specials);
 
             hitted = null;
             if (special != null)
@@ -170,8 +170,8 @@ namespace Recognition
                 {
                     // App groups always run, so their intents are added even after a hit. Any
                     // earlier hit is kept.
-                    var maybeIntents = ResolveGroup(input, app.Id, outputIntents);
-                    hitted ??= maybeIntents;
+                    var groupHit = ResolveGroup(input, app.Id, outputIntents);
+                    hitted ??= groupHit;
                 }
             }
 
