@@ -17,32 +17,32 @@ namespace Recognition
         internal const uint SmallIconFlag = 0x0000_0001;
         const uint UseFileAttributesFlag = 0x0000_0010;
 
-        public static Icon? GetIcon( string aa, ShellIconSize ab )
+        public static Icon? GetIcon( string path, ShellIconSize flags )
         {
-            var ac = new ShellFileInfo();
+            var info = new ShellFileInfo();
             // The return value is ignored; failure is detected only by a zero icon handle, which
             // makes the method return null.
-            NativeMethods.SHGetFileInfo( aa, ( uint )0, ref ac, ( uint )Marshal.SizeOf( ac ), ab );
+            NativeMethods.SHGetFileInfo( path, 0, ref info, ( uint )Marshal.SizeOf( info ), flags );
 
-            Icon? ad = null;
+            Icon? icon = null;
 
-            if( ac.IconHandle != IntPtr.Zero )
+            if( info.IconHandle != IntPtr.Zero )
             {
                 // Clone so the returned Icon owns its own handle; the shell-allocated handle is
                 // then destroyed, so the caller never has to free it.
-                ad = ( Icon )Icon.FromHandle( ac.IconHandle ).Clone();
-                NativeMethods.DestroyIcon( ac.IconHandle );
+                icon = ( Icon )Icon.FromHandle( info.IconHandle ).Clone();
+                NativeMethods.DestroyIcon( info.IconHandle );
             }
-            return ad;
+            return icon;
         }
 
-        public static Icon? GetFileTypeIcon( string aa, ShellIconSize
-            ab )
+        public static Icon? GetFileTypeIcon( string path, ShellIconSize
+            flags )
         {
             // With this flag the shell works from the name alone, so the path need not exist and a
             // bare extension can be passed.
-            ab |= ( ShellIconSize )UseFileAttributesFlag;
-            return GetIcon( aa, ab );
+            flags |= ( ShellIconSize )UseFileAttributesFlag;
+            return GetIcon( path, flags );
         }
 
         class NativeMethods
