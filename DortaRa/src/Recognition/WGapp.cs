@@ -209,14 +209,14 @@ namespace Automation {
 				OnWheel(ref ctx);
 				return;
 			}
-			if (ctx.EventData.TryGetPress(out (long, bool) ab))
+			if (ctx.EventData.TryGetPress(out (long, bool) button))
 			{
-				OnPress(ref ctx, (TypedId)ab);
+				OnPress(ref ctx, (TypedId)button);
 				return;
 			}
-			if (ctx.EventData.TryGetRelease(out ab))
+			if (ctx.EventData.TryGetRelease(out button))
 			{
-				OnRelease(ref ctx, (TypedId)ab);
+				OnRelease(ref ctx, (TypedId)button);
 				return;
 			}
 		}
@@ -546,13 +546,13 @@ namespace Automation
 				}
 			}
 			else
-			if( edgeActive && edge.AsEdge( out var the) && p.TryGetMove(out POINT _))
+			if( edgeActive && edge.AsEdge( out var side) && p.TryGetMove(out POINT _))
 			{
 				// Only movement parallel to the edge counts. On the top edge, going from x 100 to
 				// 125 gives 25 > 20 and fires a swipe, and the swipe point moves with it.
 				var tollerance = 20;
 				double which;
-				switch (the)
+				switch (side)
 				{
 					case RectEdge.Top: which = cursor.x - lastSwipePoint.X; break;
 					case RectEdge.Right: which = cursor.y - lastSwipePoint.Y; break;
@@ -563,7 +563,7 @@ namespace Automation
 
 				if (Math.Abs(which) > tollerance)
 				{
-					EdgeSwiped?.Invoke(the, cursor.XY());
+					EdgeSwiped?.Invoke(side, cursor.XY());
 					lastSwipePoint = cursor.XY();
 				}
 			}
@@ -604,9 +604,9 @@ namespace Automation {
 
 			ref var gest = ref c.EventData;
 
-			if (gest.TryGetMove(out POINT aa))
+			if (gest.TryGetMove(out POINT point))
 			{
-				PointMoved?.Invoke(aa.XY());
+				PointMoved?.Invoke(point.XY());
 			}
 			else
 			if (gest.TryGetWheel(out (long, long) wheel))
@@ -695,10 +695,10 @@ namespace Automation
 
 		private List<string> knownPaths = new List<string>( 32 );
 
-		SpecialTarget? IHitTester.HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> b) => FindSpecialTarget(in query, b);
+		SpecialTarget? IHitTester.HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => FindSpecialTarget(in query, targets);
 		
 
-		AppTarget? IHitTester.HitApp(in TargetQuery query, IReadOnlyList<AppTarget> b) => FindAppTarget(in query, b);
+		AppTarget? IHitTester.HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => FindAppTarget(in query, targets);
 
         public TargetResolver( )
 		{
@@ -706,17 +706,17 @@ namespace Automation
 		}
 
 
-        public AppTarget? FindAppTarget( in TargetQuery query, IReadOnlyList<AppTarget> b)
+        public AppTarget? FindAppTarget( in TargetQuery query, IReadOnlyList<AppTarget> targets)
 		{
             // The two collections persist across calls and are handed to the matcher each time. A
             // null or empty match yields no target.
-            if(WindowUtilities.TryMatchProcessName((int)query.Pid, knownPaths, processNames) is { } nDict && !string.IsNullOrEmpty(nDict.Item2))
+            if(WindowUtilities.TryMatchProcessName((int)query.Pid, knownPaths, processNames) is { } match && !string.IsNullOrEmpty(match.Item2))
             {
                 // Searched from the end so the last matching target in the list wins.
-                for (var i = b.Count - 1; i >= 0; i--)
+                for (var i = targets.Count - 1; i >= 0; i--)
                 {
-                    var v = b[i];
-                    if(v is PathTarget y && y.Path.Value == nDict.Item2)
+                    var v = targets[i];
+                    if(v is PathTarget y && y.Path.Value == match.Item2)
                         return v;
                 }
             }
@@ -724,12 +724,12 @@ namespace Automation
 			return null;
 		}
 
-		public SpecialTarget? FindSpecialTarget( in TargetQuery query, IReadOnlyList<SpecialTarget> b)
+		public SpecialTarget? FindSpecialTarget( in TargetQuery query, IReadOnlyList<SpecialTarget> targets)
 		{
 			// The first special target in list order that matches the window wins.
-			for( int i=0; i<b.Count;i++)
+			for( int i=0; i<targets.Count;i++)
 			{
-				var s = b[i];
+				var s = targets[i];
 				if (s is WinDesktopTarget && WindowUtilities.IsDesktopWindow(new IntPtr(query.WinId)))
 					return s;
 				if (s is WinTaskbarTarget && WindowUtilities.MatchesTaskbarClass(new IntPtr(query.WinId)))
