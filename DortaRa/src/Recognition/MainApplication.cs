@@ -89,7 +89,7 @@ class MainApplication : System.Windows.Application
         // reach the crash path.
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
         DispatcherUnhandledException += OnDispatcherUnhandledException;
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskExceptionOnUnobservedTaskException;
+        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         
         var args = Environment.GetCommandLineArgs();
        
@@ -201,7 +201,7 @@ class MainApplication : System.Windows.Application
         SettingsStorage.LoadSelection(null, null);
         log.Info(StringTable.Text213(), SelectionTracker.Instance().User.Value, SelectionTracker.Instance().IsValid.Value);
         
-        // The factory is set before gestures are read, because the fallback DefaultTriggers
+        // The factory is set before gestures are read, because the fallback DefaultGestures
         // creates an AppTarget.
         AppTarget.factory = PathTarget.Create2;
         // Migration runs before settings are loaded because it copies the previous version's
@@ -384,7 +384,7 @@ class MainApplication : System.Windows.Application
         }
         
         _prefWin = new PrefWindow();
-        _prefWin.Closed += showMainWindowClosed;
+        _prefWin.Closed += onPrefWindowClosed;
         _prefWin.ActivePage = page;
         _prefWin.Show();
         _prefWin.Activate();
@@ -427,7 +427,7 @@ class MainApplication : System.Windows.Application
         overlay.Debug = GetDebugLogging();
         _overlay = overlay;
 
-        viewModel.CurrentItem.Subscribe(handleSettingsSaved);
+        viewModel.CurrentItem.Subscribe(onGesturesChanged);
     }
 
     void onInputHookFailed(object sender, EventArgs e)
@@ -441,7 +441,7 @@ class MainApplication : System.Windows.Application
         }
     }
 
-    GestureSet DefaultTriggers()
+    GestureSet DefaultGestures()
     {
         var c = GestureSet.Create();
         addUiTriggers(c);
@@ -524,7 +524,7 @@ class MainApplication : System.Windows.Application
     void StartAdminPipe()
     {
         // As a background thread, it does not keep the process alive after shutdown.
-        _adminPipe = new Thread(WgLogWatcher){IsBackground = true};
+        _adminPipe = new Thread(ListenAdminPipe){IsBackground = true};
         _adminPipe.Start();
     }
 
@@ -821,7 +821,7 @@ class MainApplication : System.Windows.Application
         catch (Exception e)
         {
             log.Error(StringTable.Text241(), e);
-            return DefaultTriggers();
+            return DefaultGestures();
         }
     }
 
@@ -909,7 +909,7 @@ class MainApplication : System.Windows.Application
         doHandleUnhandledException(StringTable.Text250(), e.Exception);
     }
     
-    void OnUnobservedTaskExceptionOnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+    void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
     {
         doHandleUnhandledException(StringTable.Text251(), e.Exception);
     }
@@ -995,7 +995,7 @@ class MainApplication : System.Windows.Application
         Environment.Exit(-1);
     }
         
-    void showMainWindowClosed(object sender, EventArgs e)
+    void onPrefWindowClosed(object sender, EventArgs e)
     {
         // Clearing the field makes the next ShowPrefWindow create a new window. All settings are
         // saved when the window closes.
@@ -1011,7 +1011,7 @@ class MainApplication : System.Windows.Application
         });
     }
         
-    void handleSettingsSaved(GestureSet settings)
+    void onGesturesChanged(GestureSet settings)
     {
         EnsureSpecialTargets(settings);
     }
@@ -1022,7 +1022,7 @@ class MainApplication : System.Windows.Application
     /// current wait. Each pass creates a fresh server stream because a pipe instance serves a
     /// single client.
     /// </summary>
-    private void WgLogWatcher()
+    private void ListenAdminPipe()
     {
         while (_mutex != null)
         {
