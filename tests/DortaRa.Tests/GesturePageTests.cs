@@ -47,7 +47,7 @@ public class GesturePageTests
     public GesturePageTests()
     {
         // As MainApplication.InitWg sets them up.
-        AppTarget.factory = PathTarget.Create2;
+        AppTarget.factory = PathTarget.FromPath;
         var types = CommandRegistry.Instance().CommandTypes();
         if (!types.Contains(typeof(FirstCommand)))
             types.InsertRange(0, new[] { typeof(FirstCommand), typeof(SecondCommand) });

@@ -32,7 +32,7 @@ public class SettingsTests
     public void GesturesComeBackAsTheirOwnTypesAndStillMatchADrawnPath()
     {
         var set = GestureSet.Create();
-        var app = PathTarget.Create2("editor.exe", "Editor");
+        var app = PathTarget.FromPath("editor.exe", "Editor");
         set.Apps.Add(app);
         var desktop = WinDesktopTarget.Create();
         set.Specials.Add(desktop);

@@ -203,7 +203,7 @@ class MainApplication : System.Windows.Application
         
         // The factory is set before gestures are read, because the fallback DefaultGestures
         // creates an AppTarget.
-        AppTarget.factory = PathTarget.Create2;
+        AppTarget.factory = PathTarget.FromPath;
         // Migration runs before settings are loaded because it copies the previous version's
         // config, or creates it from the default resource, and LoadAppSettings reads that file.
         MigrateSettings();

@@ -90,7 +90,7 @@ namespace Automation {
 					Name.Value = y.Name.Value;
 			}
 		}
-		public static string Create( string path,  string title)
+		public static string GetTitle( string path,  string title)
 		{
 			if (System.IO.Path.IsPathRooted(path))
 			{
@@ -117,9 +117,9 @@ namespace Automation {
 			return title;
 		}
 		
-		public static PathTarget Create2( string path,  string title = "")
+		public static PathTarget FromPath( string path,  string title = "")
 		{
-			title = PathTarget.Create(path, title);
+			title = PathTarget.GetTitle(path, title);
 			return new PathTarget(path)
 			{
 				Name = { Value = title },

@@ -105,7 +105,7 @@ namespace DortaRa.WGApp.Views
             // none; an unchanged path does nothing.
             if(path != target.Path.Value)
             {
-                var newTarget = AppTarget.Create(path, PathTarget.Create(path, name ?? target.Name.Value));
+                var newTarget = AppTarget.Create(path, PathTarget.GetTitle(path, name ?? target.Name.Value));
                 object ancestor = Vm.Context;
                 // Climbs the Context chain to the first TargetListViewModel, which performs the
                 // move; without one nothing happens.
