@@ -17,7 +17,7 @@ namespace Recognition
         private bool isActive;
         private TypedId? anchor;
 
-        public abstract void ApplyAnchor(TypedId? e);
+        public abstract void ApplyAnchor(TypedId? anchor);
         public abstract void Reset();
 
         public abstract void OnActiveChanged();

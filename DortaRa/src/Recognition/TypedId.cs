@@ -37,7 +37,7 @@ readonly struct TypedId : IEquatable<TypedId>
     public static TypedId CreateFirst(long times) => new TypedId(FirstCategory, times);
     public static TypedId CreateSecond(long times) => new TypedId(SecondCategory, times);
     public static TypedId CreateThird(long times) => new TypedId(ThirdCategory, times);
-    public static TypedId CreateFourth(long func) => new TypedId(FourthCategory, func);
+    public static TypedId CreateFourth(long times) => new TypedId(FourthCategory, times);
 
     public static string Format(TypedId v)
     {
