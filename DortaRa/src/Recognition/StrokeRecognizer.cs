@@ -74,18 +74,18 @@ namespace Recognition
 			if (notify) Validate();
 		}
 
-		public void AddCorner(RectEdgeCorner edgeCorner, Vec2 Center, bool TriggerHitTest = false)
+		public void AddCorner(RectEdgeCorner edgeCorner, Vec2 position, bool notify = false)
 		{
 			// A full sequence ignores the corner, even though it would have reset.
 			if (items.Count >= MaxItems) return;
 
 			// A corner always starts a fresh sequence, so it becomes the only item.
 			if (items.Count > 0) Reset();
-			lastPoint = Center;
+			lastPoint = position;
 			var corner = cornerPool.Get();
 			corner.EdgeCorner = edgeCorner;
 			items.Add(corner);
-			if(TriggerHitTest) Validate();
+			if(notify) Validate();
 		}
 
 		public void AddKey(TypedId keyData, Vec2 position, bool notify=false)
