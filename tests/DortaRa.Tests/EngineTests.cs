@@ -63,9 +63,9 @@ public class EngineTests
     {
         public bool Step(TypedId key, Vec2 pos)
         {
-            var claimed = PointFilter?.Invoke(key, pos) ?? false;
+            var claimed = KeyFilter?.Invoke(key, pos) ?? false;
             if (claimed)
-                PointHeld?.Invoke(key);
+                KeyHeld?.Invoke(key);
             return claimed;
         }
     }

@@ -55,8 +55,8 @@ namespace Recognition
 
             Buttons().Pressed += OnPressed;
             Edges().CornerFilter += OnCornerFilter;
-            Keys().PointFilter += OnPointFilter;
-            Keys().PointHeld += OnPointHeld;
+            Keys().KeyFilter += OnKeyFilter;
+            Keys().KeyHeld += OnKeyHeld;
             Buttons().Moved += OnMoved;
             Buttons().Released += OnReleased;
             Edges().CornerLeft += OnCornerLeft;
@@ -153,7 +153,7 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointFilter(TypedId key, Vec2 pos)
+        bool OnKeyFilter(TypedId key, Vec2 pos)
         {
             logger.Debug(Resources.StringTable.Text142(), key, state);
             // Steps are claimed only during a gesture and when IgnoreKey does not exclude them.
@@ -207,7 +207,7 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointHeld(TypedId key)
+        bool OnKeyHeld(TypedId key)
         {
             logger.Debug(Resources.StringTable.Text145(), key, state);
             if (state.HasValue)

@@ -9,8 +9,8 @@ namespace Recognition
     /// </summary>
     internal abstract class StrokeCallbacks
     {
-        public Func<TypedId, Vec2, bool> PointFilter;
-        public Func<TypedId, bool> PointHeld;
+        public Func<TypedId, Vec2, bool> KeyFilter;
+        public Func<TypedId, bool> KeyHeld;
         public Action<Vec2> PointMoved;
     }
 }

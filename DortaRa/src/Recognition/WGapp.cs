@@ -652,17 +652,17 @@ namespace Automation {
 				
 				if (ret.Let(out var realRet))
 				{
-					if(base.PointFilter?.Invoke(realRet, gest.Location.XY())??false)
+					if(base.KeyFilter?.Invoke(realRet, gest.Location.XY())??false)
 					{
 						c.Block();
-						PointHeld?.Invoke(realRet);
+						KeyHeld?.Invoke(realRet);
                     }
 				}
 			}
 			else
 			if (gest.TryGetPress(out (long, bool) pressed))
 			{
-				if(base.PointFilter?.Invoke( (TypedId)pressed, gest.Location.XY()) ?? false)
+				if(base.KeyFilter?.Invoke( (TypedId)pressed, gest.Location.XY()) ?? false)
 				{
 					Log.Trace(StringTable.Text500(), pressed);
 
@@ -673,9 +673,9 @@ namespace Automation {
 			else
 			if (gest.TryGetRelease(out (long, bool) released))
 			{
-				// PointHeld is raised for every release, but the release is only swallowed if this
+				// KeyHeld is raised for every release, but the release is only swallowed if this
 				// recognizer swallowed the matching press.
-				var handling = PointHeld?.Invoke((TypedId)released) ?? false;
+				var handling = KeyHeld?.Invoke((TypedId)released) ?? false;
 				if (pressedKeys.Remove((TypedId)released) && handling)
 				{
 					c.Block();
