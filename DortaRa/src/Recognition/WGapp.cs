@@ -234,7 +234,7 @@ namespace Automation {
             var loc = pressEvent.Value.Location;
 			var invoked = Pressed?.Invoked(this, PressedArgs.Reset(anchor, loc.XY())).ShouldStart ?? false;
 			SetIsActive(invoked);
-			var lastInvoked = PressedArgs.Swallowed;
+			var swallowed = PressedArgs.Swallowed;
 			if(!GetIsActive())
 				OnActiveChanged();
 
@@ -246,7 +246,7 @@ namespace Automation {
 			}
 			// DateTime.MaxValue means the waving timer is off; it only starts when the press
 			// became active without the hold flag.
-			wavingSince = (GetIsActive() && !lastInvoked) ? DateTime.UtcNow : DateTime.MaxValue;
+			wavingSince = (GetIsActive() && !swallowed) ? DateTime.UtcNow : DateTime.MaxValue;
         }
 		
 		public override void Reset( )
@@ -424,8 +424,7 @@ namespace Automation {
 				}
 			}
 
-			var ret = wavingTimeout > 0 && DateTime.UtcNow - wavingSince > TimeSpan.FromMilliseconds(wavingTimeout);
-			return ret;
+			return wavingTimeout > 0 && DateTime.UtcNow - wavingSince > TimeSpan.FromMilliseconds(wavingTimeout);
 		}
 
 		private void OnMove( ref HookContext ctx, POINT point)
