@@ -16,7 +16,7 @@ namespace Recognition
         public Guid Id => _id;
 
         [System.Reflection.Obfuscation(Exclude = true)]
-        public RxProp<string> Name { get; } = new("".ToString());
+        public RxProp<string> Name { get; } = new("");
 
         [System.Reflection.Obfuscation(Exclude = true)]
         private readonly RxList<GestureIntent> _intents;
@@ -32,7 +32,7 @@ namespace Recognition
         /// <summary>
         /// Gives a fresh id, an empty name and new empty lists.
         /// </summary>
-        protected GestureGroup() : this(Guid.NewGuid(), "".ToString(), new(), new()){}
+        protected GestureGroup() : this(Guid.NewGuid(), "", new(), new()){}
         /// <summary>
         /// The lists passed in are stored as given and become Intents and Triggers.
         /// </summary>

@@ -22,11 +22,7 @@ namespace Recognition
         private GestureSet() : this(GeneralConfig.Create(), new(), new(), new()) { }
         public GestureSet([System.Reflection.Obfuscation(Exclude = true)] GeneralConfig general, [System.Reflection.Obfuscation(Exclude = true)] RxList<TargetGroup> groups, [System.Reflection.Obfuscation(Exclude = true)] RxList<AppTarget> apps, [System.Reflection.Obfuscation(Exclude = true)] RxList<SpecialTarget> specials)
         {
-            var _general = general;
-            var _groups = groups;
-            var _apps = apps;
-            var _specials = specials;
-            (General, Groups, Apps, Specials) = (_general, _groups, _apps, _specials);
+            (General, Groups, Apps, Specials) = (general, groups, apps, specials);
 
             // After any change to Apps or Specials, group children are pruned so they only refer
             // to existing targets.
