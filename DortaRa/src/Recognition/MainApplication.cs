@@ -122,13 +122,13 @@ class MainApplication : System.Windows.Application
 
     void InitializeInstance(StartupEventArgs e)
     {
-        bool hr;
-        // The second argument, true, requests ownership at creation. hr is false when another
+        bool createdNew;
+        // The second argument, true, requests ownership at creation. createdNew is false when another
         // process already holds the name, and then this launch forwards its first argument, or
         // Text200 when it has none, to that instance's pipe and exits. Launching again with no
         // arguments therefore opens the running instance's preferences.
-        _mutex = new Mutex(true, StringTable.Text199(), out hr);
-        if (!hr)
+        _mutex = new Mutex(true, StringTable.Text199(), out createdNew);
+        if (!createdNew)
         {
             var msg = e.Args.FirstOrDefault() ?? StringTable.Text200();
             WriteAdminPipeMessage(msg);
