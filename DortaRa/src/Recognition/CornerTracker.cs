@@ -25,12 +25,12 @@ class CornerTracker {
 
         // Sides are tried in the order top, bottom, right, left, and the first that enters or
         // leaves stops the rest. distance is the nearest side's distance on a change, otherwise 0.
-        _ = test(_top, _l, _r, out min) || test(_bot, _l, _r, out min) || test(_r, _top, _bot, out min) || test(_l, _top, _bot, out min);
+        _ = TryEnterOrLeave(_top, _l, _r, out min) || TryEnterOrLeave(_bot, _l, _r, out min) || TryEnterOrLeave(_r, _top, _bot, out min) || TryEnterOrLeave(_l, _top, _bot, out min);
 
         distance = min;
     }
 
-    bool test((double dist, RectEdge edge)  target, (double dist, RectEdge edge) a, (double dist, RectEdge edge) b, out double minDistToEdge) {
+    bool TryEnterOrLeave((double dist, RectEdge edge)  target, (double dist, RectEdge edge) a, (double dist, RectEdge edge) b, out double minDistToEdge) {
          var (dt, et) = target;
          var (da, ea) = a;
          var (db, eb) = b;
