@@ -21,7 +21,7 @@ public class EngineTests
         public bool Press(TypedId key, Vec2 pos)
         {
             pressPos = pos;
-            if (GetRecentPoints().Contains(key))
+            if (GetTriggerKeys().Contains(key))
                 ApplyAnchor(key);
             return GetIsActive();
         }
@@ -63,9 +63,9 @@ public class EngineTests
     {
         public bool Step(TypedId key, Vec2 pos)
         {
-            var claimed = PointFilter?.Invoke(key, pos) ?? false;
+            var claimed = KeyFilter?.Invoke(key, pos) ?? false;
             if (claimed)
-                PointHeld?.Invoke(key);
+                KeyHeld?.Invoke(key);
             return claimed;
         }
     }
@@ -74,7 +74,7 @@ public class EngineTests
     {
         public bool Hit(Vec2 pos)
         {
-            Tracker.Update(new Vec4(0, 0, 1920, 1080), pos, out Tolerance);
+            Tracker.Update(new Vec4(0, 0, 1920, 1080), pos, out CurrentDistance);
             return CornerFilter?.Invoke(Tracker.Current, pos) ?? false;
         }
     }
@@ -102,13 +102,13 @@ public class EngineTests
             triggers.Add(new TriggerDef(new GesturePath { new EdgeCornerTarget(RectEdge.Left), new NoModifiers(false) }, true));
 
             var recognizer = new GestureRecognizer(Buttons, Wheel, Edges);
-            recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L) });
+            recognizer.Buttons().GetTriggerKeys().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L) });
             Host = new AppHost(new ItemViewModel
             {
                 CurrentItem = new RxProp<GestureSet>(Set),
-                Profile = recognizer,
-                Preferences = new Locator(),
-                Session = Windows
+                Recognizer = recognizer,
+                Locator = new Locator(),
+                HitTester = Windows
             });
             Host.FallbackMode = TargetMode.UnderCursor;
         }

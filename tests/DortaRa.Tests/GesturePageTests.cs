@@ -47,14 +47,14 @@ public class GesturePageTests
     public GesturePageTests()
     {
         // As MainApplication.InitWg sets them up.
-        AppTarget.factory = PathTarget.Create2;
+        AppTarget.factory = PathTarget.FromPath;
         var types = CommandRegistry.Instance().CommandTypes();
         if (!types.Contains(typeof(FirstCommand)))
             types.InsertRange(0, new[] { typeof(FirstCommand), typeof(SecondCommand) });
         new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(set),
-            Profile = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
+            Recognizer = new GestureRecognizer(new NoButtons(), new NoWheel(), new NoEdges()),
         });
     }
 

@@ -61,13 +61,13 @@ public class StartTests
         set.General.Intents.Add(new GestureIntent("intent", false, new GesturePath { new ModifierTrigger(TypedId.FirstOne), segment }, command, false));
 
         var buttons = new Buttons();
-        buttons.GetRecentPoints().Add(TypedId.FirstOne);
+        buttons.GetTriggerKeys().Add(TypedId.FirstOne);
         var host = new AppHost(new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(set),
-            Profile = new GestureRecognizer(buttons, new NoWheel(), new NoEdges()),
-            Preferences = new Locator(),
-            Session = new HitTester()
+            Recognizer = new GestureRecognizer(buttons, new NoWheel(), new NoEdges()),
+            Locator = new Locator(),
+            HitTester = new HitTester()
         });
         var tray = new StatusIconViewModel(host, false);
         var told = new List<string>();

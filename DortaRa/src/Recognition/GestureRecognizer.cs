@@ -13,9 +13,9 @@ namespace Recognition
     /// </summary>
     internal class GestureRecognizer
     {
-        private readonly RecognizerBase settings;
+        private readonly RecognizerBase buttons;
         private readonly EdgeSettings edges;
-        private readonly StrokeCallbacks strokes;
+        private readonly StrokeCallbacks keys;
 
         public TimeSpan DebounceInterval = TimeSpan.FromMilliseconds(100);
         private DateTime lastDebounce;
@@ -28,11 +28,11 @@ namespace Recognition
         /// </summary>
         private event Func<GesturePath, bool, bool> gestureCompleted;
 
-        public RecognizerBase Settings() => settings;
+        public RecognizerBase Buttons() => buttons;
 
         public EdgeSettings Edges() => edges;
 
-        public StrokeCallbacks Strokes() => strokes;
+        public StrokeCallbacks Keys() => keys;
 
         public Func<(GesturePath, Vec2, bool), bool> AcceptFilter { private get; set; }
         public Func<TypedId, bool> IgnoreKey { private get; set; }
@@ -42,29 +42,26 @@ namespace Recognition
 
         public void RemoveGestureCompletedHandler(Func<GesturePath, bool, bool> handler) => gestureCompleted -= handler;
 
-        /// <summary>
-        /// Despite the name, this reads and writes the builder's tolerance.
-        /// </summary>
-        public int GetBuilderCount() => builder.GetTolerance();
+        public int GetStrokeTolerance() => builder.GetTolerance();
 
-        public void SetBuilderCount(int value) => builder.SetTolerance(value);
+        public void SetStrokeTolerance(int value) => builder.SetTolerance(value);
 
-        public GestureRecognizer(RecognizerBase settings, StrokeCallbacks strokes, EdgeSettings edges)
+        public GestureRecognizer(RecognizerBase buttons, StrokeCallbacks keys, EdgeSettings edges)
         {
             this.edges = edges;
-            this.settings = settings;
-            this.strokes = strokes;
+            this.buttons = buttons;
+            this.keys = keys;
             builder = new StrokeRecognizer();
 
-            Settings().Pressed += OnPressed;
+            Buttons().Pressed += OnPressed;
             Edges().CornerFilter += OnCornerFilter;
-            Strokes().PointFilter += OnPointFilter;
-            Strokes().PointHeld += OnPointHeld;
-            Settings().Moved += OnMoved;
-            Settings().Released += OnReleased;
-            Edges().CornerPressed += OnCornerPressed;
+            Keys().KeyFilter += OnKeyFilter;
+            Keys().KeyHeld += OnKeyHeld;
+            Buttons().Moved += OnMoved;
+            Buttons().Released += OnReleased;
+            Edges().CornerLeft += OnCornerLeft;
             Edges().EdgeSwiped += OnEdgeSwiped;
-            Strokes().PointMoved += OnPointMoved;
+            Keys().PointMoved += OnPointMoved;
         }
 
         void OnPressed(object sender, GestureEventArgs e)
@@ -156,14 +153,14 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointFilter(TypedId key, Vec2 pos)
+        bool OnKeyFilter(TypedId key, Vec2 pos)
         {
             logger.Debug(Resources.StringTable.Text142(), key, state);
             // Steps are claimed only during a gesture and when IgnoreKey does not exclude them.
             if (!state.HasValue) return false;
             if (IgnoreKey?.Invoke(key) ?? false) return false;
 
-            if (Settings().GetIsActive() && Settings().GetAnchor() != key)
+            if (Buttons().GetIsActive() && Buttons().GetAnchor() != key)
             {
                 // Wheel ticks inside DebounceInterval are claimed but not recorded; with 100 ms,
                 // ticks at 0, 40 and 120 ms record the first and the last.
@@ -210,7 +207,7 @@ namespace Recognition
             return false;
         }
 
-        bool OnPointHeld(TypedId key)
+        bool OnKeyHeld(TypedId key)
         {
             logger.Debug(Resources.StringTable.Text145(), key, state);
             if (state.HasValue)
@@ -249,7 +246,7 @@ namespace Recognition
             builder.Reset(false);
         }
 
-        void OnCornerPressed(RectEdgeCorner corner, Vec2 pos, double progress)
+        void OnCornerLeft(RectEdgeCorner corner, Vec2 pos, double distance)
         {
             logger.Debug(Resources.StringTable.Text149(), corner, state);
             lastCornerHover = (DateTime.UtcNow, corner);
@@ -261,15 +258,15 @@ namespace Recognition
             }
             if (state != TrackState.Edge) return;
 
-            // Edges are compared with the corner threshold and corners with the edge threshold.
-            if (progress < (corner.IsEdge() ? Edges().GetCornerThreshold() : Edges().GetEdgeThreshold()))
+            // Edges are compared with the edge leave distance and corners with the hit distance.
+            if (distance < (corner.IsEdge() ? Edges().GetEdgeLeaveDistance() : Edges().GetHitDistance()))
             {
                 logger.Debug(Resources.StringTable.Text150());
                 builder.Reset(true);
             }
 
             // With no held anchor, the corner gesture finishes at once.
-            if (!Settings().GetIsActive() || Settings().GetAnchor() == default(TypedId))
+            if (!Buttons().GetIsActive() || Buttons().GetAnchor() == default(TypedId))
             {
                 Complete(false);
                 builder.Reset(false);

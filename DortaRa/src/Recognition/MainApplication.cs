@@ -89,7 +89,7 @@ class MainApplication : System.Windows.Application
         // reach the crash path.
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
         DispatcherUnhandledException += OnDispatcherUnhandledException;
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskExceptionOnUnobservedTaskException;
+        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         
         var args = Environment.GetCommandLineArgs();
        
@@ -122,13 +122,13 @@ class MainApplication : System.Windows.Application
 
     void InitializeInstance(StartupEventArgs e)
     {
-        bool hr;
-        // The second argument, true, requests ownership at creation. hr is false when another
+        bool createdNew;
+        // The second argument, true, requests ownership at creation. createdNew is false when another
         // process already holds the name, and then this launch forwards its first argument, or
         // Text200 when it has none, to that instance's pipe and exits. Launching again with no
         // arguments therefore opens the running instance's preferences.
-        _mutex = new Mutex(true, StringTable.Text199(), out hr);
-        if (!hr)
+        _mutex = new Mutex(true, StringTable.Text199(), out createdNew);
+        if (!createdNew)
         {
             var msg = e.Args.FirstOrDefault() ?? StringTable.Text200();
             WriteAdminPipeMessage(msg);
@@ -201,9 +201,9 @@ class MainApplication : System.Windows.Application
         SettingsStorage.LoadSelection(null, null);
         log.Info(StringTable.Text213(), SelectionTracker.Instance().User.Value, SelectionTracker.Instance().IsValid.Value);
         
-        // The factory is set before gestures are read, because the fallback DefaultTriggers
+        // The factory is set before gestures are read, because the fallback DefaultGestures
         // creates an AppTarget.
-        AppTarget.factory = PathTarget.Create2;
+        AppTarget.factory = PathTarget.FromPath;
         // Migration runs before settings are loaded because it copies the previous version's
         // config, or creates it from the default resource, and LoadAppSettings reads that file.
         MigrateSettings();
@@ -384,7 +384,7 @@ class MainApplication : System.Windows.Application
         }
         
         _prefWin = new PrefWindow();
-        _prefWin.Closed += showMainWindowClosed;
+        _prefWin.Closed += onPrefWindowClosed;
         _prefWin.ActivePage = page;
         _prefWin.Show();
         _prefWin.Activate();
@@ -409,14 +409,14 @@ class MainApplication : System.Windows.Application
         _inputHook.EnableStateChanged += onInputHookFailed;
 
         var recognizer = new GestureRecognizer(new ClickGesture(_inputHook), new WheelGesture(_inputHook), new ScreenEdgeWatcher(_inputHook));
-        recognizer.Settings().GetRecentPoints().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
+        recognizer.Buttons().GetTriggerKeys().AddRange(new[] { TypedId.CreateFirst(0L), TypedId.CreateFirst(1L), TypedId.CreateFirst(2L), TypedId.CreateFirst(3L), TypedId.CreateFirst(4L) });
 
         var viewModel = new ItemViewModel
         {
             CurrentItem = new RxProp<GestureSet>(gestures),
-            Profile = recognizer,
-            Preferences = new ActionRunner(),
-            Session = new TargetResolver()
+            Recognizer = recognizer,
+            Locator = new ActionRunner(),
+            HitTester = new TargetResolver()
         };
         CommandRegistry.Instance().CommandTypes().AddRange(new[] { typeof(SendKeysCommand), typeof(RunAppCommand), typeof(WebSearchCommand), typeof(WindowControlCommand), typeof(MenuCommand), typeof(CmdCommand), typeof(ScriptCommand) });
 
@@ -427,7 +427,7 @@ class MainApplication : System.Windows.Application
         overlay.Debug = GetDebugLogging();
         _overlay = overlay;
 
-        viewModel.CurrentItem.Subscribe(handleSettingsSaved);
+        viewModel.CurrentItem.Subscribe(onGesturesChanged);
     }
 
     void onInputHookFailed(object sender, EventArgs e)
@@ -441,7 +441,7 @@ class MainApplication : System.Windows.Application
         }
     }
 
-    GestureSet DefaultTriggers()
+    GestureSet DefaultGestures()
     {
         var c = GestureSet.Create();
         addUiTriggers(c);
@@ -524,7 +524,7 @@ class MainApplication : System.Windows.Application
     void StartAdminPipe()
     {
         // As a background thread, it does not keep the process alive after shutdown.
-        _adminPipe = new Thread(WgLogWatcher){IsBackground = true};
+        _adminPipe = new Thread(ListenAdminPipe){IsBackground = true};
         _adminPipe.Start();
     }
 
@@ -821,7 +821,7 @@ class MainApplication : System.Windows.Application
         catch (Exception e)
         {
             log.Error(StringTable.Text241(), e);
-            return DefaultTriggers();
+            return DefaultGestures();
         }
     }
 
@@ -831,11 +831,11 @@ class MainApplication : System.Windows.Application
         var host = AppHost.Instance;
         var overlay = OverlayWindow.Instance;
         settings.AutoStart.Subscribe(v => setAutoStart(v));
-        settings.StartDragTimeout.Subscribe(v => host.OverlayPriority = v);
+        settings.StartDragTimeout.Subscribe(v => host.StartDragTimeout = v);
         settings.TargetMode.Subscribe(v => host.FallbackMode = v);
         settings.ShowStatusIcon.Subscribe(v => showTrayIcon(v));
         AppSettings.Instance().DisableInFullscreen.Subscribe(v => host.SkipFullScreenTargets = v);
-        settings.StrokeMinMove.Subscribe(v => host.ZOrder = v);
+        settings.StrokeMinMove.Subscribe(v => host.StrokeTolerance = v);
         if (overlay != null)
         {
             settings.ShowPath.Subscribe(v => overlay.ShowPath = v);
@@ -909,7 +909,7 @@ class MainApplication : System.Windows.Application
         doHandleUnhandledException(StringTable.Text250(), e.Exception);
     }
     
-    void OnUnobservedTaskExceptionOnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+    void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
     {
         doHandleUnhandledException(StringTable.Text251(), e.Exception);
     }
@@ -995,7 +995,7 @@ class MainApplication : System.Windows.Application
         Environment.Exit(-1);
     }
         
-    void showMainWindowClosed(object sender, EventArgs e)
+    void onPrefWindowClosed(object sender, EventArgs e)
     {
         // Clearing the field makes the next ShowPrefWindow create a new window. All settings are
         // saved when the window closes.
@@ -1011,7 +1011,7 @@ class MainApplication : System.Windows.Application
         });
     }
         
-    void handleSettingsSaved(GestureSet settings)
+    void onGesturesChanged(GestureSet settings)
     {
         EnsureSpecialTargets(settings);
     }
@@ -1022,7 +1022,7 @@ class MainApplication : System.Windows.Application
     /// current wait. Each pass creates a fresh server stream because a pipe instance serves a
     /// single client.
     /// </summary>
-    private void WgLogWatcher()
+    private void ListenAdminPipe()
     {
         while (_mutex != null)
         {

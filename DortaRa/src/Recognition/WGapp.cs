@@ -90,7 +90,7 @@ namespace Automation {
 					Name.Value = y.Name.Value;
 			}
 		}
-		public static string Create( string path,  string title)
+		public static string GetTitle( string path,  string title)
 		{
 			if (System.IO.Path.IsPathRooted(path))
 			{
@@ -117,9 +117,9 @@ namespace Automation {
 			return title;
 		}
 		
-		public static PathTarget Create2( string path,  string title = "")
+		public static PathTarget FromPath( string path,  string title = "")
 		{
-			title = PathTarget.Create(path, title);
+			title = PathTarget.GetTitle(path, title);
 			return new PathTarget(path)
 			{
 				Name = { Value = title },
@@ -209,14 +209,14 @@ namespace Automation {
 				OnWheel(ref ctx);
 				return;
 			}
-			if (ctx.EventData.TryGetPress(out (long, bool) ab))
+			if (ctx.EventData.TryGetPress(out (long, bool) button))
 			{
-				OnPress(ref ctx, (TypedId)ab);
+				OnPress(ref ctx, (TypedId)button);
 				return;
 			}
-			if (ctx.EventData.TryGetRelease(out ab))
+			if (ctx.EventData.TryGetRelease(out button))
 			{
-				OnRelease(ref ctx, (TypedId)ab);
+				OnRelease(ref ctx, (TypedId)button);
 				return;
 			}
 		}
@@ -234,7 +234,7 @@ namespace Automation {
             var loc = pressEvent.Value.Location;
 			var invoked = Pressed?.Invoked(this, PressedArgs.Reset(anchor, loc.XY())).ShouldStart ?? false;
 			SetIsActive(invoked);
-			var lastInvoked = PressedArgs.Swallowed;
+			var swallowed = PressedArgs.Swallowed;
 			if(!GetIsActive())
 				OnActiveChanged();
 
@@ -246,7 +246,7 @@ namespace Automation {
 			}
 			// DateTime.MaxValue means the waving timer is off; it only starts when the press
 			// became active without the hold flag.
-			wavingSince = (GetIsActive() && !lastInvoked) ? DateTime.UtcNow : DateTime.MaxValue;
+			wavingSince = (GetIsActive() && !swallowed) ? DateTime.UtcNow : DateTime.MaxValue;
         }
 		
 		public override void Reset( )
@@ -349,8 +349,8 @@ namespace Automation {
 			}
 			else
 			{
-				// Only real presses of keys listed in GetRecentPoints can start a gesture.
-				if(!ctx.IsInjected && GetRecentPoints().Contains(key))
+				// Only real presses of keys listed in GetTriggerKeys can start a gesture.
+				if(!ctx.IsInjected && GetTriggerKeys().Contains(key))
 				{
 					pressEvent = ctx.EventData;
 
@@ -413,7 +413,7 @@ namespace Automation {
 		private bool IsWavingTimedOut()
 		{
 			var gesture = GetAnchor( ).Value;
-			var wavingTimeout = base.GetMinIntervalMs( );
+			var wavingTimeout = base.GetStartDragTimeoutMs( );
 			if (wavingTimeout > 0)
 			{
 				// Kinds 3 and 4 wait at least 500 ms. A configured 200 becomes 500, and 0 disables
@@ -424,8 +424,7 @@ namespace Automation {
 				}
 			}
 
-			var ret = wavingTimeout > 0 && DateTime.UtcNow - wavingSince > TimeSpan.FromMilliseconds(wavingTimeout);
-			return ret;
+			return wavingTimeout > 0 && DateTime.UtcNow - wavingSince > TimeSpan.FromMilliseconds(wavingTimeout);
 		}
 
 		private void OnMove( ref HookContext ctx, POINT point)
@@ -522,7 +521,7 @@ namespace Automation
 			if (tempRect.IsEmpty)
 				return;
 			Tracker.Update(new Vec4( tempRect.X, tempRect.Y, tempRect.Width, tempRect.Height), cursor.XY(), out dist);
-			Tolerance = dist;
+			CurrentDistance = dist;
 
 			if(GetIsLocked()) return;
 			var edge = GetCurrentCorner();
@@ -531,7 +530,7 @@ namespace Automation
 				// Leaving an edge or corner reports the old one and deactivates swiping.
 				if(lastEdge.HasValue())
 				{
-                    CornerPressed?.Invoke(lastEdge, cursor.XY(), dist);
+                    CornerLeft?.Invoke(lastEdge, cursor.XY(), dist);
                     edgeActive = false;
 				}
 
@@ -546,13 +545,13 @@ namespace Automation
 				}
 			}
 			else
-			if( edgeActive && edge.AsEdge( out var the) && p.TryGetMove(out POINT _))
+			if( edgeActive && edge.AsEdge( out var side) && p.TryGetMove(out POINT _))
 			{
 				// Only movement parallel to the edge counts. On the top edge, going from x 100 to
 				// 125 gives 25 > 20 and fires a swipe, and the swipe point moves with it.
 				var tollerance = 20;
 				double which;
-				switch (the)
+				switch (side)
 				{
 					case RectEdge.Top: which = cursor.x - lastSwipePoint.X; break;
 					case RectEdge.Right: which = cursor.y - lastSwipePoint.Y; break;
@@ -563,7 +562,7 @@ namespace Automation
 
 				if (Math.Abs(which) > tollerance)
 				{
-					EdgeSwiped?.Invoke(the, cursor.XY());
+					EdgeSwiped?.Invoke(side, cursor.XY());
 					lastSwipePoint = cursor.XY();
 				}
 			}
@@ -604,9 +603,9 @@ namespace Automation {
 
 			ref var gest = ref c.EventData;
 
-			if (gest.TryGetMove(out POINT aa))
+			if (gest.TryGetMove(out POINT point))
 			{
-				PointMoved?.Invoke(aa.XY());
+				PointMoved?.Invoke(point.XY());
 			}
 			else
 			if (gest.TryGetWheel(out (long, long) wheel))
@@ -652,17 +651,17 @@ namespace Automation {
 				
 				if (ret.Let(out var realRet))
 				{
-					if(base.PointFilter?.Invoke(realRet, gest.Location.XY())??false)
+					if(base.KeyFilter?.Invoke(realRet, gest.Location.XY())??false)
 					{
 						c.Block();
-						PointHeld?.Invoke(realRet);
+						KeyHeld?.Invoke(realRet);
                     }
 				}
 			}
 			else
 			if (gest.TryGetPress(out (long, bool) pressed))
 			{
-				if(base.PointFilter?.Invoke( (TypedId)pressed, gest.Location.XY()) ?? false)
+				if(base.KeyFilter?.Invoke( (TypedId)pressed, gest.Location.XY()) ?? false)
 				{
 					Log.Trace(StringTable.Text500(), pressed);
 
@@ -673,9 +672,9 @@ namespace Automation {
 			else
 			if (gest.TryGetRelease(out (long, bool) released))
 			{
-				// PointHeld is raised for every release, but the release is only swallowed if this
+				// KeyHeld is raised for every release, but the release is only swallowed if this
 				// recognizer swallowed the matching press.
-				var handling = PointHeld?.Invoke((TypedId)released) ?? false;
+				var handling = KeyHeld?.Invoke((TypedId)released) ?? false;
 				if (pressedKeys.Remove((TypedId)released) && handling)
 				{
 					c.Block();
@@ -695,10 +694,10 @@ namespace Automation
 
 		private List<string> knownPaths = new List<string>( 32 );
 
-		SpecialTarget? IHitTester.HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> b) => FindSpecialTarget(in query, b);
+		SpecialTarget? IHitTester.HitSpecial(in TargetQuery query, IReadOnlyList<SpecialTarget> targets) => FindSpecialTarget(in query, targets);
 		
 
-		AppTarget? IHitTester.HitApp(in TargetQuery query, IReadOnlyList<AppTarget> b) => FindAppTarget(in query, b);
+		AppTarget? IHitTester.HitApp(in TargetQuery query, IReadOnlyList<AppTarget> targets) => FindAppTarget(in query, targets);
 
         public TargetResolver( )
 		{
@@ -706,17 +705,17 @@ namespace Automation
 		}
 
 
-        public AppTarget? FindAppTarget( in TargetQuery query, IReadOnlyList<AppTarget> b)
+        public AppTarget? FindAppTarget( in TargetQuery query, IReadOnlyList<AppTarget> targets)
 		{
             // The two collections persist across calls and are handed to the matcher each time. A
             // null or empty match yields no target.
-            if(WindowUtilities.TryMatchProcessName((int)query.Pid, knownPaths, processNames) is { } nDict && !string.IsNullOrEmpty(nDict.Item2))
+            if(WindowUtilities.TryMatchProcessName((int)query.Pid, knownPaths, processNames) is { } match && !string.IsNullOrEmpty(match.Item2))
             {
                 // Searched from the end so the last matching target in the list wins.
-                for (var i = b.Count - 1; i >= 0; i--)
+                for (var i = targets.Count - 1; i >= 0; i--)
                 {
-                    var v = b[i];
-                    if(v is PathTarget y && y.Path.Value == nDict.Item2)
+                    var v = targets[i];
+                    if(v is PathTarget y && y.Path.Value == match.Item2)
                         return v;
                 }
             }
@@ -724,12 +723,12 @@ namespace Automation
 			return null;
 		}
 
-		public SpecialTarget? FindSpecialTarget( in TargetQuery query, IReadOnlyList<SpecialTarget> b)
+		public SpecialTarget? FindSpecialTarget( in TargetQuery query, IReadOnlyList<SpecialTarget> targets)
 		{
 			// The first special target in list order that matches the window wins.
-			for( int i=0; i<b.Count;i++)
+			for( int i=0; i<targets.Count;i++)
 			{
-				var s = b[i];
+				var s = targets[i];
 				if (s is WinDesktopTarget && WindowUtilities.IsDesktopWindow(new IntPtr(query.WinId)))
 					return s;
 				if (s is WinTaskbarTarget && WindowUtilities.MatchesTaskbarClass(new IntPtr(query.WinId)))

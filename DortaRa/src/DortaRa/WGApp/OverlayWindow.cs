@@ -103,7 +103,7 @@ namespace DortaRa.WGApp
 			};
 
             #region 监听驱动
-            gestureSystem.context.Settings().Pressed += (object sender, GestureEventArgs args) => { //准备执行手势的拖动
+            gestureSystem.recognizer.Buttons().Pressed += (object sender, GestureEventArgs args) => { //准备执行手势的拖动
 				if (!args.ShouldStart)
 					return;
 
@@ -122,7 +122,7 @@ namespace DortaRa.WGApp
 				// The countdown is only armed for non-click starts with a positive timeout, and
 				// only for a single non-scroll key-down or a corner step followed by a non-scroll
 				// key-down.
-				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.OverlayPriority > 0)
+				if(!args.isClick && this.ShowStartDragTimeoutIndicator && gestureSystem.StartDragTimeout > 0)
 				{
 					var g = args.gesture;
 					
@@ -134,7 +134,7 @@ namespace DortaRa.WGApp
 						// the last, so one of the two casts always succeeds.
 						var key = (((g.First() as ModifierTrigger) ?? (g.Last() as ModifierTrigger))!).Key;
 
-						int interval = gestureSystem.OverlayPriority;
+						int interval = gestureSystem.StartDragTimeout;
 						// Mouse buttons 3 and 4 wait at least 500ms, so a 200ms timeout becomes
 						// 500ms while 800ms stays 800ms.
 						if(key.IsFirst(3) || key.IsFirst(4)) interval = Math.Max(500, interval);
@@ -151,8 +151,8 @@ namespace DortaRa.WGApp
 					
 				}
 			};
-			gestureSystem.context.Settings().Moved += (object? o, MouseMove e)=> {  //手势运行中鼠标移动
-				var recognizer = gestureSystem.context.builder;
+			gestureSystem.recognizer.Buttons().Moved += (object? o, MouseMove e)=> {  //手势运行中鼠标移动
+				var recognizer = gestureSystem.recognizer.builder;
 				var maxPCount = recognizer.MaxSpan;
 				if (recognizer.Tail is ModifierTrigger k && k.EatsLaterKeys) return; //block until key up ... kind of a previsionary fix.
 				if (ShowPath && _path.PointCount < maxPCount) {
@@ -166,7 +166,7 @@ namespace DortaRa.WGApp
 				}
 				clearTimeoutIndicator();
 			};
-			gestureSystem.context.Settings().Released += (object o, StrokeEndEventArgs e) => { //手势运行完了
+			gestureSystem.recognizer.Buttons().Released += (object o, StrokeEndEventArgs e) => { //手势运行完了
 				_path.Clear();
 				clearTimeoutIndicator();
 			};

@@ -86,7 +86,7 @@ namespace DortaRa.WGApp.LuaApi
 		{
 			return Application.Current.Dispatcher.Invoke<string?>(delegate
 			{
-				GestureSet gestureSet = AppHost.Instance.host.CurrentItem.Value;
+				GestureSet gestureSet = AppHost.Instance.platform.CurrentItem.Value;
 				TriggerDef? triggerDef;
 				TriggerDef? exist;
 				if (!FindTrigger(targetName, triggerId, gestureSet, out var _, out triggerDef, out exist))
@@ -107,7 +107,7 @@ namespace DortaRa.WGApp.LuaApi
 			}
 			Application.Current.Dispatcher.Invoke(delegate
 			{
-				GestureSet gestureSet = AppHost.Instance.host.CurrentItem.Value;
+				GestureSet gestureSet = AppHost.Instance.platform.CurrentItem.Value;
 				GestureGroup? preset;
 				TriggerDef? target;
 				TriggerDef? exist;

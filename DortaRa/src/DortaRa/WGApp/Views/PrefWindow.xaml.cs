@@ -218,7 +218,7 @@ namespace DortaRa.WGApp.Views
                     // leaves the current settings unchanged.
                     SettingsStorage.CheckCompatibility(Path.Combine(unzipTo, "Version"));
                     SettingsStorage.LoadSettings(AppSettings.Instance(), Path.Combine(unzipTo, SettingsStorage.SETTING_FILE));
-                    AppHost.Instance.host.CurrentItem.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
+                    AppHost.Instance.platform.CurrentItem.Value = SettingsStorage.ReadGestures(Path.Combine(unzipTo, SettingsStorage.GESTURE_FILE));
                 }
                 catch (Exception ex)
                 {
@@ -257,7 +257,7 @@ namespace DortaRa.WGApp.Views
                 foreach (var target in gestures.AllTargets())
                     foreach (var intent in target.Intents)
                         intent.Name.Value = dict.Get(intent.Name.Value);
-                AppHost.Instance.host.CurrentItem.Value = gestures;
+                AppHost.Instance.platform.CurrentItem.Value = gestures;
             }
         }
 
