@@ -5,14 +5,14 @@ namespace DortaRa.WGApp
 {
 	public class ExTimer : Timer
 	{
-		public event EventHandler<long> Tick2;
+		public event EventHandler<long> ElapsedTick;
 		public override bool Enabled
 		{
 			get => base.Enabled;
 			set
 			{
 				if(value == base.Enabled) return;
-				// Restarting on enable makes the first Tick2 count from enabling, not from some
+				// Restarting on enable makes the first ElapsedTick count from enabling, not from some
 				// earlier run.
 				_sw.Restart();
 				base.Enabled = value;
@@ -26,9 +26,9 @@ namespace DortaRa.WGApp
 			// 103.
 			var elapsed = _sw.ElapsedMilliseconds;
 			_sw.Restart();
-			OnTick2(elapsed);
+			OnElapsedTick(elapsed);
 		}
-		protected virtual void OnTick2(long elapsed) => Tick2?.Invoke(this, elapsed);
+		protected virtual void OnElapsedTick(long elapsed) => ElapsedTick?.Invoke(this, elapsed);
 		Stopwatch _sw = new Stopwatch();
 	}
 }

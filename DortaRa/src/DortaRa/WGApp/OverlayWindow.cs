@@ -332,7 +332,7 @@ namespace DortaRa.WGApp
 			// Delays of 10ms or less start at once instead of waiting on the timer.
 			if(delayms > 10){
 				_timer.Interval = delayms;
-				_timer.Tick2 += _start ?? (_start = this.start);
+				_timer.ElapsedTick += _start ?? (_start = this.start);
 				_timer.Start();
 			}else{
 				this.start(null, 0);
@@ -341,8 +341,8 @@ namespace DortaRa.WGApp
 		}
 
 		public void Stop(){
-			_timer.Tick2 -= _start;
-			_timer.Tick2 -= _tick;
+			_timer.ElapsedTick -= _start;
+			_timer.ElapsedTick -= _tick;
 			_timer.Stop();
 		}
 
@@ -350,8 +350,8 @@ namespace DortaRa.WGApp
 			// The one-shot delay handler is swapped for the per-tick handler, and the start value
 			// is raised immediately.
 			_timer.Interval = 1;
-			_timer.Tick2 -= _start;
-			_timer.Tick2 += _tick ?? (_tick = tick);
+			_timer.ElapsedTick -= _start;
+			_timer.ElapsedTick += _tick ?? (_tick = tick);
 			_timer.Start();
 			Update?.Invoke(this, _tween.CurrentValue);
 		}

@@ -25,9 +25,9 @@ namespace DortaRa.WGApp.Views
             set => Tag = value;
         }
 
-        protected override void OnTick2(long elapsed)
+        protected override void OnElapsedTick(long elapsed)
         {
-            base.OnTick2(elapsed);
+            base.OnElapsedTick(elapsed);
             Tick?.Invoke(this, elapsed);
         }
     }
