@@ -463,16 +463,16 @@ namespace Automation {
 				lastMovePoint = new POINT { x = point.x - GetPointSpacing( ), y = point.y - GetPointSpacing() };
 			}
 
-            var gesture1 = GetAnchor();
+            var anchor = GetAnchor();
             // A FirstZero anchor reports movement only after another button was pressed.
-            if (gesture1 != TypedId.FirstZero || otherButtonPressed)
+            if (anchor != TypedId.FirstZero || otherButtonPressed)
 			{
 				// Moved is raised only after travelling one point spacing from the last reported
 				// point.
 				if(POINT_Ext.DistanceSquared(lastMovePoint, point) >= sensitivity)
 				{
 					lastMovePoint = point;
-					Moved?.Invoke(this, MovedArgs.Reset(gesture1, point.XY()));
+					Moved?.Invoke(this, MovedArgs.Reset(anchor, point.XY()));
 				}
 			}
         }
@@ -549,7 +549,7 @@ namespace Automation
 			{
 				// Only movement parallel to the edge counts. On the top edge, going from x 100 to
 				// 125 gives 25 > 20 and fires a swipe, and the swipe point moves with it.
-				var tollerance = 20;
+				var tolerance = 20;
 				double which;
 				switch (side)
 				{
@@ -560,7 +560,7 @@ namespace Automation
                     default: throw new ArgumentOutOfRangeException();
 				}
 
-				if (Math.Abs(which) > tollerance)
+				if (Math.Abs(which) > tolerance)
 				{
 					EdgeSwiped?.Invoke(side, cursor.XY());
 					lastSwipePoint = cursor.XY();
@@ -592,23 +592,23 @@ namespace Automation {
 			inputHook.Events += this.OnInput;
 		}
 		
-		private void OnInput( object sender, ref HookContext c)
+		private void OnInput( object sender, ref HookContext ctx)
 		{
 			// Events consumed by earlier handlers and injected input, including replayed clicks,
 			// never form wheel gestures.
-			if(c.Blocked)
+			if(ctx.Blocked)
 				return;
-			if (c.IsInjected)
+			if (ctx.IsInjected)
 				return;
 
-			ref var gest = ref c.EventData;
+			ref var eventData = ref ctx.EventData;
 
-			if (gest.TryGetMove(out POINT point))
+			if (eventData.TryGetMove(out POINT point))
 			{
 				PointMoved?.Invoke(point.XY());
 			}
 			else
-			if (gest.TryGetWheel(out (long, long) wheel))
+			if (eventData.TryGetWheel(out (long, long) wheel))
 			{
                 if (wheel.Item1 == 0 && wheel.Item1 == wheel.Item2) //zero reported by some drivers, maybe for cancelling a stuck wheel. usually the same as a gesture key-up
 				{
@@ -627,18 +627,18 @@ namespace Automation {
 
 				Console.WriteLine(wheel);
 
-				TypedId? ret = null;
+				TypedId? key = null;
 
 				// Horizontal wins, so at most one id is produced per event. An axis fires once it
 				// reaches 110, or with any leftover after a 250 ms pause, and is then cleared.
 				if (Math.Abs(wheelDelta.Hori) >= 110 || (wheelDelta.Hori != 0 && stale))
 				{
-					ret = TypedId.CreateFourth(wheelDelta.Hori);
+					key = TypedId.CreateFourth(wheelDelta.Hori);
 					wheelDelta.Hori = 0;
 				}
 				else if (Math.Abs(wheelDelta.Vert) >= 110 || (wheelDelta.Vert != 0 && stale))
 				{
-					ret = TypedId.CreateThird(wheelDelta.Vert);
+					key = TypedId.CreateThird(wheelDelta.Vert);
 					wheelDelta.Vert = 0;
 				}
 				else if (stale)
@@ -649,35 +649,35 @@ namespace Automation {
 				lastWheelTime = ts;
 
 				
-				if (ret.Let(out var realRet))
+				if (key.Let(out var wheelKey))
 				{
-					if(base.KeyFilter?.Invoke(realRet, gest.Location.XY())??false)
+					if(base.KeyFilter?.Invoke(wheelKey, eventData.Location.XY())??false)
 					{
-						c.Block();
-						KeyHeld?.Invoke(realRet);
+						ctx.Block();
+						KeyHeld?.Invoke(wheelKey);
                     }
 				}
 			}
 			else
-			if (gest.TryGetPress(out (long, bool) pressed))
+			if (eventData.TryGetPress(out (long, bool) pressed))
 			{
-				if(base.KeyFilter?.Invoke( (TypedId)pressed, gest.Location.XY()) ?? false)
+				if(base.KeyFilter?.Invoke( (TypedId)pressed, eventData.Location.XY()) ?? false)
 				{
 					Log.Trace(StringTable.Text500(), pressed);
 
-					c.Block();
+					ctx.Block();
 					pressedKeys.Add((TypedId)pressed);
 				}
 			}
 			else
-			if (gest.TryGetRelease(out (long, bool) released))
+			if (eventData.TryGetRelease(out (long, bool) released))
 			{
 				// KeyHeld is raised for every release, but the release is only swallowed if this
 				// recognizer swallowed the matching press.
 				var handling = KeyHeld?.Invoke((TypedId)released) ?? false;
 				if (pressedKeys.Remove((TypedId)released) && handling)
 				{
-					c.Block();
+					ctx.Block();
 				}
 			}
 		}
